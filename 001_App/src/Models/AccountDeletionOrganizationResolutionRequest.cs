@@ -1,0 +1,3 @@
+namespace App.Models;
+
+public sealed record AccountDeletionOrganizationResolutionRequest(string OrganizationId, AccountDeletionOrganizationAction Action, string? SuccessorUserId);

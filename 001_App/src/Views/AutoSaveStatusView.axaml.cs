@@ -1,0 +1,25 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace App.Views;
+
+/// <summary>
+/// Reusable inline status cluster for auto-save flows – spinner → saved → failure + retry.
+/// Binds to a view-model exposing <c>HasSomethingToSay</c>, <c>AutoSaveIsBusy</c>, <c>IsSaved</c>,
+/// <c>AutoSaveHasError</c>, <c>AutoSaveText</c> and a <c>Retry</c> command. The Retry button is shown
+/// only when saving failed.
+/// </summary>
+public class AutoSaveStatusView : UserControl
+{
+    public AutoSaveStatusView()
+    {
+        // Must run first: the AXAML content, including every status binding, exists only after
+        // this load.
+        InitializeComponent();
+    }
+
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+}

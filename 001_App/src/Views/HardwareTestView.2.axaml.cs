@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace App.Views;
+
+public partial class HardwareTestView : UserControl
+{
+}

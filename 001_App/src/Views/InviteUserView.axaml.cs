@@ -1,0 +1,20 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace App.Views;
+
+/// <summary>
+/// Compiled bindings expect an OrganizationViewModel DataContext, which is set elsewhere.
+/// </summary>
+public class InviteUserView : UserControl
+{
+    public InviteUserView()
+    {
+        InitializeComponent();
+    }
+
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+}

@@ -1,0 +1,11 @@
+using App.ViewModels;
+using App.Models;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using App.Services;
+
+namespace App.Views;
+
+public partial class VisitorManagerView : UserControl
+{
+}
