@@ -306,7 +306,7 @@ public partial class KioskViewModel : ObservableObject, IRoutable
         {
             // A failed sign-out is only logged. The kiosk must still leave the fullscreen view and
             // reach the login screen.
-            await AuthService.Instance.SignOutAsync(broadcast: false, reason: "kiosk exit");
+            await AuthService.Instance.SignOutAsync(revokeWatch: false, reason: "kiosk exit");
         }
         catch (Exception ex)
         {

@@ -293,7 +293,7 @@ public partial class LoginViewModel : ObservableObject
     [RelayCommand]
     private async Task SignOutAsync()
     {
-        await AuthService.Instance.SignOutAsync(showLogoutPage: true, returnContext: "login page");
+        await AuthService.Instance.SignOutAsync(revokeWatch: true, reason: "login page");
         ErrorMessage = null;
         StatusMessage = DefaultStatusMessage;
     }
