@@ -93,28 +93,3 @@ public record DataObjectDetail : DataObject
     [JsonPropertyName("related")]
     public List<DataObject> Related { get; init; }
 }
-
-public record StandardTypeSummary
-{
-    [JsonPropertyName("typeId")]
-    public string TypeId { get; init; } = "";
-
-    [JsonPropertyName("kind")]
-    public string Kind { get; init; } = "";
-
-    [JsonPropertyName("name")]
-    public string Name { get; init; } = "";
-
-    [JsonPropertyName("emoji")]
-    public string? Emoji { get; init; }
-
-    [JsonPropertyName("installed")]
-    public bool Installed { get; init; }
-
-    /// <summary>
-    /// Same layout as DataObject.Heading; with no emoji and the default Name this is an empty
-    /// string.
-    /// </summary>
-    [JsonIgnore]
-    public string Heading => string.IsNullOrEmpty(Emoji) ? Name : Emoji + "  " + Name;
-}

@@ -93,6 +93,5 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
     [ObservableProperty] private Store? _selectedAssignStore;
 
     // Device status
-    [ObservableProperty] private string _currentDisplayStatus;
     [ObservableProperty] private bool _isCurrentlyOnline;
 }

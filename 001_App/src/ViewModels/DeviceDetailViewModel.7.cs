@@ -41,9 +41,6 @@ public partial class DeviceDetailViewModel : ObservableObject,
     private bool _isConnected;
 
     [ObservableProperty]
-    private string _connectivityStatus;
-
-    [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanConnect))]
     private bool _isConnecting;
 

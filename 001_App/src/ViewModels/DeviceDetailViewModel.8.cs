@@ -20,9 +20,6 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
     private bool _isDesign3DError;
 
     [ObservableProperty]
-    private string _dppUrl;
-
-    [ObservableProperty]
     private Bitmap? _dppQrCode;
 
     [ObservableProperty]
@@ -47,28 +44,10 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
     private string? _historyStatusMessage;
 
     [ObservableProperty]
-    private string _newHistoryDescription;
-
-    [ObservableProperty]
-    private string _newHistoryParts;
-
-    [ObservableProperty]
-    private DateTimeOffset _newHistoryDate;
-
-    [ObservableProperty]
     private HistoryTypeOption _selectedHistoryType;
 
     [ObservableProperty]
     private bool _isSafeLoading;
-
-    [ObservableProperty]
-    private string _newUserName;
-
-    [ObservableProperty]
-    private string _newUserRole;
-
-    [ObservableProperty]
-    private string _newFingerprintName;
 
     [ObservableProperty]
     private bool _isEnrolling;
@@ -86,31 +65,13 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
     private double _firmwareProgress;
 
     [ObservableProperty]
-    private bool _vibrationEnabled;
-
-    [ObservableProperty]
-    private int _vibrationSensitivity;
-
-    [ObservableProperty]
     private bool _isVibrationEditable;
 
     [ObservableProperty]
     private string? _vibrationUnavailable;
 
     [ObservableProperty]
-    private string _connectedSsid;
-
-    [ObservableProperty]
-    private string _wifiSsid;
-
-    [ObservableProperty]
-    private string _wifiPassword;
-
-    [ObservableProperty]
     private bool _twoFactorEnabled;
-
-    [ObservableProperty]
-    private string _safePin;
 
     [ObservableProperty]
     private bool _isSafeSettingsEditable;
@@ -120,7 +81,4 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
 
     [ObservableProperty]
     private string? _safeStatusMessage;
-
-    [ObservableProperty]
-    private string _editableDeviceName;
 }

@@ -25,14 +25,9 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
     // ---- signage ----
     [ObservableProperty] private SignagePlaylist? _selectedSignagePlaylist;
     [ObservableProperty] private bool _isSignageLoading;
-    [ObservableProperty] private string _signageScreenName;
-    [ObservableProperty] private string _signageScreenLocation;
     [ObservableProperty] private SignageChoice? _selectedSignageOrientation;
     [ObservableProperty] private SignageChoice? _selectedSignageTransition;
     [ObservableProperty] private SignageChoice? _selectedSignageVideoProfile;
-    [ObservableProperty] private string _signagePlace;
-    [ObservableProperty] private string _signageLatitude;
-    [ObservableProperty] private string _signageLongitude;
     [ObservableProperty] private string? _signageErrorMessage;
     [ObservableProperty] private string? _signageStatusMessage;
 
@@ -40,7 +35,6 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
     [ObservableProperty] private bool _isVisitationLoading;
     [ObservableProperty] private string? _visitationStatusMessage;
     [ObservableProperty] private bool _hasVisitationPolicy;
-    [ObservableProperty] private string _visitationPolicySummary;
 
     // ---- Concierge layouts ----
 
@@ -87,20 +81,6 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
         else { DesignPreviewSwatches.Clear(); UpdateSelectedLogoPreview(); }
     }
 
-    [RelayCommand]
-    private void NewLayout() =>
-        SelectedLayout = CreateLayoutDraft(null, Array.Empty<string>(), null);
-
-    [RelayCommand]
-    private void EditLayout(ConciergeLayout? layout) => SelectedLayout = layout;
-
-    // ---- Layouts confirm controls ----
-    private void NotifyActionState()
-    {
-        OnPropertyChanged(nameof(CanConfirmLayoutAction));
-        OnPropertyChanged(nameof(LayoutActionPrompt));
-        OnPropertyChanged(nameof(LayoutActionWarning));
-    }
     /// <summary>
     /// CanConfirmAssign depends on the running flag, so its state is refreshed whenever a layout
     /// action starts or ends.
@@ -109,105 +89,6 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
 
     partial void OnSelectedAssignZoneChanged(ZoneAssignOption? value) => NotifyAssignState();
     partial void OnSelectedAssignStoreChanged(Store? value) => NotifyAssignState();
-
-    [RelayCommand]
-    private void RequestPublishLayout(ConciergeLayout? layout)
-    {
-        if (layout is null || IsLayoutActionRunning) return;
-        // The confirm holds a copy tagged with its action, and the listed layout is left
-        // unchanged.
-        var pending = new ConciergeLayout(layout.Id, layout.Name, layout.Rows, layout.Blocks, ConciergeLayoutAction.Publish);
-        // A new confirm is armed only when CompletePendingForTarget returns true.
-        if (CompletePendingForTarget(pending))
-        {
-            // Fresh targeted request — discard this publish thread's remembered ok first.
-            if (PendingLayout is null) LastPublishStatusMessage = null;
-            PendingLayout = pending;
-            NotifyActionState();
-        }
-    }
-
-    [RelayCommand]
-    private void RequestDeleteLayout(ConciergeLayout? layout)
-    {
-        if (layout is null || IsLayoutActionRunning) return;
-        var pending = new ConciergeLayout(layout.Id, layout.Name, layout.Rows, layout.Blocks, ConciergeLayoutAction.Delete);
-        if (CompletePendingForTarget(pending))
-        {
-            // Fresh targeted request — discard this delete thread's remembered ok first.
-            if (PendingLayout is null) LastDeleteStatusMessage = null;
-            PendingLayout = pending;
-            NotifyActionState();
-        }
-    }
-
-    /// <summary>
-    /// "Run on this Screen" on a layout card — staged inline confirm. It requires the
-    /// device to have decoded its screen once.
-    /// </summary>
-    [RelayCommand]
-    private async Task RequestRunLayoutOnThisDeviceAsync(ConciergeLayout? layout)
-    {
-        if (layout is null || IsLayoutActionRunning) return;
-        // The screen is looked up again only when no decode has been seen or no screen is
-        // registered.
-        if (!_conciergeDecodedOnce || RegisteredScreen is null) await EnsureLocalDeviceScreenAsync();
-        // This is checked again after the await because the lookup may still find no decoded
-        // screen.
-        if (!_conciergeDecodedOnce)
-        {
-            ConciergeError = "Local Device has no decoded screen yet — open it on Locations to decode once, then Run on this Device.";
-            return;
-        }
-        ConciergeError = null;
-        // Arming Run clears any pending assign, so only one inline confirm is live at a time.
-        PendingAssignLayout = null;
-        PendingLayout = new ConciergeLayout(layout.Id, layout.Name, layout.Rows, layout.Blocks, ConciergeLayoutAction.Run);
-        NotifyActionState();
-    }
-
-    [RelayCommand]
-    private void CancelLayoutAction()
-    {
-        PendingLayout = null;
-        NotifyActionState();
-    }
-
-    /// <summary>
-    /// Two-step Run confirm: applies the destination computed at prompt time onto the
-    /// device, reports the result, then clears the confirm and refreshes.
-    /// </summary>
-    [RelayCommand]
-    private async Task ConfirmLayoutActionAsync()
-    {
-        var pending = PendingLayout;
-        if (pending is null || IsLayoutActionRunning) return;
-        // Only a Run with a destination goes ahead here; any other pending action is cancelled
-        // rather than executed.
-        if (pending.Action != ConciergeLayoutAction.Run || ConfirmRunDestination is not { } dest) { CancelLayoutAction(); return; }
-        IsLayoutActionRunning = true;
-        ConciergeError = null;
-        try
-        {
-            var (result, error) = await App.Net.Concierge.ApplyLayoutToScreenAsync(
-                RegisteredScreen!.Id, pending.Id, toGridModel: dest.ToGridModel, toSlots: dest.ToSlots?.ToArray());
-            // On failure the confirm stays armed so the operator can retry, and finally still
-            // clears the running flag.
-            if (result is null) { ConciergeError = error ?? "Could not apply the layout on this Screen."; return; }
-
-            ConciergeStatusMessage = $"Applied \u201c{pending.Name}\u201d on this Screen";
-            _progress?.Succeed(result, meta: ConciergeMeta(1, 1), okMessage: ConciergeStatusMessage!);
-            // This waits up to 10 seconds for the screen's heartbeat before refreshing, so the
-            // refresh comes after the device has had time to report.
-            await App.Net.Results.WaitForHeartbeatAsync(RegisteredScreen.Id, TimeSpan.FromSeconds(10));
-
-            // The confirm is cleared only after a successful apply.
-            PendingLayout = null;
-            NotifyActionState();
-            await RefreshConciergeAsync();
-        }
-        finally { IsLayoutActionRunning = false; }
-    }
 
     // ---- signage / concierge / history / store-zone change hooks ----
 

@@ -13,7 +13,7 @@ using App.Services;
 namespace App.ViewModels
 {
     public partial class UserDetailViewModel : UserProfileFormViewModel,
-        App.Navigation.IRoutable, App.Navigation.IHeaderActionHost
+        global::App.Navigation.IRoutable, global::App.Navigation.IHeaderActionHost
     {
         private readonly UserProfileShort _userSummary;
         private readonly Action<string>? _onPictureChanged;
@@ -28,7 +28,7 @@ namespace App.ViewModels
         private HeaderAction? _headerRemoveAction;
         private IReadOnlyList<HeaderAction>? _headerActionList;
 
-        public App.Navigation.RouteInfo Route { get; }
+        public global::App.Navigation.RouteInfo Route { get; }
 
         /// <summary>
         /// Blank FirstName falls back to the listing's initials.
@@ -48,9 +48,9 @@ namespace App.ViewModels
             _onPictureChanged = onPictureChanged;
             _onMembershipRemoved = onMembershipRemoved;
             // The route key is unique per user id.
-            Route = new App.Navigation.RouteInfo(
+            Route = new global::App.Navigation.RouteInfo(
                 $"userDetail:{user.UserId}", "userManagement",
-                App.Navigation.PageType.EntityDetail, App.Navigation.HeaderMode.InApp,
+                global::App.Navigation.PageType.EntityDetail, global::App.Navigation.HeaderMode.InApp,
                 user.FullName ?? user.UserName ?? "User");
         }
 

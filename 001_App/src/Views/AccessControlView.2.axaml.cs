@@ -11,7 +11,7 @@ namespace App.Views;
 
 public partial class AccessControlView : UserControl
 {
-    private class AccessControlViewBuilder
+    private partial class AccessControlViewBuilder
     {
         /// <summary>
         /// Builds one row whose bindings resolve against the DataContext: Icon, Name, Category,

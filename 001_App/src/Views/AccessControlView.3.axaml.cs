@@ -13,11 +13,6 @@ namespace App.Views;
 
 public partial class AccessControlView : UserControl
 {
-    public AccessControlView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private partial class AccessControlViewBuilder
     {
         /// <summary>

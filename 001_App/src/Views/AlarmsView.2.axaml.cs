@@ -40,6 +40,8 @@ namespace App.Views
             _overlayService = App.ServiceProvider?.GetService(typeof(ITrapOverlayService)) as ITrapOverlayService;
 
             InitializeComponent();
+            AttachedToVisualTree += OnAttachedToVisualTree;
+            DetachedFromVisualTree += OnDetachedFromVisualTree;
             Loaded += AlarmsView_Loaded;
 
             // Only fills DataContext when nothing has been assigned, so a view model set by a

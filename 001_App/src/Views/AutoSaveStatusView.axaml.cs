@@ -9,7 +9,7 @@ namespace App.Views;
 /// <c>AutoSaveHasError</c>, <c>AutoSaveText</c> and a <c>Retry</c> command. The Retry button is shown
 /// only when saving failed.
 /// </summary>
-public class AutoSaveStatusView : UserControl
+public partial class AutoSaveStatusView : UserControl
 {
     public AutoSaveStatusView()
     {

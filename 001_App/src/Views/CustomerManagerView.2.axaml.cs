@@ -10,7 +10,7 @@ namespace App.Views
 {
     public partial class CustomerManagerView : UserControl
     {
-        private class CustomerManagerLayoutBuilder
+        private partial class CustomerManagerLayoutBuilder
         {
             /// <summary>
             /// Each call builds a new ControlTheme that applies only to Button.

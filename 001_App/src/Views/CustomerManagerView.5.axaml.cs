@@ -14,7 +14,7 @@ namespace App.Views;
 
 public partial class CustomerManagerView : UserControl
 {
-    private class CustomerManagerLayoutBuilder
+    private partial class CustomerManagerLayoutBuilder
     {
         /// <summary>
         /// The icon is picked by its raw enum number, so the enum must define that value for the

@@ -30,11 +30,7 @@ public partial class DashboardView : UserControl
             };
         }
 
-        var grid = this.FindControl<UniformGrid>("WidgetGrid");
-        if (grid != null)
-        {
-            grid.GetObservable(BoundsProperty).Subscribe(new BoundsObserver(this));
-        }
+        Avalonia.AvaloniaObjectExtensions.GetObservable(this, Avalonia.Visual.BoundsProperty).Subscribe(new BoundsObserver(this));
     }
 
     private sealed class BoundsObserver : IObserver<Avalonia.Rect>
@@ -54,7 +50,7 @@ public partial class DashboardView : UserControl
         }
     }
 
-    private static class DashboardLayoutBuilder
+    private static partial class DashboardLayoutBuilder
     {
         public static UniformGrid BuildView()
         {

@@ -12,10 +12,9 @@ namespace App.Views;
 
 public partial class DashboardView : UserControl
 {
-    public DashboardView() => InitializeComponent();
     private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
 
-    private class DashboardLayoutBuilder
+    private partial class DashboardLayoutBuilder
     {
         public static object CreateRoot(IServiceProvider serviceProvider)
         {

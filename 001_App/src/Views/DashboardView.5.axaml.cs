@@ -220,14 +220,5 @@ public partial class DashboardView : UserControl
                 },
             };
         }
-
-        /// <summary>
-        /// Binds the property to a dynamic resource so it follows resource changes; a key that is
-        /// not found leaves the property unresolved.
-        /// </summary>
-        private static void BindResource(AvaloniaObject target, AvaloniaProperty property, string resourceKey)
-        {
-            target.Bind(property, new DynamicResourceExtension(resourceKey));
-        }
     }
 }

@@ -18,11 +18,6 @@ namespace App.Views;
 
 public partial class DashboardView : UserControl
 {
-    public DashboardView()
-    {
-        InitializeComponent();
-    }
-
     private partial class DashboardLayoutBuilder
     {
         public static object BuildRootGrid(IServiceProvider serviceProvider)

@@ -12,13 +12,6 @@ namespace App.Views;
 /// </summary>
 public partial class DashboardView : UserControl
 {
-    public DashboardView()
-    {
-        InitializeComponent();
-
-        Avalonia.AvaloniaObjectExtensions.GetObservable(this, Avalonia.Visual.BoundsProperty).Subscribe(new BoundsObserver(this));
-    }
-
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);

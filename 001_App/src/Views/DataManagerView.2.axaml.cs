@@ -4,7 +4,7 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
-using App.ViewModels;
+using global::App.ViewModels;
 
 public partial class DataManagerView : UserControl
 {

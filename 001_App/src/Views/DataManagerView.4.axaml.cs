@@ -17,12 +17,6 @@ public partial class DataManagerView : UserControl
     public string Id { get; set; } = string.Empty;
 
 
-    public DataManagerView()
-    {
-
-        InitializeComponent();
-    }
-
     private partial class ContentBuilder
     {
         public static object BuildContentPresenter(IServiceProvider serviceProvider)

@@ -41,6 +41,11 @@ public partial class DataManagerView : UserControl
     public DataManagerView()
     {
         InitializeComponent();
+        this.GetObservable(Avalonia.Visual.BoundsProperty).Subscribe(bounds =>
+        {
+            if (DataContext is DataManagerViewModel vm && bounds.Width > 0)
+                vm.UpdateForContentWidth(bounds.Width);
+        });
         // The map fit is posted at Background priority so it runs after layout has given the
         // controls their sizes.
         Loaded += (_, __) =>

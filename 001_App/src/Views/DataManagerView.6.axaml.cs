@@ -13,7 +13,7 @@ namespace App.Views;
 
 public partial class DataManagerView : UserControl
 {
-    private static class ContentBuilder
+    private static partial class ContentBuilder
     {
         public static object BuildObjectNodeContent(IServiceProvider serviceProvider)
         {

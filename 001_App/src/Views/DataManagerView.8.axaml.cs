@@ -16,11 +16,6 @@ namespace App.Views;
 
 public partial class DataManagerView : UserControl
 {
-    public DataManagerView()
-    {
-        InitializeComponent();
-    }
-
     private partial class ContentBuilder
     {
         /// <summary>

@@ -14,16 +14,6 @@ public partial class DataManagerView : UserControl
     private string? _openEntryId;
     private string? _openTypeId;
 
-    public DataManagerView()
-    {
-        InitializeComponent();
-        this.GetObservable(Avalonia.Visual.BoundsProperty).Subscribe(bounds =>
-        {
-            if (DataContext is DataManagerViewModel vm && bounds.Width > 0)
-                vm.UpdateForContentWidth(bounds.Width);
-        });
-    }
-
     protected override void OnDataContextChanged(System.EventArgs e)
     {
         base.OnDataContextChanged(e);

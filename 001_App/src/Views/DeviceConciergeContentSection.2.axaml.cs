@@ -18,7 +18,7 @@ public partial class DeviceConciergeContentSection : UserControl
     /// <summary>
     /// Builds the visual tree for one layout entry.
     /// </summary>
-    private class ViewBuilder
+    private partial class ViewBuilder
     {
         /// <summary>
         /// Every binding resolves against the entry's DataContext. The services are needed only to

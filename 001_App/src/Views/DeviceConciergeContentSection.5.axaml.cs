@@ -7,8 +7,6 @@ namespace App.Views
 {
 	public partial class DeviceConciergeContentSection : UserControl
 	{
-		public DeviceConciergeContentSection() => InitializeComponent();
-
 		private partial class ViewBuilder
 		{
 			public static object BuildContent(IServiceProvider serviceProvider)

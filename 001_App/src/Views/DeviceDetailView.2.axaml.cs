@@ -29,7 +29,7 @@ public partial class DeviceDetailView : UserControl
         PopulateComponent(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), view);
     }
 
-    private class DeviceDetailViewFactory
+    private partial class DeviceDetailViewFactory
     {
         /// <summary>
         /// The builders never read the service provider. Each binding resolves by property name

@@ -19,7 +19,7 @@ public partial class DeviceDetailView : UserControl
     /// Builds one row of the linked-devices list: an icon circle, the
     /// nickname and serial stacked, and a configuration status badge.
     /// </summary>
-    private class DeviceDetailViewFactory
+    private partial class DeviceDetailViewFactory
     {
         /// <summary>
         /// The row's text comes from bindings on the inherited DataContext, so each row shows

@@ -8,12 +8,7 @@ namespace App.Views;
 
 public partial class DeviceDetailView : UserControl
 {
-    public DeviceDetailView()
-    {
-        InitializeComponent();
-    }
-
-    private static class DeviceDetailViewFactory
+    private static partial class DeviceDetailViewFactory
     {
         /// <summary>
         /// serviceProvider is not read here; the panel has a fixed top and bottom margin of 2 and

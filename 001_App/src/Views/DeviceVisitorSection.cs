@@ -4,7 +4,7 @@ using global::Avalonia.Markup.Xaml;
 
 namespace App.Views;
 
-public class DeviceVisitorSection : UserControl
+public partial class DeviceVisitorSection : UserControl
 {
     public DeviceVisitorSection()
     {
@@ -17,7 +17,4 @@ public class DeviceVisitorSection : UserControl
     {
         (DataContext as ViewModels.DeviceDetailViewModel)?.EnsureVisitationLoaded();
     }
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.0.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute()]
-    public void InitializeComponent(bool loadXaml = true) { if (!loadXaml) { return; } AvaloniaXamlLoader.Load(this); }
 }

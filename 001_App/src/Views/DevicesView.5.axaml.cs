@@ -15,11 +15,6 @@ namespace App.Views;
 
 public partial class DevicesView : UserControl
 {
-    public DevicesView()
-    {
-        InitializeComponent();
-    }
-
     // Вызываем один раз, когда VM появилась (данные загружены)
     public void InitializeWithViewModel(MainWindowViewModel vm)
     {

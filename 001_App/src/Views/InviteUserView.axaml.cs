@@ -6,7 +6,7 @@ namespace App.Views;
 /// <summary>
 /// Compiled bindings expect an OrganizationViewModel DataContext, which is set elsewhere.
 /// </summary>
-public class InviteUserView : UserControl
+public partial class InviteUserView : UserControl
 {
     public InviteUserView()
     {

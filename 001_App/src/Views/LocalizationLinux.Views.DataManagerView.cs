@@ -7,7 +7,7 @@ namespace App.Views
 {
     public partial class DataManagerView : UserControl
     {
-        private class ContentBuilder
+        private partial class ContentBuilder
         {
             /// <summary>
             /// Each call returns a new TextBlock, so no control is shared between entries.

@@ -7,7 +7,7 @@ namespace App.Views;
 /// <summary>
 /// Bindings resolve by name at runtime against the inherited DataContext.
 /// </summary>
-public class ModulePlacementList : UserControl
+public partial class ModulePlacementList : UserControl
 {
     public ModulePlacementList()
     {

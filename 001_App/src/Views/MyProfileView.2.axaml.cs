@@ -38,7 +38,7 @@ public partial class MyProfileView : UserControl
         await PullToRefreshBridge.ExecuteAsync(ResolveZonesRefreshCommand(DataContext), deferral.Complete);
     }
 
-    private class ProfileLayoutBuilder
+    private partial class ProfileLayoutBuilder
     {
         /// <summary>
         /// Every binding path below is a string resolved against the DataContext at runtime, so

@@ -14,7 +14,7 @@ namespace App.Views;
 
 public partial class MyProfileView : UserControl
 {
-    private static class ProfileLayoutBuilder
+    private static partial class ProfileLayoutBuilder
     {
         public static object BuildContent(IServiceProvider serviceProvider)
         {

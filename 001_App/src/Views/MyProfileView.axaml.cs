@@ -20,41 +20,17 @@ namespace App.Views
         /// </summary>
         internal static IAsyncRelayCommand? ResolveStoresRefreshCommand(object? dataContext)
         {
-            return (dataContext as App.ViewModels.MyProfileViewModel)?.RefreshStoresCommand;
+            return (dataContext as global::App.ViewModels.MyProfileViewModel)?.RefreshStoresCommand;
         }
 
         internal static IAsyncRelayCommand? ResolveStoreGroupsRefreshCommand(object? dataContext)
         {
-            return (dataContext as App.ViewModels.MyProfileViewModel)?.RefreshStoreGroupsCommand;
+            return (dataContext as global::App.ViewModels.MyProfileViewModel)?.RefreshStoreGroupsCommand;
         }
 
         internal static IAsyncRelayCommand? ResolveZonesRefreshCommand(object? dataContext)
         {
-            return (dataContext as App.ViewModels.MyProfileViewModel)?.RefreshZonesCommand;
-        }
-
-        /// <summary>
-        /// Async void because the event handler signature must return void.
-        /// </summary>
-        private async void OnStoresRefreshRequested(object? sender, RefreshRequestedEventArgs e)
-        {
-            await StoresRefreshContainer.TryRefreshFromDataContextAsync(
-                    e,
-                    ResolveStoresRefreshCommand);
-        }
-        
-        private async void OnStoreGroupsRefreshRequested(object? sender, RefreshRequestedEventArgs e)
-        {
-            await StoreGroupsRefreshContainer.TryRefreshFromDataContextAsync(
-                    e,
-                    ResolveStoreGroupsRefreshCommand);
-        }
-        
-        private async void OnZonesRefreshRequested(object? sender, RefreshRequestedEventArgs e)
-        {
-            await ZonesRefreshContainer.TryRefreshFromDataContextAsync(
-                    e,
-                    ResolveZonesRefreshCommand);
+            return (dataContext as global::App.ViewModels.MyProfileViewModel)?.RefreshZonesCommand;
         }
     }
 }

@@ -19,7 +19,7 @@ public partial class PageEditorView : UserControl
     /// <summary>
     /// Builds the editor row for a single weekly highlight.
     /// </summary>
-    private static class PageEditorViewBuilder
+    private static partial class PageEditorViewBuilder
     {
         public static object BuildTree(IServiceProvider serviceProvider)
         {

@@ -14,7 +14,7 @@ public partial class PerimeterProtectionView : UserControl
     /// item buttons for camera lists. Each call builds a fresh control, so one instance is never
     /// shared between rows.
     /// </summary>
-    private class ViewBuilders
+    private partial class ViewBuilders
     {
         public static object BuildHorizontalPanel(IServiceProvider serviceProvider)
         {

@@ -16,16 +16,11 @@ namespace App.Views
 {
     public partial class PerimeterProtectionView : UserControl
     {
-        public PerimeterProtectionView()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Each builder returns a new control on every call, because an Avalonia control can have
         /// only one parent and cannot be shared between items.
         /// </summary>
-        private static class ViewBuilders
+        private static partial class ViewBuilders
         {
             // Items panel for the store chips.
             public static object BuildWrapPanel(IServiceProvider serviceProvider)

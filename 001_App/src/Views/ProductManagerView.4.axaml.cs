@@ -16,11 +16,6 @@ namespace App.Views;
 
 public partial class ProductManagerView : UserControl
 {
-    public ProductManagerView()
-    {
-        InitializeComponent();
-    }
-
     private partial class ContentBuilder
     {
         // Category card: icon, title with published badge, description, count label, edit and delete buttons.

@@ -59,7 +59,7 @@ public partial class ProductTypeEditorView : UserControl
     /// Builds the environmental impact and end-of-life row layouts in code, following the same grid
     /// pattern as the row templates in the axaml files.
     /// </summary>
-    private class ViewMarkupBuilder
+    private partial class ViewMarkupBuilder
     {
         public static object BuildEnvironmentalImpactRow(IServiceProvider serviceProvider)
         {

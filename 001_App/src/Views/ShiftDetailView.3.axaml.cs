@@ -23,11 +23,6 @@ public partial class ShiftDetailView : UserControl
     private static readonly FuncDataTemplate<object> AssigneeItemTemplate =
         new FuncDataTemplate<object>((_, _) => BuildAssigneeItem());
 
-    public ShiftDetailView()
-    {
-        InitializeComponent();
-    }
-
     private static Control BuildAssigneeItem()
     {
         var root = new Border

@@ -27,7 +27,7 @@ namespace App.Views
             BuildContent(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), view);
         }
 
-        private class ViewBuilder
+        private partial class ViewBuilder
         {
             public static object BuildTitleAndHint(IServiceProvider serviceProvider)
             {

@@ -11,7 +11,7 @@ namespace App.Views;
 
 public partial class SignageManagerView : UserControl
 {
-    private class ViewBuilder
+    private partial class ViewBuilder
     {
         /// <summary>
         /// Builds one item card; bindings resolve against whatever DataContext the card later

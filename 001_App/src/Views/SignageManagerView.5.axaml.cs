@@ -7,7 +7,7 @@ namespace App.Views;
 
 public partial class SignageManagerView : UserControl
 {
-    private class ViewBuilder
+    private partial class ViewBuilder
     {
         public static object BuildLabelTextBlock(IServiceProvider provider)
         {

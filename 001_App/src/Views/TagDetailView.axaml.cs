@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace App.Views;
 
-public class TagDetailView : UserControl
+public partial class TagDetailView : UserControl
 {
     public TagDetailView()
     {

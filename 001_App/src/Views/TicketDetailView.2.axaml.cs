@@ -21,7 +21,7 @@ public partial class TicketDetailView : UserControl
         AvaloniaXamlLoader.Load(this);
     }
 
-    private class AttachmentItemFactory
+    private partial class AttachmentItemFactory
     {
         /// <summary>
         /// Icon kind given as a raw enum value; it must stay a valid MaterialIconKind member or the

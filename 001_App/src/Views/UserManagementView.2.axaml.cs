@@ -27,13 +27,6 @@ namespace App.Views
     /// </summary>
     public partial class UserManagementView : UserControl
     {
-        public UserManagementView()
-        {
-            // No service provider is passed, so every builder below receives null. Any builder
-            // that requires one would fail at this point.
-            BuildViewTree(null, this);
-        }
-
         private static void BuildViewTree(IServiceProvider serviceProvider, UserManagementView view)
         {
             var nameScope = new NameScope();

@@ -10,9 +10,9 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using App.Models;
-using App.Services;
-using App.ViewModels;
+using global::App.Models;
+using global::App.Services;
+using global::App.ViewModels;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using System;
@@ -20,15 +20,7 @@ using System.Text.Json;
 
 public partial class UserManagementView : UserControl
 {
-    private void OnShiftItemTapped(object? sender, TappedEventArgs e)
-    {
-        // Taps on anything other than a shift row are ignored, and nothing happens while no view
-        // model is attached.
-        if (sender is Border b && b.DataContext is ShiftRecord shift)
-            ViewModel?.BeginShiftEdit(shift.UserId, shift.ShiftId);
-    }
-
-    private static class CalendarViewBuilders
+    private static partial class CalendarViewBuilders
     {
         public static object CreateRowTemplate(IServiceProvider serviceProvider)
         {

@@ -27,7 +27,7 @@ namespace App.Views;
 /// </summary>
 public partial class UserManagementView : UserControl
 {
-    private class CalendarViewBuilders
+    private partial class CalendarViewBuilders
     {
         /// <summary>
         /// Builds one user row; its DataContext is the user item, while commands and CanManageUsers

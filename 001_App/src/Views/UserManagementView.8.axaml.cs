@@ -19,7 +19,7 @@ public partial class UserManagementView : UserControl
     /// Builds the controls in code that a template would otherwise describe, for the day cells of
     /// the shift calendar.
     /// </summary>
-    private class CalendarViewBuilders
+    private partial class CalendarViewBuilders
     {
         // Day cell of the month calendar.
         public static object BuildViewTree(IServiceProvider serviceProvider)
@@ -117,16 +117,6 @@ public partial class UserManagementView : UserControl
             text.TextTrimming = TextTrimming.CharacterEllipsis;
 
             return chip;
-        }
-
-        /// <summary>
-        /// The value comes from a resource observable rather than a one-time lookup, so it
-        /// refreshes when the resource changes, for example on a theme switch, or once the element
-        /// joins a tree where the key can be found.
-        /// </summary>
-        private static void BindResource(StyledElement target, AvaloniaProperty property, string key)
-        {
-            target.Bind(property, target.GetResourceObservable(key));
         }
     }
 }

@@ -9,7 +9,7 @@ public partial class VisitorCheckInView : UserControl
 	/// <summary>
 	/// 加载并填充 'avares://App/Views/VisitorCheckInView.axaml' 中的 XAML。
 	/// </summary>
-	partial void InitializeComponent()
+	private void InitializeComponent()
 	{
 		global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
 	}
