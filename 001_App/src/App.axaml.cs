@@ -16,7 +16,7 @@ using App.Services;
 
 namespace App;
 
-public class App : Application
+public partial class App : Application
 {
     private static bool _flushedOnClose;
 
