@@ -14,11 +14,11 @@ namespace App.ViewModels;
 public partial class AlarmCreateViewModel : ObservableObject, IRoutable
 {
     public RouteInfo Route { get; } = new(
-        RouteKey: "alarmCreate",
-        ParentKey: "alarms",
-        PageType: PageType.EntityDetail,
-        HeaderMode: HeaderMode.InApp,
-        DisplayTitle: "Create Alarm");
+        routeKey: "alarmCreate",
+        parentRouteKey: "alarms",
+        pageType: PageType.EntityDetail,
+        headerMode: HeaderMode.InApp,
+        title: "Create Alarm");
 
     // Form
     [ObservableProperty] private string? _errorMessage;

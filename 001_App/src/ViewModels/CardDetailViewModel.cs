@@ -11,11 +11,11 @@ namespace App.ViewModels
     public partial class CardDetailViewModel : ObservableObject, IRoutable
     {
         public RouteInfo Route { get; } = new(
-            RouteKey: "cardDetail",
-            ParentKey: "customerManager",
-            PageType: PageType.EntityDetail,
-            HeaderMode: HeaderMode.InApp,
-            Name: "Card");
+            routeKey: "cardDetail",
+            parentRouteKey: "customerManager",
+            pageType: PageType.EntityDetail,
+            headerMode: HeaderMode.InApp,
+            title: "Card");
 
         private readonly CustomerManagerViewModel _manager;   // may be null in tests
         private readonly string _customerId;

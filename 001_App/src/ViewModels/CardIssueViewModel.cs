@@ -23,11 +23,11 @@ public partial class CardIssueViewModel : ObservableObject, IRoutable
         new[] { "accessCard", "masterKey", "temporary" };
 
     public RouteInfo Route { get; } = new(
-        name: "cardIssue",
-        parent: "customerManager",
+        routeKey: "cardIssue",
+        parentRouteKey: "customerManager",
         pageType: PageType.EntityDetail,
         headerMode: HeaderMode.InApp,
-        headerBreadcrumb: "Issue Card");
+        title: "Issue Card");
 
     public ObservableCollection<CustomerDto> Customers { get; } = new();
     public ObservableCollection<string> CardTypeOptions { get; } = new(CardTypes);

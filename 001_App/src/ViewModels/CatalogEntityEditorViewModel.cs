@@ -95,8 +95,8 @@ public partial class CatalogEntityEditorViewModel : ObservableObject, IRoutable,
     private RouteInfo BuildRoute() => new(
         IsNew ? $"{_kind}Create" : $"{_kind}Edit:{_originalCode}",
         "productManager",
-        PageType.Editor,
-        HeaderMode.Detail,
+        PageType.EntityDetail,
+        HeaderMode.InApp,
         IsNew ? $"New {KindLabel}" : (string.IsNullOrEmpty(Title) ? _originalCode ?? KindLabel : Title));
 
     private void StartAutoSave()

@@ -18,8 +18,8 @@ namespace App.ViewModels;
 public partial class CustomerCreateViewModel : ObservableObject, IRoutable
 {
     public RouteInfo Route { get; } = new RouteInfo(
-        routeId:      "customerCreate",
-        parentRouteId: "customerManager",
+        routeKey:     "customerCreate",
+        parentRouteKey: "customerManager",
         pageType:     PageType.EntityDetail,
         headerMode:   HeaderMode.InApp,
         title:        "Add Customer");

@@ -15,8 +15,8 @@ public partial class CustomerDetailViewModel : ObservableObject, IRoutable, IAut
     private UpdateCustomerRequestDto _committed;
 
     public RouteInfo Route { get; } = new(
-        route: "customerDetail",
-        parentRoute: "customerManager",
+        routeKey: "customerDetail",
+        parentRouteKey: "customerManager",
         pageType: PageType.EntityDetail,
         headerMode: HeaderMode.InApp,
         title: "Customer");
@@ -67,15 +67,15 @@ public partial class CustomerDetailViewModel : ObservableObject, IRoutable, IAut
         // hasPendingChanges compares every later edit against this snapshot.
         _committed = BuildRequest();
         AutoSave.Track(
-            label: "the customer",
+            name: "the customer",
             AutoSaveTrigger.Debounced,
-            triggerProperties:
+            properties:
             [
                 nameof(IsCompany), nameof(DisplayName), nameof(FirstName), nameof(LastName),
                 nameof(CompanyName), nameof(OrgNumber), nameof(Email), nameof(Phone),
                 nameof(Address), nameof(ExternalRef), nameof(Notes),
             ],
-            hasPendingChanges: () => !Same(BuildRequest(), _committed),
+            isDirty: () => !Same(BuildRequest(), _committed),
             commitAsync: CommitProfileAsync,
             validate: ValidateName);
     }

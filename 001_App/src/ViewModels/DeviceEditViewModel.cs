@@ -167,8 +167,8 @@ public partial class DeviceEditViewModel : ObservableObject, IRoutable, IAutoSav
                     nameof(SelectedDeviceType), nameof(SelectedStore), nameof(SelectedZone),
                     nameof(ProductService),
                 },
-                dirty: () => !string.Equals(Fingerprint(), _baseline, StringComparison.Ordinal),
-                commit: CommitEditsAsync,
+                isDirty: () => !string.Equals(Fingerprint(), _baseline, StringComparison.Ordinal),
+                commitAsync: CommitEditsAsync,
                 validate: Validate);
         }
     }

@@ -155,7 +155,7 @@ namespace App.ViewModels
             // Each existing document gets its own route key from its title and URL. Every new
             // document shares "documentCreate".
             Route = new RouteInfo(IsNew ? "documentCreate" : $"documentEdit:{doc?.Title}:{doc?.Url}", "productManager",
-                PageType.DocumentEdit, HeaderMode.PageTitle,
+                PageType.EntityDetail, HeaderMode.InApp,
                 IsNew ? "New Document" : doc?.Title ?? "Document");
 
             // The baseline is taken after the loaded values are in place, so an unedited existing

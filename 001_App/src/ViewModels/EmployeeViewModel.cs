@@ -28,13 +28,13 @@ public partial class EmployeeViewModel : ObservableObject, IAutoSaveHost
         AutoSave = new AutoSaveCoordinator(this, "Employee");
         AutoSave.Track("your status", AutoSaveTrigger.Immediate,
             [nameof(SelectedStatus)],
-            hasChanges: () => SelectedStatus != _committedStatus,
-            save: SaveAsync);
+            isDirty: () => SelectedStatus != _committedStatus,
+            commitAsync: SaveAsync);
         // Both entries share SaveAsync, which commits status, email and phone together.
         AutoSave.Track("your contact details", AutoSaveTrigger.Debounced,
             [nameof(Email), nameof(Phone)],
-            hasChanges: () => Email != _committedEmail || Phone != _committedPhone,
-            save: SaveAsync);
+            isDirty: () => Email != _committedEmail || Phone != _committedPhone,
+            commitAsync: SaveAsync);
     }
 
     public async Task LoadAsync()

@@ -48,7 +48,7 @@ public sealed partial class FloorplanEditorViewModel : ObservableObject, IRoutab
             var registration = await _bridge.RegisterZonesAsync(
                 directory.Select(z => new FloorplanZone(z.Id, z.Name)).ToArray(),
                 _services.CanCreateZones(),
-                retry: true,
+                ready: true,
                 ct);
             if (!registration.IsOk)
             {

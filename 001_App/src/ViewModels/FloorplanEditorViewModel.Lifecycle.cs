@@ -209,7 +209,7 @@ public sealed partial class FloorplanEditorViewModel : ObservableObject, IRoutab
             List<PageLine> contentWarnings = [];
             if (HasLayoutRecord)
             {
-                if (!await LoadContentAsync(generation, contentWarnings))
+                if (!await LoadFloorplanAsync(generation, contentWarnings))
                 {
                     return;
                 }

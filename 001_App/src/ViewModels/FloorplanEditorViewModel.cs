@@ -11,7 +11,6 @@ using App.Models;
 using App.Navigation;
 using App.Services;
 using App.Services.Cache;
-using App.Services.Clients;
 using App.Services.Embedded;
 using App.Services.Floorplan;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -133,7 +132,7 @@ public sealed partial class FloorplanEditorViewModel : ObservableObject, IRoutab
         _saveFile = _services.SaveFile;
 
         Route = new RouteInfo(RouteKey, "floorplan", PageType.EntityDetail, HeaderMode.InApp,
-            TitleKey: document is null ? StoreViewTitle(store) : "Floorplan");
+            title: document is null ? StoreViewTitle(store) : "Floorplan");
 
         _name = document?.Name ?? "";
 

@@ -78,10 +78,10 @@ public partial class LayoutEditorViewModel : ObservableObject, IRoutable, IAutoS
         AutoSave.Track(
             "the layout draft",
             AutoSaveTrigger.Debounced,
-            tracks: new[] { nameof(TitleNb), nameof(TitleEn), nameof(GridCols), nameof(GridRows),
+            properties: new[] { nameof(TitleNb), nameof(TitleEn), nameof(GridCols), nameof(GridRows),
                 nameof(DraftRevision) },
             isDirty: () => LayoutIsDirty,
-            saveAsync: CommitDraftAsync,
+            commitAsync: CommitDraftAsync,
             validate: Validate);
 
         // Wired before the existing tiles are added below, so loaded rows get OnRowChanged
@@ -117,7 +117,7 @@ public partial class LayoutEditorViewModel : ObservableObject, IRoutable, IAutoS
 
         // When IsNew is false, existing is non-null, so the null-forgiving operator holds here.
         Route = new RouteInfo(IsNew ? "conciergeLayoutCreate" : "conciergeLayoutEdit:" + existing!.Id,
-            "deviceManager", PageType.Form, HeaderMode.Contextual,
+            "deviceManager", PageType.EntityDetail, HeaderMode.InApp,
             IsNew ? "New Layout" : (existing!.DisplayTitle is { Length: > 0 } title ? title : "Layout"));
         RebuildPreview();
 

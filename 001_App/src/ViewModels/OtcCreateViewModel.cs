@@ -13,8 +13,8 @@ namespace App.ViewModels;
 public partial class OtcCreateViewModel : ObservableObject, IRoutable
 {
     public RouteInfo Route { get; } = new RouteInfo(
-        id: "otcCreate",
-        sectionId: "accessControl",
+        routeKey: "otcCreate",
+        parentRouteKey: "accessControl",
         pageType: PageType.EntityDetail,
         headerMode: HeaderMode.InApp,
         title: "Generate One-Time Code");

@@ -305,7 +305,7 @@ public partial class PageEditorViewModel : ObservableObject, IRoutable, IAutoSav
         var routeTitle = IsNew
             ? "New Page"
             : existing!.DisplayTitle is { Length: > 0 } displayTitle ? displayTitle : "Page";
-        Route = new RouteInfo(routeKey, "deviceManager", PageType.Editor, HeaderMode.Back, routeTitle);
+        Route = new RouteInfo(routeKey, "deviceManager", PageType.EntityDetail, HeaderMode.InApp, routeTitle);
 
         // This is fire-and-forget. Any failure is logged inside, and the zone fields stay free
         // text.

@@ -240,7 +240,7 @@ namespace App.ViewModels
 
             // Each device type gets its own route key, so two types can be open as separate pages.
             string key = IsNew ? "productTypeCreate" : $"productTypeEdit:{deviceType}";
-            Route = new RouteInfo(key, "productManager", PageType.Details, HeaderMode.None, IsNew ? "New Device Type" : deviceType ?? "Device Type");
+            Route = new RouteInfo(key, "productManager", PageType.EntityDetail, HeaderMode.InApp, IsNew ? "New Device Type" : deviceType ?? "Device Type");
             WatchSections();
             InitDesign();
             // Registered last, after the section and design hooks exist. The dirty test, the

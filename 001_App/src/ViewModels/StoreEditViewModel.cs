@@ -80,8 +80,8 @@ public partial class StoreEditViewModel : ObservableObject, IRoutable, IAutoSave
                     nameof(StoreName), nameof(StoreAddress), nameof(PostalCode),
                     nameof(City), nameof(Country), nameof(IsOpen), nameof(IsAutomaticStore),
                 },
-                hasChanges: () => !string.Equals(Fingerprint(), _baseline, StringComparison.Ordinal),
-                commit: CommitEditsAsync,
+                isDirty: () => !string.Equals(Fingerprint(), _baseline, StringComparison.Ordinal),
+                commitAsync: CommitEditsAsync,
                 validate: () => string.IsNullOrWhiteSpace(StoreName)
                     ? "A store needs a name before it can be stored."
                     : null);

@@ -58,11 +58,11 @@ public partial class TaskDetailViewModel : ObservableObject, IRoutable, ISignalR
         AutoSave = new AutoSaveCoordinator(this, "Tasks");
 
         Route = new RouteInfo(
-            Key: $"taskDetail:{task.Id}",
-            ParentKey: "taskManager",
-            PageType: PageType.EntityDetail,
-            HeaderMode: HeaderMode.InApp,
-            Title: task.Title);
+            routeKey: $"taskDetail:{task.Id}",
+            parentRouteKey: "taskManager",
+            pageType: PageType.EntityDetail,
+            headerMode: HeaderMode.InApp,
+            title: task.Title);
 
         // The initial load isn't an edit the user made.
         using (AutoSave.Suspend())

@@ -14,11 +14,11 @@ namespace App.ViewModels;
 public partial class TicketCreateViewModel : ObservableObject, IRoutable
 {
     public RouteInfo Route { get; } = new(
-        key: "ticketCreate",
-        category: "tickets",
+        routeKey: "ticketCreate",
+        parentRouteKey: "tickets",
         pageType: PageType.EntityDetail,
         headerMode: HeaderMode.InApp,
-        headerTitle: "Create Ticket");
+        title: "Create Ticket");
 
     // Form fields
     [ObservableProperty] private string _ticketTitle = "";

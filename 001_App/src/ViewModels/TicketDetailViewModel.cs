@@ -239,7 +239,7 @@ public partial class TicketDetailViewModel : ObservableObject, IHeaderActionHost
         "tickets",
         PageType.EntityDetail,
         HeaderMode.InApp,
-        HeaderTitle: "Ticket Detail");
+        title: "Ticket Detail");
 
     internal TicketDetailViewModel(
         TicketItem ticket,

@@ -146,18 +146,18 @@ public abstract partial class UserProfileFormViewModel : ObservableObject, IHasU
 
     protected UserProfileFormViewModel()
     {
-        AutoSave = new AutoSaveCoordinator(this, pageName: "Profile");
+        AutoSave = new AutoSaveCoordinator(this, logCategory: "Profile");
         // The profile fields save after a pause in typing; the store and zone save as soon as they
         // change.
         AutoSave.Track("your profile", AutoSaveTrigger.Debounced, EditableFields,
             isDirty: () => !ProfileFields().SequenceEqual(_committedProfile),
-            save: CommitProfileAsync,
+            commitAsync: CommitProfileAsync,
             validate: ValidateProfile);
         AutoSave.Track("your location", AutoSaveTrigger.Immediate,
             ["SelectedCurrentStore", "SelectedCurrentZone"],
             isDirty: () => SelectedCurrentStore?.Id != _committedStoreId
                         || SelectedCurrentZone?.Id != _committedZoneId,
-            save: CommitCurrentScopeAsync,
+            commitAsync: CommitCurrentScopeAsync,
             validate: ValidateCurrentScope);
         // Taken at construction so the empty starting form counts as committed rather than dirty.
         MarkProfileCommitted();

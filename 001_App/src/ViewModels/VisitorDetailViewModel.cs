@@ -116,12 +116,12 @@ namespace App.ViewModels
                      nameof(HostFirstName), nameof(HostLastName), nameof(HostPhone), nameof(HostEmail),
                      nameof(VisitDate), nameof(VisitPurpose)],
                     isDirty: () => VisitorFieldsDirty,
-                    save: CommitVisitorAsync, validate: ValidateVisitor)
+                    commitAsync: CommitVisitorAsync, validate: ValidateVisitor)
                 .Track("the visit details", AutoSaveTrigger.Immediate,
                     [nameof(SelectedOrganization), nameof(SelectedStore), nameof(SelectedZone),
                      nameof(SelectedDevice), nameof(SelectedHost), nameof(VisitorPhotoBase64)],
                     isDirty: () => VisitDetailsDirty,
-                    save: CommitVisitorAsync, validate: ValidateVisitor);
+                    commitAsync: CommitVisitorAsync, validate: ValidateVisitor);
         }
 
         // Convenience views of the two other editable surfaces, resolved for saving.
@@ -552,7 +552,7 @@ namespace App.ViewModels
 
             IsCapturing = true;
             try {
-                _capturedPhotoBytes = await DeviceServiceLocator.Camera.CapturePhotoAsync(isIdCard: true);
+                _capturedPhotoBytes = await DeviceServiceLocator.Camera.CapturePhotoAsync(showIdCardOverlay: true);
                 if (_capturedPhotoBytes == null) { IsCapturing = false; return; }
 
                 _capturedPhotoBytes = ImageHelper.CompressForStorage(_capturedPhotoBytes);

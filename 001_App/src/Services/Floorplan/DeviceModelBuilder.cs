@@ -12,7 +12,7 @@ public static class DeviceModelBuilder
     private const uint Magic = 0x46546C67, JsonChunk = 0x4E4F534A, BinChunk = 0x004E4942;
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
-    private sealed class Geometry
+    internal sealed class Geometry
     {
         public List<Point> Positions { get; } = [];
         public List<Point> Normals { get; } = [];
@@ -21,7 +21,7 @@ public static class DeviceModelBuilder
         public void Triangle(int a, int b, int c) { Indices.Add((ushort)a); Indices.Add((ushort)b); Indices.Add((ushort)c); }
     }
 
-    private readonly record struct Point(double X, double Y, double Z)
+    internal readonly record struct Point(double X, double Y, double Z)
     {
         public static Point operator +(Point a, Point b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Point operator *(Point p, double v) => new(p.X * v, p.Y * v, p.Z * v);
@@ -221,7 +221,7 @@ public static class DeviceModelBuilder
     /// max 0.56789 round to −0.0123 and 0.5679, giving an extent of 0.5802, reported as 0.58.
     /// Results below 0.01 are raised to 0.01.
     /// </summary>
-    private static double Side(double min, double max)
+    internal static double Side(double min, double max)
     {
         // Round both bounds to 0.1 mm, then round the extent to whole centimetres.
         static double Round4(double value) => Math.Floor(value * 10_000 + 0.5) / 10_000;
@@ -229,7 +229,7 @@ public static class DeviceModelBuilder
             throw new ArgumentException("The complete device model must measure at least 5 mm and at most 50 m along each axis.");
         return Math.Max(.01, Math.Round(Round4(Round4(max) - Round4(min)), 2, MidpointRounding.AwayFromZero));
     }
-    private static double[] Color(string hex)
+    internal static double[] Color(string hex)
     {
         // glTF base colours are linear, so each sRGB channel is converted. Example: 0x80 → 0.502 →
         // about 0.216.
@@ -245,7 +245,7 @@ public static class DeviceModelBuilder
     /// A quaternion uses half of each turn, so degrees × π/360. The result is in glTF order x, y,
     /// z, w and equals qX·qY·qZ.
     /// </summary>
-    private static double[] Rotation(DeviceModelPart p)
+    internal static double[] Rotation(DeviceModelPart p)
     {
         // Degree order: X, then Y, then Z.
         double x = p.RotationX * Math.PI / 360, y = p.RotationY * Math.PI / 360, z = p.RotationZ * Math.PI / 360;
@@ -254,7 +254,7 @@ public static class DeviceModelBuilder
         return [sx * cy * cz + cx * sy * sz, cx * sy * cz - sx * cy * sz, cx * cy * sz + sx * sy * cz, cx * cy * cz - sx * sy * sz];
     }
 
-    private static Point Transform(Point value, DeviceModelPart part, double[] q)
+    internal static Point Transform(Point value, DeviceModelPart part, double[] q)
     {
         // Unit coordinates are narrowed to float first, so measurements start from the same values
         // that are written to the binary buffer.
@@ -267,7 +267,7 @@ public static class DeviceModelBuilder
             + new Point(part.X, part.Y, part.Z);
     }
 
-    private static Geometry MakeGeometry(string shape)
+    internal static Geometry MakeGeometry(string shape)
     {
         var geometry = new Geometry();
         if (shape == Box)

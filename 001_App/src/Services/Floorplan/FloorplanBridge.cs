@@ -2,8 +2,6 @@ using System.Collections.Concurrent;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices.JavaScript;
 using System.Text.Json;
-using App.Effects.PresetDescriptors;
-using OblabexFloorplan;
 
 namespace App.Services.Floorplan;
 

@@ -42,7 +42,7 @@ namespace App.Services.Mrtd
             try
             {
                 var bac = await BacProtocol.RunAsync(transport, kEnc, kMac);
-                sm = new SecureMessaging(bac.SessionKEnc, bac.SessionKMac, bac.Ssc, isPace: false);
+                sm = new SecureMessaging(bac.SessionKEnc, bac.SessionKMac, bac.Ssc, useAes: false);
                 accessMethod = "BAC";
             }
             catch (MrtdException)
@@ -50,7 +50,7 @@ namespace App.Services.Mrtd
                 ct.ThrowIfCancellationRequested();
                 // PACE receives the raw 16-byte seed rather than the BAC keys derived from it.
                 var pace = await PaceProtocol.RunAsync(transport, bacSeed);
-                sm = new SecureMessaging(pace.SessionKEnc, pace.SessionKMac, pace.Ssc, isPace: true);
+                sm = new SecureMessaging(pace.SessionKEnc, pace.SessionKMac, pace.Ssc, useAes: true);
                 accessMethod = "PACE";
             }
 
@@ -81,7 +81,7 @@ namespace App.Services.Mrtd
             // is still returned.
             try
             {
-                var sodBytes = await LdsReader.ReadFile(transport, LdsReader.FidSod, sm);
+                var sodBytes = await LdsReader.ReadFile(transport, LdsReader.FidEfSod, sm);
                 if (sodBytes != null)
                 {
                     sod = DataGroupParser.ParseSod(sodBytes);

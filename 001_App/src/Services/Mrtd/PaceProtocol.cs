@@ -24,6 +24,11 @@ public static partial class PaceProtocol
     // PACE-ECDH-GM-AES-CBC-CMAC-128 OID 0.4.0.127.0.7.2.2.4.2.2
     private static readonly byte[] PaceEcdhGmAes128Oid = [0x04, 0x00, 0x7F, 0x00, 0x07, 0x02, 0x02, 0x04, 0x02, 0x02];
 
+    // id-PACE 0.4.0.127.0.7.2.2.4; every PACE protocol OID extends it with its mapping and cipher.
+    private static readonly byte[] IdPace = [0x04, 0x00, 0x7F, 0x00, 0x07, 0x02, 0x02, 0x04];
+
+    private static bool IsPaceOid(byte[] oid) => oid.Length > IdPace.Length && oid.AsSpan().StartsWith(IdPace);
+
     // Domain parameters for brainpoolP256r1
     private static readonly BigInteger BpP = BigInteger.Parse("0A9FB57DBA1EEA9BC3E660A909D838D726E3BF623D52620282013481D1F6E5377", System.Globalization.NumberStyles.HexNumber);
     /// <summary>
