@@ -126,8 +126,8 @@ namespace App.ViewModels
                     ? $"{(int)(battery.ChargeLevel * 100)}%" : "?";
                 // The state is left out when it is Unknown. The power source is appended only when
                 // it is something other than Battery.
-                string state = battery.State != Battery.BatteryState.Unknown ? $" — {battery.State}" : "";
-                string source = battery.PowerSource != Battery.PowerSource.Battery ? $" ({battery.PowerSource})" : "";
+                string state = battery.State != BatteryState.Unknown ? $" — {battery.State}" : "";
+                string source = battery.PowerSource != BatteryPowerSource.Battery ? $" ({battery.PowerSource})" : "";
                 BatteryStatus = $"{level}{state}{source}";
             }
             catch { BatteryStatus = "N/A"; }
