@@ -61,14 +61,14 @@ public partial class DataManagerView : UserControl
         };
         // ThemeService.Instance is shared, so its event holds a reference to this view until the
         // handler is removed.
-        ThemeService.Instance.ThemeChanged += OnThemeChanged;
+        global::App.Themes.ThemeManager.Instance.PropertyChanged += OnThemeChanged;
         _themeSubscribed = true;
         DetachedFromLogicalTree += (_, __) =>
         {
             // The flag prevents a second unsubscribe if the view is detached more than once.
             if (_themeSubscribed)
             {
-                ThemeService.Instance.ThemeChanged -= OnThemeChanged;
+                global::App.Themes.ThemeManager.Instance.PropertyChanged -= OnThemeChanged;
                 _themeSubscribed = false;
             }
         };
