@@ -76,7 +76,7 @@ public partial class ApiService : IAccountDeletionService
         return await PatchAsync<VisitorProfile>(url, body);
     }
 
-    public async Task UpdateVisitorIdCardAsync(string visitorId, App.Services.DeviceServices.IdCardResult idCardData)
+    public async Task UpdateVisitorIdCardAsync(string visitorId, global::App.Services.DeviceServices.IdCardResult idCardData)
     {
         var orgId = GetOrganizationId();
         var url = $"{VisitationApiBase}/api/v1/management/visitors/{visitorId}?tenant_id={orgId}";

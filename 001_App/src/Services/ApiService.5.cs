@@ -54,12 +54,16 @@ public partial class ApiService : IAccountDeletionService
     }
 
     // Generic Data backend — runs a query against a database container.
-    private async Task<List<T>> QueryGenericDataAsync<T>(string databaseName, string containerName, string query)
+    private async Task<List<T>> QueryGenericDataAsync<T>(string databaseName, string containerName, string query,
+        params (string Name, object? Value)[] parameters)
     {
         await SetAuthHeaderAsync();
         const string url = "https://generic-data-api.example/api/generic-data/query";
 
-        var request = new { databaseName, containerName, query };
+        // Values travel as the query's @-named parameters; without any, the body keeps its three keys.
+        object request = parameters.Length == 0
+            ? new { databaseName, containerName, query }
+            : new { databaseName, containerName, query, parameters = parameters.Select(p => new { name = p.Name, value = p.Value }) };
         var content = new StringContent(JsonSerializer.Serialize(request, JsonOptions), Encoding.UTF8, "application/json");
         var sw = System.Diagnostics.Stopwatch.StartNew();
         HttpResponseMessage? response = null;
@@ -409,6 +413,7 @@ public partial class ApiService : IAccountDeletionService
                 // The exception type is the same for every refusal, so callers read the status
                 // from ex.Data["HttpStatus"] to tell, say, 404 from 409.
                 httpEx.Data["HttpStatus"] = (int)response.StatusCode;
+                httpEx.Data["HttpBody"] = raw;
                 throw httpEx;
             }
             else

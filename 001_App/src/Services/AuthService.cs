@@ -70,7 +70,8 @@ public class AuthService
         var builder = PublicClientApplicationBuilder
             .Create("00000000-0000-0000-0000-000000000000")
             .WithB2CAuthority(signInAuthority)
-            .WithRedirectUri(redirectUri);
+            .WithRedirectUri(redirectUri)
+            .WithHttpClientFactory(new BackendRedirectMsalHttpClientFactory());
 
         var parentFunc = ParentActivityOrWindowFunc;
         if (parentFunc is not null)

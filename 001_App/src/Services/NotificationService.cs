@@ -57,7 +57,7 @@ public sealed class NotificationService : IAsyncDisposable
     /// </summary>
     private volatile bool _stoppingDeliberately;
 
-    private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private static readonly HttpClient _http = new(new BackendRedirectHandler()) { Timeout = TimeSpan.FromSeconds(30) };
 
     // System.Text.Json on both sides is case-sensitive; the server sends
     // lower-camelCase.

@@ -105,7 +105,7 @@ public static class WatchPairingOAuth
     public static async Task<WatchCredentials?> ExchangeCodeAsync(
         string code, string codeVerifier, CancellationToken ct = default)
     {
-        using var http = new HttpClient();
+        using var http = new HttpClient(new BackendRedirectHandler());
         var body = new Dictionary<string, string>
         {
             ["grant_type"] = "authorization_code",
@@ -148,7 +148,7 @@ public static class WatchPairingOAuth
     public static async Task<WatchCredentials?> ValidateAndRotateAsync(
         string refreshToken, CancellationToken ct = default)
     {
-        using var http = new HttpClient();
+        using var http = new HttpClient(new BackendRedirectHandler());
         var body = new Dictionary<string, string>
         {
             ["grant_type"] = "refresh_token",

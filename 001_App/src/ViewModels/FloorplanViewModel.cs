@@ -619,7 +619,7 @@ public sealed partial class FloorplanViewModel : ObservableObject, IRoutable, ID
         return Task.CompletedTask;
     }
 
-    private static StoreLayoutRow RowFor(StoreLayoutDocument document) => new()
+    internal static StoreLayoutRow RowFor(StoreLayoutDocument document) => new()
     {
         Id = document.Id,
         Name = string.IsNullOrEmpty(document.Name) ? document.Id : document.Name,

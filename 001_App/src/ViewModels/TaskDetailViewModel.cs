@@ -107,7 +107,7 @@ public partial class TaskDetailViewModel : ObservableObject, IRoutable, ISignalR
     {
         try
         {
-            var allUsers = await UserProfileHelper.GetUserProfilesWithSelfAsync(suppressOrgFilter: false);
+            var allUsers = await UserProfileHelper.GetUserProfilesWithSelfAsync(includeInactive: false);
             // Suspending also stops OnSelectedAssigneeChanged from recording a picked identity for
             // this pre-selection.
             using (AutoSave.Suspend())

@@ -470,7 +470,7 @@ public partial class TicketDetailViewModel : ObservableObject, IHeaderActionHost
                 return null;
             }
 
-            using var httpClient = new System.Net.Http.HttpClient();
+            using var httpClient = new System.Net.Http.HttpClient(new BackendRedirectHandler());
             var bytes = await httpClient.GetByteArrayAsync(url);
 
             // The folder is created only after the download has succeeded. A file with the same

@@ -350,7 +350,7 @@ public partial class TicketsViewModel : ObservableObject, IRefreshable, IOpensRe
     /// <summary>
     /// One shared client serves all instances and sends this User-Agent on every geocoding request.
     /// </summary>
-    private static readonly HttpClient _geocodeClient = new()
+    private static readonly HttpClient _geocodeClient = new(new BackendRedirectHandler())
     {
         DefaultRequestHeaders = { { "User-Agent", "UniversalApp/1.0" } }
     };

@@ -282,7 +282,7 @@ namespace App.ViewModels
                     ErrorMessage = "Terminals could not be loaded: " + deviceEx.Message;
                 }
 
-                var users = await UserProfileHelper.GetUserProfilesWithSelfAsync(collapseDigits: false);
+                var users = await UserProfileHelper.GetUserProfilesWithSelfAsync(includeInactive: false);
                 OrgUsers.Clear();
                 foreach (var u in users) OrgUsers.Add(u);
 

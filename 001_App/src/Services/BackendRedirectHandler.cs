@@ -1,0 +1,45 @@
+using Microsoft.Identity.Client;
+
+namespace App.Services;
+
+/// <summary>
+/// Sends every request for a host the app names to <see cref="BaseUrl"/> instead, with the same
+/// path and query (after BaseUrl's own path, if it has one). Unset, requests go as written.
+/// </summary>
+public sealed class BackendRedirectHandler : DelegatingHandler
+{
+    public static Uri? BaseUrl { get; set; }
+
+    private static readonly HashSet<string> NamedHosts = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "devicemanagement-api.vendor.example",
+        "assets.devicecatalog.example",
+        "assets.data-platform.example",
+        "generic-data-api.example",
+        "organization.api.example",
+        "organization.api.vendor.example",
+        "visitor.api.vendor.example",
+        "signage.api.vendor.example",
+        "concierge.api.vendor.example",
+        "customer.api.vendor.example",
+        "zenderia.b2clogin.com",
+        "nominatim.openstreetmap.org",
+    };
+
+    public BackendRedirectHandler() : base(new HttpClientHandler()) { }
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        if (BaseUrl is { } target && request.RequestUri is { IsAbsoluteUri: true } uri && NamedHosts.Contains(uri.Host))
+            request.RequestUri = new Uri(target.GetLeftPart(UriPartial.Authority) + target.AbsolutePath.TrimEnd('/') + uri.PathAndQuery);
+        return base.SendAsync(request, cancellationToken);
+    }
+}
+
+/// <summary>MSAL's requests (token, discovery) go through the same redirect.</summary>
+internal sealed class BackendRedirectMsalHttpClientFactory : IMsalHttpClientFactory
+{
+    private static readonly HttpClient Client = new(new BackendRedirectHandler());
+
+    public HttpClient GetHttpClient() => Client;
+}
