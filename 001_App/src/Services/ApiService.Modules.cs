@@ -19,7 +19,7 @@ public partial class ApiService
     public async Task<ClientsData> GetClientsAsync()
     {
         var orgId = GetOrganizationId();
-        var today = DateTime.Now.ToString("yyyy-MM-dd");
+        var today = DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         var stores = await QueryGenericDataAsync<DailyStoreCountDoc>("PeopleCountingDB", "DailyStoreCounts",
             new GenericQuery("SELECT * FROM c WHERE c.organizationId = @org AND c.date = @date",
                 ("@org", orgId), ("@date", today)));

@@ -99,14 +99,10 @@ public partial class ApiService
         AnswerInvitationAsync(userId, organizationId, "decline");
 
     /// <summary>Answers with the profile, whose memberships then show the decision.</summary>
-    private async Task<UserProfileDetail> AnswerInvitationAsync(string userId, string organizationId, string answer)
-    {
-        var url = $"{OrganizationApiBase}/api/userProfiles/{Uri.EscapeDataString(userId)}/organizations/{Uri.EscapeDataString(organizationId)}/{answer}";
-        var profile = await PostAsync<UserProfileDetail>(url, new { });
-        // Membership changes what the organization list holds for this user.
-        _cache.Invalidate(CacheKeys.Orgs);
-        return profile;
-    }
+    private Task<UserProfileDetail> AnswerInvitationAsync(string userId, string organizationId, string answer) =>
+        PostAsync<UserProfileDetail>(
+            $"{OrganizationApiBase}/api/userProfiles/{Uri.EscapeDataString(userId)}/organizations/{Uri.EscapeDataString(organizationId)}/{answer}",
+            new { });
 
     // ========== ACCOUNT DELETION (the signed-in user's own account) ==========
 
