@@ -15,10 +15,13 @@ public record ApplyDesignResponse {
     /// Stays null when the reply carries no "applied" object.
     /// </summary>
     [JsonPropertyName("applied")]
-    public AppliedDesign Applied { get; init; }
+    public AppliedDesignResponse Applied { get; init; }
 }
 
-public record AppliedDesign {
+/// <summary>
+/// The design a device runs: what GET branding answers, and the "applied" part of an apply.
+/// </summary>
+public record AppliedDesignResponse {
     [JsonPropertyName("logo_id")]
     public string LogoId { get; init; }
     [JsonPropertyName("seed_color")]

@@ -136,10 +136,10 @@ public sealed class SignalRRefreshService
         if (!home.EntityIsRecord || string.IsNullOrWhiteSpace(entityId))
             return NotificationOpenOutcome.PageOpened;
 
-        // A page that does not implement IOpensRecord reports RecordNotFound, because the && stops
+        // A page that does not implement IOpensRecord reports RecordMissing, because the && stops
         // before OpenRecordAsync is called.
         var opened = page is IOpensRecord opensRecord && await opensRecord.OpenRecordAsync(entityId);
-        return opened ? NotificationOpenOutcome.Opened : NotificationOpenOutcome.RecordNotFound;
+        return opened ? NotificationOpenOutcome.RecordOpened : NotificationOpenOutcome.RecordMissing;
     }
 
     private void DropStaleCategoriesFor(Type pageType)
