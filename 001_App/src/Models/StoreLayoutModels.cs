@@ -182,3 +182,6 @@ public sealed record StorePlanDocument
 
 /// <summary>A store plan read: Document is null when the store has no plan yet.</summary>
 public sealed record StorePlanRead(StorePlanDocument? Document);
+
+/// <summary>A floor plan of the store handed to the editor as context: its layout JSON.</summary>
+public sealed record StoreContextPlan(string Id, string Name, string LayoutJson);
