@@ -41,6 +41,11 @@ public partial class DataManagerView : UserControl
     public DataManagerView()
     {
         InitializeComponent();
+        this.GetObservable(Avalonia.Visual.BoundsProperty).Subscribe(bounds =>
+        {
+            if (DataContext is DataManagerViewModel vm && bounds.Width > 0)
+                vm.UpdateForContentWidth(bounds.Width);
+        });
         // The map fit is posted at Background priority so it runs after layout has given the
         // controls their sizes.
         Loaded += (_, __) =>
@@ -61,14 +66,14 @@ public partial class DataManagerView : UserControl
         };
         // ThemeService.Instance is shared, so its event holds a reference to this view until the
         // handler is removed.
-        ThemeService.Instance.ThemeChanged += OnThemeChanged;
+        global::App.Themes.ThemeManager.Instance.PropertyChanged += OnThemeChanged;
         _themeSubscribed = true;
         DetachedFromLogicalTree += (_, __) =>
         {
             // The flag prevents a second unsubscribe if the view is detached more than once.
             if (_themeSubscribed)
             {
-                ThemeService.Instance.ThemeChanged -= OnThemeChanged;
+                global::App.Themes.ThemeManager.Instance.PropertyChanged -= OnThemeChanged;
                 _themeSubscribed = false;
             }
         };
