@@ -2,6 +2,8 @@ using App.Models;
 
 namespace App.ViewModels;
 
+public enum DesignerOpenItemKind { New, PageSlide, MediaSlide, LibraryPage }
+
 /// <summary>
 /// One row in the open picker (blank page, library screen, or on-screen image).
 /// </summary>

@@ -5,8 +5,8 @@ namespace App.Views;
 
 /// <summary>
 /// Reusable inline status cluster for auto-save flows – spinner → saved → failure + retry.
-/// Binds to a view-model exposing <c>HasSomethingToSay</c>, <c>AutoSaveIsBusy</c>, <c>IsSaved</c>,
-/// <c>AutoSaveHasError</c>, <c>AutoSaveText</c> and a <c>Retry</c> command. The Retry button is shown
+/// Binds to an <see cref="App.Services.AutoSaveStatus"/>: <c>HasSomethingToSay</c>, <c>IsBusy</c>, <c>IsSaved</c>,
+/// <c>HasError</c>, <c>Text</c> and a <c>Retry</c> command. The Retry button is shown
 /// only when saving failed.
 /// </summary>
 public class AutoSaveStatusView : UserControl

@@ -24,7 +24,7 @@ public partial class DashboardView : UserControl
                 // handed to ExecuteAsync as its completion callback.
                 var deferral = e.GetDeferral();
                 // A null command is passed when DataContext is not a DashboardViewModel.
-                await DashboardRefreshBridge.ExecuteAsync(
+                await PullToRefreshBridge.ExecuteAsync(
                     (DataContext as DashboardViewModel)?.RefreshCommand,
                     deferral.Complete);
             };
