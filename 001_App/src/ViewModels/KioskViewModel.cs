@@ -347,13 +347,13 @@ public partial class KioskViewModel : ObservableObject, IRoutable
         {
             // Leaving fullscreen reverses this order, restoring the window state before the
             // decorations.
-            window.SystemDecorations = Avalonia.Controls.SystemDecorations.None;
+            window.SystemDecorations = Avalonia.Controls.WindowDecorations.None;
             window.WindowState = Avalonia.Controls.WindowState.FullScreen;
         }
         else
         {
             window.WindowState = Avalonia.Controls.WindowState.Normal;
-            window.SystemDecorations = Avalonia.Controls.SystemDecorations.Full;
+            window.SystemDecorations = Avalonia.Controls.WindowDecorations.Full;
         }
     }
 

@@ -2,6 +2,7 @@ using System;
 using App.Localization;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Input;
@@ -40,7 +41,7 @@ namespace App.Views
                 button.Bind(Button.CommandParameterProperty, new Binding());
                 // Hold gestures are turned off, so a press-and-hold on the tile is not raised as a
                 // holding gesture.
-                Gestures.SetIsHoldingEnabled(button, false);
+                InputElement.SetIsHoldingEnabled(button, false);
                 // The "add-module" class follows IsPlaceholder, letting styles tell placeholder
                 // tiles from module tiles on the same button.
                 button.BindClass("add-module", new Binding("IsPlaceholder"), null);

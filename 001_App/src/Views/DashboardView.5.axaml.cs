@@ -39,7 +39,7 @@ public partial class DashboardView : UserControl
             card.Cursor = new Cursor(StandardCursorType.Hand);
             // Holding is turned off so a long press on touch does not raise a hold gesture on the
             // card in place of a normal press.
-            Gestures.SetIsHoldingEnabled(card, false);
+            InputElement.SetIsHoldingEnabled(card, false);
 
             var removeItem = new MenuItem();
             removeItem.Bind(MenuItem.HeaderProperty,

@@ -5,6 +5,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using App.ViewModels;
 using App.Localization;
 using Material.Icons;
@@ -19,9 +20,6 @@ public partial class DataManagerView : UserControl
         public static object BuildRootStackPanel(IServiceProvider serviceProvider)
         {
             var root = new StackPanel();
-            // This may be null when the provider has no INameScope, and then the #Root lookup
-            // below finds nothing.
-            var nameScope = serviceProvider.GetService(typeof(INameScope)) as INameScope;
 
             var rowButton = new Button();
             root.Children.Add(rowButton);
@@ -30,10 +28,7 @@ public partial class DataManagerView : UserControl
             // The row's own DataContext is the node, so the command is reached through the element
             // named Root in the captured name scope. The name scope is held weakly, so if the
             // scope is gone the binding cannot resolve and the row has no command.
-            rowButton.Bind(Button.CommandProperty, new Binding("#Root.DataContext.SelectTypeNodeCommand")
-            {
-                NameScope = new WeakReference<INameScope?>(nameScope)
-            });
+            rowButton.Bind(Button.CommandProperty, new ReflectionBindingExtension("#Root.DataContext.SelectTypeNodeCommand").ProvideValue(serviceProvider));
             // An empty binding path passes the node itself as the command parameter, so
             // SelectTypeNodeCommand receives the clicked node.
             rowButton.Bind(Button.CommandParameterProperty, new Binding());

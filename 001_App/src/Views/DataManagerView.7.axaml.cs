@@ -7,6 +7,7 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using App.Localization;
@@ -122,13 +123,10 @@ namespace App.Views {
         installButton.FontSize = 12;
         installButton.FontWeight = FontWeight.SemiBold;
         installButton.Bind(ContentControl.ContentProperty, new LocalizeExtension("DataManager_Install").ProvideValue(serviceProvider));
-        var nameScope = serviceProvider.GetService(typeof(INameScope)) as INameScope;
         // The command lives on the view model of the element named Root, not on the row's item, so
         // the binding resolves by name through the scope taken from the service provider; a weak
         // reference keeps the row from holding that scope alive.
-        installButton.Bind(Button.CommandProperty, new Binding("#Root.DataContext.InstallSetCommand") {
-          NameScope = new WeakReference<INameScope?>(nameScope)
-        });
+        installButton.Bind(Button.CommandProperty, new ReflectionBindingExtension("#Root.DataContext.InstallSetCommand").ProvideValue(serviceProvider));
         // An empty binding passes the row's own data item, so the command knows which set to
         // install.
         installButton.Bind(Button.CommandParameterProperty, new Binding());

@@ -115,15 +115,11 @@ public partial class DataManagerView : UserControl
             var button = new Button();
             button.Classes.Add("data-row");
 
-            // The "#Root" path names an element, so the binding needs the name scope from the
-            // template's service provider to find it; a missing scope gives null here.
-            var nameScope = serviceProvider.GetService(typeof(INameScope)) as INameScope;
+            // The "#Root" path names an element, so the binding takes the name scope from the
+            // template's service provider to find it.
             // The command comes from Root's data context rather than the row item, so every row
             // calls the same ChooseNewTypeCommand.
-            button.Bind(Button.CommandProperty, new Binding("#Root.DataContext.ChooseNewTypeCommand")
-            {
-                NameScope = new WeakReference<INameScope?>(nameScope)
-            });
+            button.Bind(Button.CommandProperty, new ReflectionBindingExtension("#Root.DataContext.ChooseNewTypeCommand").ProvideValue(serviceProvider));
             // The row item itself is passed as the command parameter, which tells the command
             // which type was chosen.
             button.Bind(Button.CommandParameterProperty, new Binding());

@@ -5,6 +5,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using global::App.Localization;
 using global::App.ViewModels;
 using Material.Icons;
@@ -80,12 +81,8 @@ public partial class DataManagerView : UserControl
             removeButton.Bind(ToolTip.TipProperty, new LocalizeExtension("DataManager_Field_Remove").ProvideValue(serviceProvider));
             // The command lives on the view's data context, not on the field item, so it is
             // reached by element name "#Root" in the name scope supplied by the service provider.
-            // If that provider has no INameScope, the weak reference holds null and the command
-            // binding cannot resolve.
-            removeButton.Bind(Button.CommandProperty, new Binding("#Root.DataContext.RemoveTypeFieldCommand")
-            {
-                NameScope = new WeakReference<INameScope?>(serviceProvider.GetService(typeof(INameScope)) as INameScope)
-            });
+            // If that provider has no INameScope, the command binding cannot resolve.
+            removeButton.Bind(Button.CommandProperty, new ReflectionBindingExtension("#Root.DataContext.RemoveTypeFieldCommand").ProvideValue(serviceProvider));
             // An empty binding passes the row's own data context, so the remove command receives
             // the field item itself as its parameter.
             removeButton.Bind(Button.CommandParameterProperty, new Binding());

@@ -18,7 +18,7 @@ public partial class Device3DSection : UserControl
         {
             // Skip loading until the control is mounted; the AttachedToVisualTree handler triggers
             // it on attach.
-            if (this.GetVisualRoot() is not null) TriggerLazyLoad();
+            if (this.IsAttachedToVisualTree()) TriggerLazyLoad();
         };
     }
 

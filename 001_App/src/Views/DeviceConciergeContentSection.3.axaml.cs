@@ -1,5 +1,6 @@
 using System;
 using Avalonia;
+using Avalonia.Data;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -30,7 +31,7 @@ public partial class DeviceConciergeContentSection : UserControl
             Grid.SetColumn(title, 0);
             // The INPC accessor re-reads the value when the item raises PropertyChanged for this
             // property.
-            title.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder(1).Property(XamlIlHelpers.GetLayoutDisplayTitleInfo(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
+            title.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(XamlIlHelpers.GetLayoutDisplayTitleInfo(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
             title.FontSize = 12;
             title.FontWeight = FontWeight.SemiBold;
             // The ellipsis shows only because the star column caps the width.
@@ -50,7 +51,7 @@ public partial class DeviceConciergeContentSection : UserControl
             badge.VerticalAlignment = VerticalAlignment.Center;
             // While this flag is false the badge takes no layout space, so the Auto column
             // collapses to zero and the title gets the full row width.
-            badge.Bind(Visual.IsVisibleProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder(1).Property(XamlIlHelpers.GetLayoutIsRunningHereInfo(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
+            badge.Bind(Visual.IsVisibleProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(XamlIlHelpers.GetLayoutIsRunningHereInfo(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
             badge.Bind(Border.BackgroundProperty, new DynamicResourceExtension("PrimaryBrush"));
 
             var badgeText = new TextBlock();
@@ -68,7 +69,7 @@ public partial class DeviceConciergeContentSection : UserControl
         public static object BuildBoundTextBlock(IServiceProvider serviceProvider)
         {
             var text = new TextBlock();
-            text.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder(1).Property(XamlIlHelpers.ZoneAssignOptionLabelInfo(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
+            text.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(XamlIlHelpers.ZoneAssignOptionLabelInfo(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
             text.FontSize = 12;
             text.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextBrush"));
             return text;
@@ -81,7 +82,7 @@ public partial class DeviceConciergeContentSection : UserControl
         public static object BuildBoundTextBlockVariant(IServiceProvider serviceProvider)
         {
             var text = new TextBlock();
-            text.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder(1).Property(XamlIlHelpers.pqc(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
+            text.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(XamlIlHelpers.pqc(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
             text.FontSize = 12;
             text.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextBrush"));
             return text;
@@ -97,14 +98,14 @@ public partial class DeviceConciergeContentSection : UserControl
 
             var label = new TextBlock();
             stack.Children.Add(label);
-            label.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder(1).Property(XamlIlHelpers.PageTemplateLabelInfo(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
+            label.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(XamlIlHelpers.PageTemplateLabelInfo(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
             label.FontSize = 12;
             label.FontWeight = FontWeight.SemiBold;
             label.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextBrush"));
 
             var description = new TextBlock();
             stack.Children.Add(description);
-            description.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder(1).Property(XamlIlHelpers.PageTemplateDescriptionInfo(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
+            description.Bind(TextBlock.TextProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder().Property(XamlIlHelpers.PageTemplateDescriptionInfo(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
             description.FontSize = 10;
             description.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextSecondaryBrush"));
 

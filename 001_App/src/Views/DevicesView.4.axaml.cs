@@ -27,7 +27,7 @@ public partial class DevicesView : UserControl
             // Reflection bindings resolve their paths at run time against the DataContext. With no
             // path, the binding yields the DataContext itself, which is the DeviceNode of this
             // row.
-            Binding Reflect(string? path = null) =>
+            ReflectionBinding Reflect(string? path = null) =>
                 (path is null ? new ReflectionBindingExtension() : new ReflectionBindingExtension(path)).ProvideValue(serviceProvider);
 
             // Binds to the resource observable instead of reading the value once, so a theme or

@@ -346,7 +346,7 @@ public partial class KioskView : UserControl
         _exitWindow = new Avalonia.Controls.Window
         {
             Width = 48, Height = 56,
-            SystemDecorations = Avalonia.Controls.SystemDecorations.None,
+            SystemDecorations = Avalonia.Controls.WindowDecorations.None,
             Background = Brushes.Transparent,
             TransparencyLevelHint = new[] { Avalonia.Controls.WindowTransparencyLevel.Transparent },
             Topmost = true,

@@ -12,6 +12,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Material.Icons;
@@ -287,16 +288,15 @@ public partial class UserManagementView : UserControl
             return row;
         }
 
-        private static Binding RootBinding(IServiceProvider serviceProvider, string path)
+        private static ReflectionBinding RootBinding(IServiceProvider serviceProvider, string path)
         {
             // Row-level commands and flags live on the view's DataContext, not on the user item,
             // so these bindings address the element named "Root" instead of the row's own
-            // DataContext.
-            var binding = new Binding(path) { ElementName = "Root" };
-            // A null provider, or one with no INameScope, still yields a usable binding.
-            if (serviceProvider?.GetService(typeof(INameScope)) is INameScope nameScope)
-                binding.NameScope = new WeakReference<INameScope?>(nameScope);
-            return binding;
+            // DataContext. The name scope comes from the provider; a null provider still yields a
+            // usable binding.
+            return serviceProvider is null
+                ? new Binding(path) { ElementName = "Root" }
+                : new ReflectionBindingExtension(path) { ElementName = "Root" }.ProvideValue(serviceProvider);
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using App.ViewModels;
 using Avalonia;
+using Avalonia.Data;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data.Converters;
@@ -26,7 +27,7 @@ namespace App.Views
                 // property, updated through property-change notification; the optional converter
                 // is applied to the bound value.
                 static CompiledBindingExtension BindTo(IPropertyInfo property, IValueConverter converter = null) =>
-                    new CompiledBindingExtension(new CompiledBindingPathBuilder(1)
+                    new CompiledBindingExtension(new CompiledBindingPathBuilder()
                         .Property(property, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                         .Build())
                     {
@@ -87,7 +88,7 @@ namespace App.Views
                 // VisitorManagerViewModel, not from the row's own data context, so the row only
                 // works inside an ItemsControl whose DataContext is that view model; otherwise the
                 // binding yields no command and clicks do nothing.
-                button.Bind(Button.CommandProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder(1)
+                button.Bind(Button.CommandProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder()
                     .Ancestor(typeof(ItemsControl), 0)
                     .Property(StyledElement.DataContextProperty, PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
                     .TypeCast<VisitorManagerViewModel>()

@@ -209,7 +209,7 @@ public partial class VisitorManagerView : UserControl
         context.PushParent(emptyState);
         // Reads the collection, then the member from vds, and negates the result. The state shows
         // when that value is false or zero, which assumes vds yields a count or a bool.
-        CompiledBindingExtension emptyVisible = new CompiledBindingExtension(new CompiledBindingPathBuilder(1)
+        CompiledBindingExtension emptyVisible = new CompiledBindingExtension(new CompiledBindingPathBuilder()
             .Not()
             .Property(XamlIlHelpers.vck(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
             .Property(XamlIlHelpers.vds(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
@@ -269,7 +269,7 @@ public partial class VisitorManagerView : UserControl
 
     private static CompiledBindingExtension PropertyBinding(IPropertyInfo property)
     {
-        return new CompiledBindingExtension(new CompiledBindingPathBuilder(1)
+        return new CompiledBindingExtension(new CompiledBindingPathBuilder()
             .Property(property, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
             .Build());
     }
@@ -280,16 +280,16 @@ public partial class VisitorManagerView : UserControl
         // ProvideTargetProperty is set only for the duration of ProvideValue, then cleared, so a
         // later extension never sees a stale target.
         context.ProvideTargetProperty = property;
-        IBinding binding = extension.ProvideValue(context);
+        BindingBase binding = extension.ProvideValue(context);
         context.ProvideTargetProperty = null;
-        AvaloniaObjectExtensions.Bind(target, property, binding);
+        target.Bind(property, binding);
     }
 
     private static void BindCompiled(XamlIlContext.Context<VisitorManagerView> context, AvaloniaObject target, AvaloniaProperty property, CompiledBindingExtension extension)
     {
         context.ProvideTargetProperty = property;
-        CompiledBindingExtension binding = extension.ProvideValue(context);
+        CompiledBinding binding = extension.ProvideValue(context);
         context.ProvideTargetProperty = null;
-        AvaloniaObjectExtensions.Bind(target, property, binding);
+        target.Bind(property, binding);
     }
 }
