@@ -10,7 +10,7 @@ static partial class Api
 
     static string VisitTenant(Req r) => r.Tenant(r.Q("tenant_id") ?? (r.Body as JsonObject)?.S("tenant_id"));
 
-    static JsonObject Visitor(Req r, string t, string id) => Get(t, "visitors", id, "Visitor");
+    static JsonObject Visitor(string t, string id) => Get(t, "visitors", id, "Visitor");
 
     static JsonObject? DocOf(JsonObject visitor, string docId) =>
         (visitor.G("documents") as JsonArray ?? []).OfType<JsonObject>().FirstOrDefault(d => d.S("id") == docId);
@@ -48,7 +48,7 @@ static partial class Api
             };
         });
         m.Map("POST", Vi + "/documents/scan", r => Scan(Base64(r.Obj, "image_base64"), r.Obj.S("content_type")));
-        m.Map("GET", Vi + "/{id}", r => Visitor(r, VisitTenant(r), r["id"]));
+        m.Map("GET", Vi + "/{id}", r => Visitor(VisitTenant(r), r["id"]));
         m.Map("POST", Vi, r =>
         {
             var t = VisitTenant(r);
@@ -61,7 +61,7 @@ static partial class Api
         m.Map("PATCH", Vi + "/{id}", r =>
         {
             var t = VisitTenant(r);
-            var v = Visitor(r, t, r["id"]).Merge(r.Obj.Without("id", "tenant_id", "status", "documents", "events", "check_in_time", "check_out_time"));
+            var v = Visitor(t, r["id"]).Merge(r.Obj.Without("id", "tenant_id", "status", "documents", "events", "check_in_time", "check_out_time"));
             foreach (var who in new[] { "visitor", "host" })
                 if (r.Obj.KeyOf(who + "_first_name") != null || r.Obj.KeyOf(who + "_last_name") != null)
                     v.Set(who + "_name", $"{v.S(who + "_first_name")} {v.S(who + "_last_name")}".Trim());
@@ -73,7 +73,7 @@ static partial class Api
         m.Map("POST", Vi + "/{id}/documents", r =>
         {
             var t = VisitTenant(r);
-            var v = Visitor(r, t, r["id"]);
+            var v = Visitor(t, r["id"]);
             var b = r.Obj;
             var data = Base64(b, "image_base64");
             var name = Need(b, "file_name");
@@ -91,7 +91,7 @@ static partial class Api
         });
         m.Map("GET", Vi + "/{id}/documents/{docId}", r =>
         {
-            var item = DocOf(Visitor(r, VisitTenant(r), r["id"]), r["docId"]) ?? throw new HttpError(404, "Document not found");
+            var item = DocOf(Visitor(VisitTenant(r), r["id"]), r["docId"]) ?? throw new HttpError(404, "Document not found");
             var copy = (JsonObject)item.DeepClone();
             if (Db.Global("files").Find(item.S("file_id")) is { } f) copy["image_base64"] = f.S("data");
             return copy;
@@ -99,7 +99,7 @@ static partial class Api
         m.Map("PATCH", Vi + "/{id}/documents/{docId}", r =>
         {
             var t = VisitTenant(r);
-            var v = Visitor(r, t, r["id"]);
+            var v = Visitor(t, r["id"]);
             var item = DocOf(v, r["docId"]) ?? throw new HttpError(404, "Document not found");
             if (r.Obj.S("file_name") is { Length: > 0 } n) item["file_name"] = n;
             if (r.Obj.G("metadata") is JsonObject meta) ObjAt(item, "metadata").Merge(meta);
@@ -110,7 +110,7 @@ static partial class Api
         m.Map("DELETE", Vi + "/{id}/documents/{docId}", r =>
         {
             var t = VisitTenant(r);
-            var v = Visitor(r, t, r["id"]);
+            var v = Visitor(t, r["id"]);
             var item = DocOf(v, r["docId"]) ?? throw new HttpError(404, "Document not found");
             ArrayAt(v, "documents").Remove(item);
             Touch(r, t, "visitors", v, "visitors", "updated_at");
@@ -178,7 +178,7 @@ static partial class Api
     static object? Check(Req r, string from, string to)
     {
         var t = VisitTenant(r);
-        var v = Visitor(r, t, r["id"]);
+        var v = Visitor(t, r["id"]);
         var b = r.Obj;
         if (v.S("check_in_code") is { Length: > 0 } code && b.S("uid") is { Length: > 0 } uid && uid != code)
             throw new HttpError(403, "The check-in code does not match");
@@ -930,6 +930,7 @@ static partial class Api
             return doc.Without("id");
         });
         m.Map("GET", "/api/user/info", UserInfo);
+        m.Map("GET", "/user/info", UserInfo);
         m.Map("GET", "/api/dashboard", r => new JsonObject { ["user"] = UserInfo(r), ["modules"] = Modules(r, r.Tenant()) });
         m.Map("GET", "/api/modules", r => Modules(r, r.Tenant()));
     }

@@ -91,7 +91,8 @@ sealed class Req(HttpContext ctx)
     {
         named ??= P.GetValueOrDefault("org") ?? Q("tenant_id") ?? Q("tenantId") ?? Q("organizationId");
         if (string.IsNullOrEmpty(named))
-            return J.Str(Claims?["extension_organizationId"]) is { Length: > 0 } own ? own : throw new HttpError(400, "No organization");
+            return J.Str(Claims?["extension_organizationId"]) is { Length: > 0 } own && Member(own) ? own
+                : Orgs.FirstOrDefault() ?? throw new HttpError(403, "The caller belongs to no organization");
         return Member(named) ? named : throw new HttpError(403, $"Not a member of organization {named}");
     }
 

@@ -212,7 +212,7 @@ sealed class Sql
         _params = parameters ?? new();
         Lex(text);
         Expect("SELECT");
-        if (Peek("TOP")) { _p++; Top = int.Parse(Next()); }
+        if (Peek("TOP")) { _p++; Top = int.TryParse(Next(), out var n) ? n : throw new HttpError(400, "TOP needs a number"); }
         Expect("*"); Expect("FROM"); Next();
         if (Peek("WHERE")) { _p++; _where = Or(); }
         if (Peek("ORDER")) { _p++; Expect("BY"); OrderField = Field(Next()); if (Peek("DESC") || Peek("ASC")) Desc = Next().Equals("DESC", StringComparison.OrdinalIgnoreCase); }
