@@ -73,7 +73,7 @@ public partial class AlarmsViewModel : ObservableObject, IRefreshable
         _allAlarmsLoaded = false;
         try
         {
-            var active = await ApiService.Instance.GetAlarmItemsAsync(active: true);
+            var active = await ApiService.Instance.GetAlarmItemsAsync(activeOnly: true);
 
             // Update collections on UI thread
             if (Dispatcher.UIThread.CheckAccess())
