@@ -6,7 +6,8 @@ namespace Backend;
 
 /// <summary>The REST APIs: devices and product catalogue, generic data, organizations and
 /// tickets, stores/zones/store groups, access control and customers (this file); visitation,
-/// concierge, signage, data manager and users (Api2.cs).</summary>
+/// concierge, signage and data manager (Api2.cs); users, memberships, dashboard modules, account
+/// deletion and what module-page writes set off (Api3.cs).</summary>
 static partial class Api
 {
     static readonly HashSet<string> Reserved = new(StringComparer.OrdinalIgnoreCase)
@@ -126,6 +127,10 @@ static partial class Api
             foreach (var (k, v) in new (string, JsonNode?)[] { ("status", "Offline"), ("isOnline", false), ("connected", false), ("deviceLinks", new JsonArray()) })
                 if (d.KeyOf(k) == null) d[k] = v;
             if (string.IsNullOrWhiteSpace(d.S("deviceName"))) throw new HttpError(400, "deviceName is required");
+            // Identity the device takes from its product type when the body leaves it out.
+            if (Types.Find(d.S("deviceType"), "deviceType") is { } type)
+                foreach (var (k, from) in new[] { ("vendor", "vendor"), ("category", "category"), ("productLine", "productLine"), ("model", "model"), ("product", "name") })
+                    if (string.IsNullOrEmpty(d.S(k))) d.Set(k, type.S(from));
             return Create(r, t, "devices", d, "devices", "dev");
         });
         m.Map("GET", Dev + "/{id}", r => Get(r.Tenant(), "devices", r["id"], "Device"));
@@ -259,9 +264,9 @@ static partial class Api
                 var code = Tokens.B64(RandomNumberGenerator.GetBytes(5))[..6].ToUpperInvariant();
                 var tag = new JsonObject
                 {
-                    ["virtualId"] = vid, ["shortCode"] = code, ["shortUrl"] = $"{r.Base}/t/{code}",
-                    ["passportUrl"] = $"{r.Base}/passport/{vid}", ["tagState"] = "minted", ["isPaired"] = false,
-                    ["mintedBy"] = r.UserEmail, ["createdAt"] = J.Now(),
+                    ["virtual_id"] = vid, ["short_code"] = code, ["short_url"] = $"{r.Base}/t/{code}",
+                    ["passport_url"] = $"{r.Base}/passport/{vid}", ["status"] = "New", ["tag_state"] = "Blank", ["is_paired"] = false,
+                    ["minted_by"] = r.UserEmail, ["created_at"] = J.Now(),
                 };
                 Db.Global("tags").Put(tag);
                 minted.Add(tag.DeepClone());
@@ -269,43 +274,39 @@ static partial class Api
             r.Note(r.Tenant(), "tags", "created", null, minted);
             return minted;
         });
+        // Only tags still New advance to Exported; the answer counts them.
         m.Map("POST", "/api/virtual-devices/mark-exported", r =>
         {
-            var ids = J.StrList(r.Obj.G("virtual_ids"));
-            var tags = ids.Select(id => Db.Global("tags").Find(id, "virtualId")).Where(t => t != null).ToList();
-            foreach (var t in tags) Db.Global("tags").Put(t!.Set("exportedAt", J.Now()));
-            return new JsonObject
-            {
-                ["marked"] = tags.Count, ["exportedAt"] = J.Now(),
-                ["notFound"] = J.Strings(ids.Where(id => Db.Global("tags").Find(id, "virtualId") == null)),
-            };
+            var tags = J.StrList(r.Obj.G("virtual_ids")).Select(id => Db.Global("tags").Find(id, "virtual_id")).Where(t => t?.S("status") == "New").ToList();
+            foreach (var t in tags) Db.Global("tags").Put(t!.Set("status", "Exported").Set("exported_at", J.Now()));
+            if (tags.Count > 0) r.Note(r.Tenant(), "tags", "updated", null, null);
+            return new JsonObject { ["updated"] = tags.Count };
         });
-        m.Map("POST", "/api/virtual-devices/{vid}/written", r => TagUpdate(r, new JsonObject { ["tagState"] = "written", ["writtenAt"] = J.Now() }));
+        m.Map("POST", "/api/virtual-devices/{vid}/written", r => TagUpdate(r, new JsonObject { ["status"] = "Written", ["written_at"] = J.Now() }));
         m.Map("POST", "/api/virtual-devices/{vid}/pair-product", r =>
         {
             var type = Need(r.Obj, "device_type");
-            TypeOf(type);
             return TagUpdate(r, new JsonObject
             {
-                ["tagState"] = "paired", ["isPaired"] = true, ["deviceType"] = type, ["linkedAt"] = J.Now(),
-                ["serialNumber"] = r.Obj.S("serial_number"), ["productName"] = r.Obj.S("product_name") ?? TypeOf(type).S("name"),
+                ["tag_state"] = "Paired", ["is_paired"] = true, ["product_device_type"] = type, ["paired_at"] = J.Now(),
+                ["serial_number"] = r.Obj.S("serial_number"), ["product_name"] = r.Obj.S("product_name") ?? TypeOf(type).S("name"),
             });
         });
         m.Map("GET", "/api/public/virtual-devices/{vid}", r =>
         {
-            var tag = Db.Global("tags").Find(r["vid"], "virtualId");
+            var tag = Db.Global("tags").Find(r["vid"], "virtual_id");
             return tag == null ? null : new JsonObject
             {
-                ["virtualId"] = r["vid"], ["tagState"] = tag.S("tagState"), ["isBlocked"] = tag.S("tagState") == "blocked",
-                ["isLinked"] = !string.IsNullOrEmpty(tag.S("deviceId")), ["deviceId"] = tag.S("deviceId"),
-                ["organizationId"] = tag.S("organizationId"), ["deviceType"] = tag.S("deviceType"),
+                ["virtual_id"] = r["vid"], ["tag_state"] = tag.S("tag_state"), ["is_blocked"] = tag.S("status") == "Blocked",
+                ["is_linked"] = !string.IsNullOrEmpty(tag.S("device_id")), ["device_id"] = tag.S("device_id"),
             };
         }, anon: true);
     }
 
     static JsonObject TagUpdate(Req r, JsonObject patch)
     {
-        var tag = Db.Global("tags").Find(r["vid"], "virtualId") ?? throw new HttpError(404, $"Tag {r["vid"]} not found");
+        var tag = Db.Global("tags").Find(r["vid"], "virtual_id") ?? throw new HttpError(404, $"Tag {r["vid"]} not found");
+        if (tag.S("status") == "Blocked") throw new HttpError(409, $"Tag {r["vid"]} is blocked");
         Db.Global("tags").Put(tag.Merge(patch));
         r.Note(r.Tenant(), "tags", "updated", r["vid"], tag);
         return tag;
@@ -359,41 +360,69 @@ static partial class Api
 
     // ---------- generic data (Cosmos-style) ----------
 
-    static string Category(string container) => container switch
+    static string Category(string db, string container) => db switch
     {
-        "Alarms" => "alarms", "Tasks" => "tasks", "Shifts" => "shifts", "Deliveries" => "deliveries", "Locks" => "locks",
-        "AccessPoints" or "AccessLogs" or "OneTimeCodes" or "LockUsers" => "accessControl",
-        "StoreModes" or "ModeConfigurations" => "storeModes",
-        _ when container.StartsWith("Safe") => "safes",
+        "AlarmsDB" => "alarms", "TasksDB" => "tasks", "ShiftsDB" => "shifts", "DeliveriesDB" => "deliveries", "LocksDB" => "locks",
+        "AccessControlDB" => "accessControl", "StoreModesDB" => "storeModes", "SafesDB" => "safes", "FloorplansDB" => "floorplan",
+        "PerimeterDB" => "perimeterProtection", "TemperatureDB" => "temperature", "CctvDB" => "cctv", "SuppliersDB" => "suppliers",
+        "ShopDB" => "shop", "ExitGatesDB" => "exitGates", "PeopleCountingDB" => "telemetry", "EmployeesDB" => "userProfiles",
         _ => char.ToLowerInvariant(container[0]) + container[1..],
     };
 
-    static (string Coll, string Container) Target(Req r, JsonObject b)
-    {
-        var db = b.S("databaseName") ?? b.S("databaseId") ?? b.S("database") ?? throw new HttpError(400, "database is required");
-        var c = b.S("containerName") ?? b.S("containerId") ?? b.S("container") ?? throw new HttpError(400, "container is required");
-        return ($"gd:{db}/{c}", c);
-    }
+    static (string Db, string Container) Target(JsonObject b) => (
+        b.S("databaseName") ?? b.S("databaseId") ?? b.S("database") ?? throw new HttpError(400, "database is required"),
+        b.S("containerName") ?? b.S("containerId") ?? b.S("container") ?? throw new HttpError(400, "container is required"));
 
-    static IEnumerable<JsonObject> Visible(Req r, string coll) =>
-        Db.Tenants(coll).Where(r.Member).SelectMany(t => Db.C(t, coll)).ToList();
+    /// <summary>The documents of a container in every organization the caller belongs to.</summary>
+    static IEnumerable<JsonObject> Visible(Req r, JsonObject b)
+    {
+        var (db, c) = Target(b);
+        return Db.Tenants($"gd:{db}/{c}").Where(r.Member).SelectMany(t => Db.C(t, $"gd:{db}/{c}")).ToList();
+    }
 
     static Sql Query(JsonObject b)
     {
         var ps = new Dictionary<string, JsonNode?>();
-        foreach (var p in (b.G("parameters") as JsonArray ?? []).OfType<JsonObject>()) ps[p.S("name")!] = p.G("value");
+        foreach (var p in (b.G("parameters") as JsonArray ?? []).OfType<JsonObject>()) ps[Need(p, "name")] = p.G("value");
         return new Sql(b.S("query") ?? throw new HttpError(400, "query is required"), ps);
+    }
+
+    const int MaxDocument = 2 * 1024 * 1024;
+
+    /// <summary>Creates or replaces a document (an upsert), refusing one over 2 MB as Cosmos does.</summary>
+    static JsonObject Write(Req r, string t, string db, string container, JsonObject doc)
+    {
+        var bytes = Encoding.UTF8.GetByteCount(doc.Json());
+        if (bytes > MaxDocument)
+            throw new HttpError(413, "The document is larger than 2 MB", new JsonObject { ["error"] = "The document is larger than 2 MB", ["bytes"] = bytes, ["limit"] = MaxDocument });
+        Effects(r, t, db, container, doc);
+        var coll = $"gd:{db}/{container}";
+        if (string.IsNullOrEmpty(doc.S("id")) || Db.C(t, coll).Find(doc.S("id")) is not { } old)
+            return Create(r, t, coll, doc, Category(db, container), container.ToLowerInvariant(), null, null);
+        Db.C(t, coll).Remove(old);
+        return Touch(r, t, coll, doc, Category(db, container), null);
+    }
+
+    /// <summary>A write that names its container in the body: database/container (any spelling), the
+    /// document under document/data/item/body, the partition under partitionKey(Value) or the document's organization.</summary>
+    static object? BodyWrite(Req r)
+    {
+        var b = r.Obj;
+        var (db, c) = Target(b);
+        var doc = Clone(b.G("document") ?? b.G("data") ?? b.G("item") ?? b.G("body"));
+        var t = r.Tenant(b.S("partitionKeyValue") ?? b.S("partitionKey") ?? b.S("organizationId") ?? doc.S("organizationId") ?? doc.S("tenantId"));
+        return Write(r, t, db, c, doc);
     }
 
     static void GenericData(Router m)
     {
-        m.Map("POST", "/api/generic-data/query", r => J.Arr(Query(r.Obj).Run(Visible(r, Target(r, r.Obj).Coll))));
+        m.Map("POST", "/api/generic-data/query", r => J.Arr(Query(r.Obj).Run(Visible(r, r.Obj))));
         m.Map("POST", "/api/generic-data/query-paged", r =>
         {
             var b = r.Obj;
             var size = Math.Clamp((int)(J.Num(b.G("pageSize")) ?? 50), 1, 1000);
             var offset = b.S("continuationToken") is { Length: > 0 } tok && int.TryParse(Encoding.UTF8.GetString(Tokens.UnB64(tok)), out var o) ? o : 0;
-            var all = Query(b).Run(Visible(r, Target(r, b).Coll)).ToList();
+            var all = Query(b).Run(Visible(r, b)).ToList();
             var page = all.Skip(offset).Take(size).ToList();
             var more = offset + page.Count < all.Count;
             return new JsonObject
@@ -402,40 +431,13 @@ static partial class Api
                 ["continuationToken"] = more ? Tokens.B64(Encoding.UTF8.GetBytes((offset + page.Count).ToString())) : null,
             };
         });
-        m.Map("POST", "/api/generic-data", r =>
-        {
-            var b = r.Obj;
-            var (coll, c) = Target(r, b);
-            var doc = Clone(b.G("document") ?? b.G("data") ?? b.G("item") ?? b.G("body"));
-            var t = r.Tenant(b.S("partitionKeyValue") ?? b.S("partitionKey") ?? b.S("organizationId") ?? doc.S("organizationId") ?? doc.S("tenantId"));
-            return Create(r, t, coll, doc, Category(c), c.ToLowerInvariant(), null, null);
-        });
-        m.Map("PUT", "/api/generic-data", Upsert);
-        m.Map("POST", "/api/generic-data/upsert", Upsert);
+        m.Map("POST,PUT", "/api/generic-data", BodyWrite);
+        m.Map("POST", "/api/generic-data/upsert", BodyWrite);
 
         const string Item = "/api/generic-data/{db}/{container}/{pk}/{id}";
         m.Map("GET", Item, r => Db.C(r.Tenant(r["pk"]), $"gd:{r["db"]}/{r["container"]}").Find(r["id"]));
-        m.Map("PUT", Item, r =>
-        {
-            var t = r.Tenant(r["pk"]);
-            var coll = $"gd:{r["db"]}/{r["container"]}";
-            var old = Get(t, coll, r["id"], "Document");
-            Db.C(t, coll).Remove(old);
-            return Touch(r, t, coll, Clone(r.Body).Set("id", r["id"]), Category(r["container"]), null);
-        });
-        m.Map("DELETE", Item, r => Delete(r, r.Tenant(r["pk"]), $"gd:{r["db"]}/{r["container"]}", r["id"], Category(r["container"])));
-    }
-
-    static object? Upsert(Req r)
-    {
-        var b = r.Obj;
-        var (coll, c) = Target(r, b);
-        var doc = Clone(b.G("document") ?? b.G("body") ?? b.G("data") ?? b.G("item"));
-        var t = r.Tenant(b.S("partitionKeyValue") ?? b.S("partitionKey") ?? doc.S("organizationId") ?? doc.S("tenantId"));
-        if (string.IsNullOrEmpty(doc.S("id")) || Db.C(t, coll).Find(doc.S("id")) is not { } old)
-            return Create(r, t, coll, doc, Category(c), c.ToLowerInvariant(), null, null);
-        Db.C(t, coll).Remove(old);
-        return Touch(r, t, coll, doc, Category(c), null);
+        m.Map("PUT", Item, r => Write(r, r.Tenant(r["pk"]), r["db"], r["container"], Clone(r.Body).Set("id", r["id"])));
+        m.Map("DELETE", Item, r => Delete(r, r.Tenant(r["pk"]), $"gd:{r["db"]}/{r["container"]}", r["id"], Category(r["db"], r["container"])));
     }
 
     // ---------- organizations and tickets ----------

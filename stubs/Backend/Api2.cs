@@ -82,7 +82,7 @@ static partial class Api
             var item = new JsonObject
             {
                 ["id"] = J.NewId("doc"), ["file_name"] = name, ["content_type"] = type, ["url"] = url,
-                ["file_id"] = url.Split('/')[^2], ["size_bytes"] = data.Length, ["created_at"] = J.Now(),
+                ["file_id"] = url.Split('/')[^2], ["size_bytes"] = data.Length, ["uploaded_at"] = J.Now(),
                 ["metadata"] = b.G("scan") is JsonValue s && !J.Bool(s) ? new JsonObject() : Scan(data, type),
             };
             ArrayAt(v, "documents").Add(item);
@@ -324,7 +324,12 @@ static partial class Api
             };
             return Wrap("page", Create(r, r.Tenant(), "conciergePages", p, "concierge", "page", "created_at", "updated_at"));
         });
-        m.Map("GET", Co + "/pages/{id}", r => Wrap("page", Get(r.Tenant(), "conciergePages", r["id"], "Page")));
+        // The full read carries the working draft the editor opens: the page's current title and body.
+        m.Map("GET", Co + "/pages/{id}", r =>
+        {
+            var p = Get(r.Tenant(), "conciergePages", r["id"], "Page");
+            return Wrap("page", ((JsonObject)p.DeepClone()).Set("working", new JsonObject { ["title"] = p.G("title")?.DeepClone(), ["body"] = p.G("body")?.DeepClone() }));
+        });
         m.Map("PATCH", Co + "/pages/{id}", r => Wrap("page", Update(r, r.Tenant(), "conciergePages", r["id"],
             r.Obj.Without("status", "version", "type", "published_at"), "concierge", "updated_at")));
         m.Map("DELETE", Co + "/pages/{id}", r =>
@@ -749,221 +754,6 @@ static partial class Api
             installed.Add(id);
         }
         return new JsonObject { ["setId"] = setId, ["installed"] = J.Strings(installed), ["skipped"] = J.Strings(skipped) };
-    }
-
-    // ---------- users, profiles, roles, dashboard ----------
-
-    static List<JsonObject> AllUsers => Db.Global("users");
-
-    static JsonObject? Membership(JsonObject user, string org) =>
-        (user.G("organizations") as JsonArray ?? []).OfType<JsonObject>().FirstOrDefault(m => m.S("organizationId") == org);
-
-    static bool CanManage(Req r, string org) =>
-        r.Super || (r.Member(org) && J.StrList(r.User!.G("scopes")).Contains("user-management.write"));
-
-    static JsonObject Profile(JsonObject u)
-    {
-        var p = u.Without("scopes");
-        p["userId"] = u.S("id");
-        foreach (var m in (p.G("organizations") as JsonArray ?? []).OfType<JsonObject>())
-            m["organizationName"] = Db.Global("organizations").Find(m.S("organizationId"))?.S("name");
-        return p;
-    }
-
-    static JsonObject Short(JsonObject u, string org)
-    {
-        var pi = u.G("personalInformation") as JsonObject ?? new JsonObject();
-        var job = u.G("jobInformation") as JsonObject ?? new JsonObject();
-        var m = Membership(u, org);
-        return new JsonObject
-        {
-            ["userId"] = u.S("id"), ["organizationId"] = org, ["fullName"] = $"{u.S("firstName")} {u.S("lastName")}".Trim(),
-            ["firstName"] = u.S("firstName"), ["lastName"] = u.S("lastName"), ["userName"] = u.S("email"),
-            ["department"] = job.S("companyDepartment"), ["email"] = u.S("email"), ["personalPhoneNumber"] = pi.S("phoneNumber"),
-            ["companyPhoneNumber"] = job.S("companyPhoneNumber"), ["profilePictureUrl"] = u.S("profilePictureUrl"),
-            ["isActive"] = pi.G("active") is not JsonValue a || J.Bool(a), ["workStatus"] = u.S("workStatus"),
-            ["currentStoreName"] = u.S("currentStoreName"), ["currentZoneName"] = u.S("currentZoneName"),
-            ["currentScopeOrganizationId"] = u.S("currentScopeOrganizationId"),
-            ["membershipStatus"] = m?.S("status") ?? "active", ["membershipRole"] = m?.S("role"),
-        };
-    }
-
-    static JsonObject UserFor(Req r, string userId, bool write)
-    {
-        var u = AllUsers.Find(userId) ?? throw new HttpError(404, $"User {userId} not found");
-        var shared = (u.G("organizations") as JsonArray ?? []).OfType<JsonObject>().Select(m => m.S("organizationId")!);
-        if (userId == r.UserId || (write ? shared.Any(o => CanManage(r, o)) : shared.Any(r.Member))) return u;
-        throw new HttpError(403, "Not allowed for this user");
-    }
-
-    static JsonObject SaveUser(Req r, JsonObject u)
-    {
-        AllUsers.Put(u.Set("updatedAt", J.Now()));
-        foreach (var org in (u.G("organizations") as JsonArray ?? []).OfType<JsonObject>().Select(m => m.S("organizationId")!))
-            r.Note(org, "userProfiles", "updated", u.S("id"), Short(u, org));
-        return Profile(u);
-    }
-
-    static void Users(Router m)
-    {
-        m.Map("GET", "/api/organizations/{org}/userProfiles", r =>
-        {
-            var t = r.Tenant();
-            var all = r.Q("includeInactive") == "true";
-            return J.Arr(Filter(r, AllUsers.Where(u => Membership(u, t) is { } mem && (all || mem.S("status") != "declined"))
-                .Select(u => Short(u, t)).Where(s => all || J.Bool(s["isActive"]))));
-        });
-        m.Map("GET", "/api/userProfiles/{userId}", r => Profile(UserFor(r, r["userId"], false)));
-        m.Map("PUT", "/api/userProfiles/{userId}", r =>
-        {
-            var u = UserFor(r, r["userId"], true);
-            u.Merge(r.Obj.Without("id", "userId", "email", "organizations", "scopes", "organizationId"));
-            if ((u.G("personalInformation") as JsonObject)?.S("firstName") is { Length: > 0 } fn) u["firstName"] = fn;
-            if ((u.G("personalInformation") as JsonObject)?.S("lastName") is { Length: > 0 } ln) u["lastName"] = ln;
-            return SaveUser(r, u);
-        });
-        m.Map("POST", "/api/userProfiles/{userId}/picture", r =>
-        {
-            var u = UserFor(r, r["userId"], true);
-            var data = r.Body is JsonObject b ? Base64(b, b.KeyOf("imageBase64") ?? "image_base64") : r.Raw;
-            if (data.Length == 0) throw new HttpError(400, "The picture is empty");
-            u["profilePictureUrl"] = Pages.Save(r, data, "image/jpeg", r["userId"] + ".jpg");
-            return SaveUser(r, u);
-        });
-        m.Map("DELETE", "/api/userProfiles/{userId}/picture", r =>
-        {
-            var u = UserFor(r, r["userId"], true);
-            u["profilePictureUrl"] = null;
-            return SaveUser(r, u);
-        });
-        m.Map("PUT", "/api/userProfiles/{userId}/scope", r =>
-        {
-            var u = UserFor(r, r["userId"], true);
-            var org = r.Tenant(Need(r.Obj, "organizationId"));
-            var store = r.Obj.S("storeId") is { Length: > 0 } sid ? Get(org, "stores", sid, "Store") : null;
-            var zone = r.Obj.S("zoneId") is { Length: > 0 } zid ? Get(org, "zones", zid, "Zone") : null;
-            if (zone != null && zone.S("storeId") != store?.S("id")) throw new HttpError(400, "The zone is not in the chosen store");
-            u.Merge(new JsonObject
-            {
-                ["currentScopeOrganizationId"] = org, ["currentStoreId"] = store?.S("id"), ["currentStoreName"] = store?.S("name"),
-                ["currentZoneId"] = zone?.S("id"), ["currentZoneName"] = zone?.S("name"), ["currentScopeUpdatedAt"] = J.Now(),
-            });
-            return SaveUser(r, u);
-        });
-        m.Map("GET", "/api/organizations/{org}/roles", r => { r.Tenant(); return new JsonObject { ["roles"] = Db.Seed["roles"]!.DeepClone() }; });
-        m.Map("POST", "/api/organizations/{org}/members", r =>
-        {
-            var t = r.Tenant();
-            if (!CanManage(r, t)) throw new HttpError(403, "Inviting needs user-management.write");
-            var email = Need(r.Obj, "email").Trim();
-            var role = Need(r.Obj, "role");
-            if (!Db.Seed["roles"]!.AsArray().OfType<JsonObject>().Any(x => x.S("roleName") == role)) throw new HttpError(400, $"Unknown role {role}");
-            var u = AllUsers.FirstOrDefault(x => string.Equals(x.S("email"), email, StringComparison.OrdinalIgnoreCase));
-            if (u == null)
-            {
-                u = new JsonObject
-                {
-                    ["id"] = Guid.NewGuid().ToString(), ["email"] = email, ["firstName"] = email.Split('@')[0], ["lastName"] = "",
-                    ["organizationId"] = t, ["scopes"] = new JsonArray(), ["organizations"] = new JsonArray(), ["createdAt"] = J.Now(),
-                };
-                AllUsers.Put(u);
-            }
-            if (Membership(u, t) is { } existing && existing.S("status") != "declined") throw new HttpError(409, $"{email} is already {existing.S("status")} in this organization");
-            if (Membership(u, t) is { } old) ArrayAt(u, "organizations").Remove(old);
-            ArrayAt(u, "organizations").Add(new JsonObject { ["organizationId"] = t, ["role"] = role, ["status"] = "pending", ["invitedBy"] = r.UserEmail, ["invitedAt"] = J.Now() });
-            SaveUser(r, u);
-            return Short(u, t);
-        });
-        m.Map("DELETE", "/api/organizations/{org}/members/{userId}", r =>
-        {
-            var t = r.Tenant();
-            if (r["userId"] != r.UserId && !CanManage(r, t)) throw new HttpError(403, "Removing users needs user-management.write");
-            var u = AllUsers.Find(r["userId"]) ?? throw new HttpError(404, "User not found");
-            var mem = Membership(u, t) ?? throw new HttpError(404, "The user is not in this organization");
-            ArrayAt(u, "organizations").Remove(mem);
-            AllUsers.Put(u);
-            r.Note(t, "userProfiles", "deleted", u.S("id"), null);
-            return true;
-        });
-        foreach (var (verb, status) in new[] { ("accept", "active"), ("decline", "declined") })
-            m.Map("POST", "/api/organizations/{org}/members/{userId}/" + verb, r =>
-            {
-                var org = r["org"];
-                if (r["userId"] != r.UserId) throw new HttpError(403, "Only the invited user can answer an invitation");
-                var mem = Membership(r.User!, org) ?? throw new HttpError(404, "No invitation to this organization");
-                if (mem.S("status") != "pending") throw new HttpError(409, $"The invitation is already {mem.S("status")}");
-                mem["status"] = status;
-                mem["answeredAt"] = J.Now();
-                return SaveUser(r, r.User!);
-            });
-
-        m.Map("GET", "/api/dashboard-modules", r =>
-        {
-            var t = r.Tenant();
-            var user = r.Q("userId") is { Length: > 0 } uid ? uid : r.UserId;
-            if (user != r.UserId) UserFor(r, user, false);
-            return Db.C(t, "dashboardModules").Find(user) is { } saved
-                ? saved.Without("id")
-                : new JsonObject
-                {
-                    ["modules"] = Db.Seed["defaultModules"]!.DeepClone(), ["navModules"] = null,
-                    ["userId"] = user, ["organizationId"] = t, ["updatedAt"] = null,
-                };
-        });
-        m.Map("PUT,POST", "/api/dashboard-modules", r =>
-        {
-            var t = r.Tenant(r.Obj.S("organizationId") ?? r.Q("organizationId"));
-            var user = r.Obj.S("userId") ?? r.UserId;
-            if (user != r.UserId) UserFor(r, user, true);
-            var known = Db.Seed["modules"]!.AsArray().OfType<JsonObject>().Select(x => x.S("id")).ToHashSet();
-            var mods = J.StrList(r.Obj.G("modules"));
-            if (mods.FirstOrDefault(x => !known.Contains(x)) is { } bad) throw new HttpError(400, $"Unknown module {bad}");
-            var list = Db.C(t, "dashboardModules");
-            if (list.Find(user) is { } old) list.Remove(old);
-            var doc = new JsonObject
-            {
-                ["id"] = user, ["modules"] = J.Strings(mods), ["navModules"] = r.Obj.G("navModules")?.DeepClone(),
-                ["userId"] = user, ["organizationId"] = t, ["updatedAt"] = J.Now(),
-            };
-            list.Put(doc);
-            r.Note(t, "dashboardModules", "updated", user, doc);
-            return doc.Without("id");
-        });
-        m.Map("GET", "/api/user/info", UserInfo);
-        m.Map("GET", "/user/info", UserInfo);
-        m.Map("GET", "/api/dashboard", r => new JsonObject { ["user"] = UserInfo(r), ["modules"] = Modules(r, r.Tenant()) });
-        m.Map("GET", "/api/modules", r => Modules(r, r.Tenant()));
-    }
-
-    static JsonObject UserInfo(Req r) => new()
-    {
-        ["id"] = r.UserId, ["displayName"] = r.UserName, ["email"] = r.UserEmail,
-        ["role"] = Membership(r.User!, r.Tenant())?.S("role") ?? (r.Super ? "Administrator" : "User"),
-        ["avatarUrl"] = r.User!.S("profilePictureUrl"),
-    };
-
-    /// <summary>The module tiles, with counts taken from the organization's data.</summary>
-    static JsonArray Modules(Req r, string t)
-    {
-        int Count(string coll, Func<JsonObject, bool> f) => Db.C(t, coll).Count(f);
-        var counts = new Dictionary<string, (int? Value, int Badge, string? Label)>
-        {
-            ["alarms"] = (Count("gd:AlarmsDB/Alarms", a => a.S("status") == "Active"), Count("gd:AlarmsDB/Alarms", a => a.S("status") == "Active" && a.S("priority") is "High" or "Critical"), "active"),
-            ["tickets"] = (Count("tickets", x => x.S("state") is "New" or "Active"), Count("tickets", x => x.S("state") == "New"), "open"),
-            ["taskManager"] = (Count("gd:TasksDB/Tasks", x => x.S("status") is not ("done" or "completed" or "closed")), 0, "open"),
-            ["personManager"] = (Count("visitors", v => v.S("status") == "checked_in"), 0, "checked in"),
-            ["deviceManager"] = (Count("devices", _ => true), Count("devices", d => d.S("deviceStatus") is "Error" or "Offline"), "devices"),
-            ["customerManager"] = (Count("customers", c => c.S("status") == "active"), 0, "active"),
-            ["accessRights"] = (Count("gd:AccessControlDB/AccessPoints", _ => true), Count("gd:AccessControlDB/AccessPoints", a => J.Bool(a.G("isLowBattery"))), "doors"),
-        };
-        return new JsonArray(Db.Seed["modules"]!.AsArray().OfType<JsonObject>().Select(mod =>
-        {
-            var tile = (JsonObject)mod.DeepClone();
-            if (counts.TryGetValue(mod.S("id")!, out var c))
-                tile.Merge(new JsonObject { ["value"] = c.Value, ["badge"] = c.Badge, ["valueLabel"] = c.Label });
-            tile["badge"] ??= 0;
-            return (JsonNode)tile;
-        }).ToArray());
     }
 
     // ---------- anything else under /api: a plain document collection per path ----------

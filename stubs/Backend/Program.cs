@@ -1,9 +1,11 @@
 // Stand-in for the outside services UniversalApp talks to, which cannot be had here: the Azure AD
 // B2C sign-in (authorize + token), device management and the product/asset catalogue, the
-// generic-data (Cosmos) API, organizations and tickets, stores, zones and store groups, access
-// control, customers, visitation, concierge, signage, the data manager, nominatim geocoding, the
-// SignalR negotiate + notification hub, and the kiosk pages. One process on 127.0.0.1, data in
-// memory, seeded from seed.json. The app sends every host's request here with the same path.
+// generic-data (Cosmos) API behind the module pages (alarms, tasks, shifts, access control, store
+// modes, safes, perimeter, floor plans, people counting …), organizations, user profiles,
+// memberships, dashboard modules and account deletion, tickets, stores, zones and store groups,
+// customers, visitation, concierge, signage, the data manager, nominatim geocoding, the SignalR
+// negotiate + notification hub, and the kiosk pages. One process on 127.0.0.1, data in memory,
+// seeded from seed.json. The app sends every host's request here with the same path.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -105,7 +107,7 @@ sealed class Req(HttpContext ctx)
             ["silent"] = false, ["userId"] = UserId, ["severity"] = "Info",
             ["url"] = Ctx.Request.Path.Value, ["method"] = Ctx.Request.Method,
             ["request"] = Body?.DeepClone(), ["response"] = response?.DeepClone(),
-            ["entity_id"] = id, ["timestamp"] = J.Now(),
+            ["entityId"] = id, ["timestamp"] = J.Now(),
         }));
     }
 }
