@@ -133,7 +133,7 @@ public partial class AlarmCreateViewModel : ObservableObject, IRoutable
         ErrorMessage = null;
         try
         {
-            // CreatedAt and UpdatedAt share one round-trip ISO 8601 UTC value.
+            // CreatedAt and Timestamp share one round-trip ISO 8601 UTC value.
             var nowIso = DateTime.UtcNow.ToString("O");
             var alarm = new Alarm(
                 Id: $"alarm-{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}-{Guid.NewGuid().ToString("N")[..7]}",
@@ -146,7 +146,7 @@ public partial class AlarmCreateViewModel : ObservableObject, IRoutable
                 StoreId: SelectedStore?.Id,
                 ZoneId: SelectedZone?.Id,
                 DeviceId: SelectedDevice?.Id,
-                UpdatedAt: nowIso);
+                Timestamp: nowIso);
             await ApiService.Instance.CreateAlarmAsync(alarm);
             // Set only after the save succeeds and before navigating back, so the previous page
             // can read it.

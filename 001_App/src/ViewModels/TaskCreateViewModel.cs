@@ -65,17 +65,18 @@ namespace App.ViewModels
                     Title: TaskTitle.Trim(),
                     Description: string.IsNullOrWhiteSpace(TaskDescription) ? "" : TaskDescription.Trim(),
                     Status: "new",
-                    BusinessCategory: string.IsNullOrWhiteSpace(TaskCategory) ? null : TaskCategory.Trim(),
-                    CreatedByEmail: u?.Email,
+                    Category: string.IsNullOrWhiteSpace(TaskCategory) ? null : TaskCategory.Trim(),
+                    AssignedTo: u?.Email,
+                    AssignedToName: u?.FriendlyName,
+                    CreatedBy: u?.UserId,
                     CreatedByName: u?.FriendlyName,
-                    CreatedById: u?.UserId,
-                    OwnerName: u?.FriendlyName,
-                    OwnerId: u?.UserId,
-                    AssignedName: u?.FriendlyName,
+                    UpdatedBy: u?.UserId,
+                    UpdatedByName: u?.FriendlyName,
                     Priority: TaskPriority,
                     DueDate: TaskDueDate,
                     CreatedAt: now,
-                    UpdatedAt: now);
+                    UpdatedAt: now,
+                    OrganizationId: null, StoreId: null, ZoneId: null, DeviceId: null, Events: null);
 
                 await ApiService.Instance.CreateTaskItemAsync(task);
 

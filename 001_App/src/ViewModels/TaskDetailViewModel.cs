@@ -204,18 +204,18 @@ public partial class TaskDetailViewModel : ObservableObject, IRoutable, ISignalR
         var user = AuthService.Instance.CurrentUser;
         var now = DateTime.UtcNow.ToString("O");
 
-        // PreviousStatus is read before PersistAsync replaces _task, so it holds the status being
+        // FromStatus is read before PersistAsync replaces _task, so it holds the status being
         // left.
         var transition = new TaskEvent(
             Timestamp: now,
-            PreviousStatus: _task.Status,
-            NewStatus: CurrentStatus,
-            RecordedByUserId: user?.UserId,
-            RecordedByName: user?.FriendlyName,
-            Details: null,
-            Notes: null,
-            AssigneeUserId: _task.AssignedTo,
-            AssigneeName: _task.AssignedToName);
+            FromStatus: _task.Status,
+            ToStatus: CurrentStatus,
+            UserId: user?.UserId,
+            UserName: user?.FriendlyName,
+            AssignedFrom: null,
+            AssignedFromName: null,
+            AssignedToEmail: _task.AssignedTo,
+            AssignedToName: _task.AssignedToName);
 
         // The event list is copied before the transition is appended, so the current task's list
         // is never mutated in place.
@@ -287,14 +287,14 @@ public partial class TaskDetailViewModel : ObservableObject, IRoutable, ISignalR
 
             var opening = new TaskEvent(
                 Timestamp: now,
-                PreviousStatus: null,
-                NewStatus: CurrentStatus,
-                RecordedByUserId: user?.UserId,
-                RecordedByName: user?.FriendlyName,
-                Details: null,
-                Notes: null,
-                AssigneeUserId: AssignedToValue,
-                AssigneeName: string.IsNullOrWhiteSpace(EditAssignedToName) ? null : EditAssignedToName.Trim());
+                FromStatus: null,
+                ToStatus: CurrentStatus,
+                UserId: user?.UserId,
+                UserName: user?.FriendlyName,
+                AssignedFrom: null,
+                AssignedFromName: null,
+                AssignedToEmail: AssignedToValue,
+                AssignedToName: string.IsNullOrWhiteSpace(EditAssignedToName) ? null : EditAssignedToName.Trim());
 
             // Fields not listed, including the id and the shift link, are carried over from the
             // preview.

@@ -144,24 +144,24 @@ public partial class TicketCreateViewModel : ObservableObject, IRoutable
             // Organization and store fall back to an empty string rather than null when nothing is
             // known or selected.
             var ticket = new TicketItem(
-                id: null,
-                title: TicketTitle.Trim(),
-                description: string.IsNullOrWhiteSpace(TicketDescription) ? null : TicketDescription.Trim(),
-                status: "New",
-                organizationId: user?.OrganizationId ?? "",
-                storeId: SelectedStore?.Id ?? "",
-                zoneId: SelectedZone?.Id,
-                deviceId: SelectedDevice?.Id,
-                submitter: user?.DisplayName,
-                submitterEmail: user?.Email,
-                submitterUserId: null,
-                product: string.IsNullOrWhiteSpace(Product) ? null : Product.Trim(),
-                serialNumber: string.IsNullOrWhiteSpace(SerialNumber) ? null : SerialNumber.Trim(),
-                createdBy: user?.Email,
-                tags: string.IsNullOrWhiteSpace(Tags) ? null : Tags.Trim(),
-                mood: string.IsNullOrWhiteSpace(Mood) ? null : Mood.Trim(),
-                priority: string.IsNullOrWhiteSpace(Priority) ? null : Priority.Trim(),
-                tipoKohteesta: null, tipoProductoId: null, clienteId: null, projectId: null);
+                Id: null,
+                Title: TicketTitle.Trim(),
+                Description: string.IsNullOrWhiteSpace(TicketDescription) ? null : TicketDescription.Trim(),
+                State: "New",
+                OrganizationId: user?.OrganizationId ?? "",
+                StoreId: SelectedStore?.Id ?? "",
+                ZoneId: SelectedZone?.Id,
+                DeviceId: SelectedDevice?.Id,
+                CustomerName: user?.DisplayName,
+                CustomerMail: user?.Email,
+                CustomerCompany: null,
+                Product: string.IsNullOrWhiteSpace(Product) ? null : Product.Trim(),
+                SerialNumber: string.IsNullOrWhiteSpace(SerialNumber) ? null : SerialNumber.Trim(),
+                AssignedTo: user?.Email,
+                Tags: string.IsNullOrWhiteSpace(Tags) ? null : Tags.Trim(),
+                Mood: string.IsNullOrWhiteSpace(Mood) ? null : Mood.Trim(),
+                Priority: string.IsNullOrWhiteSpace(Priority) ? null : Priority.Trim(),
+                CreatedDate: null, ChangedDate: null, ResolvedDate: null, ClosedDate: null);
 
             await ApiService.Instance.CreateTicketAsync(ticket);
             // Created is set only after the API call succeeds. A failure keeps the page open and

@@ -42,8 +42,8 @@ public partial class TicketsViewModel : ObservableObject, IRefreshable, IOpensRe
 
     public TicketsViewModel()
         : this(new TicketListDataRequests(
-            getTickets: () => ApiService.Instance.GetTicketsAsync(),
-            getStores: () => ApiService.Instance.GetStoresAsync()),
+            getTicketsAsync: () => ApiService.Instance.GetTicketsAsync(),
+            getStoresAsync: () => ApiService.Instance.GetStoresAsync()),
             TicketOperations.Production)
     {
     }
@@ -370,7 +370,7 @@ public partial class TicketsViewModel : ObservableObject, IRefreshable, IOpensRe
         NavigationService.Instance!.NavigateTo(new TicketDetailViewModel(
             ticket,
             _ticketOperations,
-            onClose: NavigationService.Instance!.GoBack));
+            onDeleted: NavigationService.Instance!.GoBack));
     }
 
     public Task<bool> OpenRecordAsync(string entityId)

@@ -14,6 +14,13 @@ public partial class AlarmsView : UserControl
 {
     private ScrollViewer? _scrollViewer;
 
+    public AlarmsView()
+    {
+        InitializeComponent();
+        AttachedToVisualTree += OnAttachedToVisualTree;
+        DetachedFromVisualTree += OnDetachedFromVisualTree;
+    }
+
     private void OnAttachedToVisualTree(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
     {
         // Wire up controls again whenever layout changes

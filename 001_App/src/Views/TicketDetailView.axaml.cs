@@ -36,6 +36,19 @@ public partial class TicketDetailView : UserControl
         }
     }
 
+    private async void OnUploadClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is not TicketDetailViewModel vm || TopLevel.GetTopLevel(this)?.StorageProvider is not { } storage)
+            return;
+        var files = await storage.OpenFilePickerAsync(new FilePickerOpenOptions { Title = "Select attachment", AllowMultiple = false });
+        // A cancelled picker returns no files and changes nothing.
+        if (files.Count == 0) return;
+        await using var stream = await files[0].OpenReadAsync();
+        using var buffer = new MemoryStream();
+        await stream.CopyToAsync(buffer);
+        await vm.UploadAttachmentAsync(files[0].Name, buffer.ToArray());
+    }
+
     protected override async void OnApplyTemplate(TemplateAppliedEventArgs e)
     {
         if (DataContext is TicketDetailViewModel vm)
