@@ -7,4 +7,4 @@ public record PerimeterZone(string Id, string StoreId, string Name, string SideA
 /// <summary>
 /// IsLoading takes part in record equality, so devices differing only in loading compare unequal.
 /// </summary>
-public record PerimeterDevice(string Id, string ZoneId, string StoreId, string Name, string DeviceType, string SideAState, string SideBState, int Alerts, bool IsLoading);
+public record PerimeterDevice(string Id, string ZoneId, string StoreId, string Name, string DeviceType, string SideAState, string SideBState, int Alerts, bool IsLoading = false);

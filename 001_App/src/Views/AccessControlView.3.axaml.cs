@@ -185,7 +185,7 @@ public partial class AccessControlView : UserControl
             // DataContext of the nearest ancestor ItemsControl, which holds the list's view model.
             // The entry's Id is passed as the parameter, so the command receives which access to
             // revoke.
-            revokeButton.Bind(Button.CommandProperty, new Binding("DataContext." + nameof(AccessControlViewModel.RevokeCommand))
+            revokeButton.Bind(Button.CommandProperty, new Binding("DataContext." + nameof(AccessControlViewModel.RevokeOtcCommand))
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
             });

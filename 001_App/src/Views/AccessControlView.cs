@@ -113,9 +113,9 @@ public partial class AccessControlView : UserControl
         // Tabs
         var tabControl = new TabControl();
         Grid.SetRow(tabControl, 2);
-        // Two-way in effect with SelectedTabIndex, so the view model picks the open tab and sees
+        // Two-way in effect with SelectedTab, so the view model picks the open tab and sees
         // user changes.
-        tabControl.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedTabIndex"));
+        tabControl.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedTab"));
         grid.Children.Add(tabControl);
 
         // Access points tab
@@ -155,7 +155,7 @@ public partial class AccessControlView : UserControl
         var oneTimeCodesList = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<OneTimeCodeRecord>((_, _) =>
-                (Control)AccessControlViewBuilder.BuildOneTimeCodeContent(serviceProvider))
+                (Control)AccessControlViewBuilder.Build(serviceProvider))
         };
         oneTimeCodesList.Bind(ItemsControl.ItemsSourceProperty, new Binding("OneTimeCodes"));
         oneTimeCodesPanel.Children.Add(oneTimeCodesList);
@@ -190,7 +190,7 @@ public partial class AccessControlView : UserControl
             Padding = new Thickness(0, 0, 0, 0)
         };
         generateButton.Classes.Add("primary");
-        generateButton.Bind(Button.CommandProperty, new Binding("GenerateCodeCommand"));
+        generateButton.Bind(Button.CommandProperty, new Binding("OpenGenerateDialogCommand"));
         fabContainer.Child = generateButton;
 
         var generateIcon = new MaterialIcon
