@@ -24,14 +24,24 @@ public sealed class BackendRedirectHandler : DelegatingHandler
         "customer.api.vendor.example",
         "zenderia.b2clogin.com",
         "nominatim.openstreetmap.org",
+        "visitor.api.example",
+        "signage.api.example",
+        "concierge.api.example",
+        "visitor.kiosk-host.example",
     };
 
     public BackendRedirectHandler() : base(new HttpClientHandler()) { }
 
+    /// <summary>The address a request for <paramref name="uri"/> goes to; also for pages a web view loads.</summary>
+    public static Uri Rewrite(Uri uri) =>
+        BaseUrl is { } target && uri.IsAbsoluteUri && NamedHosts.Contains(uri.Host)
+            ? new Uri(target.GetLeftPart(UriPartial.Authority) + target.AbsolutePath.TrimEnd('/') + uri.PathAndQuery)
+            : uri;
+
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
-        if (BaseUrl is { } target && request.RequestUri is { IsAbsoluteUri: true } uri && NamedHosts.Contains(uri.Host))
-            request.RequestUri = new Uri(target.GetLeftPart(UriPartial.Authority) + target.AbsolutePath.TrimEnd('/') + uri.PathAndQuery);
+        if (request.RequestUri is { } uri)
+            request.RequestUri = Rewrite(uri);
         return base.SendAsync(request, cancellationToken);
     }
 }

@@ -106,7 +106,7 @@ public partial class KioskViewModel : ObservableObject, IRoutable
 
         Kind = KioskHosts.KindFor(baseUrl);
         DeviceId = deviceId;
-        KioskUrl = new Uri(KioskHosts.BuildUrl(baseUrl, organizationId, deviceId));
+        KioskUrl = BackendRedirectHandler.Rewrite(new Uri(KioskHosts.BuildUrl(baseUrl, organizationId, deviceId)));
 
         // The device id in the route id gives each device's kiosk its own page identity. It has no
         // parent level.

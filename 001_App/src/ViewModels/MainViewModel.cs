@@ -645,6 +645,14 @@ namespace App.ViewModels
                 "floorplan" => new FloorplanViewModel(),
                 "debuglog" or "debugLog" => new DebugLogViewModel(),
                 "customermanager" or "customerManager" => new CustomerManagerViewModel(),
+                "cctv" => new CctvViewModel(),
+                "suppliers" => new SuppliersViewModel(),
+                "shop" => new ShopViewModel(),
+                "safes" => new SafesViewModel(),
+                "deliveries" => new DeliveriesViewModel(),
+                "locks" => new LocksViewModel(),
+                "employee" => new EmployeeViewModel(),
+                "userprofiles" or "userProfiles" => new PersonsViewModel(),
                 _ => new PlaceholderViewModel(moduleId)
             };
 
@@ -670,6 +678,14 @@ namespace App.ViewModels
                 "floorplan" => "Floorplan",
                 "debuglog" or "debugLog" => "Debug Log",
                 "customermanager" or "customerManager" => "Customer Manager",
+                "cctv" => "CCTV",
+                "suppliers" => "Suppliers",
+                "shop" => "Shop",
+                "safes" => "Safes",
+                "deliveries" => "Deliveries",
+                "locks" => "Locks",
+                "employee" => "Employee",
+                "userprofiles" or "userProfiles" => "Persons",
                 _ => moduleId
             };
 
@@ -736,6 +752,30 @@ namespace App.ViewModels
                     break;
                 case CustomerManagerViewModel customers:
                     await customers.LoadAsync();
+                    break;
+                case CctvViewModel cctv:
+                    await cctv.LoadAsync();
+                    break;
+                case SuppliersViewModel suppliers:
+                    await suppliers.LoadAsync();
+                    break;
+                case ShopViewModel shop:
+                    await shop.LoadAsync();
+                    break;
+                case SafesViewModel safes:
+                    await safes.LoadAsync();
+                    break;
+                case DeliveriesViewModel deliveries:
+                    await deliveries.LoadAsync();
+                    break;
+                case LocksViewModel locks:
+                    await locks.LoadAsync();
+                    break;
+                case EmployeeViewModel employee:
+                    await employee.LoadAsync();
+                    break;
+                case PersonsViewModel people:
+                    await people.LoadAsync();
                     break;
                     // PlaceholderViewModel has nothing to load.
             }
