@@ -400,7 +400,7 @@ public partial class ShiftDetailViewModel : ObservableObject, IRoutable, IAutoSa
             // Ids with no matching profile get a placeholder built from the id, so the assignment
             // is kept and saved back unchanged.
             ShiftAssignedUserItems.Add(
-                assignable ?? new UserProfileShort(assignedId, null, assignedId, null, null, assignedId, null, assignedId, null, null, null, true));
+                assignable ?? new UserProfileShort(assignedId, null, assignedId, null, null, assignedId, null, assignedId, null, null, null, true, null));
         }
     }
 

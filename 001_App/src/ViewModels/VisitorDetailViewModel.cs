@@ -736,7 +736,7 @@ namespace App.ViewModels
                 Id: Guid.NewGuid().ToString(),
                 Name: NewOrgName.Trim(),
                 Address: string.IsNullOrWhiteSpace(NewOrgAddress) ? null : NewOrgAddress.Trim(),
-                ContactPerson: string.IsNullOrWhiteSpace(NewOrgContact) ? null : NewOrgContact.Trim(),
+                Contact: string.IsNullOrWhiteSpace(NewOrgContact) ? null : NewOrgContact.Trim(),
                 LegalId: string.IsNullOrWhiteSpace(NewOrgLegalId) ? null : NewOrgLegalId.Trim()
             );
             var created = await ApiService.Instance.CreateOrganizationAsync(org);
@@ -930,7 +930,7 @@ namespace App.ViewModels
 
                 // The payload is plain base64 of the compressed bytes, sent with a PNG mime type.
                 var dataUrl = Convert.ToBase64String(ImageHelper.CompressDocumentForStorage(documentBytes));
-                var document = await ApiService.Instance.AddVisitorDocumentAsync(visitorId, dataUrl, mimeType: "image/png", extractMetadata: true);
+                var document = await ApiService.Instance.AddVisitorDocumentAsync(visitorId, dataUrl, "document.png", contentType: "image/png", scan: true);
                 // The local list and _existing.Documents are kept in step. A null result is
                 // reported as an upload without metadata.
                 if (document != null) {

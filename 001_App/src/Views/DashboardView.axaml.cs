@@ -41,15 +41,16 @@ public partial class DashboardView : UserControl
 
     private async void OnRefreshRequested(object? sender, RefreshRequestedEventArgs e)
     {
+        var deferral = e.GetDeferral();
         if (DataContext is not DashboardViewModel vm)
         {
             // The request is completed even without a view model, so the refresh indicator is
             // released.
-            e.CompleteRequest();
+            deferral.Complete();
             return;
         }
 
-        await vm.RefreshOverridesFromDiskAsync();
-        e.CompleteRequest();
+        await vm.RefreshCommand.ExecuteAsync(null);
+        deferral.Complete();
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using App.Services;
 
@@ -12,6 +13,10 @@ public partial class DebugLogView : UserControl
         try
         {
             InitializeComponent();
+            LogList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ViewBuilder.BuildLogText(null!));
+            ApiList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ViewBuilder.BuildLogPanel(null!));
+            NotificationList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ViewBuilder.BuildContent(null!));
+            WearableList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ViewBuilder.BuildContent2(null!));
         }
         catch (Exception ex)
         {

@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 namespace App.Views;
 
 /// <summary>
-/// Compiled bindings expect an OrganizationViewModel DataContext, which is set elsewhere.
+/// Compiled bindings expect an InviteUserViewModel DataContext, which is set elsewhere.
 /// </summary>
 public partial class InviteUserView : UserControl
 {

@@ -24,7 +24,7 @@ public partial class MyProfileView : UserControl
             var storeButton = new Button();
             // The row's DataContext is the store item, so the command is looked up on the
             // enclosing ItemsControl's DataContext instead.
-            storeButton.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.EditStoreCommand"));
+            storeButton.Bind(Button.CommandProperty, new Binding("DataContext.EditStoreCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } });
             // An empty Binding passes the row's own DataContext, the store, as the command
             // parameter.
             storeButton.Bind(Button.CommandParameterProperty, new Binding());
@@ -103,7 +103,7 @@ public partial class MyProfileView : UserControl
             var deleteButton = new Button();
             rowGrid.Children.Add(deleteButton);
             Grid.SetColumn(deleteButton, 2);
-            deleteButton.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.DeleteStoreCommand"));
+            deleteButton.Bind(Button.CommandProperty, new Binding("DataContext.DeleteStoreCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } });
             deleteButton.Bind(Button.CommandParameterProperty, new Binding());
             deleteButton.Background = Brushes.Transparent;
             deleteButton.BorderThickness = new Thickness(0);

@@ -107,7 +107,7 @@ public partial class MyProfileView : UserControl
             // The row's DataContext is the zone itself, so the command is taken from the enclosing
             // ItemsControl's DataContext; this binding only resolves when the row sits inside an
             // ItemsControl whose context exposes DeleteZoneCommand.
-            deleteButton.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.DeleteZoneCommand"));
+            deleteButton.Bind(Button.CommandProperty, new Binding("DataContext.DeleteZoneCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } });
             // An empty binding passes the row's own DataContext, the zone, as the command
             // parameter.
             deleteButton.Bind(Button.CommandParameterProperty, new Binding());

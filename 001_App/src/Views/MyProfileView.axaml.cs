@@ -1,5 +1,6 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
 using CommunityToolkit.Mvvm.Input;
 using App.ViewModels;
@@ -12,6 +13,10 @@ namespace App.Views
         {
             // Loads the XAML that creates the named refresh containers the handlers use.
             InitializeComponent();
+            StoresList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProfileLayoutBuilder.BuildLayout(null));
+            StoreGroupsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProfileLayoutBuilder.BuildView(null!));
+            ZonesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProfileLayoutBuilder.BuildContent(null!));
+            OrganizationChoicesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProfileLayoutBuilder.BuildProfileContent(null!));
         }
 
         /// <summary>

@@ -15,7 +15,6 @@ using Material.Icons;
 using Material.Icons.Avalonia;
 using App.Services;
 using App.ViewModels;
-using App.Views.Dialogs;
 
 namespace App.Views;
 

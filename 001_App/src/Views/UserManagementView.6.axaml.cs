@@ -18,7 +18,6 @@ using CommunityToolkit.Mvvm.Input;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using System.IdentityModel.Tokens.Jwt;
-using App.Api;
 
 namespace App.Views;
 

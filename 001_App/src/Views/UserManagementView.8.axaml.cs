@@ -7,8 +7,6 @@ using Avalonia.Media;
 using Material.Icons;
 using App.Models;
 using App.Services;
-using App.Services.Tenant;
-using App.Controls;
 using App.Helpers;
 
 namespace App.Views;

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 
 namespace App.Views
 {
@@ -9,6 +10,8 @@ namespace App.Views
         {
             // Loads the layout from markup; named controls stay null until this runs.
             InitializeComponent();
+            // The language rows show each choice's Label, which follows the UI language.
+            LanguageBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ViewContentBuilder.BuildLabelTextBlock(null!));
         }
     }
 }

@@ -6,6 +6,11 @@ namespace App.Views;
 
 public partial class VisitorCheckInView : UserControl
 {
+	public VisitorCheckInView()
+	{
+		InitializeComponent();
+	}
+
 	/// <summary>
 	/// 加载并填充 'avares://App/Views/VisitorCheckInView.axaml' 中的 XAML。
 	/// </summary>

@@ -1,6 +1,8 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using App.Models;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
@@ -13,6 +15,12 @@ namespace App.Views;
 
 public partial class VisitorDetailView : UserControl
 {
+    public VisitorDetailView()
+    {
+        InitializeComponent();
+        DocumentsList.ItemTemplate = new FuncDataTemplate<VisitorDocumentItem>((_, _) => (Control)ButtonBuilder.BuildButton(null!));
+    }
+
     private partial class ButtonBuilder
     {
         /// <summary>
@@ -37,7 +45,7 @@ public partial class VisitorDetailView : UserControl
             // Item templates get the document as their DataContext, so the command is looked up on
             // the nearest enclosing ItemsControl's DataContext, which is expected to be the
             // screen's view model.
-            button.Bind(Button.CommandProperty, ItemsControlCommand("OpenDocumentCommand"));
+            button.Bind(Button.CommandProperty, ItemsControlCommand("ViewDocumentCommand"));
             // An empty Binding passes the current DataContext, the document item itself, as the
             // parameter, so the view model knows which entry was clicked.
             button.Bind(Button.CommandParameterProperty, new Binding());

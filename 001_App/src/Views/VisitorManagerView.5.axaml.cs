@@ -8,4 +8,8 @@ namespace App.Views;
 
 public partial class VisitorManagerView : UserControl
 {
+    public VisitorManagerView()
+    {
+        InitializeComponent();
+    }
 }

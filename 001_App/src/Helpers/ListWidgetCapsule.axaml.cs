@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+
+namespace App.Helpers;
+
+/// <summary>
+/// A dashboard card; its DataContext is the card's model.
+/// </summary>
+public partial class ListWidgetCapsule : UserControl
+{
+    public ListWidgetCapsule()
+    {
+        InitializeComponent();
+    }
+}
