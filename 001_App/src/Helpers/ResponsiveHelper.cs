@@ -80,7 +80,8 @@ public static class ResponsiveHelper
         // The two flags are always opposites, so styles can select either one.
         SetIsWide(c, !compact);
 
-        c.Classes.Set(":compact", compact);
-        c.Classes.Set(":wide", !compact);
+        // Pseudo-classes go through IPseudoClasses; Classes.Set refuses a ':' name.
+        ((IPseudoClasses)c.Classes).Set(":compact", compact);
+        ((IPseudoClasses)c.Classes).Set(":wide", !compact);
     }
 }

@@ -985,13 +985,14 @@ namespace App.ViewModels
         {
             if (display == null || removed.Count == 0) return display;
             // The copy comes first, so the stored type's display settings are left as they are.
-            var pruned = display with { };
-            pruned.TitleField = display.TitleField != null && removed.Contains(display.TitleField) ? null : display.TitleField;
-            pruned.FieldOrder = display.FieldOrder?.Where(n => !removed.Contains(n)).ToList();
             var template = display.SubtitleTemplate;
-            // A subtitle template naming any removed field is dropped whole, not edited.
-            pruned.SubtitleTemplate = template != null && removed.Any(n => template.Contains("{" + n + "}")) ? null : display.SubtitleTemplate;
-            return pruned;
+            return display with
+            {
+                TitleField = display.TitleField != null && removed.Contains(display.TitleField) ? null : display.TitleField,
+                FieldOrder = display.FieldOrder?.Where(n => !removed.Contains(n)).ToList(),
+                // A subtitle template naming any removed field is dropped whole, not edited.
+                SubtitleTemplate = template != null && removed.Any(n => template.Contains("{" + n + "}")) ? null : display.SubtitleTemplate,
+            };
         }
 
         [RelayCommand]

@@ -196,11 +196,11 @@ public partial class DataManagerView : UserControl
             // Children are hidden rather than removed when collapsed, so their rows stay built
             // while the node is collapsed.
             childrenControl.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
-            // Each child row is built by BuildNodeTemplate with the same service provider rather
+            // Each child row is built by BuildTypeNodeContent with the same service provider rather
             // than by this method, so the children reuse that template's name scope and
             // localization context. Nesting depth is limited only by the Children data.
             childrenControl.ItemTemplate = new FuncDataTemplate<DataTypeNode>(
-                (_, _) => (Control)BuildNodeTemplate(serviceProvider));
+                (_, _) => (Control)BuildTypeNodeContent(serviceProvider));
 
             return root;
         }

@@ -38,7 +38,7 @@ public partial class DataManagerView : UserControl
             var template = new DataTemplate
             {
                 DataType = typeof(DataObjectNode),
-                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(BuildNodeContent, serviceProvider)
+                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(BuildObjectNodeRow, serviceProvider)
             };
             return template;
         }

@@ -14,6 +14,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using App.Localization;
 using App.ViewModels;
+using Avalonia.Reactive;
 using Material.Icons;
 using Material.Icons.Avalonia;
 
@@ -21,11 +22,6 @@ namespace App.Views;
 
 public partial class DataManagerView : UserControl
 {
-    /// <summary>
-    /// Both arrays hold one flag per category, indexed in the same order as DataCatalog.Categories.
-    /// </summary>
-    private readonly bool[] _dragSelectionTargets = new bool[DataCatalog.Categories.Length];
-    private readonly bool[] _remainingCloseSelectionTargets = new bool[DataCatalog.Categories.Length];
     private readonly HashSet<DataObjectNode> _dragVisitedNodes = new();
     private bool _isDraggingSelection;
     private int _activeDragSlot = -1;
@@ -34,125 +30,22 @@ public partial class DataManagerView : UserControl
     private bool _fitToDataPending;
     private bool _themeSubscribed;
 
-    /// <summary>
-    /// The view subscribes to the theme singleton once, in the constructor, and unsubscribes when
-    /// it leaves the logical tree.
-    /// </summary>
     public DataManagerView()
     {
         InitializeComponent();
-        this.GetObservable(Avalonia.Visual.BoundsProperty).Subscribe(bounds =>
+        this.GetObservable(Avalonia.Visual.BoundsProperty).Subscribe(new AnonymousObserver<Rect>(bounds =>
         {
             if (DataContext is DataManagerViewModel vm && bounds.Width > 0)
                 vm.UpdateForContentWidth(bounds.Width);
-        });
-        // The map fit is posted at Background priority so it runs after layout has given the
-        // controls their sizes.
-        Loaded += (_, __) =>
-        {
-            ApplyTheme();
-            // If Loaded fires again before the posted fit has run, this guard keeps a second fit
-            // from being queued.
-            if (!_fitToDataPending)
-            {
-                _fitToDataPending = true;
-                Dispatcher.UIThread.Post(() =>
-                {
-                    // The flag is cleared before fitting so a later Loaded can queue a new fit.
-                    _fitToDataPending = false;
-                    FitToData(force: true);
-                }, DispatcherPriority.Background);
-            }
-        };
-        // ThemeService.Instance is shared, so its event holds a reference to this view until the
-        // handler is removed.
-        global::App.Themes.ThemeManager.Instance.PropertyChanged += OnThemeChanged;
-        _themeSubscribed = true;
-        DetachedFromLogicalTree += (_, __) =>
-        {
-            // The flag prevents a second unsubscribe if the view is detached more than once.
-            if (_themeSubscribed)
-            {
-                global::App.Themes.ThemeManager.Instance.PropertyChanged -= OnThemeChanged;
-                _themeSubscribed = false;
-            }
-        };
+        }));
     }
 
     /// <summary>
-    /// Only the last pressed tab button is remembered, so the release handler can check that press
-    /// and release hit the same button.
+    /// Only the last pressed tab button is remembered.
     /// </summary>
     private void OnTabButtonPressed(object? sender, PointerPressedEventArgs e)
     {
         _lastPressedTabButton = sender as MenuItem;
-    }
-
-    private void OnViewMenuOpened(object? sender, RoutedEventArgs e)
-    {
-        // The flag is set only while PopulateViewMenu runs, so other handlers can tell apart
-        // changes made while filling the menu.
-        _openingViewMenu = true;
-        _lastOpenedViewMenu = sender as MenuItem;
-        PopulateViewMenu(sender as MenuItem);
-        _openingViewMenu = false;
-    }
-
-    private void OnTabButtonPointerEntered(object? sender, PointerEventArgs e)
-    {
-        if (DataContext is not DataManagerViewModel vm)
-            return;
-
-        // When the button's content is a control, that inner control is the sample target;
-        // otherwise the sender itself is used.
-        if (sender is Button { Content: Avalonia.Controls.Control control })
-            vm.NotifyHitTestBoundsSample("hover_entered", control);
-        else
-            vm.NotifyHitTestBoundsSample("hover_entered", sender as Avalonia.Controls.Control);
-    }
-
-    private void OnTabButtonPointerMoved(object? sender, PointerEventArgs e)
-    {
-        if (DataContext is not DataManagerViewModel vm)
-            return;
-
-        if (sender is Button { Content: Avalonia.Controls.Control control })
-            vm.NotifyHitTestBoundsSample("hover_moved", control);
-        else
-            vm.NotifyHitTestBoundsSample("hover_moved", sender as Avalonia.Controls.Control);
-    }
-
-    private void OnSidebarPanelPointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (DataContext is not DataManagerViewModel vm)
-            return;
-
-        // A press from inside a popup is recorded as outside_popup, and any other press as
-        // passthrough.
-        var popup = e.Source is Visual visual
-            ? visual.FindAncestorOfType<Popup>()
-            : null;
-        var eventType = popup is null
-            ? "sidebar_pointer_pressed_passthrough"
-            : "sidebar_pointer_pressed_outside_popup";
-
-        vm.NotifyHitTestBoundsSample(
-            eventType,
-            sender as Avalonia.Controls.Control,
-            popup,
-            e.Source as Avalonia.Controls.Control);
-    }
-
-    private void OnTabButtonPointerReleased(object? sender, PointerReleasedEventArgs e)
-    {
-        // A release on a different button, or with no matching press, is ignored.
-        if (!ReferenceEquals(_lastPressedTabButton, sender))
-            return;
-
-        // Clearing the stored button means one press invokes the tab command at most once.
-        _lastPressedTabButton = null;
-        e.Handled = true;
-        InvokeTabCommand(sender);
     }
 
     private MenuItem? _lastPressedTabButton;
@@ -325,8 +218,8 @@ public partial class DataManagerView : UserControl
             root.Children.Add(childItems);
             childItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("Children"));
             childItems.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
-            // Child rows use BuildChildRow rather than this method.
-            childItems.ItemTemplate = new FuncDataTemplate<DataObjectNode>((_, _) => BuildChildRow(serviceProvider));
+            // Child rows use BuildObjectNodeContent rather than this method.
+            childItems.ItemTemplate = new FuncDataTemplate<DataObjectNode>((_, _) => (Control)BuildObjectNodeContent(serviceProvider));
 
             return root;
         }

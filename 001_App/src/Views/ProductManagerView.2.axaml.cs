@@ -1,10 +1,8 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
-using Mapsui.Rendering.Skia;
 using App.ViewModels; // 需要引用ViewModels命名空间
 using System;
-using PRIDATOClient; // ProductService和ProductData在BALTAGClient.dll（ClientSDK）中
 using Avalonia.Markup.Xaml;
 using Avalonia;
 using Avalonia.Data;

@@ -117,7 +117,7 @@ public partial class ProductManagerView : UserControl
                         new Button
                         {
                             [Grid.ColumnProperty] = 3,
-                            [!Button.CommandProperty] = new Binding("$parent[ItemsControl].DataContext.EditVendorCommand"),
+                            [!Button.CommandProperty] = new Binding("DataContext.EditVendorCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } },
                             [!Button.CommandParameterProperty] = new Binding("Model"),
                             Background = new ImmutableSolidColorBrush(Colors.Transparent),
                             BorderThickness = new Thickness(0),
@@ -133,7 +133,7 @@ public partial class ProductManagerView : UserControl
                         new Button
                         {
                             [Grid.ColumnProperty] = 4,
-                            [!Button.CommandProperty] = new Binding("$parent[ItemsControl].DataContext.DeleteVendorCommand"),
+                            [!Button.CommandProperty] = new Binding("DataContext.DeleteVendorCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } },
                             [!Button.CommandParameterProperty] = new Binding("Model"),
                             Background = new ImmutableSolidColorBrush(Colors.Transparent),
                             BorderThickness = new Thickness(0),

@@ -133,7 +133,7 @@ public partial class ProductManagerView : UserControl
             // The card's own data context is the item, so the command is looked up on the nearest
             // ItemsControl ancestor's data context; moving the card outside an ItemsControl leaves
             // the button without a command.
-            editButton.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.EditCategoryCommand"));
+            editButton.Bind(Button.CommandProperty, new Binding("DataContext.EditCategoryCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } });
             // Passes the item's Model, not the item itself, so the edit and delete commands must
             // accept that type as their parameter.
             editButton.Bind(Button.CommandParameterProperty, new Binding("Model"));
@@ -156,7 +156,7 @@ public partial class ProductManagerView : UserControl
                 BorderThickness = new Thickness(0)
             };
             Grid.SetColumn(deleteButton, 4);
-            deleteButton.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.DeleteCategoryCommand"));
+            deleteButton.Bind(Button.CommandProperty, new Binding("DataContext.DeleteCategoryCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } });
             deleteButton.Bind(Button.CommandParameterProperty, new Binding("Model"));
             deleteButton.Bind(TemplatedControl.PaddingProperty, deleteButton.GetResourceObservable("SpacingSmall"));
             ToolTip.SetTip(deleteButton, "Delete");
