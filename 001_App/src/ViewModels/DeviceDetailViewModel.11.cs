@@ -142,6 +142,10 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
 {
     private sealed partial class DesignApplyState
     {
+        public DeviceDetailViewModel Owner;
+        public List<DesignLogo> logos;
+        public AppliedDesignResponse? applied;
+
         internal void ApplyDesignLogos()
         {
             string? appliedLogoId;

@@ -153,7 +153,7 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
         }
         catch (Exception ex)
         {
-            ConciergeErrorMessage = ex.ToUserMessage(deleting ? "delete the page" : "publish the page");
+            ConciergeErrorMessage = CreateFormHelpers.ToUserMessage(ex, deleting ? "delete the page" : "publish the page");
         }
         finally
         {
@@ -214,7 +214,7 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
         }
         catch (Exception ex)
         {
-            ConciergeErrorMessage = ex.ToUserMessage("apply the starter pack");
+            ConciergeErrorMessage = CreateFormHelpers.ToUserMessage(ex, "apply the starter pack");
         }
         finally
         {

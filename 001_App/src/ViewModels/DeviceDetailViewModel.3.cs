@@ -615,15 +615,8 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
             var deviceType = Device.DeviceType!;
             // Matching and mesh parsing run on the thread pool. ShowDesign3D runs after the await
             // on the caller's context.
-            var (match, geometry, matched) = await Task.Run(() =>
-            {
-                var m = Services.Floorplan.DeviceDesignMatcher.Match(deviceType, read.DeviceTypes);
-                var g = Services.Floorplan.DeviceMeshGeometry.Load(read.Bytes, deviceType);
-                // The mesh index entry the server matched this type to, or
-                // null when there is none.
-                var idx = Services.Floorplan.DeviceMeshGeometry.MatchedIndexEntry(read.MeshIndex, deviceType);
-                return (m, g, idx);
-            });
+            var (match, geometry, matched) = await Task.Run(
+                new DeviceMeshResolver { read = read, deviceType = deviceType }.ResolveDeviceMesh);
             ShowDesign3D(match, geometry, matched);
         }
         catch (Exception ex)

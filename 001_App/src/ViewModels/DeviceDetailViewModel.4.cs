@@ -8,9 +8,6 @@ using System.Threading;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Mapsui;
-using Mapsui.Layers;
-using Mapsui.Nts;
 using Material.Icons;
 using App.Helpers;
 using App.Localization;
@@ -19,7 +16,6 @@ using App.Navigation;
 using App.Services;
 using App.Services.DeviceServices;
 using App.Services.Floorplan;
-using App.Services.Signage;
 using CControl = Avalonia.Controls.Control;
 
 namespace App.ViewModels
@@ -653,7 +649,7 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
 
     private IReadOnlyList<HeaderAction> BuildHeaderActions()
     {
-        _enterKioskAction = new HeaderAction(MaterialIconKind.MonitorArrowUp,
+        _enterKioskAction = new HeaderAction(MaterialIconKind.MonitorShare,
                                              KioskLaunchToolTip,
                                              EnterKioskCommand);
         SyncKioskHeaderAction();

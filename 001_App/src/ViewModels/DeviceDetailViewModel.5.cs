@@ -742,7 +742,7 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
             RegisteredScreen?.Id,
             string.IsNullOrWhiteSpace(RegisteredScreen?.Name) ? Device.DeviceName : RegisteredScreen.Name,
             RegisteredScreen?.PlaylistId,
-            OnDesignerSavedAsync,
+            ApplyPageSaveResultAsync,
             "deviceManager");
         NavigationService.Instance.NavigateTo(designer, "Page designer");
     }

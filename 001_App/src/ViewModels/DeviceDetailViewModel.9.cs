@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Media;
-using App.Messaging;
 using App.Models;
 using App.Navigation;
 using App.Services;

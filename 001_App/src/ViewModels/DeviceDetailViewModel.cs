@@ -383,8 +383,9 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
             contentTemplates = new List<ConciergeContentTemplate>();
             AppLog.Instance.Error("Devices", "Content template lookup failed for device " + Device!.Id + " (picker left empty)", ex);
         }
-        if (Dispatcher.UIThread.CheckAccess()) ContentTemplates = contentTemplates;
-        else await Dispatcher.UIThread.InvokeAsync(() => ContentTemplates = contentTemplates);
+        var contentLoader = new ContentTemplateLoader { Owner = this, contentTemplates = contentTemplates };
+        if (Dispatcher.UIThread.CheckAccess()) contentLoader.RefreshContentTemplates();
+        else await Dispatcher.UIThread.InvokeAsync(contentLoader.RefreshContentTemplates);
 
         // UI templates load only after content templates are applied, and the design loads last.
         await LoadUiTemplatesAsync();
@@ -406,8 +407,9 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
             uiTemplates = new List<ConciergeUiTemplate>();
             AppLog.Instance.Error("Devices", "Kiosk UI template lookup failed for device " + Device!.Id + " (picker left empty)", ex);
         }
-        if (Dispatcher.UIThread.CheckAccess()) UiTemplates = uiTemplates;
-        else await Dispatcher.UIThread.InvokeAsync(() => UiTemplates = uiTemplates);
+        var uiLoader = new UiTemplateLoader { Owner = this, uiTemplates = uiTemplates };
+        if (Dispatcher.UIThread.CheckAccess()) uiLoader.RefreshUiTemplates();
+        else await Dispatcher.UIThread.InvokeAsync(uiLoader.RefreshUiTemplates);
     }
 
     private void UpdateConciergeScreenSummary()

@@ -63,7 +63,7 @@ public partial class LayoutEditorViewModel : ObservableObject, IRoutable, IAutoS
     /// </summary>
     private string _committedLayout = "";
 
-    public LayoutEditorViewModel(IConciergeContentHost? host, ConciergeLayout? existing)
+    public LayoutEditorViewModel(IConciergeContentHost? host, ConciergeLayout? existing = null)
     {
         _host = host;
         _layoutId = existing?.Id;

@@ -255,7 +255,7 @@ public partial class PageEditorViewModel : ObservableObject, IRoutable, IAutoSav
 
     private bool _draftLoaded;
 
-    public PageEditorViewModel(IConciergeContentHost? host, string pageType, ConciergePage? existing)
+    public PageEditorViewModel(IConciergeContentHost? host, string pageType, ConciergePage? existing = null)
     {
         _host = host;
         _existing = existing;

@@ -6,10 +6,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using App.ViewModels;
-using App.ViewModels.Devices;
 using App.Services;
-using App.Services.Ota;
-using App.Services.Translations;
 using Material.Icons;
 
 namespace App.Views

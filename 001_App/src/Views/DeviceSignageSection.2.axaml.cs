@@ -97,19 +97,19 @@ public partial class DeviceSignageSection : UserControl
         root.Children.Add(BuildHeader());
 
         var error = new TextBlock { FontSize = 11, TextWrapping = TextWrapping.Wrap };
-        BindTo(error, TextBlock.TextProperty, "ErrorMessage");
-        BindTo(error, Visual.IsVisibleProperty, "ErrorMessage", StringConverters.IsNotNullOrEmpty);
+        BindTo(error, TextBlock.TextProperty, "SignageErrorMessage");
+        BindTo(error, Visual.IsVisibleProperty, "SignageErrorMessage", StringConverters.IsNotNullOrEmpty);
         UseResource(error, TextBlock.ForegroundProperty, "DestructiveAccentBrush");
         root.Children.Add(error);
 
         var banner = new Border { Padding = new Thickness(8, 6, 8, 6) };
         UseResource(banner, Border.CornerRadiusProperty, "RadiusMedium");
-        BindTo(banner, Visual.IsVisibleProperty, "StatusMessage", StringConverters.IsNotNullOrEmpty);
+        BindTo(banner, Visual.IsVisibleProperty, "SignageStatusMessage", StringConverters.IsNotNullOrEmpty);
         var tint = new SolidColorBrush { Opacity = 0.1 };
         tint.Bind(SolidColorBrush.ColorProperty, banner.GetResourceObservable("PrimaryColor"));
         banner.Background = tint;
         var bannerText = new TextBlock { FontSize = 11, TextWrapping = TextWrapping.Wrap };
-        BindTo(bannerText, TextBlock.TextProperty, "StatusMessage");
+        BindTo(bannerText, TextBlock.TextProperty, "SignageStatusMessage");
         UseResource(bannerText, TextBlock.ForegroundProperty, "PrimaryBrush");
         banner.Child = bannerText;
         root.Children.Add(banner);
@@ -117,14 +117,14 @@ public partial class DeviceSignageSection : UserControl
         var notRegistered = Caption(
             "Not registered yet — the panel registers itself when it first loads its kiosk URL (see the Kiosk card).", 12);
         notRegistered.TextWrapping = TextWrapping.Wrap;
-        BindTo(notRegistered, Visual.IsVisibleProperty, "!IsRegistered");
+        BindTo(notRegistered, Visual.IsVisibleProperty, "!IsSignageRegistered");
         root.Children.Add(notRegistered);
 
         root.Children.Add(BuildSettings());
         root.Children.Add(BuildDetails());
 
         var controlsDivider = Divider();
-        BindTo(controlsDivider, Visual.IsVisibleProperty, "IsRegistered");
+        BindTo(controlsDivider, Visual.IsVisibleProperty, "IsSignageRegistered");
         root.Children.Add(controlsDivider);
 
         root.Children.Add(BuildScreenControl());
@@ -161,7 +161,7 @@ public partial class DeviceSignageSection : UserControl
             Height = 4,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        BindTo(busy, Visual.IsVisibleProperty, "IsLoading");
+        BindTo(busy, Visual.IsVisibleProperty, "IsSignageLoading");
         title.Children.Add(busy);
         header.Children.Add(title);
 
@@ -169,10 +169,10 @@ public partial class DeviceSignageSection : UserControl
         Grid.SetColumn(status, 2);
         // Both badges sit in one Panel and are bound to IsOnline and its negation, so exactly one
         // shows. The whole pair is hidden while the screen is unregistered.
-        BindTo(status, Visual.IsVisibleProperty, "IsRegistered");
-        status.Children.Add(StatusBadge("Online", "IsOnline",
+        BindTo(status, Visual.IsVisibleProperty, "IsSignageRegistered");
+        status.Children.Add(StatusBadge("Online", "IsSignageOnline",
             "StatusSuccessSoftBackgroundBrush", "StatusSuccessSoftForegroundBrush"));
-        status.Children.Add(StatusBadge("Offline", "!IsOnline",
+        status.Children.Add(StatusBadge("Offline", "!IsSignageOnline",
             "StatusErrorSoftBackgroundBrush", "StatusErrorSoftForegroundBrush"));
         header.Children.Add(status);
 
@@ -194,20 +194,20 @@ public partial class DeviceSignageSection : UserControl
     private StackPanel BuildSettings()
     {
         var settings = new StackPanel { Spacing = 10 };
-        BindTo(settings, Visual.IsVisibleProperty, "IsRegistered");
+        BindTo(settings, Visual.IsVisibleProperty, "IsSignageRegistered");
 
         settings.Children.Add(Heading("Screen settings", 13));
-        settings.Children.Add(TextField("Name", "ScreenName", "Screen name"));
-        settings.Children.Add(TextField("Location", "Location", "e.g. Main entrance"));
-        settings.Children.Add(ChoiceField("Orientation", "OrientationOptions", "SelectedOrientation",
+        settings.Children.Add(TextField("Name", "SignageScreenName", "Screen name"));
+        settings.Children.Add(TextField("Location", "SignageScreenLocation", "e.g. Main entrance"));
+        settings.Children.Add(ChoiceField("Orientation", "SignageOrientationOptions", "SelectedSignageOrientation",
             "Select orientation…",
-            new FuncDataTemplate<SignageChoice>((choice, _) => BuildOrientationChoiceItem(choice))));
-        settings.Children.Add(ChoiceField("Transition", "TransitionOptions", "SelectedTransition",
+            new FuncDataTemplate<SignageChoice>((choice, _) => BuildTextBlock())));
+        settings.Children.Add(ChoiceField("Transition", "SignageTransitionOptions", "SelectedSignageTransition",
             "Select transition…",
-            new FuncDataTemplate<SignageChoice>((choice, _) => BuildTransitionChoiceItem(choice))));
-        settings.Children.Add(ChoiceField("Video profile", "VideoProfileOptions", "SelectedVideoProfile",
+            new FuncDataTemplate<SignageChoice>((choice, _) => BuildTextBlockVariant2())));
+        settings.Children.Add(ChoiceField("Video profile", "SignageVideoProfileOptions", "SelectedSignageVideoProfile",
             "Select video profile…",
-            new FuncDataTemplate<SignageChoice>((choice, _) => BuildVideoProfileChoiceItem(choice))));
+            new FuncDataTemplate<SignageChoice>((choice, _) => BuildTextBlockVariant3())));
 
         var weather = new StackPanel { Spacing = 4 };
         weather.Children.Add(Caption("Weather location", 12));
@@ -216,7 +216,7 @@ public partial class DeviceSignageSection : UserControl
         weather.Children.Add(weatherHint);
         // This uses the same 120-character limit as the other text fields.
         weather.Children.Add(BindTo(new TextBox { Watermark = "Place, e.g. Oslo", MaxLength = 120, FontSize = 13 },
-            TextBox.TextProperty, "WeatherLocation"));
+            TextBox.TextProperty, "SignagePlace"));
 
         var coordinates = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") };
         var latitude = new StackPanel { Spacing = 4, Margin = new Thickness(0, 0, 4, 0) };
@@ -225,20 +225,20 @@ public partial class DeviceSignageSection : UserControl
         // Latitude and longitude are bound as text. The watermarks only hint at the ranges, and
         // any problem comes back through CoordinateError.
         latitude.Children.Add(BindTo(new TextBox { Watermark = "-90 to 90", FontSize = 13 },
-            TextBox.TextProperty, "Latitude"));
+            TextBox.TextProperty, "SignageLatitude"));
         coordinates.Children.Add(latitude);
         var longitude = new StackPanel { Spacing = 4, Margin = new Thickness(4, 0, 0, 0) };
         Grid.SetColumn(longitude, 1);
         longitude.Children.Add(Caption("Longitude", 11));
         longitude.Children.Add(BindTo(new TextBox { Watermark = "-180 to 180", FontSize = 13 },
-            TextBox.TextProperty, "Longitude"));
+            TextBox.TextProperty, "SignageLongitude"));
         coordinates.Children.Add(longitude);
         weather.Children.Add(coordinates);
 
         // This line stays hidden while CoordinateError is null or empty.
         var coordinateError = new TextBlock { FontSize = 11, TextWrapping = TextWrapping.Wrap };
-        BindTo(coordinateError, TextBlock.TextProperty, "CoordinateError");
-        BindTo(coordinateError, Visual.IsVisibleProperty, "CoordinateError", StringConverters.IsNotNullOrEmpty);
+        BindTo(coordinateError, TextBlock.TextProperty, "SignageLocationError");
+        BindTo(coordinateError, Visual.IsVisibleProperty, "SignageLocationError", StringConverters.IsNotNullOrEmpty);
         UseResource(coordinateError, TextBlock.ForegroundProperty, "DestructiveAccentBrush");
         weather.Children.Add(coordinateError);
 
@@ -279,9 +279,9 @@ public partial class DeviceSignageSection : UserControl
     private static StackPanel BuildDetails()
     {
         var details = new StackPanel { Spacing = 0 };
-        BindTo(details, Visual.IsVisibleProperty, "IsRegistered");
-        details.Children.Add(DetailRow("Config Version", "ConfigVersion", true));
-        details.Children.Add(DetailRow("Last Seen", "LastSeen", false));
+        BindTo(details, Visual.IsVisibleProperty, "IsSignageRegistered");
+        details.Children.Add(DetailRow("Config Version", "SignageConfigVersionText", true));
+        details.Children.Add(DetailRow("Last Seen", "SignageLastSeenText", false));
         return details;
     }
 
@@ -314,7 +314,7 @@ public partial class DeviceSignageSection : UserControl
     private static StackPanel BuildScreenControl()
     {
         var control = new StackPanel { Spacing = 10 };
-        BindTo(control, Visual.IsVisibleProperty, "IsRegistered");
+        BindTo(control, Visual.IsVisibleProperty, "IsSignageRegistered");
 
         control.Children.Add(Heading("Screen control", 13));
 
@@ -326,34 +326,34 @@ public partial class DeviceSignageSection : UserControl
         // The button row and the "no commands" caption are bound to HasCommands and its negation.
         // Within the row, each button's visibility follows its own Can* flag, so a screen only
         // gets the commands it has advertised.
-        BindTo(commands, Visual.IsVisibleProperty, "HasCommands");
-        commands.Children.Add(CommandButton("Identify", (MaterialIconKind)1221, "CanIdentify", "IdentifyCommand"));
-        commands.Children.Add(CommandButton("Refresh", (MaterialIconKind)5632, "CanRefresh", "RefreshCommand"));
-        commands.Children.Add(CommandButton("Reload config", (MaterialIconKind)2006, "CanReloadConfig", "ReloadConfigCommand"));
-        commands.Children.Add(CommandButton("Clear cache", (MaterialIconKind)1194, "CanClearCache", "ClearCacheCommand"));
-        commands.Children.Add(CommandButton("Reboot", (MaterialIconKind)5705, "CanReboot", "RebootCommand"));
+        BindTo(commands, Visual.IsVisibleProperty, "HasScreenControls");
+        commands.Children.Add(CommandButton("Identify", (MaterialIconKind)1221, "CanIdentify", "IdentifyScreenCommand"));
+        commands.Children.Add(CommandButton("Refresh", (MaterialIconKind)5632, "CanRefresh", "RefreshScreenCommand"));
+        commands.Children.Add(CommandButton("Reload config", (MaterialIconKind)2006, "CanReloadConfig", "ReloadScreenConfigCommand"));
+        commands.Children.Add(CommandButton("Clear cache", (MaterialIconKind)1194, "CanClearCache", "ClearScreenCacheCommand"));
+        commands.Children.Add(CommandButton("Reboot", (MaterialIconKind)5705, "CanReboot", "RebootScreenCommand"));
         control.Children.Add(commands);
 
         var noCommands = Caption(
             "This screen hasn't advertised any remote commands yet — controls appear once it checks in.", 11);
         noCommands.TextWrapping = TextWrapping.Wrap;
-        BindTo(noCommands, Visual.IsVisibleProperty, "!HasCommands");
+        BindTo(noCommands, Visual.IsVisibleProperty, "!HasScreenControls");
         control.Children.Add(noCommands);
 
         var telemetry = new Border { Padding = new Thickness(10, 8, 10, 8) };
         UseResource(telemetry, Border.CornerRadiusProperty, "RadiusMedium");
         // The telemetry box shows only when HasTelemetry is true. The warning inside it follows
         // HasOrientationMismatch on its own.
-        BindTo(telemetry, Visual.IsVisibleProperty, "HasTelemetry");
+        BindTo(telemetry, Visual.IsVisibleProperty, "HasSignageTelemetry");
         UseResource(telemetry, Border.BackgroundProperty, "InfoBackgroundBrush");
 
         var rows = new StackPanel { Spacing = 6 };
-        rows.Children.Add(InfoRow("Player build", "PlayerBuild"));
-        rows.Children.Add(InfoRow("Uptime", "Uptime"));
-        rows.Children.Add(InfoRow("Reported resolution", "ReportedResolution"));
+        rows.Children.Add(InfoRow("Player build", "SignagePlayerBuildText"));
+        rows.Children.Add(InfoRow("Uptime", "SignageUptimeText"));
+        rows.Children.Add(InfoRow("Reported resolution", "SignageReportedResolutionText"));
 
         var mismatch = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-        BindTo(mismatch, Visual.IsVisibleProperty, "HasOrientationMismatch");
+        BindTo(mismatch, Visual.IsVisibleProperty, "HasSignageResolutionDrift");
         var warningIcon = new MaterialIcon
         {
             Kind = (MaterialIconKind)196,

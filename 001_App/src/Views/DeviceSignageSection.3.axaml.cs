@@ -31,7 +31,7 @@ public partial class DeviceSignageSection : UserControl
         var text = new TextBlock
         {
             FontSize = 12d,
-            [!TextBlock.TextProperty] = new Binding("ChoiceLabel")
+            [!TextBlock.TextProperty] = new Binding("Label")
         };
         // Observed rather than read once, so the colour follows theme changes and resolves once
         // the block joins a tree holding "TextBrush".

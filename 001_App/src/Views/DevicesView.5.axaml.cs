@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using App.ViewModels;          // MainWindowViewModel
 using App.Services;
-using App.Settings;
 using CommunityToolkit.Mvvm.Input;
 
 namespace App.Views;
@@ -41,6 +40,15 @@ public partial class DevicesView : UserControl
             // from the view model.
             ReloadDeviceTreeFromViewModel();
         };
+    }
+
+    private void InitDeviceTreeFromViewModel(MainWindowViewModel vm) => ReloadDeviceTreeFromViewModel();
+
+    /// <summary>Reloads the device tree through the page's refresh command.</summary>
+    private void ReloadDeviceTreeFromViewModel()
+    {
+        var refresh = ResolveRefreshCommand(DataContext);
+        if (refresh?.CanExecute(null) == true) refresh.Execute(null);
     }
 
     private partial class DeviceViewClosures

@@ -24,10 +24,7 @@ public partial class DevicesView : UserControl
     {
         // The deferral keeps the indicator showing until the reload finishes; disposing it ends
         // the pull.
-        using var deferral = e.GetDeferral();
-        if (DataContext is DevicesViewModel vm)
-        {
-            await vm.RefreshAsync();
-        }
+        var deferral = e.GetDeferral();
+        await PullToRefreshBridge.ExecuteAsync(ResolveRefreshCommand(DataContext), deferral.Complete);
     }
 }

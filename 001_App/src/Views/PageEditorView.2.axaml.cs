@@ -14,6 +14,12 @@ using System.Runtime.CompilerServices;
 
 namespace App.Views;
 
+/// <summary>The assist page's services and FAQ rows (PageEditorView.2.axaml), hosted by the page editor.</summary>
+public partial class PageEditorAssistSection : UserControl
+{
+    public PageEditorAssistSection() => InitializeComponent();
+}
+
 public partial class PageEditorView : UserControl
 {
     /// <summary>

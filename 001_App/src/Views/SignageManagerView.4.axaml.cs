@@ -170,7 +170,7 @@ public partial class SignageManagerView : UserControl
                                             Width = 150,
                                             [!ItemsControl.ItemsSourceProperty] = new Binding("WeatherKindOptions"),
                                             [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedWeatherKind"),
-                                            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_7(serviceProvider)),
+                                            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildLabelTextBlock(serviceProvider)),
                                         },
                                         new ComboBox
                                         {
@@ -178,7 +178,7 @@ public partial class SignageManagerView : UserControl
                                             [!Visual.IsVisibleProperty] = new Binding("IsTemperatureCondition"),
                                             [!ItemsControl.ItemsSourceProperty] = new Binding("WeatherComparisonOptions"),
                                             [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedWeatherComparison"),
-                                            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_8(serviceProvider)),
+                                            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildLabelTextBlockCopy(serviceProvider)),
                                         },
                                         new NumericUpDown
                                         {
@@ -209,7 +209,7 @@ public partial class SignageManagerView : UserControl
                         new ItemsControl
                         {
                             [!ItemsControl.ItemsSourceProperty] = new Binding("Values"),
-                            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_9(serviceProvider)),
+                            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildLabelAndValueStack(serviceProvider)),
                         },
                     },
                 },

@@ -16,6 +16,8 @@ namespace App.Views;
 
 public partial class SignageManagerView : UserControl
 {
+    public SignageManagerView() => PopulateView(this);
+
     /// <summary>
     /// Builds the whole view in code, not from XAML. The styles added to view.Styles apply to every
     /// matching descendant, so the "card", "chip", "pill" and "hint" classes used in the tab
@@ -218,7 +220,7 @@ public partial class SignageManagerView : UserControl
                                     [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedTemplate"),
                                     HorizontalAlignment = HorizontalAlignment.Stretch,
                                     PlaceholderText = "Start from a template…",
-                                    ItemTemplate = Template(ViewBuilder.BuildTemplateItem, serviceProvider),
+                                    ItemTemplate = Template(ViewBuilder.BuildTitleAndHint, serviceProvider),
                                 },
                                 PrimaryButton("CreatePageCommand", MaterialIconKind.Plus, "Create page"),
                             },
@@ -262,7 +264,7 @@ public partial class SignageManagerView : UserControl
                                 new ItemsControl
                                 {
                                     [!ItemsControl.ItemsSourceProperty] = new Binding("Pages"),
-                                    ItemTemplate = Template(ViewBuilder.BuildPageItem, serviceProvider),
+                                    ItemTemplate = Template(ViewBuilder.BuildCardWithActions, serviceProvider),
                                 },
                             },
                         },
@@ -314,11 +316,11 @@ public partial class SignageManagerView : UserControl
                                 {
                                     new ItemsControl
                                     {
-                                        // Each field row is built by ViewBuilder.BuildFieldItem
+                                        // Each field row is built by ViewBuilder.BuildFieldEditor
                                         // and takes its data from the item's inherited
                                         // DataContext, not from this call.
                                         [!ItemsControl.ItemsSourceProperty] = new Binding("PageFields"),
-                                        ItemTemplate = Template(ViewBuilder.BuildFieldItem, serviceProvider),
+                                        ItemTemplate = Template(ViewBuilder.BuildFieldEditor, serviceProvider),
                                     },
                                     new StackPanel
                                     {
@@ -335,7 +337,7 @@ public partial class SignageManagerView : UserControl
                                             new ItemsControl
                                             {
                                                 [!ItemsControl.ItemsSourceProperty] = new Binding("LiveFields"),
-                                                ItemTemplate = Template(ViewBuilder.BuildLiveFieldItem, serviceProvider),
+                                                ItemTemplate = Template(ViewBuilder.BuildChip, serviceProvider),
                                             },
                                         },
                                     },
