@@ -18,5 +18,6 @@ dotnet stubs/Backend/bin/Debug/net10.0/Backend.dll --urls="http://127.0.0.1:$por
 backend=$!
 trap 'kill $backend 2>/dev/null' EXIT
 export PATH="$PWD/stubs/bin:$PATH" UA_BACKEND="http://127.0.0.1:$port"
-xvfb-run -a -s "-screen 0 1280x800x24" \
-  dotnet 002_UniversalAppmacOS/bin/Debug/net10.0/UniversalApp.macOS.dll --backend="$UA_BACKEND" "$@"
+app=(dotnet 002_UniversalAppmacOS/bin/Debug/net10.0/UniversalApp.macOS.dll --backend="$UA_BACKEND" "$@")
+# An X display already set (a desktop, or an Xvfb of your own) is used as it is.
+if [ -n "${DISPLAY:-}" ]; then "${app[@]}"; else xvfb-run -a -s "-screen 0 1280x800x24" "${app[@]}"; fi
