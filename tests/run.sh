@@ -3,8 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 port=${UA_PORT:-5081}
-dotnet build tests/App.Tests -nologo -v q
-dotnet build stubs/Backend -nologo -v q
+dotnet build UniversalApp.sln -nologo -v q
 dotnet stubs/Backend/bin/Debug/net10.0/Backend.dll --urls="http://127.0.0.1:$port" &
 backend=$!
 trap 'kill $backend 2>/dev/null' EXIT

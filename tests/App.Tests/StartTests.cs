@@ -1,4 +1,8 @@
+using App.Localization;
+using App.Services;
 using App.Themes;
+using App.ViewModels;
+using Avalonia.Headless.XUnit;
 using Xunit;
 
 namespace App.Tests;
@@ -11,5 +15,40 @@ public class StartTests
         Assert.Equal("lanretro-dark", ThemeSelection.Resolve(" lanretro-dark ", "velmeto", null, "normetia"));
         Assert.Equal("velmeto", ThemeSelection.Resolve("", "velmeto", "normetia", null));
         Assert.Equal("normetia", ThemeSelection.Resolve(null, " ", null, "NormeTia"));
+    }
+
+    [Fact]
+    public void StartSwitchesTakeBothForms()
+    {
+        StartupArguments.Apply(["--theme", "lanretro-dark", "--language=en", "--backend=http://127.0.0.1:5999"]);
+
+        Assert.Equal("lanretro-dark", global::App.App.RequestedThemeId);
+        Assert.Equal("en", global::App.App.RequestedLanguage);
+        Assert.Equal(new Uri("http://127.0.0.1:5999"), BackendRedirectHandler.BaseUrl);
+        Backend.Use();
+    }
+
+    [AvaloniaFact]
+    public void LoginPageSpeaksEnglishFromTheStrings()
+    {
+        var login = new LoginViewModel();
+
+        Assert.False(string.IsNullOrWhiteSpace(login.StatusMessage));
+        Assert.Contains("SIGN IN", login.SignInLabel);
+        Assert.Equal("Sign out", Localizer.Instance["Shell_SignOut"]);
+        Assert.Equal("!No_Such_Key!", Localizer.Instance["No_Such_Key"]);
+    }
+
+    [AvaloniaFact]
+    public async Task SignInOpensTheDashboardWithTilesFromTheBackend()
+    {
+        Backend.Use();
+        var login = new LoginViewModel();
+        await login.SignInCommand.ExecuteAsync(null);
+
+        var dashboard = Assert.IsType<DashboardViewModel>(NavigationService.Instance.CurrentPage);
+        for (var i = 0; i < 100 && dashboard.AllModules.Count == 0; i++) await Task.Delay(50);
+        Assert.Contains(dashboard.AllModules, m => m.Id == "tickets");
+        Assert.NotEmpty(global::App.App.MainVm!.NavItems);
     }
 }
