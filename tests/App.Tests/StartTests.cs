@@ -46,8 +46,11 @@ public class StartTests
         var login = new LoginViewModel();
         await login.SignInCommand.ExecuteAsync(null);
 
+        // The login page the app opened at start may sign in silently as well; either reaches the dashboard.
+        Assert.IsType<DashboardViewModel>(NavigationService.Instance.CurrentPage);
+        for (var i = 0; i < 200 && !(NavigationService.Instance.CurrentPage is DashboardViewModel { AllModules.Count: > 0 }); i++)
+            await Task.Delay(50);
         var dashboard = Assert.IsType<DashboardViewModel>(NavigationService.Instance.CurrentPage);
-        for (var i = 0; i < 100 && dashboard.AllModules.Count == 0; i++) await Task.Delay(50);
         Assert.Contains(dashboard.AllModules, m => m.Id == "tickets");
         Assert.NotEmpty(global::App.App.MainVm!.NavItems);
     }
