@@ -54,4 +54,17 @@ public class StartTests
         Assert.Contains(dashboard.AllModules, m => m.Id == "tickets");
         Assert.NotEmpty(global::App.App.MainVm!.NavItems);
     }
+
+    [AvaloniaFact]
+    public async Task SignOutReturnsToTheLoginPage()
+    {
+        await Backend.SignedIn();
+        var shell = global::App.App.MainVm!;
+
+        await shell.SignOutCommand.ExecuteAsync(null);
+
+        Assert.IsType<LoginViewModel>(NavigationService.Instance.CurrentPage);
+        Assert.False(AuthService.Instance.IsAuthenticated);
+        await Backend.SignedIn();
+    }
 }
