@@ -645,7 +645,7 @@ static partial class Api
             var cards = Db.C(t, "cards");
             var ks = Db.C(t, "contracts");
             var units = Db.C(t, "units");
-            var occupied = units.Count(u => u.S("rentalStatus") == "occupied");
+            var occupied = units.Count(u => u.S("rentalStatus") == "rented");
             return new JsonObject
             {
                 ["totalCustomers"] = cus.Count, ["activeCustomers"] = cus.Count(c => c.S("status") == "active"),
@@ -658,16 +658,12 @@ static partial class Api
                 ["unitOccupancyPercent"] = units.Count == 0 ? 0 : Math.Round(100.0 * occupied / units.Count, 1),
             };
         });
-        m.Map("GET", Cu, r =>
-        {
-            var all = Db.C(r.Tenant(), "customers");
-            return Items(Filter(r, r.Q("status") is { Length: > 0 } ? all : all.Where(c => c.S("status") != "archived")));
-        });
+        m.Map("GET", Cu, r => Items(Filter(r, Db.C(r.Tenant(), "customers"))));
         m.Map("POST", Cu, r =>
         {
             var t = r.Tenant();
             var d = Clone(r.Body);
-            if (string.IsNullOrEmpty(d.S("type"))) d["type"] = "private";
+            if (string.IsNullOrEmpty(d.S("type"))) d["type"] = "person";
             d.Set("displayName", DisplayName(d));
             d.Merge(new JsonObject { ["status"] = "active", ["customerNumber"] = $"C-{1001 + Db.C(t, "customers").Count}" });
             return Create(r, t, "customers", d, "customers", "cus");
@@ -738,7 +734,7 @@ static partial class Api
 
     static JsonObject IssueCard(Req r, string t, JsonObject customer, JsonObject b)
     {
-        var number = Need(b, "cardNumber");
+        var number = b.S("cardNumber") is { Length: > 0 } n ? n : $"{Db.C(t, "cards").Count + 1:D4}-{Random.Shared.Next(10000):D4}";
         if (Db.C(t, "cards").Any(c => c.S("cardNumber") == number && c.S("status") is not ("returned" or "replaced")))
             throw new HttpError(409, $"Card number {number} is already in use");
         var type = b.S("type") is { Length: > 0 } ty ? ty : "accessCard";
@@ -809,6 +805,6 @@ static partial class Api
     static void Occupy(string t, List<string> deviceIds, string? contractId)
     {
         foreach (var u in Db.C(t, "units").Where(u => deviceIds.Contains(u.S("deviceId")!)).ToList())
-            Db.C(t, "units").Put(u.Set("rentalStatus", contractId == null ? "available" : "occupied").Set("contractId", contractId));
+            Db.C(t, "units").Put(u.Set("rentalStatus", contractId == null ? "available" : "rented").Set("contractId", contractId));
     }
 }
