@@ -12,7 +12,7 @@ using App.Services;
 
 namespace App.ViewModels;
 
-public partial class TicketDetailViewModel : ObservableObject, IHeaderActionHost
+public partial class TicketDetailViewModel : ObservableObject, IRoutable, IHeaderActionHost
 {
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsNew))]

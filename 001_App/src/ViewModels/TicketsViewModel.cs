@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace App.ViewModels;
 
-public partial class TicketsViewModel : ObservableObject, IRefreshable, IOpensRecord
+public partial class TicketsViewModel : ObservableObject, IRoutable, IRefreshable, IOpensRecord
 {
     public event Action? MapPinsUpdated;
 
