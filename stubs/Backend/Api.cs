@@ -492,7 +492,14 @@ static partial class Api
             if (state is "New" or "Active") { doc["resolvedDate"] = ""; doc["closedDate"] = ""; }
             return Touch(r, t, "tickets", doc, "tickets", "changedDate");
         });
-        m.Map("DELETE", Tk + "/{id}", r => Delete(r, r.Tenant(), "tickets", r["id"], "tickets"));
+        m.Map("DELETE", Tk + "/{id}", r =>
+        {
+            var gone = Delete(r, r.Tenant(), "tickets", r["id"], "tickets");
+            // Ticket ids are reused (max + 1), so a deleted ticket's comments and files go with it.
+            Db.C(r.Tenant(), "ticketComments:" + r["id"]).Clear();
+            Db.C(r.Tenant(), "ticketAttachments:" + r["id"]).Clear();
+            return gone;
+        });
         m.Map("GET", Tk + "/{id}/comments", r => J.Arr(Db.C(Ticket(r), "ticketComments:" + r["id"])));
         m.Map("POST", Tk + "/{id}/comments", r =>
         {
