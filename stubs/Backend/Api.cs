@@ -230,8 +230,13 @@ static partial class Api
         {
             var d = TypeOf(r["type"]);
             var keep = new JsonObject { ["id"] = d.S("id"), ["createdAt"] = d.S("createdAt") };
+            // The floorplan block arrives as a JSON merge patch (RFC 7386) against the stored one.
+            var floorplan = d.G("floorplan")?.DeepClone();
             d.Clear();
             d.Merge(r.Obj).Merge(keep).Set("deviceType", r["type"]).Set("updatedAt", J.Now());
+            if (r.Obj.KeyOf("floorplan") != null)
+                if (MergePatch(floorplan, r.Obj.G("floorplan")) is { } merged) d.Set("floorplan", merged);
+                else d.Remove(d.KeyOf("floorplan")!);
             Types.Put(d);
             r.Note(r.Tenant(), "productTypes", "updated", r["type"], d);
             return d;
@@ -301,6 +306,16 @@ static partial class Api
                 ["is_linked"] = !string.IsNullOrEmpty(tag.S("device_id")), ["device_id"] = tag.S("device_id"),
             };
         }, anon: true);
+    }
+
+    static JsonNode? MergePatch(JsonNode? target, JsonNode? patch)
+    {
+        if (patch is not JsonObject p) return patch?.DeepClone();
+        var result = target is JsonObject t ? (JsonObject)t.DeepClone() : new JsonObject();
+        foreach (var (key, value) in p)
+            if (value is null) result.Remove(key);
+            else result[key] = MergePatch(result[key], value);
+        return result;
     }
 
     static JsonObject TagUpdate(Req r, JsonObject patch)
