@@ -1,4 +1,3 @@
-using System.Text.Json;
 using App.Models;
 using App.Services;
 using App.Services.Floorplan;
@@ -23,14 +22,28 @@ public class CatalogTests
         return value;
     }
 
+    /// <summary>The page an async command opens. A login page left by another test may still navigate to
+    /// the dashboard while the command awaits, so the page is taken as it is opened.</summary>
+    static async Task<T> OpenedAsync<T>(Func<Task> command) where T : class
+    {
+        T? opened = null;
+        void Take(object? _, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(NavigationService.CurrentPage)) opened ??= NavigationService.Instance.CurrentPage as T;
+        }
+        NavigationService.Instance.PropertyChanged += Take;
+        try { await command(); }
+        finally { NavigationService.Instance.PropertyChanged -= Take; }
+        return opened ?? throw new Xunit.Sdk.XunitException($"{typeof(T).Name} was not opened");
+    }
+
     /// <summary>Creates a product type through the manager's New page, as a supervisor would.</summary>
     static async Task<(ProductManagerViewModel Manager, string Key)> NewProductTypeAsync()
     {
         await Backend.SignedIn();
         var manager = new ProductManagerViewModel();
         await manager.LoadAsync();
-        await manager.NewProductTypeCommand.ExecuteAsync(null);
-        var create = Assert.IsType<ProductTypeEditorViewModel>(NavigationService.Instance.CurrentPage);
+        var create = await OpenedAsync<ProductTypeEditorViewModel>(() => manager.NewProductTypeCommand.ExecuteAsync(null));
         var key = Unique("TestType");
         create.DeviceTypeKey = key;
         create.Name = "Test " + key;
@@ -43,8 +56,7 @@ public class CatalogTests
 
     static async Task<ProductTypeEditorViewModel> OpenEditorAsync(ProductManagerViewModel manager, string key)
     {
-        await manager.EditProductTypeCommand.ExecuteAsync(key);
-        var editor = Assert.IsType<ProductTypeEditorViewModel>(NavigationService.Instance.CurrentPage);
+        var editor = await OpenedAsync<ProductTypeEditorViewModel>(() => manager.EditProductTypeCommand.ExecuteAsync(key));
         Assert.True(editor.IsEditable, editor.ErrorMessage);
         return editor;
     }
