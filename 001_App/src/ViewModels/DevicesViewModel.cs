@@ -499,5 +499,10 @@ public partial class DevicesViewModel : ObservableObject, IRoutable, ISignalRPat
     private void CancelDeleteDevice() => PendingDeleteDevice = null;
 
     [RelayCommand]
-    private void EditDevice(DeviceNode node) => SelectDevice(node);
+    private async Task EditDeviceAsync(DeviceNode node)
+    {
+        var vm = new DeviceEditViewModel(node.Device);
+        NavigationService.Instance.NavigateTo(vm, "");
+        await vm.LoadAsync();
+    }
 }

@@ -1,0 +1,314 @@
+using System.Diagnostics;
+using System.Text.Json;
+using App.Models;
+using App.Services;
+using App.Services.DeviceServices;
+using App.ViewModels;
+using Avalonia.Headless.XUnit;
+using Xunit;
+
+namespace App.Tests;
+
+public class DevicesTests
+{
+    static ApiService Api => ApiService.Instance;
+
+    static async Task Until(Func<bool> done, string what, int ms = 8000)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done())
+        {
+            if (clock.ElapsedMilliseconds > ms) Assert.Fail("Timed out waiting for " + what);
+            await Task.Delay(25);
+        }
+    }
+
+    /// <summary>A device of our own, created as the app creates one (its own Guid id).</summary>
+    static async Task<DeviceRecord> NewDevice(string type, string store = "store-oslo", string zone = "zone-oslo-back",
+        object[]? links = null, string? id = null)
+    {
+        var created = await Api.CreateDeviceAsync(new
+        {
+            id = id ?? Guid.NewGuid().ToString(), deviceName = $"{type} {Guid.NewGuid():N}"[..20], deviceType = type,
+            storeId = store, zoneId = zone, deviceStatus = "Online", deviceLinks = links ?? [],
+        });
+        return Assert.IsType<DeviceRecord>(created);
+    }
+
+    static async Task<DevicesViewModel> LoadedManager()
+    {
+        var manager = new DevicesViewModel();
+        await manager.LoadAsync();
+        await Until(() => manager.Stores.Count > 1, "the store chips");
+        return manager;
+    }
+
+    static DeviceDetailViewModel Detail(DeviceRecord device, List<DeviceRecord>? all = null) =>
+        new(device, [], [], all ?? [device]);
+
+    static IEnumerable<DeviceNode> Flatten(IEnumerable<DeviceNode> nodes) => nodes.SelectMany(n => Flatten(n.Children).Prepend(n));
+
+    // ---- Device Manager ----
+
+    [AvaloniaFact]
+    public async Task ManagerShowsTheStoreZoneDeviceTreeAndFilters()
+    {
+        await Backend.SignedIn();
+        var parent = await NewDevice("SmartLock");
+        var child = await NewDevice("TemperatureSensor", links: [new { linkType = "parent", linkedDeviceId = parent.Id }]);
+
+        var manager = await LoadedManager();
+        var parentNode = Assert.Single(manager.FilteredDeviceNodes, n => n.Device.Id == parent.Id);
+        Assert.Equal(child.Id, Assert.Single(parentNode.Children).Device.Id);
+        Assert.DoesNotContain(manager.FilteredDeviceNodes, n => n.Device.Id == child.Id);
+
+        manager.SelectedStore = manager.Stores.Single(s => s.Id == "store-bergen");
+        Assert.True(manager.HasZones);
+        Assert.All(Flatten(manager.FilteredDeviceNodes), n => Assert.Equal("store-bergen", n.Device.StoreId));
+        manager.SelectedStore = manager.Stores.Single(s => s.Id == "store-oslo");
+        manager.SelectedZone = manager.Zones.Single(z => z.Id == "zone-oslo-back");
+        Assert.Contains(manager.FilteredDeviceNodes, n => n.Device.Id == parent.Id);
+        Assert.All(Flatten(manager.FilteredDeviceNodes), n => Assert.Equal("zone-oslo-back", n.Device.ZoneId));
+
+        manager.SearchText = parent.DeviceName;
+        Assert.Equal(parent.Id, Assert.Single(manager.FilteredDeviceNodes).Device.Id);
+    }
+
+    [AvaloniaFact]
+    public async Task SelectingARowOpensItsDetailAndOpenByIdFindsIt()
+    {
+        await Backend.SignedIn();
+        var device = await NewDevice("SmartLock");
+        var manager = await LoadedManager();
+
+        manager.SelectDeviceCommand.Execute(Flatten(manager.FilteredDeviceNodes).First(n => n.Device.Id == device.Id));
+        Assert.Equal(device.Id, Assert.IsType<DeviceDetailViewModel>(NavigationService.Instance.CurrentPage).Device.Id);
+
+        Assert.True(await manager.OpenRecordAsync(device.Id!.ToUpperInvariant()));
+        Assert.Equal(device.Id, Assert.IsType<DeviceDetailViewModel>(NavigationService.Instance.CurrentPage).Device.Id);
+        Assert.False(await manager.OpenRecordAsync("no-such-device"));
+    }
+
+    [AvaloniaFact]
+    public async Task AddDeviceFormCreatesTheDeviceInItsStoreAndZone()
+    {
+        await Backend.SignedIn();
+        var form = new DeviceEditViewModel();
+        await form.LoadAsync();
+        var name = "Added " + Guid.NewGuid().ToString("N")[..8];
+
+        form.DeviceName = name;
+        form.SelectedCategory = form.Categories.First(c => c == "Access Control");
+        form.SelectedVendor = form.Vendors.Single();
+        form.SelectedDeviceType = form.DeviceTypeOptions.First();
+        form.SelectedStore = form.Stores.Single(s => s.Id == "store-bergen");
+        form.SelectedZone = form.Zones.Single(z => z.Id == "zone-bergen-entrance");
+        form.IpAddress = "10.9.9.9";
+        await form.CreateCommand.ExecuteAsync(null);
+
+        Assert.Null(form.ErrorMessage);
+        var stored = Assert.Single(await Api.GetDevicesAsync(), d => d.DeviceName == name);
+        Assert.Equal(("SmartLock", "store-bergen", "zone-bergen-entrance"), (stored.DeviceType, stored.StoreId, stored.ZoneId));
+    }
+
+    [AvaloniaFact]
+    public async Task EditFromTheListSavesTheFormInPlace()
+    {
+        await Backend.SignedIn();
+        var device = await NewDevice("SmartLock");
+        var manager = await LoadedManager();
+
+        await manager.EditDeviceCommand.ExecuteAsync(Flatten(manager.FilteredDeviceNodes).First(n => n.Device.Id == device.Id));
+        var form = Assert.IsType<DeviceEditViewModel>(NavigationService.Instance.CurrentPage);
+        Assert.True(form.IsEditMode);
+        Assert.Equal(device.DeviceName, form.DeviceName);
+        Assert.Equal("SmartLock", form.SelectedDeviceType?.DeviceType);
+
+        form.DeviceName = "Renamed " + device.DeviceName;
+        form.SelectedStore = form.Stores.Single(s => s.Id == "store-bergen");
+        form.SelectedZone = form.Zones.Single(z => z.Id == "zone-bergen-floor");
+        await form.AutoSave.FlushAsync();
+
+        var stored = await Api.GetDeviceAsync(device.Id!);
+        Assert.Equal(("Renamed " + device.DeviceName, "store-bergen", "zone-bergen-floor"), (stored!.DeviceName, stored.StoreId, stored.ZoneId));
+    }
+
+    [AvaloniaFact]
+    public async Task DeleteFromTheListAsksFirstThenRemovesTheDevice()
+    {
+        await Backend.SignedIn();
+        var device = await NewDevice("SmartLock");
+        var manager = await LoadedManager();
+        var node = Flatten(manager.FilteredDeviceNodes).First(n => n.Device.Id == device.Id);
+
+        manager.AskDeleteDeviceCommand.Execute(node);
+        Assert.True(manager.IsConfirmingDeleteDevice);
+        Assert.Contains(device.DeviceName!, manager.DeleteDevicePrompt);
+        await manager.ConfirmDeleteDeviceCommand.ExecuteAsync(null);
+
+        Assert.False(manager.IsConfirmingDeleteDevice);
+        Assert.DoesNotContain(Flatten(manager.FilteredDeviceNodes), n => n.Device.Id == device.Id);
+        Assert.Null(await Api.GetDeviceAsync(device.Id!));
+    }
+
+    [AvaloniaFact]
+    public async Task SignalRPatchesUpdateAddAndRemoveRows()
+    {
+        await Backend.SignedIn();
+        var device = await NewDevice("SmartLock");
+        var manager = await LoadedManager();
+
+        Json(out var updated, device with { DeviceName = "Patched name", DeviceStatus = "Error" });
+        Assert.True(manager.ApplyNotification(new NotificationPayload { Action = "updated", EntityId = device.Id, Response = updated }));
+        var row = Flatten(manager.FilteredDeviceNodes).Single(n => n.Device.Id == device.Id);
+        Assert.Equal(("Patched name", "Error"), (row.DeviceName, row.Device.DeviceStatus));
+
+        Json(out var added, device with { Id = Guid.NewGuid().ToString(), DeviceName = "Arrived by patch" });
+        Assert.True(manager.ApplyNotification(new NotificationPayload { Action = "created", Response = added }));
+        Assert.Contains(manager.FilteredDeviceNodes, n => n.DeviceName == "Arrived by patch");
+
+        Assert.True(manager.ApplyNotification(new NotificationPayload { Action = "deleted", EntityId = device.Id }));
+        Assert.DoesNotContain(Flatten(manager.FilteredDeviceNodes), n => n.Device.Id == device.Id);
+        Assert.False(manager.ApplyNotification(new NotificationPayload { Action = "deleted", EntityId = device.Id }));
+    }
+
+    // ---- Device Detail ----
+
+    [AvaloniaFact]
+    public async Task ForcedStatusConnectAndKioskAutoAreWrittenToTheDevice()
+    {
+        await Backend.SignedIn();
+        var device = await NewDevice("SmartLock");
+        var page = Detail(device);
+
+        await page.ForceMaintenanceCommand.ExecuteAsync(null);
+        Assert.True(page.IsDeviceMaintenance);
+        Assert.Equal("Maintenance", (await Api.GetDeviceAsync(device.Id!))!.DeviceStatus);
+        await page.ForceOfflineCommand.ExecuteAsync(null);
+        Assert.True(page.IsDeviceOffline);
+        Assert.Equal("Offline", (await Api.GetDeviceAsync(device.Id!))!.DeviceStatus);
+
+        Assert.True(page.CanConnect);
+        await page.ConnectCommand.ExecuteAsync(null);
+        Assert.Null(page.ConnectError);
+        Assert.False(page.CanConnect);
+        Assert.True(page.HasConnectionString);
+        Assert.True((await Api.GetDeviceAsync(device.Id!))!.Connected);
+
+        var kiosk = Detail(await NewDevice("SignageDisplay"));
+        await kiosk.ForceMaintenanceCommand.ExecuteAsync(null);
+        Assert.False(kiosk.IsCurrentlyAuto);
+        await kiosk.SetKioskAutoCommand.ExecuteAsync(null);
+        Assert.True(kiosk.IsCurrentlyAuto);
+        Assert.Equal("Auto", (await Api.GetDeviceAsync(kiosk.Device.Id!))!.DeviceStatus);
+    }
+
+    [AvaloniaFact]
+    public async Task LinkedDeviceOpensItsOwnPageAndDeleteGoesBack()
+    {
+        await Backend.SignedIn();
+        var other = await NewDevice("TemperatureSensor");
+        var device = await NewDevice("SmartLock", links: [new { linkType = "related", linkedDeviceId = other.Id }]);
+        var page = Detail(device, [device, other]);
+        NavigationService.Instance.NavigateTo(page);
+
+        Assert.True(page.HasLinks);
+        page.OpenLinkedDeviceCommand.Execute(Assert.Single(page.DeviceLinks));
+        var linked = Assert.IsType<DeviceDetailViewModel>(NavigationService.Instance.CurrentPage);
+        Assert.Equal(other.Id, linked.Device.Id);
+
+        linked.ConfirmDeleteCommand.Execute(null);
+        Assert.True(linked.IsConfirmingDelete);
+        await linked.DeleteDeviceCommand.ExecuteAsync(null);
+        Assert.Same(page, NavigationService.Instance.CurrentPage);
+        Assert.Null(await Api.GetDeviceAsync(other.Id!));
+    }
+
+    [AvaloniaFact]
+    public async Task ServiceHistoryIsReadAndAppended()
+    {
+        await Backend.SignedIn();
+        var device = await NewDevice("SmartLock");
+        var page = Detail(device);
+        Assert.True(page.SupportsHistory);
+        await Until(() => page.HasNoHistory, "the empty history");
+
+        page.StartLoggingServiceCommand.Execute(null);
+        page.NewHistoryDescription = "Replaced the battery";
+        page.NewHistoryParts = "battery, , seal ";
+        await page.SaveServiceLogCommand.ExecuteAsync(null);
+        Assert.False(page.IsLoggingService);
+        Assert.Equal("Service record saved.", page.HistoryStatusMessage);
+
+        var reopened = Detail(device);
+        await Until(() => reopened.HistoryEntries.Count == 1, "the stored record");
+        var entry = reopened.HistoryEntries[0];
+        Assert.Equal("Replaced the battery", entry.Description);
+        Assert.Contains("battery, seal", entry.PartsText);
+    }
+
+    [AvaloniaFact]
+    public async Task PassportUrlIsShownForALinkableIdOnly()
+    {
+        await Backend.SignedIn();
+        var device = await NewDevice("SmartLock");
+        var page = Detail(device);
+        Assert.True(page.HasDppPassport);
+        Assert.Equal("https://dpp.api.example/dpp/" + device.Id, page.DppUrl);
+        // The headless test app has no window, so the clipboard reports itself missing.
+        await page.CopyDppUrlCommand.ExecuteAsync(null);
+        Assert.Equal("Clipboard not available", page.NfcStatusMessage);
+
+        var unlinkable = Detail(device with { Id = "id with spaces" });
+        Assert.False(unlinkable.HasDppPassport);
+        Assert.False(unlinkable.SupportsHistory);
+    }
+
+    [AvaloniaFact]
+    public async Task SafeSectionManagesUsersFingerprintsFirmwareSensorWifiAndSettings()
+    {
+        await Backend.SignedIn();
+        var safe = await NewDevice("EverydaySafe");
+        await Api.SaveFirmwareAsync(new SafeFirmware { SafeId = safe.Id!, CurrentVersion = "1.0.0", AvailableVersion = "1.1.0", UpdateAvailable = true });
+        var page = Detail(safe);
+        Assert.True(page.IsSafe);
+        await Until(() => !page.IsSafeLoading && page.IsSafeSettingsEditable && page.FirmwareUpdateAvailable, "the safe's records");
+
+        page.NewUserName = "Kari Test";
+        page.NewUserRole = "OPERATOR";
+        await page.AddSafeUserCommand.ExecuteAsync(null);
+        var user = Assert.Single(page.SafeUsers);
+        Assert.Equal(("Kari Test", "OPERATOR"), (user.FullName, user.Role));
+        Assert.Single(await Api.GetSafeUsersAsync(safe.Id!));
+        await page.RemoveSafeUserCommand.ExecuteAsync(user);
+        Assert.Empty(page.SafeUsers);
+        Assert.Empty(await Api.GetSafeUsersAsync(safe.Id!));
+
+        page.NewFingerprintName = "Right thumb";
+        await page.EnrollFingerprintCommand.ExecuteAsync(null);
+        Assert.Equal("Right thumb", Assert.Single(await Api.GetFingerprintsAsync(safe.Id!)).Name);
+
+        await page.UpdateFirmwareCommand.ExecuteAsync(null);
+        Assert.Equal("1.1.0", page.FirmwareCurrentVersion);
+        Assert.False((await Api.GetFirmwareAsync(safe.Id!)).UpdateAvailable);
+
+        page.WifiSsid = "Shop-5G";
+        await page.ConnectWifiCommand.ExecuteAsync(null);
+        Assert.Equal("Shop-5G", (await Api.GetWifiAsync(safe.Id!)).ConnectedSsid);
+
+        page.VibrationSensitivity = 80;
+        page.TwoFactorEnabled = true;
+        page.SafePin = "2468";
+        await page.AutoSave.FlushAsync();
+        Assert.Equal(80, (await Api.GetVibrationAsync(safe.Id!)).Sensitivity);
+        var settings = await Api.GetSafeSettingsAsync(safe.Id!);
+        Assert.Equal((true, "2468"), (settings.IsTwoFactorEnabled, settings.Pin));
+
+        Assert.Null(page.SafeStatusMessage);
+        Assert.Contains(page.SafeActivities, a => a.Description.Contains("Right thumb"));
+        Assert.Contains(page.SafeActivities, a => a.Description.Contains("Shop-5G"));
+    }
+
+    static void Json(out JsonElement element, DeviceRecord device) =>
+        element = JsonSerializer.SerializeToElement(device, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+}
