@@ -216,14 +216,14 @@ static partial class Api
             var (rr, gg, bb) = hh < 60 ? (c, x, 0.0) : hh < 120 ? (x, c, 0.0) : hh < 180 ? (0.0, c, x) : hh < 240 ? (0.0, x, c) : hh < 300 ? (x, 0.0, c) : (c, 0.0, x);
             return $"#{(int)Math.Round((rr + mm) * 255):X2}{(int)Math.Round((gg + mm) * 255):X2}{(int)Math.Round((bb + mm) * 255):X2}";
         }
+        // Named as the kiosk stylesheets' custom properties.
         var palette = new JsonObject
         {
-            ["primary"] = "#" + seed!.Trim().TrimStart('#').ToUpperInvariant(), ["primary_dark"] = Hsl(h, Math.Max(0, l - 0.15)),
-            ["primary_light"] = Hsl(h, Math.Min(1, l + 0.2)), ["accent"] = Hsl((h + 30) % 360, l), ["surface"] = Hsl(h, 0.97),
-            ["on_primary"] = 0.2126 * r + 0.7152 * g + 0.0722 * b > 0.55 ? "#000000" : "#FFFFFF",
+            ["--accent"] = "#" + seed!.Trim().TrimStart('#').ToUpperInvariant(), ["--accent-strong"] = Hsl(h, Math.Max(0, l - 0.15)),
+            ["--accent-soft"] = Hsl(h, Math.Min(1, l + 0.2)), ["--bg"] = Hsl(h, 0.97), ["--ink"] = Hsl(h, 0.12), ["--border"] = Hsl(h, 0.85),
         };
-        var css = ":root{" + string.Concat(palette.Select(kv => $"--{kv.Key.Replace('_', '-')}:{J.Str(kv.Value)};")) + "}";
-        return new JsonObject { ["status"] = "ok", ["seed_color"] = palette["primary"]!.DeepClone(), ["palette"] = palette, ["css"] = css };
+        var css = ":root{" + string.Concat(palette.Select(kv => $"{kv.Key}:{J.Str(kv.Value)};")) + "}";
+        return new JsonObject { ["status"] = "ok", ["seed_color"] = palette["--accent"]!.DeepClone(), ["palette"] = palette, ["css"] = css };
     }
 
     // ---------- concierge ----------
@@ -474,6 +474,7 @@ static partial class Api
             var s = Get(t, "signageScreens", r["id"], "Screen");
             var command = r.Obj.S("command");
             if (!Commands.Contains(command)) return new Status(422, new JsonObject { ["error"] = $"Unknown command {command}", ["allowed"] = J.Strings(Commands) });
+            if (!J.StrList(s.G("capabilities")).Contains(command)) return new Status(422, new JsonObject { ["error"] = $"The screen has not advertised {command}" });
             var queued = new JsonObject { ["id"] = J.NewId("cmd"), ["command"] = command, ["params"] = r.Obj.G("params")?.DeepClone(), ["queued_at"] = J.Now(), ["queued_by"] = r.UserEmail };
             ArrayAt(s, "pending_commands").Add(queued);
             Touch(r, t, "signageScreens", s, "signage", "updated_at");

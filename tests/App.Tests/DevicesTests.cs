@@ -43,6 +43,21 @@ public class DevicesTests
         return manager;
     }
 
+    /// <summary>A device's page opened from the Device Manager, as the program opens it (stores and zones loaded).</summary>
+    static async Task<DeviceDetailViewModel> Opened(string deviceId)
+    {
+        var manager = await LoadedManager();
+        await Until(() =>
+        {
+            manager.SelectedStore = manager.Stores.First(s => s.Id == "store-oslo");
+            var zonesLoaded = manager.HasZones;
+            manager.SelectedStore = manager.Stores[0];
+            return zonesLoaded;
+        }, "the zones");
+        Assert.True(await manager.OpenRecordAsync(deviceId));
+        return Assert.IsType<DeviceDetailViewModel>(NavigationService.Instance.CurrentPage);
+    }
+
     static DeviceDetailViewModel Detail(DeviceRecord device, List<DeviceRecord>? all = null) =>
         new(device, [], [], all ?? [device]);
 
@@ -307,6 +322,202 @@ public class DevicesTests
         Assert.Null(page.SafeStatusMessage);
         Assert.Contains(page.SafeActivities, a => a.Description.Contains("Right thumb"));
         Assert.Contains(page.SafeActivities, a => a.Description.Contains("Shop-5G"));
+    }
+
+    // ---- Signage screen ----
+
+    [AvaloniaFact]
+    public async Task SignageScreenSavesItsSettingsAndQueuesOnlyAdvertisedCommands()
+    {
+        await Backend.SignedIn();
+        var board = await Opened("dev-sign-02");
+        await Until(() => board.IsSignageRegistered && board.HasSignagePlaylists && !board.IsSignageLoading, "the screen and its playlists");
+        Assert.True(board.IsSignageScreen);
+        Assert.Equal(("Menu Board", "Counter", "portrait"), (board.SignageScreenName, board.SignageScreenLocation, board.SelectedSignageOrientation?.Value));
+        try
+        {
+            board.SignageScreenLocation = "Counter left";
+            board.SelectedSignageOrientation = board.SignageOrientationOptions.Single(o => o.Value == "landscape");
+            board.SelectedSignagePlaylist = board.SignagePlaylists.Single(p => p.Id == "pl-1");
+            board.SignagePlace = "Bergen";
+            board.SignageLatitude = "60.39";
+            board.SignageLongitude = "5.32";
+            await board.AutoSave.FlushAsync();
+            Assert.False(board.HasUnsavedEdits);
+            var row = (await Api.GetSignageScreensAsync()).Single(s => s.Id == "scr-2");
+            Assert.Equal(("Counter left", "landscape", "pl-1", "Bergen", 60.39, 5.32),
+                (row.Location, row.Orientation, row.PlaylistId, row.Place, row.Latitude, row.Longitude));
+        }
+        finally
+        {
+            await Api.UpdateSignageScreenAsync("scr-2", new Dictionary<string, object?>
+                { ["location"] = "Counter", ["orientation"] = "portrait", ["playlist_id"] = null, ["place"] = null, ["latitude"] = null, ["longitude"] = null });
+        }
+
+        Assert.False(board.HasScreenControls);
+        await board.IdentifyScreenCommand.ExecuteAsync(null);
+        Assert.Contains("hasn't advertised the 'identify' command", board.SignageErrorMessage);
+
+        var window = await Opened("dev-sign-01");
+        await Until(() => window.IsSignageRegistered, "the window screen");
+        Assert.True(window.HasScreenControls);
+        foreach (var command in new[] { window.IdentifyScreenCommand, window.RefreshScreenCommand, window.ReloadScreenConfigCommand, window.ClearScreenCacheCommand, window.RebootScreenCommand })
+        {
+            await command.ExecuteAsync(null);
+            Assert.Null(window.SignageErrorMessage);
+            Assert.NotNull(window.SignageStatusMessage);
+        }
+    }
+
+    // ---- Concierge ----
+
+    static async Task<DeviceDetailViewModel> Concierge()
+    {
+        var page = await Opened("dev-con-01");
+        Assert.True(page.IsConciergeKiosk);
+        await Until(() => !page.IsConciergeLoading && page.Pages.Count > 0 && page.UiTemplates.Count > 1 && page.Logos.Count > 1, "the concierge content");
+        return page;
+    }
+
+    [AvaloniaFact]
+    public async Task ConciergeLayoutIsCreatedPublishedAssignedRunEditedAndDeleted()
+    {
+        await Backend.SignedIn();
+        var page = await Concierge();
+        var title = "Test layout " + Guid.NewGuid().ToString("N")[..6];
+
+        page.NewLayoutCommand.Execute(null);
+        var editor = Assert.IsType<LayoutEditorViewModel>(NavigationService.Instance.CurrentPage);
+        editor.TitleNb = title;
+        editor.AddTileCommand.Execute(null);
+        editor.Tiles[0].LabelNb = "INFO";
+        editor.Tiles[0].SelectedPage = page.Pages[0];
+        await editor.CreateCommand.ExecuteAsync(null);
+        Assert.Null(editor.ErrorMessage);
+        Assert.Same(page, NavigationService.Instance.CurrentPage);
+        Assert.Equal(title, page.SelectedLayout?.DisplayTitle);
+        Assert.True(page.SelectedLayoutIsDraft);
+        var id = page.SelectedLayout!.Id!;
+
+        page.RequestPublishLayoutCommand.Execute(page.SelectedLayout);
+        await page.ConfirmLayoutActionCommand.ExecuteAsync(null);
+        Assert.Null(page.ConciergeErrorMessage);
+        Assert.True(page.SelectedLayout!.IsPublished);
+
+        page.RequestAssignLayoutToZoneCommand.Execute(page.SelectedLayout);
+        page.SelectedAssignZone = page.AssignZoneOptions.Single(o => o.Zone.Id == "zone-oslo-entrance");
+        Assert.Equal("Assign", page.AssignActionLabel);
+        await page.ConfirmAssignLayoutCommand.ExecuteAsync(null);
+        page.RequestAssignLayoutToStoreCommand.Execute(page.SelectedLayout);
+        page.SelectedAssignStore = page.AssignStoreOptions.Single(s => s.Id == "store-bergen");
+        await page.ConfirmAssignLayoutCommand.ExecuteAsync(null);
+        var stored = (await Api.GetConciergeLayoutsAsync()).Single(l => l.Id == id);
+        Assert.Equal(["zone-oslo-entrance"], stored.ZoneIds!);
+        Assert.Equal(["store-bergen"], stored.StoreIds!);
+
+        Assert.True(page.CanRunSelectedLayout);
+        await page.RequestRunLayoutOnThisDeviceCommand.ExecuteAsync(page.SelectedLayout);
+        Assert.Equal(id, page.ServedLayout?.Id);
+        Assert.Equal("dev-con-01", (await Api.GetConciergeLayoutsAsync()).Single(l => l.Id == id).DeviceId);
+
+        page.EditLayoutCommand.Execute(page.SelectedLayout);
+        var edit = Assert.IsType<LayoutEditorViewModel>(NavigationService.Instance.CurrentPage);
+        Assert.Equal(("INFO", page.Pages[0].Id), (edit.Tiles[0].LabelNb, edit.Tiles[0].SelectedPage?.Id));
+        edit.GridRows = 2;
+        await edit.AutoSave.FlushAsync();
+        Assert.Equal(2, (await Api.GetConciergeLayoutsAsync()).Single(l => l.Id == id).Grid.Rows);
+        NavigationService.Instance.GoBack();
+
+        page.RequestDeleteLayoutCommand.Execute(page.ConciergeLayouts.Single(l => l.Id == id));
+        await page.ConfirmLayoutActionCommand.ExecuteAsync(null);
+        Assert.Null(page.ConciergeErrorMessage);
+        Assert.DoesNotContain(page.ConciergeLayouts, l => l.Id == id);
+        Assert.DoesNotContain(await Api.GetConciergeLayoutsAsync(), l => l.Id == id);
+    }
+
+    [AvaloniaFact]
+    public async Task ConciergePageIsCreatedEditedPublishedAndDeleted()
+    {
+        await Backend.SignedIn();
+        var page = await Concierge();
+        var title = "Hjelp " + Guid.NewGuid().ToString("N")[..6];
+
+        page.CreatePageCommand.Execute("markdown");
+        var editor = Assert.IsType<PageEditorViewModel>(NavigationService.Instance.CurrentPage);
+        editor.TitleNb = title;
+        editor.MarkdownBody = "Ring 123";
+        await editor.CreateCommand.ExecuteAsync(null);
+        Assert.Null(editor.ErrorMessage);
+        var created = Assert.Single(page.Pages, p => p.DisplayTitle == title);
+        Assert.False(created.IsPublished);
+
+        await page.EditPageCommand.ExecuteAsync(created);
+        var edit = Assert.IsType<PageEditorViewModel>(NavigationService.Instance.CurrentPage);
+        Assert.Equal("Ring 123", edit.MarkdownBody);
+        edit.MarkdownBody = "Ring 456";
+        await edit.AutoSave.FlushAsync();
+        NavigationService.Instance.GoBack();
+        Assert.Contains("Ring 456", (await Api.GetConciergePageAsync(created.Id!)).Working?.Body?.GetRawText());
+
+        page.RequestPublishPageCommand.Execute(created);
+        await page.ConfirmPageActionCommand.ExecuteAsync(null);
+        Assert.True(page.Pages.Single(p => p.Id == created.Id).IsPublished);
+
+        page.RequestDeletePageCommand.Execute(page.Pages.Single(p => p.Id == created.Id));
+        await page.ConfirmPageActionCommand.ExecuteAsync(null);
+        Assert.Null(page.ConciergeErrorMessage);
+        Assert.DoesNotContain(await Api.GetConciergePagesAsync(), p => p.Id == created.Id);
+    }
+
+    [AvaloniaFact]
+    public async Task ConciergeUiTemplateLogoAndColourAreAppliedAndPreviewed()
+    {
+        await Backend.SignedIn();
+        var page = await Concierge();
+
+        page.SelectedUiTemplate = page.UiTemplates.Single(t => t.Id == "ui-night");
+        await page.AutoSave.FlushAsync();
+        Assert.True((await Api.GetConciergeUiTemplatesAsync()).Single(t => t.Id == "ui-night").IsApplied);
+
+        page.SeedColor = "#1E6FD9";
+        await Until(() => page.DesignPreviewSwatches.Count == 6, "the colour preview");
+        Assert.Equal("#1E6FD9", page.DesignPreviewSwatches[0].Hex);
+        page.SelectedLogo = page.Logos.Single(l => l.Id == "logo-nordic");
+        Assert.NotNull(page.SelectedLogoPreview);
+        await page.AutoSave.FlushAsync();
+        var design = await Api.GetConciergeDesignAsync("dev-con-01");
+        Assert.Equal(("logo-nordic", "#1E6FD9"), (design?.LogoId, design?.SeedColor?.ToUpperInvariant()));
+
+        page.SelectedUiTemplate = page.UiTemplates[0];
+        page.SelectedLogo = page.Logos[0];
+        page.SeedColor = null;
+        await page.AutoSave.FlushAsync();
+        Assert.DoesNotContain(await Api.GetConciergeUiTemplatesAsync(), t => t.IsApplied);
+        Assert.True(string.IsNullOrEmpty((await Api.GetConciergeDesignAsync("dev-con-01"))?.LogoId));
+    }
+
+    // ---- Visitation ----
+
+    [AvaloniaFact]
+    public async Task VisitorPolicyIsEditedAndSavedAsYouType()
+    {
+        await Backend.SignedIn();
+        var terminal = await Opened("dev-vis-01");
+        Assert.True(terminal.IsVisitationTerminal);
+        terminal.EnsureVisitationLoaded();
+        await Until(() => terminal.HasVisitationPolicy && !terminal.IsVisitationLoading, "the stored policy");
+        var original = (await Api.GetVisitationPoliciesAsync())[0].PolicyMarkdown;
+
+        terminal.EditVisitationPolicyCommand.Execute(null);
+        var editor = Assert.IsType<PolicyEditorViewModel>(NavigationService.Instance.CurrentPage);
+        Assert.Equal(original, editor.PolicyMarkdown);
+        try
+        {
+            editor.PolicyMarkdown = original + "\n- No photos.";
+            await editor.AutoSave.FlushAsync();
+            Assert.EndsWith("- No photos.", (await Api.GetVisitationPoliciesAsync())[0].PolicyMarkdown);
+        }
+        finally { await Api.SaveVisitationPolicyAsync(original); }
     }
 
     static void Json(out JsonElement element, DeviceRecord device) =>
