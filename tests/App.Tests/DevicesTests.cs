@@ -23,6 +23,14 @@ public class DevicesTests
         }
     }
 
+    /// <summary>Signed in, with the app's start behind us: each test starts the app anew, and its
+    /// login page signs in silently and then opens the dashboard as the root.</summary>
+    static async Task SignedIn()
+    {
+        await Backend.SignedIn();
+        for (var i = 0; i < 120 && NavigationService.Instance.CurrentPage is LoginViewModel; i++) await Task.Delay(25);
+    }
+
     /// <summary>A device of our own, created as the app creates one (its own Guid id).</summary>
     static async Task<DeviceRecord> NewDevice(string type, string store = "store-oslo", string zone = "zone-oslo-back",
         object[]? links = null, string? id = null)
@@ -40,13 +48,7 @@ public class DevicesTests
         var manager = new DevicesViewModel();
         await manager.LoadAsync();
         await Until(() => manager.Stores.Count > 1, "the store chips");
-        return manager;
-    }
-
-    /// <summary>A device's page opened from the Device Manager, as the program opens it (stores and zones loaded).</summary>
-    static async Task<DeviceDetailViewModel> Opened(string deviceId)
-    {
-        var manager = await LoadedManager();
+        // Zones load after the stores; a store picked before then shows no zone chips.
         await Until(() =>
         {
             manager.SelectedStore = manager.Stores.First(s => s.Id == "store-oslo");
@@ -54,6 +56,13 @@ public class DevicesTests
             manager.SelectedStore = manager.Stores[0];
             return zonesLoaded;
         }, "the zones");
+        return manager;
+    }
+
+    /// <summary>A device's page opened from the Device Manager, as the program opens it (stores and zones loaded).</summary>
+    static async Task<DeviceDetailViewModel> Opened(string deviceId)
+    {
+        var manager = await LoadedManager();
         Assert.True(await manager.OpenRecordAsync(deviceId));
         return Assert.IsType<DeviceDetailViewModel>(NavigationService.Instance.CurrentPage);
     }
@@ -68,7 +77,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task ManagerShowsTheStoreZoneDeviceTreeAndFilters()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var parent = await NewDevice("SmartLock");
         var child = await NewDevice("TemperatureSensor", links: [new { linkType = "parent", linkedDeviceId = parent.Id }]);
 
@@ -92,7 +101,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task SelectingARowOpensItsDetailAndOpenByIdFindsIt()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var device = await NewDevice("SmartLock");
         var manager = await LoadedManager();
 
@@ -107,7 +116,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task AddDeviceFormCreatesTheDeviceInItsStoreAndZone()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var form = new DeviceEditViewModel();
         await form.LoadAsync();
         var name = "Added " + Guid.NewGuid().ToString("N")[..8];
@@ -129,7 +138,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task EditFromTheListSavesTheFormInPlace()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var device = await NewDevice("SmartLock");
         var manager = await LoadedManager();
 
@@ -151,7 +160,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task DeleteFromTheListAsksFirstThenRemovesTheDevice()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var device = await NewDevice("SmartLock");
         var manager = await LoadedManager();
         var node = Flatten(manager.FilteredDeviceNodes).First(n => n.Device.Id == device.Id);
@@ -169,7 +178,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task SignalRPatchesUpdateAddAndRemoveRows()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var device = await NewDevice("SmartLock");
         var manager = await LoadedManager();
 
@@ -192,7 +201,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task ForcedStatusConnectAndKioskAutoAreWrittenToTheDevice()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var device = await NewDevice("SmartLock");
         var page = Detail(device);
 
@@ -221,7 +230,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task LinkedDeviceOpensItsOwnPageAndDeleteGoesBack()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var other = await NewDevice("TemperatureSensor");
         var device = await NewDevice("SmartLock", links: [new { linkType = "related", linkedDeviceId = other.Id }]);
         var page = Detail(device, [device, other]);
@@ -242,7 +251,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task ServiceHistoryIsReadAndAppended()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var device = await NewDevice("SmartLock");
         var page = Detail(device);
         Assert.True(page.SupportsHistory);
@@ -265,7 +274,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task PassportUrlIsShownForALinkableIdOnly()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var device = await NewDevice("SmartLock");
         var page = Detail(device);
         Assert.True(page.HasDppPassport);
@@ -282,7 +291,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task SafeSectionManagesUsersFingerprintsFirmwareSensorWifiAndSettings()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var safe = await NewDevice("EverydaySafe");
         await Api.SaveFirmwareAsync(new SafeFirmware { SafeId = safe.Id!, CurrentVersion = "1.0.0", AvailableVersion = "1.1.0", UpdateAvailable = true });
         var page = Detail(safe);
@@ -329,7 +338,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task SignageScreenSavesItsSettingsAndQueuesOnlyAdvertisedCommands()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var board = await Opened("dev-sign-02");
         await Until(() => board.IsSignageRegistered && board.HasSignagePlaylists && !board.IsSignageLoading, "the screen and its playlists");
         Assert.True(board.IsSignageScreen);
@@ -382,7 +391,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task ConciergeLayoutIsCreatedPublishedAssignedRunEditedAndDeleted()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var page = await Concierge();
         var title = "Test layout " + Guid.NewGuid().ToString("N")[..6];
 
@@ -438,7 +447,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task ConciergePageIsCreatedEditedPublishedAndDeleted()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var page = await Concierge();
         var title = "Hjelp " + Guid.NewGuid().ToString("N")[..6];
 
@@ -472,7 +481,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task ConciergeUiTemplateLogoAndColourAreAppliedAndPreviewed()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var page = await Concierge();
 
         page.SelectedUiTemplate = page.UiTemplates.Single(t => t.Id == "ui-night");
@@ -501,7 +510,7 @@ public class DevicesTests
     [AvaloniaFact]
     public async Task VisitorPolicyIsEditedAndSavedAsYouType()
     {
-        await Backend.SignedIn();
+        await SignedIn();
         var terminal = await Opened("dev-vis-01");
         Assert.True(terminal.IsVisitationTerminal);
         terminal.EnsureVisitationLoaded();
@@ -518,6 +527,88 @@ public class DevicesTests
             Assert.EndsWith("- No photos.", (await Api.GetVisitationPoliciesAsync())[0].PolicyMarkdown);
         }
         finally { await Api.SaveVisitationPolicyAsync(original); }
+    }
+
+    // ---- Signage Manager ----
+
+    [AvaloniaFact]
+    public async Task SignageManagerCreatesAPageAndAFlowThenPublishesIt()
+    {
+        await SignedIn();
+        var screen = await Opened("dev-sign-01");
+        await screen.OpenSignageManagerCommand.ExecuteAsync(null);
+        var manager = Assert.IsType<SignageManagerViewModel>(NavigationService.Instance.CurrentPage);
+        Assert.NotEmpty(manager.Templates);
+        Assert.Contains(manager.Screens, r => r.Id == "scr-1");
+
+        manager.NewPageName = "Lunsj " + Guid.NewGuid().ToString("N")[..6];
+        manager.SelectedTemplate = manager.Templates.First(t => t.Key == "welcome");
+        await manager.CreatePageCommand.ExecuteAsync(null);
+        Assert.True(manager.IsPageOpen);
+        var pageId = manager.SelectedPage!.Id!;
+        manager.PageFields.Single(f => f.Key == "heading").Value = "Lunsj 11–13";
+        await manager.AutoSave.FlushAsync();
+        Assert.Equal("Lunsj 11–13", (await Api.GetSignagePageAsync(pageId))!.Defaults!["heading"]);
+
+        manager.NewFlowName = "Flow " + Guid.NewGuid().ToString("N")[..6];
+        await manager.CreateFlowCommand.ExecuteAsync(null);
+        manager.AddPageToFlowCommand.Execute(null);
+        await manager.PublishFlowCommand.ExecuteAsync(null);
+        Assert.Null(manager.ErrorMessage);
+        var flow = (await Api.GetSignagePlaylistsAsync()).Single(p => p.Id == manager.SelectedFlow!.Id);
+        Assert.Equal("published", flow.Status);
+        Assert.Equal(pageId, Assert.Single(flow.Items!).PageId);
+    }
+
+    // ---- NFC scan overlay ----
+
+    sealed class TagReader(string? message) : INfcService
+    {
+        public bool IsSupported => true;
+        public bool IsEnabled => true;
+        public event EventHandler<NfcTag>? TagDiscovered { add { } remove { } }
+        public Task<NfcTag?> ScanAsync(CancellationToken ct = default) =>
+            Task.FromResult<NfcTag?>(message is null ? null : new NfcTag("04A1B2", message, false, 144));
+        public Task<bool> WriteTextAsync(string text, CancellationToken ct = default) => Task.FromResult(false);
+        public Task<bool> WriteUriAsync(string uri, string? protectOrganizationId, CancellationToken ct = default) => Task.FromResult(false);
+        public Task<bool> ClearTagAsync(string? organizationId = null, CancellationToken ct = default) => Task.FromResult(false);
+        public void StopScan() { }
+    }
+
+    static async Task<NfcScanViewModel> Scan(string? message)
+    {
+        DeviceServiceLocator.Register(nfc: new TagReader(message));
+        try
+        {
+            var overlay = new NfcScanViewModel();
+            await overlay.ScanCommand.ExecuteAsync(null);
+            return overlay;
+        }
+        finally { DeviceServiceLocator.Register(nfc: new NullNfcService()); }
+    }
+
+    [AvaloniaFact]
+    public async Task ScannedPassportOrVirtualTagOpensTheDevice()
+    {
+        await SignedIn();
+        var device = await NewDevice("SmartLock");
+        var overlay = await Scan("https://dpp.api.example/dpp/" + device.Id);
+        Assert.False(overlay.IsOpen);
+        Assert.Equal(device.Id, Assert.IsType<DeviceDetailViewModel>(NavigationService.Instance.CurrentPage).Device.Id);
+
+        await Scan("https://dpp.api.example/dpp/VD-4F2A91C0DE");
+        Assert.Equal("dev-lock-01", Assert.IsType<DeviceDetailViewModel>(NavigationService.Instance.CurrentPage).Device.Id);
+
+        var blank = await Scan("https://dpp.api.example/dpp/VD-9B7E33A1F0");
+        Assert.Equal(("Blank tag", true), (blank.Title, blank.IsOpen));
+        Assert.Equal("Tag is blocked", (await Scan("https://dpp.api.example/dpp/VD-1C0FFEE042")).Title);
+        Assert.Equal("Unrecognized tag", (await Scan("hello")).Title);
+        Assert.Equal("No tag detected", (await Scan(null)).Title);
+        Assert.True((await Scan(null)).CanRetry);
+
+        var none = new NfcScanViewModel();
+        await none.ScanCommand.ExecuteAsync(null);
+        Assert.Equal(("NFC unavailable", "NFC is not available on this device."), (none.Title, none.StatusMessage));
     }
 
     static void Json(out JsonElement element, DeviceRecord device) =>
