@@ -115,6 +115,10 @@ static partial class Api
 
     // ---------- device management ----------
 
+    /// <summary>The device's address as the list shows it follows the one its network info carries.</summary>
+    static JsonObject MirrorIp(JsonObject d) =>
+        d.G("networkInfo") is JsonObject ni && ni.KeyOf("ipAddress") != null ? d.Set("ipAddress", ni.S("ipAddress")) : d;
+
     static void Devices(Router m)
     {
         const string Dev = "/api/organizations/{org}/devices";
@@ -131,10 +135,10 @@ static partial class Api
             if (Types.Find(d.S("deviceType"), "deviceType") is { } type)
                 foreach (var (k, from) in new[] { ("vendor", "vendor"), ("category", "category"), ("productLine", "productLine"), ("model", "model"), ("product", "name") })
                     if (string.IsNullOrEmpty(d.S(k))) d.Set(k, type.S(from));
-            return Create(r, t, "devices", d, "devices", "dev");
+            return Create(r, t, "devices", MirrorIp(d), "devices", "dev");
         });
         m.Map("GET", Dev + "/{id}", r => Get(r.Tenant(), "devices", r["id"], "Device"));
-        m.Map("PUT", Dev + "/{id}", r => Update(r, r.Tenant(), "devices", r["id"], r.Obj.Without("organizationId"), "devices"));
+        m.Map("PUT", Dev + "/{id}", r => Update(r, r.Tenant(), "devices", r["id"], MirrorIp(r.Obj.Without("organizationId")), "devices"));
         m.Map("DELETE", Dev + "/{id}", r => Delete(r, r.Tenant(), "devices", r["id"], "devices"));
         m.Map("POST", Dev + "/{id}/connect", r =>
         {

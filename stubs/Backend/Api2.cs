@@ -335,6 +335,9 @@ static partial class Api
         m.Map("DELETE", Co + "/pages/{id}", r =>
         {
             var t = r.Tenant();
+            if (Db.C(t, "conciergeLayouts").FirstOrDefault(l => l.S("status") == "published"
+                    && (l.G("tiles") as JsonArray ?? []).OfType<JsonObject>().Any(x => x.S("page_id") == r["id"])) is { } used)
+                throw new HttpError(409, $"The page is on a tile of the published layout {used.S("id")}");
             var result = Delete(r, t, "conciergePages", r["id"], "concierge");
             foreach (var l in Db.C(t, "conciergeLayouts").ToList())
             {

@@ -494,8 +494,9 @@ public class DevicesTests
         page.SelectedLogo = page.Logos.Single(l => l.Id == "logo-nordic");
         Assert.NotNull(page.SelectedLogoPreview);
         await page.AutoSave.FlushAsync();
-        var design = await Api.GetConciergeDesignAsync("dev-con-01");
-        Assert.Equal(("logo-nordic", "#1E6FD9"), (design?.LogoId, design?.SeedColor?.ToUpperInvariant()));
+        // One choice for the three kiosk products.
+        foreach (var design in new[] { await Api.GetConciergeDesignAsync("dev-con-01"), await Api.GetSignageDesignAsync("dev-con-01"), await Api.GetVisitationDesignAsync("dev-con-01") })
+            Assert.Equal(("logo-nordic", "#1E6FD9"), (design?.LogoId, design?.SeedColor?.ToUpperInvariant()));
 
         page.SelectedUiTemplate = page.UiTemplates[0];
         page.SelectedLogo = page.Logos[0];
@@ -503,6 +504,25 @@ public class DevicesTests
         await page.AutoSave.FlushAsync();
         Assert.DoesNotContain(await Api.GetConciergeUiTemplatesAsync(), t => t.IsApplied);
         Assert.True(string.IsNullOrEmpty((await Api.GetConciergeDesignAsync("dev-con-01"))?.LogoId));
+    }
+
+    [AvaloniaFact]
+    public async Task ContentPackReplacesTheAuthoredLayoutsAndPages()
+    {
+        await SignedIn();
+        var page = await Concierge();
+
+        page.SelectedContentTemplate = page.ContentTemplates.Single(t => t.Id == "pack-hotel");
+        page.RequestApplyContentPackCommand.Execute(null);
+        Assert.Contains("Hotel lobby", page.ContentPackConfirmText);
+        await page.ConfirmApplyContentPackCommand.ExecuteAsync(null);
+
+        Assert.Null(page.ConciergeErrorMessage);
+        Assert.Null(page.ContentPackConfirmText);
+        Assert.Equal(["Frokost", "Veibeskrivelse"], page.Pages.Select(p => p.DisplayTitle).Order());
+        var lobby = Assert.Single(page.ConciergeLayouts);
+        Assert.True(lobby.IsPublished);
+        Assert.Equal(lobby.Id, page.ServedLayout?.Id);
     }
 
     // ---- Visitation ----
@@ -609,6 +629,83 @@ public class DevicesTests
         var none = new NfcScanViewModel();
         await none.ScanCommand.ExecuteAsync(null);
         Assert.Equal(("NFC unavailable", "NFC is not available on this device."), (none.Title, none.StatusMessage));
+    }
+
+    // ---- Rules and error paths ----
+
+    [AvaloniaFact]
+    public async Task AChildWhoseParentIsFilteredOutStaysInTheListAsARoot()
+    {
+        await SignedIn();
+        var parent = await NewDevice("SmartLock", "store-bergen", "zone-bergen-entrance");
+        var child = await NewDevice("TemperatureSensor", links: [new { linkType = "parent", linkedDeviceId = parent.Id }]);
+        var manager = await LoadedManager();
+        Assert.DoesNotContain(manager.FilteredDeviceNodes, n => n.Device.Id == child.Id);
+
+        manager.SelectedStore = manager.Stores.Single(s => s.Id == "store-oslo");
+        Assert.Contains(manager.FilteredDeviceNodes, n => n.Device.Id == child.Id);
+        manager.SelectedTab = 1;
+        Assert.DoesNotContain(manager.FilteredDeviceNodes, n => n.Device.Id == child.Id);
+    }
+
+    [AvaloniaFact]
+    public async Task IncompleteInputIsRefusedBeforeAnythingIsSent()
+    {
+        await SignedIn();
+        var form = new DeviceEditViewModel();
+        await form.LoadAsync();
+        form.DeviceName = "No type " + Guid.NewGuid().ToString("N")[..6];
+        await form.CreateCommand.ExecuteAsync(null);
+        Assert.StartsWith("Pick a device type", form.ErrorMessage);
+        Assert.DoesNotContain(await Api.GetDevicesAsync(), d => d.DeviceName == form.DeviceName);
+
+        var device = await NewDevice("SmartLock");
+        var page = Detail(device);
+        page.StartLoggingServiceCommand.Execute(null);
+        page.NewHistoryDescription = "  ";
+        await page.SaveServiceLogCommand.ExecuteAsync(null);
+        Assert.True(page.IsLoggingService);
+        Assert.StartsWith("Choose what was done", page.HistoryStatusMessage);
+        Assert.Empty((await Api.GetDeviceHistoryAsync(device.Id!))!);
+
+        var layout = new LayoutEditorViewModel(null) { TitleNb = "Overfull", GridCols = 1, GridRows = 1 };
+        layout.AddTileCommand.Execute(null);
+        layout.AddTileCommand.Execute(null);
+        await layout.CreateCommand.ExecuteAsync(null);
+        Assert.Equal("2 tiles do not fit a 1 × 1 grid (1 cells).", layout.ErrorMessage);
+        layout.GridCols = 2;
+        layout.Tiles[1].Position = 1;
+        layout.Tiles[0].LabelNb = layout.Tiles[1].LabelNb = "A";
+        await layout.CreateCommand.ExecuteAsync(null);
+        Assert.Equal("Tile 'A': choose the page the tile opens.", layout.ErrorMessage);
+        Assert.True(layout.IsNew);
+    }
+
+    [AvaloniaFact]
+    public async Task ServerRefusalsAreShownAndTheActionStaysOpen()
+    {
+        await SignedIn();
+        var device = await NewDevice("SmartLock");
+        var manager = await LoadedManager();
+        var page = Detail(device);
+        await Api.DeleteDeviceAsync(device.Id!);
+
+        manager.AskDeleteDeviceCommand.Execute(Flatten(manager.FilteredDeviceNodes).First(n => n.Device.Id == device.Id));
+        await manager.ConfirmDeleteDeviceCommand.ExecuteAsync(null);
+        Assert.True(manager.IsConfirmingDeleteDevice);
+        Assert.Equal("The server no longer has that device (404).", manager.DeleteDeviceError);
+
+        await page.ForceErrorCommand.ExecuteAsync(null);
+        Assert.StartsWith("Failed:", page.ForceStateError);
+        Assert.True(page.IsDeviceOnline);
+
+        var concierge = await Concierge();
+        var used = concierge.Pages.First(p => concierge.ConciergeLayouts.Any(l => l.IsPublished && l.Tiles.Any(t => t.PageId == p.Id)));
+        concierge.RequestDeletePageCommand.Execute(used);
+        await concierge.ConfirmPageActionCommand.ExecuteAsync(null);
+        Assert.NotNull(concierge.ConciergeErrorMessage);
+        Assert.Same(used, concierge.PendingPage);
+        Assert.Contains(await Api.GetConciergePagesAsync(), p => p.Id == used.Id);
     }
 
     static void Json(out JsonElement element, DeviceRecord device) =>
