@@ -580,6 +580,29 @@ public class DevicesTests
         Assert.Equal(pageId, Assert.Single(flow.Items!).PageId);
     }
 
+    [AvaloniaFact]
+    public async Task DesignerSavesThePageOntoTheScreensFlow()
+    {
+        await SignedIn();
+        var screen = await Opened("dev-sign-01");
+        await Until(() => screen.IsSignageRegistered, "the screen");
+        screen.OpenSignagePageDesignerCommand.Execute(null);
+        var designer = Assert.IsType<SignageDesignerViewModel>(NavigationService.Instance.CurrentPage);
+        designer.PageName = "Designed " + Guid.NewGuid().ToString("N")[..6];
+        await designer.SaveCommand.ExecuteAsync(null);
+        Assert.StartsWith("The designer is not available", designer.ErrorMessage);
+
+        // The canvas is the web part; its export is what the designer stores.
+        designer.ScriptRunner = _ => Task.FromResult<string?>("""{"html":"<h1>{{title}}</h1>","defaults":{"title":"Hei"}}""");
+        await designer.SaveCommand.ExecuteAsync(null);
+        Assert.Same(screen, NavigationService.Instance.CurrentPage);
+        Assert.Equal($"\"{designer.PageName}\" was added to this screen's flow. Live within a minute.", screen.SignageStatusMessage);
+
+        var page = Assert.Single(await Api.GetSignagePagesAsync(), p => p.Name == designer.PageName);
+        var slide = Assert.Single((await Api.GetSignagePlaylistsAsync()).Single(p => p.Id == "pl-1").Items!, i => i.PageId == page.Id);
+        await Api.RemoveSlideFromSignagePlaylistAsync("pl-1", slide.Id!);
+    }
+
     // ---- NFC scan overlay ----
 
     sealed class TagReader(string? message) : INfcService
