@@ -132,7 +132,7 @@ public class DevicesTests
 
         Assert.Null(form.ErrorMessage);
         var stored = Assert.Single(await Api.GetDevicesAsync(), d => d.DeviceName == name);
-        Assert.Equal(("SmartLock", "store-bergen", "zone-bergen-entrance"), (stored.DeviceType, stored.StoreId, stored.ZoneId));
+        Assert.Equal(("SmartLock", "store-bergen", "zone-bergen-entrance", "10.9.9.9"), (stored.DeviceType, stored.StoreId, stored.ZoneId, stored.IpAddress));
     }
 
     [AvaloniaFact]
@@ -190,6 +190,12 @@ public class DevicesTests
         Json(out var added, device with { Id = Guid.NewGuid().ToString(), DeviceName = "Arrived by patch" });
         Assert.True(manager.ApplyNotification(new NotificationPayload { Action = "created", Response = added }));
         Assert.Contains(manager.FilteredDeviceNodes, n => n.DeviceName == "Arrived by patch");
+
+        var page = Detail(device);
+        Assert.False(page.ApplyNotification(new NotificationPayload { Action = "updated", EntityId = "another-device", Response = updated }));
+        Assert.True(page.IsDeviceOnline);
+        Assert.True(page.ApplyNotification(new NotificationPayload { Action = "updated", EntityId = device.Id, Response = updated }));
+        Assert.True(page.IsDeviceError);
 
         Assert.True(manager.ApplyNotification(new NotificationPayload { Action = "deleted", EntityId = device.Id }));
         Assert.DoesNotContain(Flatten(manager.FilteredDeviceNodes), n => n.Device.Id == device.Id);
