@@ -36,7 +36,7 @@ public partial class SignageManagerView : UserControl
         {
             Setters =
             {
-                new Setter(Border.BackgroundProperty, Resource("BackgroundPrimaryBrush")),
+                new Setter(Border.BackgroundProperty, Resource("BackgroundBrush")),
                 new Setter(Border.CornerRadiusProperty, new CornerRadius(8)),
                 new Setter(Decorator.PaddingProperty, new Thickness(14)),
                 new Setter(Layoutable.MarginProperty, new Thickness(0, 0, 0, 8)),
