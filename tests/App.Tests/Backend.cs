@@ -1,4 +1,5 @@
 using App.Services;
+using App.ViewModels;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,7 +15,12 @@ static class Backend
     public static async Task<B2CUserInfo> SignedIn()
     {
         Use();
-        if (AuthService.Instance.IsAuthenticated && AuthService.Instance.CurrentUser is { } user) return user;
-        return await AuthService.Instance.SignInAsync() ?? throw new InvalidOperationException("sign-in gave no user");
+        var user = AuthService.Instance.IsAuthenticated && AuthService.Instance.CurrentUser is { } current
+            ? current
+            : await AuthService.Instance.SignInAsync() ?? throw new InvalidOperationException("sign-in gave no user");
+        // The login page the app opened at start may still be signing in silently; it then opens the dashboard.
+        for (var i = 0; i < 200 && NavigationService.Instance.CurrentPage is LoginViewModel { IsLoading: true }; i++)
+            await Task.Delay(25);
+        return user;
     }
 }

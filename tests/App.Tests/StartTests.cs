@@ -67,4 +67,24 @@ public class StartTests
         Assert.False(AuthService.Instance.IsAuthenticated);
         await Backend.SignedIn();
     }
+
+    [AvaloniaFact]
+    public async Task DrawerOpensThePagesNamedByTheirModuleIds()
+    {
+        await Backend.SignedIn();
+        var shell = global::App.App.MainVm!;
+
+        await shell.DrawerNavigateCommand.ExecuteAsync("cctv");
+        var cctv = Assert.IsType<CctvViewModel>(NavigationService.Instance.CurrentPage);
+        Assert.NotEmpty(cctv.Cameras);
+        Assert.Equal("CCTV", NavigationService.Instance.CurrentTitle);
+
+        foreach (var (id, page) in new[] { ("suppliers", typeof(SuppliersViewModel)), ("shop", typeof(ShopViewModel)),
+                     ("safes", typeof(SafesViewModel)), ("deliveries", typeof(DeliveriesViewModel)), ("locks", typeof(LocksViewModel)),
+                     ("employee", typeof(EmployeeViewModel)), ("userProfiles", typeof(PersonsViewModel)) })
+        {
+            await shell.DrawerNavigateCommand.ExecuteAsync(id);
+            Assert.IsType(page, NavigationService.Instance.CurrentPage);
+        }
+    }
 }

@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(App.Tests.TestApp))]
+// One app for the run, as the program has one: its start-up login page signs in once, not before every test.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace App.Tests;
 
