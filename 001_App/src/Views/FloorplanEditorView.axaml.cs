@@ -60,7 +60,7 @@ public partial class FloorplanEditorView : UserControl
 
         try
         {
-            var (raw, backend) = CreateWebView(plan.Html!);
+            var (raw, backend) = CreateWebView(EditorHost, plan.Html!);
             if (raw is null)
             {
                 Decline(vm, EmbeddedUnavailableReason.NoBackend, null);
@@ -120,14 +120,14 @@ public partial class FloorplanEditorView : UserControl
 
     /// <summary>
     /// The platform's own web view when the app registered one, else Avalonia's NativeWebView,
-    /// found by reflection. A null script call means neither exists here.
+    /// found by reflection, added to <paramref name="host"/>. A null script call means neither exists here.
     /// </summary>
-    private (Func<string, Task<string?>>? Raw, string Backend) CreateWebView(string html)
+    internal static (Func<string, Task<string?>>? Raw, string Backend) CreateWebView(Panel host, string html)
     {
         if (EmbeddedWebViewFactoryLocator.Instance is { } factory)
         {
             var web = factory.Create();
-            EditorHost.Children.Add(web.View);
+            host.Children.Add(web.View);
             web.NavigateToString(html);
             return (async script => await web.InvokeScriptAsync(script), "platform web view");
         }
@@ -141,7 +141,7 @@ public partial class FloorplanEditorView : UserControl
                      ?? throw new MissingMethodException(type.FullName, "InvokeScript");
 
         var view = (Control)Activator.CreateInstance(type)!;
-        EditorHost.Children.Add(view);
+        host.Children.Add(view);
         var args = new object?[navigate.GetParameters().Length];
         args[0] = html;
         navigate.Invoke(view, args);

@@ -71,7 +71,7 @@ public partial class ProductDesignView : UserControl
 
         try
         {
-            var (raw, backend) = CreateWebView(plan.Html!);
+            var (raw, backend) = FloorplanEditorView.CreateWebView(PreviewHost, plan.Html!);
             if (raw is null)
             {
                 Decline(vm, EmbeddedUnavailableReason.NoBackend, null);
@@ -126,36 +126,6 @@ public partial class ProductDesignView : UserControl
         using var stream = AssetLoader.Open(new Uri(PageUri));
         using var reader = new StreamReader(stream);
         return reader.ReadToEnd();
-    }
-
-    /// <summary>
-    /// The platform's own web view when the app registered one, else Avalonia's NativeWebView,
-    /// found by reflection. A null script call means neither exists here.
-    /// </summary>
-    private (Func<string, Task<string?>>? Raw, string Backend) CreateWebView(string html)
-    {
-        if (EmbeddedWebViewFactoryLocator.Instance is { } factory)
-        {
-            var web = factory.Create();
-            PreviewHost.Children.Add(web.View);
-            web.NavigateToString(html);
-            return (async script => await web.InvokeScriptAsync(script), "platform web view");
-        }
-
-        var type = Type.GetType("Avalonia.Controls.NativeWebView, Avalonia.Controls.WebView");
-        if (type is null) return (null, "");
-        var navigate = type.GetMethods().FirstOrDefault(m => m.Name == "NavigateToString"
-                           && m.GetParameters() is [{ ParameterType: var first }, ..] && first == typeof(string))
-                       ?? throw new MissingMethodException(type.FullName, "NavigateToString");
-        var invoke = type.GetMethod("InvokeScript", [typeof(string)])
-                     ?? throw new MissingMethodException(type.FullName, "InvokeScript");
-
-        var view = (Control)Activator.CreateInstance(type)!;
-        PreviewHost.Children.Add(view);
-        var args = new object?[navigate.GetParameters().Length];
-        args[0] = html;
-        navigate.Invoke(view, args);
-        return (script => (Task<string?>)invoke.Invoke(view, [script])!, "NativeWebView");
     }
 
     private async Task<ModelPick?> PickModelAsync()
