@@ -284,6 +284,9 @@ static partial class Api
             var tile = (JsonObject)mod.DeepClone();
             if (counts.TryGetValue(mod.S("id")!, out var c))
                 tile.Merge(new JsonObject { ["value"] = c.Value, ["badge"] = c.Badge, ["valueLabel"] = c.Label });
+            // The health strip's modules carry a status: anything flagged (badge) is a warning.
+            if (mod.S("id") is "temperature" or "perimeterProtection" or "accessRights")
+                tile["currentStatus"] = c.Badge > 0 ? "warning" : "healthy";
             return (JsonNode)tile;
         }).ToArray());
     }

@@ -28,6 +28,14 @@ public static class ModuleRegistry
         Module("dataManager", "Data Manager", "database"),
         Module("floorplan", "Floorplan", "floorplan"),
         Module("customerManager", "Customer Manager", "users"),
+        Module("cctv", "CCTV", "movie"),
+        Module("suppliers", "Suppliers", "box"),
+        Module("shop", "Shop", "store"),
+        Module("safes", "Safes", "safe"),
+        Module("deliveries", "Deliveries", "box"),
+        Module("locks", "Locks", "key"),
+        Module("employee", "Employee", "profile"),
+        Module("userProfiles", "Persons", "users"),
     ];
 
     private static ModuleTile Module(string id, string title, string icon) => new(id, title, icon, "module", true, 0);

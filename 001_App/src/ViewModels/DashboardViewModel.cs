@@ -1700,6 +1700,12 @@ public partial class DashboardViewModel : ObservableObject, IRoutable, IDisposab
                 await fpVm.LoadAsync();
                 break;
             default:
+                // The drawer opens every other module's screen (and a placeholder where none exists).
+                if (global::App.App.MainVm is { } main)
+                {
+                    await main.DrawerNavigateCommand.ExecuteAsync(tile.Id);
+                    break;
+                }
                 // Placeholder for modules without a built-in screen
                 var placeholder = new PlaceholderViewModel(tile.Title);
                 nav.NavigateTo(placeholder, tile.Title);

@@ -156,6 +156,8 @@ public partial class MyProfileViewModel : UserProfileFormViewModel
         ActiveOrganization = item.Org;
         // This is set after the API switch and before the flags loop, which compares against it.
         OrganizationId = item.Id;
+        // The store tab's lists belong to the outgoing organization; they reload on next view.
+        Stores.Clear(); StoreGroups.Clear(); Zones.Clear(); StoresSubTab = 0;
 
         // Update active flag on all items
         foreach (var org in Organizations)

@@ -534,6 +534,8 @@ namespace App.ViewModels
 
         [RelayCommand]
         private void RemovePhoto() {
+            // The record's photo is the fallback of PendingPhoto and HasPhoto, so it goes as well.
+            if (_existing != null) _existing.PhotoBase64 = null;
             VisitorPhotoBase64 = null;
             HasVisitorPhoto = false;
             _capturedPhotoBytes = null;
