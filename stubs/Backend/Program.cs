@@ -229,7 +229,8 @@ static class Auth
         var redirect = r.Q("redirect_uri") ?? throw new HttpError(400, "redirect_uri is required");
         var hint = r.Q("login_hint") ?? DefaultUser;
         var users = Db.Global("users");
-        var user = string.IsNullOrEmpty(hint) ? users.FirstOrDefault()
+        // Without a hint the first seed user signs in, wherever saves have moved it in the list.
+        var user = string.IsNullOrEmpty(hint) ? users.Find(J.Str(Db.Seed["users"]!.AsArray()[0]!["id"])) ?? users.FirstOrDefault()
             : users.FirstOrDefault(u => string.Equals(u.S("email"), hint, StringComparison.OrdinalIgnoreCase));
         if (user == null)
             return Answer(r, redirect, ("error", "access_denied"), ("error_description", "AADB2C90225: unknown user " + hint), ("state", r.Q("state") ?? ""));
