@@ -286,8 +286,9 @@ public class PeopleTests
     public async Task DashboardShowsLiveCountsWidgetsAndTheModulePickerAddsAndRemovesTiles()
     {
         var user = await Ready();
-        using var dashboard = new DashboardViewModel();
-        Nav.NavigateToRoot(dashboard);
+        // The shell's own dashboard: the shell keeps the one it shows, so a test's copy must not be disposed under it.
+        await global::App.App.MainVm!.GoToDashboardCommand.ExecuteAsync(null);
+        var dashboard = Assert.IsType<DashboardViewModel>(Nav.CurrentPage);
         await dashboard.LoadAsync();
         Assert.Null(dashboard.DashboardErrorMessage);
         Assert.Contains("Anna", dashboard.Greeting);

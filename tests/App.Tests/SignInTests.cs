@@ -1,11 +1,13 @@
 using App.Services;
+using Avalonia.Headless.XUnit;
 using Xunit;
 
 namespace App.Tests;
 
 public class SignInTests
 {
-    [Fact]
+    // Inside the app's headless session: a plain test on another thread would take the UI dispatcher before the session starts.
+    [AvaloniaFact]
     public async Task SignsInTheStandInUserThenRenewsSilently()
     {
         var user = await Backend.SignedIn();

@@ -229,10 +229,11 @@ public partial class TaskDetailViewModel : ObservableObject, IRoutable, ISignalR
         });
 
         // This runs only after a successful save, so a failed write adds no timeline entry. Events
-        // is bound to the UI, so the append is queued onto the UI thread.
+        // is bound to the UI, so the append is queued onto the UI thread; the server's echo may
+        // have rebuilt the timeline with it already.
         Dispatcher.UIThread.Post(() =>
         {
-            Events.Add(transition);
+            if (!Events.Contains(transition)) Events.Add(transition);
             OnPropertyChanged(nameof(HasEvents));
         });
     }
