@@ -112,7 +112,8 @@ public class PeopleTests
         Assert.Null(create.ErrorMessage);
         Assert.Same(manager, Nav.CurrentPage);
 
-        var fresh = new VisitorManagerViewModel();
+        // The page the user comes back to, which knew the companies before this one was made.
+        var fresh = manager;
         await fresh.LoadAsync();
         var row = Assert.Single(fresh.FilteredVisitors, v => v.VisitorLastName == last);
         Assert.Equal((company, "store-oslo", true), (row.OrganizationName, row.StoreId, row.IsPreRegistered));

@@ -59,13 +59,15 @@ public partial class VisitorManagerViewModel : ObservableObject, IRoutable, ISig
     {
         try
         {
-            if (_orgNames.Count == 0)
+            var visitors = DeduplicateVisitors(await ApiService.Instance.GetVisitorsAsync());
+            // A company created since the last fetch (a new visitor's) fetches the names again.
+            if (_orgNames.Count == 0 || visitors.Any(v => !string.IsNullOrWhiteSpace(v.OrganizationId) && !_orgNames.ContainsKey(v.OrganizationId)))
             {
                 // Any failure, including duplicate ids in ToDictionary, leaves the map empty.
                 // Names then stay unfilled and the next load retries the fetch.
                 try { var organizations = await ApiService.Instance.GetOrganizationsAsync(); _orgNames = organizations.ToDictionary(o => o.Id, o => o.Name, StringComparer.OrdinalIgnoreCase); } catch { }
             }
-            _allVisitors = DeduplicateVisitors(await ApiService.Instance.GetVisitorsAsync());
+            _allVisitors = visitors;
             foreach (var v in _allVisitors)
                 if (!string.IsNullOrWhiteSpace(v.OrganizationId) && _orgNames.TryGetValue(v.OrganizationId, out var orgName))
                     v.OrganizationName = orgName;
