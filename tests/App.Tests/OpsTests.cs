@@ -54,6 +54,8 @@ public class OpsTests
         create.LastName = last;
         await create.SaveCommand.ExecuteAsync(null);
         Assert.Null(create.ErrorMessage);
+        // Back on the manager, its reload runs; a user opens the row once the list stands.
+        await Until(() => !manager.IsLoading, "the manager's reload");
 
         var row = Assert.Single(manager.Customers, c => c.LastName == last);
         Assert.Equal(("person", "active", $"Ingrid {last}"), (row.Type, row.Status, row.DisplayName));
