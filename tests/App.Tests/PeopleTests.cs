@@ -580,6 +580,7 @@ public class PeopleTests
         var acceptedEvents = 0;
         banner.InvitationAccepted += () => acceptedEvents++;
         var top = banner.Title.Contains(declined) ? first : second;
+        Assert.DoesNotContain(await ApiService.Instance.GetOrganizationsAsync(), o => o.Id == first || o.Id == second);
         await banner.DeclineCommand.ExecuteAsync(null);
         await banner.AcceptCommand.ExecuteAsync(null);
         Assert.False(banner.IsOpen);
@@ -589,6 +590,8 @@ public class PeopleTests
         var kept = top == first ? second : first;
         Assert.DoesNotContain(memberships, m => m.OrganizationId == top);
         Assert.True(memberships.Single(m => m.OrganizationId == kept).Accepted);
+        // The organization list the profile shows now holds the accepted one.
+        Assert.Contains(await ApiService.Instance.GetOrganizationsAsync(), o => o.Id == kept);
         await Raw(HttpMethod.Delete, $"/api/organizations/{kept}/userProfiles/{user.UserId}");
     }
 

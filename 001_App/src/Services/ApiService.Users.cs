@@ -99,10 +99,15 @@ public partial class ApiService
         AnswerInvitationAsync(userId, organizationId, "decline");
 
     /// <summary>Answers with the profile, whose memberships then show the decision.</summary>
-    private Task<UserProfileDetail> AnswerInvitationAsync(string userId, string organizationId, string answer) =>
-        PostAsync<UserProfileDetail>(
+    private async Task<UserProfileDetail> AnswerInvitationAsync(string userId, string organizationId, string answer)
+    {
+        var profile = await PostAsync<UserProfileDetail>(
             $"{OrganizationApiBase}/api/userProfiles/{Uri.EscapeDataString(userId)}/organizations/{Uri.EscapeDataString(organizationId)}/{answer}",
             new { });
+        // The answer changes which organizations the list holds for this user.
+        _cache.Invalidate("orgs");
+        return profile;
+    }
 
     // ========== ACCOUNT DELETION (the signed-in user's own account) ==========
 
