@@ -4,6 +4,7 @@ using App.Services;
 using App.ViewModels;
 using Avalonia.Headless.XUnit;
 using Xunit;
+using static App.Tests.Backend;
 
 namespace App.Tests;
 
@@ -12,7 +13,6 @@ public class AlarmsTasksTicketsTests
 {
     static NavigationService Nav => NavigationService.Instance;
     static ApiService Api => ApiService.Instance;
-    static string Tag() => Guid.NewGuid().ToString("N")[..8];
     static string Day(int offset) => DateTime.Today.AddDays(offset).ToString("yyyy-MM-dd");
 
     static async Task<bool> Until(Func<bool> done, int ms = 5000)

@@ -23,4 +23,14 @@ static class Backend
             await Task.Delay(25);
         return user;
     }
+
+    /// <summary>Waits up to five seconds for what the app does in the background, then asserts it happened.</summary>
+    public static async Task Until(Func<bool> done, string what)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(25);
+        Assert.True(done(), what);
+    }
+
+    /// <summary>A short unique suffix that keeps a test's records apart from the others'.</summary>
+    public static string Tag() => Guid.NewGuid().ToString("N")[..8];
 }

@@ -8,6 +8,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Platform;
 using Xunit;
+using static App.Tests.Backend;
 
 namespace App.Tests;
 
@@ -15,12 +16,6 @@ namespace App.Tests;
 public class OpsTests
 {
     static readonly NavigationService Nav = NavigationService.Instance;
-
-    static async Task Until(Func<bool> done, string what)
-    {
-        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(25);
-        Assert.True(done(), what);
-    }
 
     static async Task<CustomerDto> NewCustomer(string tag)
     {

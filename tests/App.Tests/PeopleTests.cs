@@ -14,6 +14,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Xunit;
+using static App.Tests.Backend;
 
 namespace App.Tests;
 
@@ -21,14 +22,6 @@ namespace App.Tests;
 public class PeopleTests
 {
     static readonly NavigationService Nav = NavigationService.Instance;
-
-    static async Task Until(Func<bool> done, string what)
-    {
-        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(25);
-        Assert.True(done(), what);
-    }
-
-    static string Tag() => Guid.NewGuid().ToString("N")[..8];
 
     static async Task<VisitorProfile> NewVisitor(string last, string status = "pre_registered")
     {
