@@ -105,7 +105,7 @@ public partial class ApiService
             $"{OrganizationApiBase}/api/userProfiles/{Uri.EscapeDataString(userId)}/organizations/{Uri.EscapeDataString(organizationId)}/{answer}",
             new { });
         // The answer changes which organizations the list holds for this user.
-        _cache.Invalidate("orgs");
+        _cache.Invalidate(CacheKeys.Orgs);
         return profile;
     }
 

@@ -63,7 +63,7 @@ public partial class VisitorManagerViewModel : ObservableObject, IRoutable, ISig
             // A company created since the last fetch (a new visitor's) fetches the names again.
             if (_orgNames.Count == 0 || visitors.Any(v => !string.IsNullOrWhiteSpace(v.OrganizationId) && !_orgNames.ContainsKey(v.OrganizationId)))
             {
-                // Any failure, including duplicate ids in ToDictionary, leaves the map empty.
+                // Any failure, including duplicate ids in ToDictionary, leaves the map as it was.
                 // Names then stay unfilled and the next load retries the fetch.
                 try { var organizations = await ApiService.Instance.GetOrganizationsAsync(); _orgNames = organizations.ToDictionary(o => o.Id, o => o.Name, StringComparer.OrdinalIgnoreCase); } catch { }
             }
