@@ -48,10 +48,7 @@ public partial class FloorplanEditorView : UserControl
         vm.RecreateHost ??= _recreate;
         vm.SaveFile ??= _saveFile;
 
-        var plan = EmbeddedHostStart.Decide(
-            OperatingSystem.IsBrowser(), OperatingSystem.IsAndroid(), OperatingSystem.IsLinux(),
-            EmbeddedWebViewFactoryLocator.Instance is not null,
-            WebViewRuntimeLocator.Instance, LoadPage, PageBudget.DefaultMaxBytes);
+        var plan = DecideStart();
         if (!plan.CanCreate)
         {
             Decline(vm, plan.Reason, plan.Detail, plan.Bytes, plan.Limit);
@@ -110,6 +107,12 @@ public partial class FloorplanEditorView : UserControl
         vm.OnHostStatusChanged(
             new EmbeddedHostStatus(EmbeddedHostState.Unavailable, reason, notice, detail), null);
     }
+
+    /// <summary>EmbeddedHostStart's decision for the editor page on this machine.</summary>
+    internal static EmbeddedStartPlan DecideStart() => EmbeddedHostStart.Decide(
+        OperatingSystem.IsBrowser(), OperatingSystem.IsAndroid(), OperatingSystem.IsLinux(),
+        EmbeddedWebViewFactoryLocator.Instance is not null,
+        WebViewRuntimeLocator.Instance, LoadPage, PageBudget.DefaultMaxBytes);
 
     private static string LoadPage()
     {

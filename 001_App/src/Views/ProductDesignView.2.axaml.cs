@@ -1,10 +1,8 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
-using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using App.Services;
 using App.Services.Embedded;
@@ -20,8 +18,6 @@ namespace App.Views;
 /// </summary>
 public partial class ProductDesignView : UserControl
 {
-    private const string PageUri = "avares://App/Assets/floorplan-editor.html";
-
     /// <summary>The view model refuses bigger models; one byte more tells it the file went on.</summary>
     private const int ModelReadCap = 75000;
 
@@ -59,10 +55,7 @@ public partial class ProductDesignView : UserControl
         vm.RecreateHost ??= _recreate;
         vm.PickModel ??= _pickModel;
 
-        var plan = EmbeddedHostStart.Decide(
-            OperatingSystem.IsBrowser(), OperatingSystem.IsAndroid(), OperatingSystem.IsLinux(),
-            EmbeddedWebViewFactoryLocator.Instance is not null,
-            WebViewRuntimeLocator.Instance, LoadPage, PageBudget.DefaultMaxBytes);
+        var plan = FloorplanEditorView.DecideStart();
         if (!plan.CanCreate)
         {
             Decline(vm, plan.Reason, plan.Detail, plan.Bytes, plan.Limit);
@@ -119,13 +112,6 @@ public partial class ProductDesignView : UserControl
         AppLog.Instance.Warn("ProductDesign", "The preview page is not hosted: " + notice);
         vm.OnHostStatusChanged(
             new EmbeddedHostStatus(EmbeddedHostState.Unavailable, reason, notice, detail), null);
-    }
-
-    private static string LoadPage()
-    {
-        using var stream = AssetLoader.Open(new Uri(PageUri));
-        using var reader = new StreamReader(stream);
-        return reader.ReadToEnd();
     }
 
     private async Task<ModelPick?> PickModelAsync()
