@@ -318,7 +318,8 @@ public static class DataGroupParser
     {
         foreach (var tlv in tlvs)
         {
-            if (!tlv.IsConstructed) continue;
+            // The LDSSecurityObject is eContent, DER-encoded inside an OCTET STRING (ICAO 9303-10).
+            if (!tlv.IsConstructed && tlv.Tag != 0x04) continue;
 
             // Pattern: SEQUENCE { INTEGER(number), OCTET STRING(hash) }
             if (tlv.Tag == 0x30)
