@@ -32,6 +32,9 @@ public class MrtdTests
         var mrz = MrzParser.Parse(IdCard)!;
         Assert.Equal(("D23K45890", "950927", "310415", "LINNEA MARIA", "BERGSTROM", "UTO", "Female", true),
             (mrz.DocumentNumber, mrz.DateOfBirth, mrz.ExpiryDate, mrz.FirstName, mrz.LastName, mrz.Nationality, mrz.Gender, mrz.ChecksumsValid));
+        // TD2: the holder's nationality stands on line 2, apart from the issuing state on line 1.
+        var td2 = MrzParser.Parse(["I<UTOLIE<<KARI<<<<<<<<<<<<<<<<<<<<<<", "K123456784NOR9001011F3001019<<<<<<<8"])!;
+        Assert.Equal(("K12345678", "KARI", "NOR", true), (td2.DocumentNumber, td2.FirstName, td2.Nationality, td2.ChecksumsValid));
     }
 
     [Fact]

@@ -323,7 +323,7 @@ public static class MrzParser
         if (line1.Length < 36 || line2.Length < 36)
             return null;
 
-        var nationality = FixLetters(StripFiller(line1[2..5]));
+        var nationality = FixLetters(StripFiller(line2[10..13]));
 
         var (lastName, firstName) = SplitName(line1[5..36]);
 
