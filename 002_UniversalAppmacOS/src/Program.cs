@@ -3,6 +3,7 @@ using App;
 using App.Services;
 using Avalonia;
 using Avalonia.Logging;
+using Microsoft.Identity.Client.Extensions.Msal;
 
 namespace UniversalApp.macOS;
 
@@ -14,10 +15,19 @@ class Program
     [STAThread]
     public static void Main(string[] args)
     {
-        // Arguments and the wake-lock locator are set before Avalonia starts so the app can read
-        // them from its first use.
+        // Arguments, the wake-lock locator and the token cache hook are set before Avalonia starts
+        // so the app can read them from its first use.
         StartupArguments.Apply(args);
         ScreenWakeLockLocator.Instance = new MacScreenWakeLock();
+        // MSAL's token cache lives in the macOS keychain, on Linux in a plain file in the app's data
+        // folder, so a sign-in survives a restart.
+        AuthService.TokenCachePersistenceHook = async msal =>
+        {
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "UniversalApp");
+            var storage = new StorageCreationPropertiesBuilder("msal-token-cache.bin", dir)
+                .WithMacKeyChain("UniversalApp", "MSALCache").WithLinuxUnprotectedFile().Build();
+            (await MsalCacheHelper.CreateAsync(storage)).RegisterCache(msal.UserTokenCache);
+        };
         BuildAvaloniaApp()
             .StartWithClassicDesktopLifetime(args);
     }
