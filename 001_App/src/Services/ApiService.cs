@@ -195,11 +195,12 @@ public partial class ApiService : IAccountDeletionService
     private async Task<bool> WriteDeviceStatusAsync(string deviceId, string state,
                                                      bool skipWhenPinnedForMaintenance = false)
     {
+        // This sets the header for the raw GET and PUT below, which go straight through
+        // _httpClient. It comes first because its silent refresh restores the cached sign-in that
+        // a kiosk started at launch reports under.
+        await SetAuthHeaderAsync();
         var orgId = GetOrganizationId();
         var url = $"{DevicesApiBase}/api/organizations/{orgId}/devices/{deviceId}";
-        // This sets the header for the raw GET and PUT below, which go straight through
-        // _httpClient.
-        await SetAuthHeaderAsync();
 
         var getResponse = await _httpClient.GetAsync(url);
         // A failed GET throws here, so no PUT is ever sent from a partial or empty object.
