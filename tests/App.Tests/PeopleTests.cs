@@ -259,11 +259,12 @@ public class PeopleTests
         manager.SelectedTab = 2;
         var before = manager.FilteredVisitors.Count;
 
-        var body = JsonSerializer.SerializeToElement(new { id = visitor.Id.ToUpperInvariant(), visitor_first_name = "Tove", visitor_last_name = last, status = "checked_in" });
+        var body = JsonSerializer.SerializeToElement(new { id = visitor.Id.ToUpperInvariant(), visitor_first_name = "Tove", visitor_last_name = last, status = "checked_in", organization_id = "org-coastal" });
         Assert.True(manager.ApplyNotification(new NotificationPayload { Category = "visitors", Action = "updated", EntityId = visitor.Id, Response = body }));
         Assert.Equal(before, manager.FilteredVisitors.Count);
         manager.SelectedTab = 1;
-        Assert.Single(manager.FilteredVisitors, v => v.VisitorLastName == last);
+        // The pushed record shows its company as a load does.
+        Assert.Equal("Coastal Storage AB", Assert.Single(manager.FilteredVisitors, v => v.VisitorLastName == last).OrganizationName);
 
         var noId = JsonSerializer.SerializeToElement(new { visitor_last_name = "Nobody" });
         Assert.False(manager.ApplyNotification(new NotificationPayload { Category = "visitors", Action = "updated", Response = noId }));

@@ -68,12 +68,18 @@ public partial class VisitorManagerViewModel : ObservableObject, IRoutable, ISig
                 try { var organizations = await ApiService.Instance.GetOrganizationsAsync(); _orgNames = organizations.ToDictionary(o => o.Id, o => o.Name, StringComparer.OrdinalIgnoreCase); } catch { }
             }
             _allVisitors = visitors;
-            foreach (var v in _allVisitors)
-                if (!string.IsNullOrWhiteSpace(v.OrganizationId) && _orgNames.TryGetValue(v.OrganizationId, out var orgName))
-                    v.OrganizationName = orgName;
+            FillOrganizationNames();
             ApplyFilter();
         }
         catch (Exception ex) { ErrorMessage = $"Failed to load visitors: {ex.Message}"; }
+    }
+
+    /// <summary>Each visitor's company name, from the organization map.</summary>
+    private void FillOrganizationNames()
+    {
+        foreach (var v in _allVisitors)
+            if (!string.IsNullOrWhiteSpace(v.OrganizationId) && _orgNames.TryGetValue(v.OrganizationId, out var orgName))
+                v.OrganizationName = orgName;
     }
 
     private void ApplyFilter()
@@ -237,6 +243,7 @@ public partial class VisitorManagerViewModel : ObservableObject, IRoutable, ISig
 
             // Runs the merge again over the whole list, keeping one record per identity key.
             _allVisitors = DeduplicateVisitors(_allVisitors);
+            FillOrganizationNames();
 
             ApplyFilter();
             return true;
