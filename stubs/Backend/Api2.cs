@@ -590,7 +590,7 @@ static partial class Api
             if (J.Bool(f.G("required")) && string.IsNullOrWhiteSpace(v)) errors.Add($"{f.S("label") ?? name} is required");
             if (v == null) continue;
             if (f.G("enum") is JsonArray e && e.Count > 0 && !J.StrList(e).Contains(v)) errors.Add($"{name} must be one of {string.Join(", ", J.StrList(e))}");
-            if (f.S("format") is "number" or "integer" && J.Num(values.G(name)) == null) errors.Add($"{name} must be a number");
+            if (f.S("format") is "integer" or "decimal" && J.Num(values.G(name)) == null) errors.Add($"{name} must be a number");
         }
         foreach (var (k, _) in values)
             if (!fields.Any(f => f.S("name") == k)) errors.Add($"Unknown field {k}");

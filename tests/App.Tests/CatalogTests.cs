@@ -393,6 +393,7 @@ public class CatalogTests
         page.TypeKind = page.Kinds.Single(k => k.Kind == "place");
         page.AddTypeFieldCommand.Execute(null);
         page.TypeFields[0].Label = "Floor";
+        page.TypeFields[0].Format = page.Formats.Single(f => f == "integer");
         page.ParentOptions.Single(o => o.TypeId == "building").IsSelected = true;
         page.RelatedOptions.Single(o => o.TypeId == "building").IsSelected = true;
         await page.SaveTypeCommand.ExecuteAsync(null);
@@ -448,6 +449,10 @@ public class CatalogTests
         Assert.Null(page.ErrorMessage);
         var id = page.SelectedObject!.Id;
 
+        // A number field holding text is held by the page's own check, not sent.
+        page.Fields.Single(f => f.Field.Name == "floor").TextValue = "four";
+        await page.AutoSave.FlushAsync();
+        Assert.Equal("Floor must be a number.", page.AutoSave.Status.Message);
         page.Fields.Single(f => f.Field.Name == "floor").TextValue = "4";
         await page.AutoSave.FlushAsync();
         var saved = await ApiService.Instance.GetDataObjectAsync(org, id);
