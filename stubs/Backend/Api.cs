@@ -489,7 +489,7 @@ static partial class Api
             Need(b, "title");
             var list = Db.C(t, "tickets");
             var doc = new JsonObject { ["id"] = list.Select(x => (int)(J.Num(x.G("id")) ?? 0)).DefaultIfEmpty(0).Max() + 1 };
-            foreach (var f in fields) doc[f] = b.S(f) ?? "";
+            foreach (var f in fields) doc[f] = b.S(f);
             var now = J.Now();
             doc.Merge(new JsonObject
             {
@@ -504,7 +504,7 @@ static partial class Api
             var t = r.Tenant();
             var doc = Get(t, "tickets", r["id"], "Ticket");
             var before = doc.S("state");
-            foreach (var f in fields.Append("state")) if (r.Obj.KeyOf(f) != null) doc[f] = r.Obj.S(f) ?? "";
+            foreach (var f in fields.Append("state")) if (r.Obj.KeyOf(f) != null) doc[f] = r.Obj.S(f);
             var state = doc.S("state");
             if (state != before && state is "Resolved") doc["resolvedDate"] = J.Now();
             if (state != before && state is "Closed") doc["closedDate"] = J.Now();
