@@ -4,7 +4,15 @@ using App.Models;
 using App.Services;
 using App.Services.DeviceServices;
 using App.ViewModels;
+using App.Views;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Xunit;
 
 namespace App.Tests;
@@ -510,6 +518,34 @@ public class DevicesTests
         await page.AutoSave.FlushAsync();
         Assert.DoesNotContain(await Api.GetConciergeUiTemplatesAsync(), t => t.IsApplied);
         Assert.True(string.IsNullOrEmpty((await Api.GetConciergeDesignAsync("dev-con-01"))?.LogoId));
+    }
+
+    [AvaloniaFact]
+    public async Task ALogoPickedInTheBoxStaysWhenThePageIsLeft()
+    {
+        await SignedIn();
+        var shell = new MainWindow { DataContext = global::App.App.MainVm };
+        shell.Show();
+        var page = await Concierge();
+        Dispatcher.UIThread.RunJobs();
+        shell.GetVisualDescendants().OfType<TabItem>().Single(t => "Concierge".Equals(t.Header)).IsSelected = true;
+        Dispatcher.UIThread.RunJobs();
+        shell.GetVisualDescendants().OfType<DeviceDesignControls>().Single().GetVisualDescendants().OfType<TextBox>().First().Focus();
+        shell.KeyTextInput("Coastal");
+        Dispatcher.UIThread.RunJobs();
+        // Picked with the mouse, as the user picks it, so the box's list holds the pick.
+        var item = shell.GetVisualDescendants().OfType<Popup>().Single(p => p.IsOpen).Child!.GetVisualDescendants().OfType<ListBoxItem>().Single();
+        var root = TopLevel.GetTopLevel(item)!;
+        var at = item.TranslatePoint(new Point(4, 4), root)!.Value;
+        root.MouseDown(at, MouseButton.Left);
+        root.MouseUp(at, MouseButton.Left);
+        Assert.Equal("logo-coastal", page.SelectedLogo?.Id);
+
+        NavigationService.Instance.GoBack();
+        Assert.Equal("logo-coastal", page.SelectedLogo?.Id);
+        shell.Close();
+        page.SelectedLogo = page.Logos[0];
+        await page.AutoSave.FlushAsync();
     }
 
     [AvaloniaFact]
