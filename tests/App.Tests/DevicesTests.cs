@@ -446,10 +446,15 @@ public class DevicesTests
         page.EditLayoutCommand.Execute(page.SelectedLayout);
         var edit = Assert.IsType<LayoutEditorViewModel>(NavigationService.Instance.CurrentPage);
         Assert.Equal(("INFO", page.Pages[0].Id), (edit.Tiles[0].LabelNb, edit.Tiles[0].SelectedPage?.Id));
+        var view = new Window { Content = new LayoutEditorView { DataContext = edit } };
+        view.Show();
+        Dispatcher.UIThread.RunJobs();
         edit.GridRows = 2;
-        await edit.AutoSave.FlushAsync();
+        await edit.PublishCommand.ExecuteAsync(null);
         Assert.Equal(2, (await Api.GetConciergeLayoutsAsync()).Single(l => l.Id == id).Grid.Rows);
-        NavigationService.Instance.GoBack();
+        // The page reloads its pages after the publish; the tiles' page picks on screen stay as they were.
+        Assert.False(edit.AutoSave.HasUnsavedEdits);
+        view.Close();
 
         page.RequestDeleteLayoutCommand.Execute(page.ConciergeLayouts.Single(l => l.Id == id));
         await page.ConfirmLayoutActionCommand.ExecuteAsync(null);

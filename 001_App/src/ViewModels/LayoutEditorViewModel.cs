@@ -67,7 +67,9 @@ public partial class LayoutEditorViewModel : ObservableObject, IRoutable, IAutoS
     {
         _host = host;
         _layoutId = existing?.Id;
-        _pageOptions = host?.Pages ?? new ObservableCollection<ConciergePage>();
+        // A copy: the host rebuilds its own list when it refreshes after a save, which would drop the
+        // tiles' page picks.
+        _pageOptions = new ObservableCollection<ConciergePage>(host?.Pages ?? []);
         // An existing layout with a blank id is loaded into the form but still treated as new and
         // saved through Create.
         IsNew = existing == null || string.IsNullOrWhiteSpace(existing.Id);
