@@ -439,7 +439,7 @@ public class PeopleTests
     }
 
     [AvaloniaFact]
-    public async Task OrganizationSwitchShowsTheOtherOrganizationsStoresAndEditsSaveThenSwitchBack()
+    public async Task OrganizationSwitchShowsTheOtherOrganizationsStoresAndEditsSaveOrAreDiscardedThenSwitchBack()
     {
         await Ready();
         var profile = new MyProfileViewModel();
@@ -467,6 +467,13 @@ public class PeopleTests
             await profile.EditOrganizationCommand.ExecuteAsync(null);
             profile.EditOrgContact = contact;
             await profile.CloseOrganizationEditorCommand.ExecuteAsync(null);
+
+            await profile.EditOrganizationCommand.ExecuteAsync(null);
+            profile.EditOrgName = "";
+            await profile.AutoSave.FlushAsync();
+            Assert.Equal("Organization name is required.", profile.AutoSave.Status.Message);
+            await profile.DiscardOrganizationEditsCommand.ExecuteAsync(null);
+            Assert.False(profile.HasUnsavedEdits);
         }
         finally
         {

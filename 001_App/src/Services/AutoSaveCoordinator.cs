@@ -340,8 +340,9 @@ public sealed partial class AutoSaveCoordinator : ObservableObject, IHasUnsavedE
                 var dirty = _surfaces.Where(s => SafeIsDirty(s)).ToList();
                 if (dirty.Count == 0)
                 {
-                    // Only Pending drops to Idle; a Failed or Saved status is left as it was.
-                    if (Status.State == AutoSaveState.Pending)
+                    // Nothing is left unsaved, so a Pending or Failed status drops to Idle; a Saved
+                    // one is left to fade.
+                    if (Status.State is AutoSaveState.Pending or AutoSaveState.Failed)
                         SetStatus(AutoSaveState.Idle, null);
                     return;
                 }
