@@ -272,9 +272,15 @@ public partial class MyProfileViewModel : UserProfileFormViewModel
         OrganizationEditNotice = org == null ? null : $"Discarded the unsaved changes to '{org.Name}'.";
 
         // Discarding ends the in-flight edit, so a failure headline still hanging over it is
-        // cleared by this flush rather than left to point at a field the user has given up. If
-        // other tracked edits are still pending, their error stays visible.
+        // cleared rather than left to point at a field the user has given up.
         await AutoSave.FlushAsync();
+        // Only a failure with nothing left unsaved is cleared. If other tracked edits are still
+        // pending, their error stays visible.
+        if (AutoSave.Status.HasError && !AutoSave.HasUnsavedEdits)
+        {
+            AutoSave.Status.Message = null;
+            AutoSave.Status.State = AutoSaveState.Idle;
+        }
     }
 
     // ── Organization autosave ───────────────────────────────────────
