@@ -355,6 +355,12 @@ public class AlarmsTasksTicketsTests
         Assert.Equal("#EF4444", oslo.PinColor);
         var bergen = list.MapPins.Single(p => p.StoreId == "store-bergen");
         Assert.Equal((60.3975, 5.3236), (bergen.Latitude, bergen.Longitude));
+        // A push that reloads the page while its map still loads leaves one pin a store.
+        var (loads, reloaded) = (0, new TaskCompletionSource());
+        list.MapPinsUpdated += () => { if (++loads == 2) reloaded.TrySetResult(); };
+        await Task.WhenAll(list.RefreshAsync(), list.RefreshAsync());
+        await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Single(list.MapPins, p => p.StoreId == "store-oslo");
 
         // Tapping a pin opens that store's most urgent ticket.
         list.NavigateToStoreTicket("store-oslo");

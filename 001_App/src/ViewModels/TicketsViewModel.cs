@@ -141,6 +141,9 @@ public partial class TicketsViewModel : ObservableObject, IRoutable, IRefreshabl
             .Where(t => !string.IsNullOrWhiteSpace(t.StoreId))
             .GroupBy(t => t.StoreId!)
             .ToDictionary(g => g.Key, g => g.ToList());
+        // Gathered apart and put in place at the end, so a reload that overlaps this one (a push
+        // while stores are geocoded) doesn't add its pins to this one's.
+        var pins = new System.Collections.Generic.List<StoreMapPin>();
 
         MapDebug.Log($"[TicketsVM] Tickets: {_tickets.Count}, Stores: {_stores.Count}, TicketStoreIds: {string.Join(", ", ticketsByStore.Keys)}");
         foreach (var store in _stores)
@@ -158,7 +161,7 @@ public partial class TicketsViewModel : ObservableObject, IRoutable, IRefreshabl
             var ticketCount = storeTickets?.Count ?? 0;
             var color = GetPinColor(storeTickets);
 
-            MapPins.Add(new StoreMapPin(
+            pins.Add(new StoreMapPin(
                 store.Id,
                 store.Name,
                 coords.Value.lat,
@@ -168,6 +171,9 @@ public partial class TicketsViewModel : ObservableObject, IRoutable, IRefreshabl
                 hasTickets));
         }
 
+        MapPins.Clear();
+        foreach (var pin in pins)
+            MapPins.Add(pin);
         MapDebug.Log($"[TicketsVM] Map pins loaded: {MapPins.Count} pins");
         IsLoadingMap = false;
         MapPinsUpdated?.Invoke();
