@@ -272,15 +272,10 @@ public partial class MyProfileViewModel : UserProfileFormViewModel
         OrganizationEditNotice = org == null ? null : $"Discarded the unsaved changes to '{org.Name}'.";
 
         // Discarding ends the in-flight edit, so a failure headline still hanging over it is
-        // cleared rather than left to point at a field the user has given up.
+        // cleared by this flush (a pass that finds nothing unsaved drops it) rather than left to
+        // point at a field the user has given up. If other tracked edits are still pending, their
+        // error stays visible.
         await AutoSave.FlushAsync();
-        // Only a failure with nothing left unsaved is cleared. If other tracked edits are still
-        // pending, their error stays visible.
-        if (AutoSave.Status.HasError && !AutoSave.HasUnsavedEdits)
-        {
-            AutoSave.Status.Message = null;
-            AutoSave.Status.State = AutoSaveState.Idle;
-        }
     }
 
     // ── Organization autosave ───────────────────────────────────────
