@@ -178,10 +178,12 @@ static partial class Api
             var mods = J.StrList(r.Obj.G("modules"));
             if (mods.FirstOrDefault(x => !known.Contains(x)) is { } bad) throw new HttpError(400, $"Unknown module {bad}");
             var list = Db.C(t, "dashboardModules");
-            if (list.Find(user) is { } old) list.Remove(old);
+            var old = list.Find(user);
+            if (old != null) list.Remove(old);
+            // A request without nav modules leaves the stored nav selection as it is.
             var doc = new JsonObject
             {
-                ["id"] = user, ["modules"] = J.Strings(mods), ["navModules"] = r.Obj.G("navModules")?.DeepClone(),
+                ["id"] = user, ["modules"] = J.Strings(mods), ["navModules"] = (r.Obj.G("navModules") ?? old?["navModules"])?.DeepClone(),
                 ["userId"] = user, ["organizationId"] = t, ["updatedAt"] = J.Now(),
             };
             list.Put(doc);

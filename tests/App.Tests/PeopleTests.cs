@@ -315,7 +315,10 @@ public class PeopleTests
 
         await dashboard.RemoveTileCommand.ExecuteAsync(dashboard.Tiles.Single(t => t.Id == "clients"));
         Assert.DoesNotContain(dashboard.Tiles, t => t.Id == "clients");
-        Assert.DoesNotContain("clients", (await ApiService.Instance.GetDashboardModulesAsync(user.OrganizationId, user.UserId))!.Modules);
+        stored = await ApiService.Instance.GetDashboardModulesAsync(user.OrganizationId, user.UserId);
+        Assert.DoesNotContain("clients", stored!.Modules);
+        // The removal leaves the drawer's pins as they were.
+        Assert.Contains("cctv", stored.NavModules!);
     }
 
     [AvaloniaFact]
