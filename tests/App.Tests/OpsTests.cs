@@ -2,6 +2,7 @@ using App.Models;
 using App.Services;
 using App.Services.DeviceServices;
 using App.Services.Embedded;
+using App.Services.Floorplan;
 using App.ViewModels;
 using App.Views;
 using Avalonia.Controls;
@@ -510,6 +511,19 @@ public class OpsTests
         Assert.DoesNotContain(floorplan.Rows, r => r.Id == mine.Id);
         Assert.DoesNotContain((await ApiService.Instance.GetStoreLayoutsAsync(bergen.Id, CancellationToken.None)).Rows, r => r.Id == mine.Id);
         Nav.NavigateToRoot(floorplan);
+    }
+
+    [AvaloniaFact]
+    public async Task FloorplanEditorCreatesAPlacedDeviceByItsNameAndHandsThePageItsStrings()
+    {
+        await Backend.SignedIn();
+        var services = new FloorplanEditorServices();
+        Assert.Contains("FloorplanEditor_NoLayout", services.EditorStrings().Keys);
+        var type = (await services.Catalog(CancellationToken.None)).Types["SignageDisplay"];
+        var name = "Plan display " + Tag();
+        var created = await services.CreateDevice(new NewFloorplanDevice("obj-1", "org-nordic", "store-oslo", name, type), CancellationToken.None);
+        Assert.Equal(name, (await ApiService.Instance.GetDeviceAsync(created.Id))!.DeviceName);
+        await ApiService.Instance.DeleteDeviceAsync(created.Id);
     }
 
     [AvaloniaFact]

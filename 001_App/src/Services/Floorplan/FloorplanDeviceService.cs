@@ -162,7 +162,7 @@ public static class FloorplanDeviceService
 			id = deviceId,
 			deviceId,
 			organizationId = device.OrganizationId,
-			name = device.Name,
+			deviceName = device.Name,
 			deviceType = device.Type.DeviceType,
 			connectOnCreate = device.Type.ConnectOnCreate,
 			vendor = device.Type.Vendor,
