@@ -421,6 +421,8 @@ public class AlarmsTasksTicketsTests
         var alarm = list.ActiveAlarms.Single(a => a.Name == name);
         Assert.Equal(("Critical", "store-bergen", "zone-bergen-entrance", "dev-lock-02"),
             (alarm.Priority, alarm.StoreId, alarm.ZoneId, alarm.DeviceId));
+        await Backend.PushOf("created", alarm.Id);
+        alarm = list.ActiveAlarms.Single(a => a.Id == alarm.Id);
 
         await list.ResolveAlarmCommand.ExecuteAsync(alarm);
         Assert.DoesNotContain(list.ActiveAlarms, a => a.Id == alarm.Id);

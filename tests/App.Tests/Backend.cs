@@ -9,6 +9,11 @@ namespace App.Tests;
 /// <summary>The backend stand-in that tests/run.sh starts (UA_BACKEND), and the signed-in session the tests share.</summary>
 static class Backend
 {
+    // The pushes the app has taken in, as "action:entity id".
+    static readonly HashSet<string> Pushes = [];
+
+    static Backend() => NotificationService.Instance.NotificationReceived += p => Pushes.Add($"{p.Action}:{p.EntityId}");
+
     public static void Use() =>
         BackendRedirectHandler.BaseUrl = new Uri(Environment.GetEnvironmentVariable("UA_BACKEND") ?? "http://127.0.0.1:5081");
 
@@ -29,6 +34,19 @@ static class Backend
     {
         for (var i = 0; i < 200 && !done(); i++) await Task.Delay(25);
         Assert.True(done(), what);
+    }
+
+    /// <summary>
+    /// While the push connection is up, waits until the app has taken in the push of a write the test made
+    /// itself: it can land after the write returns, and a page loaded in between would take its older copy
+    /// over what it read. A push sent while the connection was still coming up never comes, so this waits
+    /// two seconds at most.
+    /// </summary>
+    public static async Task PushOf(string action, string id)
+    {
+        for (var i = 0; i < 80 && !Pushes.Contains($"{action}:{id}")
+             && AuthService.Instance.CurrentUser?.OrganizationId is { } org && NotificationService.Instance.IsConnectedTo(org); i++)
+            await Task.Delay(25);
     }
 
     /// <summary>A short unique suffix that keeps a test's records apart from the others'.</summary>

@@ -30,7 +30,9 @@ public class PeopleTests
             VisitorFirstName = "Tove", VisitorLastName = last, VisitDate = DateTime.Today.ToString("yyyy-MM-dd"),
             Purpose = "Audit", Status = status, StoreId = "store-oslo",
         });
-        return (await ApiService.Instance.GetVisitorsAsync()).Single(v => v.VisitorLastName == last);
+        var visitor = (await ApiService.Instance.GetVisitorsAsync()).Single(v => v.VisitorLastName == last);
+        await PushOf("created", visitor.Id);
+        return visitor;
     }
 
     static async Task<VisitorDetailViewModel> OpenVisitor(string last)
@@ -164,6 +166,7 @@ public class PeopleTests
         var visitor = await NewVisitor(last);
         visitor.PhotoBase64 = Convert.ToBase64String("photo"u8.ToArray());
         await ApiService.Instance.UpdateVisitorAsync(visitor.Id, visitor);
+        await PushOf("updated", visitor.Id);
         var detail = await OpenVisitor(last);
         Assert.True(detail.HasPhoto);
 
@@ -325,7 +328,10 @@ public class PeopleTests
     public async Task EmptyDashboardOffersTheStarterSet()
     {
         await Ready();
-        using var dashboard = new DashboardViewModel();
+        // The shell's own dashboard: a second one would be reloaded by the shell after each save, and a save
+        // made during that reload is refused.
+        await global::App.App.MainVm!.GoToDashboardCommand.ExecuteAsync(null);
+        var dashboard = Assert.IsType<DashboardViewModel>(Nav.CurrentPage);
         await dashboard.LoadAsync();
         var modules = dashboard.SelectedModuleIds.ToList();
         try
