@@ -15,7 +15,9 @@ namespace App.Models
         public MaterialIconKind IconKind { get; init; } = MaterialIconKind.Home;
 
         // Transient unread/new-activity count shown by the sidebar row badge.
-        public int Badge { get; set; }
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(HasBadge))]
+        private int _badge;
 
         /// <summary>
         /// True only for a count above zero, so a zero or negative count hides the badge.
