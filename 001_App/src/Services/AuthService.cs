@@ -400,6 +400,7 @@ public class AuthService
     internal void CompleteLocalSignOut(bool revokeWatch)
     {
         _authResult = null;
+        _browserIdToken = null;
         CurrentUser = null;
         // The saved organization is intentionally kept.
         SessionEnded?.Invoke(revokeWatch);
