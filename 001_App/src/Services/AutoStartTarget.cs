@@ -18,7 +18,7 @@ public static class AutoStartTarget
     // a date stamped on it ("velmeto-3.0.31-beta-20260709-win-x64.exe") would otherwise
     // parse its version as 20260709 — a fabricated release that outbids the real one.
     private static readonly Regex VersionedName = new(
-        @"^(?<brand>.+?)-(?<version>\d+\.\d+\.\d+(?:\.\d+)?)(?<arch>-[A-Za-z0-9_]+)?\.exe$",
+        @"^(?<brand>.+?)-(?<version>\d+\.\d+\.\d+(?:\.\d+)?)(?<arch>(?:-[A-Za-z0-9_]+)?-[A-Za-z0-9_]+)?\.exe$",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     // An unversioned name — the unpacked target, or <c>velmeto.exe</c> when the entry
