@@ -72,6 +72,8 @@ namespace App.Services
         private List<string> _navSelected;
         // Serialises the saves, so two quick ones cannot overtake each other.
         private readonly SemaphoreSlim _writeGate = new SemaphoreSlim(1, 1);
+        // Bumped by every local edit, so only the latest edit's server answer is installed.
+        private int _setGeneration;
 
         internal DashboardModuleSelection(
             Func<string, string, Task<DashboardModulesResponse>> getDashboardModulesAsync,
@@ -297,6 +299,7 @@ namespace App.Services
 
             // Apply immediately so the toggle responds at once, then reconcile with what the API saved.
             string key = CacheKey(userId, organizationId);
+            int generation = Interlocked.Increment(ref _setGeneration);
             // IsServerBacked is known to be true here. The default notify raises SelectionChanged
             // for this user-driven change.
             ReplaceSelection(ordered, orderedNav ?? _navSelected, IsServerBacked, key: key);
@@ -320,8 +323,8 @@ namespace App.Services
                 }
 
                 // The server's answer is installed only if the same user and organization are
-                // still signed in.
-                if (IsStillCurrent(key))
+                // still signed in and no newer edit has been made since.
+                if (IsStillCurrent(key) && generation == Volatile.Read(ref _setGeneration))
                 {
                     ReplaceSelection(saved.Modules ?? new List<string>(), saved.NavModules, serverBacked: true,
                                      key: key);
