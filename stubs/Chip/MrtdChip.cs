@@ -100,17 +100,26 @@ public sealed class MrtdChip : IChipTransport
             _ssc = null;
             return Sw(0x6988);
         }
-        var data = dos.TryGetValue(0x87, out var d87) ? Unpad(Crypt(true, _sEnc!, d87[1..], decrypt: true)) : [];
+        bool odd = a[1] == 0xB1;
+        // An even INS carries its data in DO'87 (padding indicator first), an odd INS in DO'85 (ISO 7816-4, ICAO 9303-11).
+        var data = !odd && dos.TryGetValue(0x87, out var d87) ? Unpad(Crypt(true, _sEnc!, d87[1..], decrypt: true))
+            : odd && dos.TryGetValue(0x85, out var d85) ? Unpad(Crypt(true, _sEnc!, d85, decrypt: true)) : [];
+        if (odd && data.Length < 3) return Sw(0x6988);
         byte[] answer = [];
-        int sw = 0x9000, off = a[2] << 8 | a[3];
+        // Even INS: P1 bit 8 set means a short EF identifier in P1 and the offset in P2 (ISO 7816-4); odd INS: offset in DO'54.
+        int sw = 0x9000, off = odd ? data[2..(2 + data[1])].Aggregate(0, (n, b) => n << 8 | b) : (a[2] & 0x80) != 0 ? a[3] : a[2] << 8 | a[3];
+        int le = dos.TryGetValue(0x97, out var d97) ? (d97[0] is 0 ? 256 : d97[0]) : 256;
+        var read = a[1] == 0xB0 && (a[2] & 0x80) != 0 ? _files.GetValueOrDefault(0x0100 | a[2] & 0x1F) : _file;
         if (a[1] == 0xA4 && _files.TryGetValue(data[0] << 8 | data[1], out var file)) _file = file;
         else if (a[1] == 0xA4) sw = 0x6A82;
-        else if (a[1] != 0xB0) sw = 0x6D00;
-        else if (off >= _file.Length) sw = 0x6B00;
-        else answer = _file[off..Math.Min(_file.Length, off + (dos[0x97][0] is 0 ? 256 : dos[0x97][0]))];
+        else if (a[1] is not (0xB0 or 0xB1)) sw = 0x6D00;
+        else if (read == null) sw = 0x6A82;
+        else if (off >= read.Length) sw = 0x6B00;
+        else if (odd) answer = T(0x53, read[off..Math.Min(read.Length, off + (le - 2 < 0x80 ? le - 2 : le - 3))]);
+        else answer = read[off..Math.Min(read.Length, off + le)];
         if (sw != 0x9000) return Sw(sw);
         Increment();
-        byte[] r87 = answer.Length == 0 ? [] : T(0x87, [1], Crypt(true, _sEnc!, Pad(answer)));
+        byte[] r87 = answer.Length == 0 ? [] : odd ? T(0x85, Crypt(true, _sEnc!, Pad(answer))) : T(0x87, [1], Crypt(true, _sEnc!, Pad(answer)));
         byte[] r99 = [0x99, 0x02, 0x90, 0x00];
         return [.. r87, .. r99, 0x8E, 0x08, .. Mac(_sMac!, [.. _ssc!, .. r87, .. r99]), 0x90, 0x00];
     }

@@ -22,6 +22,12 @@ public class MrtdTests
         Assert.Equal(face, doc.FaceImageBytes);
         Assert.Equal(("image/jpeg", true), (doc.FaceImageMimeType, doc.PassiveAuthOk));
 
+        // A photo past 32 KB: offsets above 7FFF go by READ BINARY with odd INS (B1, offset in DO'54).
+        byte[] big = [0xFF, 0xD8, 0xFF, .. Enumerable.Range(0, 40_000).Select(i => (byte)(i * 7))];
+        var large = await MrtdReader.ReadDocumentAsync(new MrtdChip(IdCard, big), mrz.DocumentNumber, mrz.DateOfBirth, mrz.ExpiryDate, ct: ct);
+        Assert.Equal(big, large.FaceImageBytes);
+        Assert.True(large.PassiveAuthOk);
+
         await Assert.ThrowsAsync<MrtdException>(() =>
             MrtdReader.ReadDocumentAsync(new MrtdChip(Passport, face), mrz.DocumentNumber, mrz.DateOfBirth, mrz.ExpiryDate, ct: ct));
     }

@@ -132,9 +132,12 @@ public static class LdsReader
         while (remaining > 0)
         {
             int toRead = Math.Min(ChunkSize, remaining);
-            byte[] apdu = [0x00, 0xB0, (byte)(currentOffset >> 8), (byte)(currentOffset & 0xFF), (byte)(toRead > 255 ? 0 : toRead)];
+            byte[] apdu = currentOffset > 0x7FFF
+                ? BuildOddReadBinary(currentOffset, toRead)
+                : [0x00, 0xB0, (byte)(currentOffset >> 8), (byte)(currentOffset & 0xFF), (byte)(toRead > 255 ? 0 : toRead)];
 
             var (data, sw1, sw2) = await SendAndUnwrap(transport, apdu, sm);
+            if (apdu[1] == 0xB1) data = StripOffsetDataObject(data);
             if (sw1 != 0x90 || data.Length == 0)
             {
                 // Warning status (e.g. end of file reached): keep the partial data
@@ -151,6 +154,25 @@ public static class LdsReader
 
         var bytes = result.ToArray();
         return bytes.Length == 0 ? null : bytes;
+    }
+
+    // READ BINARY with odd INS: offset carried in a 0x54 data object
+    private static byte[] BuildOddReadBinary(int offset, int length)
+    {
+        byte[] off = offset > 0xFFFF
+            ? [(byte)(offset >> 16), (byte)(offset >> 8), (byte)offset]
+            : [(byte)(offset >> 8), (byte)offset];
+        return [0x00, 0xB1, 0x00, 0x00, (byte)(off.Length + 2), 0x54, (byte)off.Length, .. off, (byte)(length + (length < 0x80 ? 2 : 3))];
+    }
+
+    // Response to odd INS READ BINARY is wrapped in a 0x53 data object
+    private static byte[] StripOffsetDataObject(byte[] data)
+    {
+        if (data == null || data.Length < 2 || data[0] != 0x53) return data;
+        int idx = 2, len = data[1];
+        if (len == 0x81 && data.Length > 2) { len = data[2]; idx = 3; }
+        else if (len == 0x82 && data.Length > 3) { len = (data[2] << 8) | data[3]; idx = 4; }
+        return data[idx..Math.Min(data.Length, idx + len)];
     }
 
     private static async Task<byte[]> Send(IChipTransport transport, byte[] apdu, SecureMessaging sm)

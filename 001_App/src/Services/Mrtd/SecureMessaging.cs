@@ -88,12 +88,13 @@ public sealed class SecureMessaging
             var encrypted = _useAes
                 ? MrtdCrypto.AesEncrypt(_kEnc, padded, MrtdCrypto.AesEncryptEcb(_kEnc, _ssc))
                 : MrtdCrypto.TripleDesEncrypt(_kEnc, padded);
-            // DO'87 = '87' L '01' encrypted_data
+            // DO'87 = '87' L '01' encrypted_data; an odd INS (BER-TLV data) sends DO'85 = '85' L encrypted_data
+            bool odd = (ins & 1) == 1;
             using var do87Ms = new MemoryStream();
-            do87Ms.WriteByte(0x87);
-            WriteTlvLength(do87Ms, 1 + encrypted.Length);
+            do87Ms.WriteByte(odd ? (byte)0x85 : (byte)0x87);
+            WriteTlvLength(do87Ms, (odd ? 0 : 1) + encrypted.Length);
             // 0x01 marks ISO padding on the plaintext.
-            do87Ms.WriteByte(0x01); // Padding indicator
+            if (!odd) do87Ms.WriteByte(0x01); // Padding indicator
             do87Ms.Write(encrypted);
             do87 = do87Ms.ToArray();
         }
