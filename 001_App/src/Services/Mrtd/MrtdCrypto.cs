@@ -392,7 +392,7 @@ namespace App.Services.Mrtd
         public static (BigInteger x, BigInteger y) DecodePoint(byte[] data, int fieldSize = 32)
         {
             // Accepts the uncompressed form with a 0x04 prefix, or raw x‖y without it.
-            int offset = data[0] == 0x04 ? 1 : 0;
+            int offset = data.Length > fieldSize * 2 && data[0] == 0x04 ? 1 : 0;
             var x = new BigInteger(data[offset..(offset + fieldSize)], isUnsigned: true, isBigEndian: true);
             var y = new BigInteger(data[(offset + fieldSize)..(offset + fieldSize * 2)], isUnsigned: true, isBigEndian: true);
             return (x, y);
