@@ -63,7 +63,7 @@ namespace App.Services.Mrtd
             return (kEnc, kMac);
         }
 
-        static byte[] KdfSha1(byte[] seed, int counter)
+        internal static byte[] KdfSha1(byte[] seed, int counter)
         {
             var input = new byte[seed.Length + 4];
             Array.Copy(seed, input, seed.Length);

@@ -206,8 +206,8 @@ public static partial class PaceProtocol
 
         // Counter 1 derives the encryption key and counter 2 the MAC key, each cut to 16 bytes for
         // AES-128.
-        var sessionKEnc = MrtdCrypto.KdfSha256(sharedSecret, 0x00000001, 16);
-        var sessionKMac = MrtdCrypto.KdfSha256(sharedSecret, 0x00000002, 16);
+        var sessionKEnc = MrtdCrypto.KdfSha1(sharedSecret, 1);
+        var sessionKMac = MrtdCrypto.KdfSha1(sharedSecret, 2);
 
         // Step 4: Mutual authentication
         // Our token: AES-CMAC(sessionKMac, 7F49 { OID, 86 chip public key })
