@@ -131,8 +131,10 @@ public static partial class MsalJsInterop
         // Throws when the string is not a well-formed JWT, so sign-in fails instead of producing a
         // user.
         var token = handler.ReadJwtToken(idToken);
-        // ToDictionary throws if two claims share a type, compared case-insensitively.
-        var claims = token.Claims.ToDictionary(c => c.Type, c => c.Value, StringComparer.OrdinalIgnoreCase);
+        // Claims sharing a type, compared case-insensitively, keep only the first value.
+        var claims = token.Claims
+            .GroupBy(c => c.Type, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.OrdinalIgnoreCase);
 
         // UserId prefers "oid" and falls back to "sub". A missing claim becomes an empty string,
         // never null.
