@@ -193,6 +193,21 @@ public class AlarmsTasksTicketsTests
         {
             foreach (var s in new[] { daily, later, other }) await Api.DeleteShiftAsync(s.Id);
         }
+
+        // Over a year old with no end: a daily series, and a weekly one on today's and tomorrow's weekdays.
+        var old = await NewShift("Old " + Tag(), Day(-400), [], ["anna berg"], new RecurrencePattern { Type = "daily", Interval = 1 });
+        var days = await NewShift("Days " + Tag(), Day(-400), [], ["anna berg"], new RecurrencePattern
+            { Type = "weekly", Interval = 1, DaysOfWeek = [(int)DateTime.Today.DayOfWeek, (int)DateTime.Today.AddDays(1).DayOfWeek] });
+        try
+        {
+            var all = await ShiftTaskService.GetVirtualShiftTasksAsync();
+            Assert.Equal([Day(0), Day(1), Day(2)], all.Where(t => t.SourceShiftId == old.Id).Select(t => t.DueDate));
+            Assert.Equal([Day(0), Day(1)], all.Where(t => t.SourceShiftId == days.Id).Select(t => t.DueDate));
+        }
+        finally
+        {
+            foreach (var s in new[] { old, days }) await Api.DeleteShiftAsync(s.Id);
+        }
     }
 
     [AvaloniaFact]

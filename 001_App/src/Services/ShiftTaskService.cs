@@ -201,21 +201,21 @@ namespace App.Services
                 ? ed : rangeEnd;
             // count starts at the template date and includes steps before rangeStart, so
             // Occurrences limits the series from its first date, not the instances inside the
-            // window; without it the walk stops after 365 steps.
-            var maxOccurrences = recurrence.Occurrences ?? 365;
+            // window; without it only the series end and the window's end stop the walk.
+            var maxOccurrences = recurrence.Occurrences ?? int.MaxValue;
 
             var cursor = shiftDate;
             var count = 0;
 
             while (cursor <= seriesEnd && cursor <= rangeEnd && count < maxOccurrences)
             {
+                var include = true;
+                if (recurrence.Type == "weekly" && recurrence.DaysOfWeek?.Count > 0)
+                    include = recurrence.DaysOfWeek.Contains((int)cursor.DayOfWeek);
+
                 // Skip the template date — the caller adds that itself
                 if (cursor > shiftDate && cursor >= rangeStart)
                 {
-                    var include = true;
-                    if (recurrence.Type == "weekly" && recurrence.DaysOfWeek?.Count > 0)
-                        include = recurrence.DaysOfWeek.Contains((int)cursor.DayOfWeek);
-
                     // Each instance gets Id "<templateId>-yyyy-MM-dd", copies of the assignee
                     // lists, IsRecurring false and no Recurrence, so it is never expanded again;
                     // ParentShiftId leads back to the template.
@@ -223,20 +223,22 @@ namespace App.Services
                         instances.Add(CreateInstance(shift, cursor));
                 }
 
-                // Only daily and monthly use interval; weekly and biweekly step a fixed 7 and 14
-                // days, any other type one day. Daily with interval 2 from the 1st gives the 3rd,
+                // Only daily and monthly use interval; weekly steps a fixed 7 days, or one day when
+                // days of the week are set, biweekly 14 days, any other type one day. Daily with
+                // interval 2 from the 1st gives the 3rd,
                 // 5th and so on. AddMonths clamps, so from 31 January the next date is the last
                 // day of February, and later months continue from that day.
                 cursor = recurrence.Type switch
                 {
                     "daily"    => cursor.AddDays(interval),
-                    "weekly"   => cursor.AddDays(7),
+                    "weekly"   => cursor.AddDays(recurrence.DaysOfWeek?.Count > 0 ? 1 : 7),
                     "biweekly" => cursor.AddDays(14),
                     "monthly"  => cursor.AddMonths(interval),
                     _          => cursor.AddDays(1),
                 };
 
-                count++;
+                if (include || count == 0)
+                    count++;
             }
 
             return instances;
