@@ -86,6 +86,7 @@ public partial class AlarmCreateViewModel : ObservableObject, IRoutable
         // Clearing the zone runs OnSelectedZoneChanged, which also clears the device and
         // re-filters. The zone must be null before FilterDevices so that it filters by store only.
         SelectedZone = null;
+        SelectedDevice = null;
         FilterDevices();
 
         // A store with a null Id or no zone entry leaves the zone list empty.
