@@ -57,6 +57,7 @@ public partial class AlarmsViewModel : ObservableObject, IRefreshable
     private bool _allAlarmsLoaded;
     private bool _allAlarmsLoading;
     private bool _pendingAllAlarmsReload;
+    private int _allAlarmsGeneration;
 
     /// <summary>
     /// For example, 50 items with more pages gives "50+ results", one item with no more gives "1
@@ -172,6 +173,7 @@ public partial class AlarmsViewModel : ObservableObject, IRefreshable
         }
 
         _allAlarmsLoading = true;
+        _allAlarmsGeneration++;
         IsLoading = true;
         var needsReload = false;
         try
@@ -237,6 +239,7 @@ public partial class AlarmsViewModel : ObservableObject, IRefreshable
         // to continue from.
         if (IsLoadingMore || !HasMore || _allAlarmsContinuationToken == null) return;
         IsLoadingMore = true;
+        var generation = _allAlarmsGeneration;
         try
         {
             var (items, nextToken) = await ApiService.Instance.GetAlarmPageAsync(
@@ -245,6 +248,9 @@ public partial class AlarmsViewModel : ObservableObject, IRefreshable
                 CurrentPriorityFilter,
                 CurrentStatusFilter,
                 CurrentSearchFilter);
+
+            // A first-page load started since this request, so this page belongs to an older list.
+            if (generation != _allAlarmsGeneration) return;
 
             _allAlarmsContinuationToken = nextToken;
 
