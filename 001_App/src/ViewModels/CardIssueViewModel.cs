@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using App.Models;
@@ -96,7 +97,7 @@ public partial class CardIssueViewModel : ObservableObject, IRoutable
                 CardNumber = NullIfBlank(CardNumber),
                 Uid        = NullIfBlank(Uid),
                 HolderName = NullIfBlank(HolderName),
-                ExpiresAt  = HasExpiry ? ExpiryDate.ToString("yyyy-MM-dd") : null,
+                ExpiresAt  = HasExpiry ? ExpiryDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null,
             };
             var created = await ApiService.Instance.IssueCardAsync(SelectedCustomer.Id, req);
             // Register the new card with the customer manager so it shows up right away.
