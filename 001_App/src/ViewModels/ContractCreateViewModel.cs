@@ -205,10 +205,12 @@ public partial class ContractCreateViewModel : ObservableObject, IRoutable
     {
         value = 0m;
         if (string.IsNullOrWhiteSpace(s)) return false;
-        // The invariant culture is tried first, so "1234.50" reads the same on every machine. The
-        // current culture is only tried when the invariant parse rejects the text.
-        return decimal.TryParse(s.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value)
-            || decimal.TryParse(s.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value);
+        // The invariant culture is tried first, without group separators, so "1234.50" reads the
+        // same on every machine and "499,50" falls to the current culture. Invariant grouping
+        // ("1,234.50") is read last.
+        return decimal.TryParse(s.Trim(), System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out value)
+            || decimal.TryParse(s.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value)
+            || decimal.TryParse(s.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value);
     }
 
     private static string? NullIfBlank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
