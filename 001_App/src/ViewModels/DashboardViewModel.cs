@@ -1781,7 +1781,7 @@ public partial class DashboardViewModel : ObservableObject, IRoutable, IDisposab
                         $"{alarm.Name}: {alarm.Message}",
                         FormatTimestamp(alarm.Timestamp),
                         alarm.Priority,
-                        alarm.Priority.ToLowerInvariant() switch
+                        (alarm.Priority ?? "").ToLowerInvariant() switch
                         {
                             "critical" => "error",
                             "high" => "error",
