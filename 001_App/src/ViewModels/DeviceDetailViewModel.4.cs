@@ -575,11 +575,13 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
                 await System.Threading.Tasks.Task.Delay(300);
                 FirmwareProgress = (i + 1) / 10.0;
             }
+            var previousVersion = Firmware.CurrentVersion;
             Firmware.CurrentVersion = Firmware.AvailableVersion;
             Firmware.UpdateAvailable = false;
             // Firmware is replaced by the server's returned record, and the finally block
             // re-announces the derived version fields.
-            Firmware = await ApiService.Instance.SaveFirmwareAsync(Firmware);
+            try { Firmware = await ApiService.Instance.SaveFirmwareAsync(Firmware); }
+            catch { Firmware.CurrentVersion = previousVersion; Firmware.UpdateAvailable = true; throw; }
             await ApiService.Instance.LogSafeActivityAsync(SafeId, $"Firmware updated to {Firmware.CurrentVersion}");
             await RefreshActivityAsync();
         }
@@ -824,6 +826,10 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
             {
                 ZoneOptions.Clear();
                 foreach (var z in zones) ZoneOptions.Add(z);
+                if (SelectedZoneOption is null
+                    && string.Equals(storeId, _baselineStoreId, StringComparison.OrdinalIgnoreCase))
+                    using (AutoSave.Suspend())
+                        SelectedZoneOption = ZoneOptions.FirstOrDefault(o => o.Id == _baselineZoneId);
             }
 
             // ZoneOptions is a bound collection, and this continuation is not guaranteed to resume
