@@ -458,6 +458,7 @@ public sealed partial class FloorplanViewModel : ObservableObject, IRoutable, ID
         LayoutsLoaded = false;
         IsLoadingStores = false;
         IsLoadingLayouts = false;
+        IsDeleting = false;
         ErrorMessage = null;
         RaiseState();
     }
