@@ -168,11 +168,16 @@ public partial class FlowSlideRow : ObservableObject
             Title = page?.Name ?? slide.MediaUrl ?? "Slide",
             DurationS = slide.DurationS > 0 ? slide.DurationS : 10,
         };
-        // Field rows come only from the values stored on the slide. A page placeholder with no
-        // stored value gets no row.
+        // Field rows come from the values stored on the slide. A page placeholder with no
+        // stored value gets a row prefilled from the page defaults or else empty.
         var overrides = slide.Values ?? [];
         foreach (var kv in overrides)
             row.Values.Add(new PageFieldRow(kv.Key, kv.Value));
+        var statics = page?.Placeholders?.Static ?? [];
+        foreach (var key in statics)
+            if (!row.Values.Any(v => v.Key == key))
+                row.Values.Add(new PageFieldRow(key,
+                    page?.Defaults is not null && page.Defaults.TryGetValue(key, out var def) ? def : ""));
         row.SeedWeather(slide.Weather);
         return row;
     }
