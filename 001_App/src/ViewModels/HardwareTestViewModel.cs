@@ -168,7 +168,7 @@ namespace App.ViewModels
             catch (Exception ex) { HapticsStatus = "Error: " + ex.Message; }
         }
 
-        [RelayCommand]
+        [RelayCommand(AllowConcurrentExecutions = true)]
         private async Task NfcScanAsync()
         {
             if (IsNfcScanning)
