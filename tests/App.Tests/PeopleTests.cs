@@ -618,7 +618,8 @@ public class PeopleTests
 
         await users.NavigateToInviteCommand.ExecuteAsync(null);
         var invite = Assert.IsType<InviteUserViewModel>(Nav.CurrentPage);
-        Assert.Equal("StoreWorker", Assert.Single(invite.Roles).RoleName);
+        Assert.Equal(["Administrator", "Store Manager", "Security", "StoreWorker"], invite.Roles.Select(r => r.RoleName));
+        Assert.Equal("StoreWorker", invite.SelectedRole?.RoleName);
         invite.Email = "not-an-address";
         await invite.InviteCommand.ExecuteAsync(null);
         Assert.Equal("That does not look like an email address.", invite.ErrorMessage);

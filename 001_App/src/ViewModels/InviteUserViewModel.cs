@@ -126,13 +126,12 @@ public partial class InviteUserViewModel : ObservableObject, IRoutable
             var all = await ApiService.Instance.GetOrganizationUserRolesAsync();
             var mine = AuthService.Instance.CurrentUser?.Scopes ?? Array.Empty<string>();
 
-            // A grant can only be of a role you carry (AccessRules) — and the roles the back end
-            // deems grantable beyond that are always worker roles, whatever their scopes say. So
-            // filtering by exact scope match would only make the list emptier and less true: nobody
-            // could ever invite a StoreWorker, the one role they are meant to be inviting.
+            // A grant can only be of a role you carry: one whose scopes are all among yours. The
+            // StoreWorker role, the one most invites are for, is always offered.
             var assignable = all
                 .Where(r =>
-                    string.Equals(r.RoleName, "StoreWorker", StringComparison.Ordinal))
+                    r.Scopes.All(s => mine.Contains(s))
+                    || string.Equals(r.RoleName, "StoreWorker", StringComparison.Ordinal))
                 .ToList();
 
             // Cleared before refilling so that a second LoadAsync replaces the list instead of
@@ -153,7 +152,7 @@ public partial class InviteUserViewModel : ObservableObject, IRoutable
                 return;
             }
 
-            // Every entry passed the StoreWorker filter above, so this always picks the first one.
+            // Defaults to StoreWorker when it is among the grantable roles; otherwise the user picks one.
             SelectedRole = Roles.FirstOrDefault(r =>
                 string.Equals(r.RoleName, "StoreWorker", StringComparison.Ordinal));
         }
