@@ -472,6 +472,10 @@ public partial class KioskViewModel : ObservableObject, IRoutable
             var replacement = new KioskViewModel(organizationId, DeviceId, state?.DeviceName, kind);
             NavigationService.Instance.NavigateToRoot(replacement, "");
             replacement.EnterFullScreen();
+            // The old native view still holds the old URL and the old exit path, so it is replaced.
+            if (UsesNativeKiosk)
+                KioskPlatformServiceLocator.Instance?.DismissKiosk();
+            replacement.ShowNativeKioskIfNeeded();
         });
     }
 
