@@ -52,6 +52,16 @@ public partial class LoginViewModel : ObservableObject
     }
 
     /// <summary>
+    /// Login page shown after a failed dashboard load: shows the error and waits for the user.
+    /// </summary>
+    private LoginViewModel(string errorMessage)
+    {
+        LoadLogo();
+        ErrorMessage = errorMessage;
+        ShowRetry = true;
+    }
+
+    /// <summary>
     /// Attempt silent token refresh when the login page loads.
     /// If the user has a valid cached session, auto-navigate to dashboard.
     /// </summary>
@@ -127,12 +137,13 @@ public partial class LoginViewModel : ObservableObject
             // loaded and nothing here waits on it.
             _ = NotificationSessionService.Instance.ConnectAsync(user);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Any load failure sends the user back to a fresh login page. Its constructor starts a
-            // new silent sign-in attempt.
+            // Any load failure sends the user back to a fresh login page. It shows the error and
+            // waits for the user instead of starting a new silent sign-in attempt.
+            var message = $"{ex.GetType().Name}: {ex.Message}";
             await Dispatcher.UIThread.InvokeAsync(() =>
-                NavigationService.Instance.NavigateToRoot(new LoginViewModel(), ""));
+                NavigationService.Instance.NavigateToRoot(new LoginViewModel(message), ""));
         }
     }
 
