@@ -156,12 +156,16 @@ public partial class MyProfileViewModel : UserProfileFormViewModel
         ActiveOrganization = item.Org;
         // This is set after the API switch and before the flags loop, which compares against it.
         OrganizationId = item.Id;
-        // The store tab's lists belong to the outgoing organization; they reload on next view.
+        // The store tab's lists belong to the outgoing organization; they reload on next view,
+        // and an open stores section (now on its first sub-tab) reloads its stores below.
         Stores.Clear(); StoreGroups.Clear(); Zones.Clear(); StoresSubTab = 0;
 
         // Update active flag on all items
         foreach (var org in Organizations)
             org.IsActive = org.Id == OrganizationId;
+
+        if (IsStoresSectionOpen)
+            await LoadStoresAsync();
     }
 
     // ── Organization operations ──
@@ -382,7 +386,10 @@ public partial class MyProfileViewModel : UserProfileFormViewModel
         StoresError = null;
         try
         {
+            var organizationId = OrganizationId;
             var stores = await ApiService.Instance.GetStoresAsync();
+            // A load begun for the outgoing organization must not fill the incoming one's list.
+            if (organizationId != OrganizationId) return;
             Stores.Clear();
             foreach (var store in stores)
                 Stores.Add(store);
@@ -470,7 +477,10 @@ public partial class MyProfileViewModel : UserProfileFormViewModel
         StoreGroupsError = null;
         try
         {
+            var organizationId = OrganizationId;
             var groups = await ApiService.Instance.GetStoreGroupsAsync();
+            // A load begun for the outgoing organization must not fill the incoming one's list.
+            if (organizationId != OrganizationId) return;
             StoreGroups.Clear();
             foreach (var group in groups)
                 StoreGroups.Add(group);
@@ -518,7 +528,10 @@ public partial class MyProfileViewModel : UserProfileFormViewModel
         ZonesError = null;
         try
         {
+            var organizationId = OrganizationId;
             var zones = await ApiService.Instance.GetZonesForOrganizationAsync(forceRefresh);
+            // A load begun for the outgoing organization must not fill the incoming one's list.
+            if (organizationId != OrganizationId) return;
             Zones.Clear();
             foreach (var zone in zones)
                 Zones.Add(zone);
