@@ -84,6 +84,12 @@ public partial class NotificationBannerViewModel : ObservableObject
 
     private CancellationTokenSource? _autoDismiss;
 
+    /// <summary>
+    /// Bumped each time the banner takes new content, so an Open that finishes
+    /// later can tell whether the banner still shows what it opened.
+    /// </summary>
+    private int _shownVersion;
+
     public NotificationBannerViewModel()
     {
         NotificationService.Instance.NotificationReceived += Show;
@@ -147,6 +153,7 @@ public partial class NotificationBannerViewModel : ObservableObject
         // A fresh notification owns the banner: whatever connection report it
         // holds must not survive into it.
         _reportingConnection = false;
+        _shownVersion++;
 
         ApplySeverity(payload.SeverityLevel);
 
@@ -197,6 +204,7 @@ public partial class NotificationBannerViewModel : ObservableObject
         // This flag lets a later Connected or Disconnected clear this report, but not a
         // notification shown after it.
         _reportingConnection = true;
+        _shownVersion++;
         ApplySeverity(severity);
 
         Title = title;
@@ -227,10 +235,15 @@ public partial class NotificationBannerViewModel : ObservableObject
         // or replace these, and the log lines must name what was actually opened.
         var category = Category;
         var entityId = EntityId;
+        var shownVersion = _shownVersion;
 
         try
         {
-            switch (await SignalRRefreshService.OpenNotificationAsync(category, entityId))
+            var outcome = await SignalRRefreshService.OpenNotificationAsync(category, entityId);
+            // A newer notice took the banner during navigation; it is left as shown.
+            if (shownVersion != _shownVersion)
+                return;
+            switch (outcome)
             {
                 case NotificationOpenOutcome.PageOpened:
                     Dismiss();
@@ -260,7 +273,8 @@ public partial class NotificationBannerViewModel : ObservableObject
         catch (Exception ex)
         {
             AppLog.Instance.Error(Tag, $"Failed to open the page for '{category}' (entity {entityId})", ex);
-            ActionStatus = "Couldn't open " + Humanize(category);
+            if (shownVersion == _shownVersion)
+                ActionStatus = "Couldn't open " + Humanize(category);
         }
     }
 
