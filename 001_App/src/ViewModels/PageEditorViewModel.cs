@@ -1020,7 +1020,7 @@ public partial class PageEditorViewModel : ObservableObject, IRoutable, IAutoSav
         return JsonSerializer.SerializeToElement(body);
     }
 
-    // A picked zone writes its id and name (plus the loaded slug, if any). A zone text that is
+    // A picked zone writes its id and name (plus the loaded slug when it is the loaded zone). A zone text that is
     // still the loaded one but can't be resolved writes the loaded identity back; anything else
     // is written as typed.
     private void WriteDepartmentZone(Dictionary<string, object?> body)
@@ -1031,8 +1031,10 @@ public partial class PageEditorViewModel : ObservableObject, IRoutable, IAutoSav
         {
             body["zone_id"] = zone.Id;
             body["zone_name"] = zone.Name;
-            // The loaded slug is kept next to the picked zone's id and name.
-            if (_loadedDeptZoneSlug.Length > 0)
+            // The loaded slug is kept next to the picked zone's id and name only while the
+            // picked zone is still the loaded one.
+            if (_loadedDeptZoneSlug.Length > 0
+                && (zoneText == _loadedDeptZoneDisplay || zone.Id == _loadedDeptZoneId))
                 body["zone"] = _loadedDeptZoneSlug;
             return;
         }
