@@ -319,6 +319,14 @@ public class OpsTests
         Assert.All(perimeter.Devices, d => Assert.Equal(("allowed", "allowed"), (d.SideAState, d.SideBState)));
 
         await perimeter.RefreshAsync();
+        // A refresh that keeps the same first store still reloads its zones and devices.
+        await Until(() => perimeter.SelectedZone is { } z && z.StoreId == perimeter.SelectedStore?.Id
+            && perimeter.Devices.Count > 0 && perimeter.Devices.All(d => d.ZoneId == z.Id), "the first store's devices");
+        var first = perimeter.SelectedZone!;
+        await ApiService.Instance.SendPerimeterZoneCommandAsync(first.Id, "block");
+        await perimeter.RefreshAsync();
+        await Until(() => perimeter.Devices.Count > 0 && perimeter.Devices.All(d => d.SideAState == "blocked"), "the refreshed devices");
+        await ApiService.Instance.SendPerimeterZoneCommandAsync(first.Id, "allow");
         perimeter.ActivityStoreFilter = "Bergen Bryggen";
         Assert.All(perimeter.ActivityEvents, e => Assert.Equal("Bergen Bryggen", e.Store));
         Assert.Contains(perimeter.ActivityEvents, e => e.Device.Contains("Turnstile Out"));

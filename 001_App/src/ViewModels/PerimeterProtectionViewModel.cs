@@ -115,7 +115,8 @@ public partial class PerimeterProtectionViewModel : ObservableObject, IRefreshab
             {
                 // Selecting the first store starts the zone load through OnSelectedStoreChanged.
                 // The generated setter runs that hook only when the new value differs by Equals,
-                // so reselecting an equal store does not reload zones.
+                // so the selection is cleared first to make reselecting an equal store reload zones.
+                SelectedStore = null;
                 SelectedStore = Stores[0];
             }
 
@@ -167,6 +168,8 @@ public partial class PerimeterProtectionViewModel : ObservableObject, IRefreshab
             {
                 zones = new();
             }
+
+            if (SelectedStore?.Id != storeId) return;
 
             // ── DUMMY FALLBACK ──
             if (zones.Count == 0 && DummyZones.TryGetValue(storeId, out var storeZones))
@@ -289,6 +292,7 @@ public partial class PerimeterProtectionViewModel : ObservableObject, IRefreshab
         catch
         {
             // Command error — silently fail
+            if (SelectedZone != null) await LoadDevicesAsync(SelectedZone.Id);
         }
     }
 
