@@ -370,9 +370,9 @@ public partial class SignageDesignerViewModel : ObservableObject, IRoutable
                 case DesignerOpenItemKind.MediaSlide:
                 {
                     var (bytes, mimeType) = await ApiService.Instance.DownloadSignageMediaAsync(item.MediaUrl!);
-                    // This limit applies to the raw download. Base64 grows by 4/3, so 1,200,000
-                    // bytes become 1,600,000 characters inside the data URI.
-                    if (bytes.Length > 1_200_000)
+                    // The limit is checked on the base64 size, since base64 grows by 4/3 and the
+                    // data URI ends up inside the exported HTML that MaxHtmlBytes caps.
+                    if (((long)bytes.Length + 2) / 3 * 4 > MaxHtmlBytes)
                     {
                         ErrorMessage = "That image is too large to edit as a page.";
                         RevertSelectionToBlank();
