@@ -166,7 +166,7 @@ namespace App.ViewModels
                     : null;
         }
 
-        [RelayCommand]
+        [RelayCommand(AllowConcurrentExecutions = true)]
         private async Task WriteToNfc()
         {
             // Invoking this during a write cancels that write instead of starting another.
