@@ -70,6 +70,7 @@ public partial class TicketCreateViewModel : ObservableObject, IRoutable
         // Clearing the zone fires OnSelectedZoneChanged when a zone was set, which also clears the
         // selected device.
         SelectedZone = null;
+        SelectedDevice = null;
         FilterDevices();
         // Zones load without being awaited, so the list fills later and devices are filtered again
         // once it returns.
