@@ -60,6 +60,7 @@ public partial class TicketsViewModel : ObservableObject, IRoutable, IRefreshabl
     private System.Collections.Generic.List<TicketItem> _tickets = new();
     private System.Collections.Generic.List<Store> _stores = new();
     internal Task AuxiliaryLoadTask { get; private set; } = Task.CompletedTask;
+    private int _mapLoadGeneration;
 
     internal TicketsViewModel(TicketListDataRequests requests, TicketOperations? ticketOperations = null)
     {
@@ -105,15 +106,28 @@ public partial class TicketsViewModel : ObservableObject, IRoutable, IRefreshabl
 
     private async Task LoadMapDataAsync()
     {
+        var generation = ++_mapLoadGeneration;
         IsLoadingMap = true;
         try
         {
-            _stores = await _requests.GetStoresAsync();
+            var stores = await _requests.GetStoresAsync();
+            // A load that a newer one has overtaken puts no pins in place, but still reports its end.
+            if (generation != _mapLoadGeneration)
+            {
+                MapPinsUpdated?.Invoke();
+                return;
+            }
+            _stores = stores;
             await LoadMapPinsAsync();
         }
         catch (Exception mapEx)
         {
             MapDebug.Log($"[TicketsVM] Failed to load map data: {mapEx.Message}");
+            if (generation != _mapLoadGeneration)
+            {
+                MapPinsUpdated?.Invoke();
+                return;
+            }
             ErrorMessage = "Tickets loaded, but the map could not load.";
             _stores = new System.Collections.Generic.List<Store>();
             MapPins.Clear();
@@ -133,6 +147,7 @@ public partial class TicketsViewModel : ObservableObject, IRoutable, IRefreshabl
 
     private async Task LoadMapPinsAsync()
     {
+        var generation = _mapLoadGeneration;
         IsLoadingMap = true;
         MapPins.Clear();
 
@@ -154,6 +169,11 @@ public partial class TicketsViewModel : ObservableObject, IRoutable, IRefreshabl
             // Stores are geocoded one after another, and each can cost up to five requests. A
             // store whose address cannot be geocoded gets no pin.
             var coords = await GeocodeStoreAsync(store);
+            if (generation != _mapLoadGeneration)
+            {
+                MapPinsUpdated?.Invoke();
+                return;
+            }
             if (coords == null)
                 continue;
 
