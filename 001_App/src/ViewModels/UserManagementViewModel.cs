@@ -489,9 +489,9 @@ namespace App.ViewModels
 
             // count includes the original date and every step taken before rangeStart. With
             // Occurrences = 3 on a daily shift, the loop visits original, +1 and +2, and returns
-            // the last two; the caller adds the original. When no limit is set, a series that
-            // began more than 365 steps before the view uses up the cap before reaching it.
-            int maxOccurrences = recurrence.Occurrences ?? 365;
+            // the last two; the caller adds the original. When no limit is set, the walk is
+            // bounded only by EndDate and the end of the visible range.
+            int maxOccurrences = recurrence.Occurrences ?? int.MaxValue;
 
             var current = original;
             int count   = 0;
@@ -518,19 +518,25 @@ namespace App.ViewModels
                         instances.Add(CreateShiftInstance(shift, current));
                 }
 
-                // Only daily and monthly use Interval. Weekly always steps 7 days, biweekly 14,
-                // and any other type steps one day. AddMonths clamps to the month's last day: the
+                // A weekly series with listed days walks one day at a time and counts only the
+                // original date and the listed days.
+                bool byDays = recurrence.Type == "weekly" && recurrence.DaysOfWeek?.Count > 0;
+                if (!byDays || current == original ||
+                    recurrence.DaysOfWeek!.Contains((int)current.DayOfWeek))
+                    count++;
+
+                // Only daily and monthly use Interval. Weekly steps 7 days (one day when days are
+                // listed), biweekly 14, and any other type steps one day. AddMonths clamps to the month's last day: the
                 // 31st plus one month lands on the 28th/29th, and later steps continue from that
                 // clamped day.
                 current = recurrence.Type switch
                 {
                     "daily"    => current.AddDays(interval),
-                    "weekly"   => current.AddDays(7),
+                    "weekly"   => current.AddDays(byDays ? 1 : 7),
                     "biweekly" => current.AddDays(14),
                     "monthly"  => current.AddMonths(interval),
                     _          => current.AddDays(1)
                 };
-                count++;
             }
 
             return instances;
