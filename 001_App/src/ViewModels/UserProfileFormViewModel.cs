@@ -666,6 +666,9 @@ public abstract partial class UserProfileFormViewModel : ObservableObject, IHasU
             var zones = string.IsNullOrEmpty(storeId)
                 ? new List<ZoneInfo>()
                 : await ApiService.Instance.GetZonesAsync(storeId);
+            // A reply for a store that is no longer selected is dropped; the newer pick's reload fills the list.
+            if (SelectedCurrentStore?.Id != storeId)
+                return;
             // Clearing and refilling the list is not recorded as an edit.
             using (AutoSave.Suspend())
             {
