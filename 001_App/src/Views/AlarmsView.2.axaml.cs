@@ -531,16 +531,16 @@ namespace App.Views
             bool msgNeedsAdjust = eqW < MinColWidth;
             if (msgNeedsAdjust) eqW = MinColWidth;
 
-            for (int i = 0; i < 3; i++)
-                flexColumns[i].Width = new GridLength(eqW, GridUnitType.Pixel);
+            for (int i = 0; i < flexColumns.Length; i++)
+                if (i != 2) flexColumns[i].Width = new GridLength(eqW, GridUnitType.Pixel);
 
             // Message column absorbs whatever is left
             double remainder = available - (eqW * 3);
             double msgW = (msgNeedsAdjust || remainder < MinColWidth) ? MinColWidth : remainder;
 
-            // The fourth entry of flexColumns receives the remainder. Each column's position in
+            // The third entry of flexColumns receives the remainder. Each column's position in
             // that array decides whether it gets an equal share or the remainder.
-            flexColumns[3].Width = new GridLength(msgW, GridUnitType.Pixel);
+            flexColumns[2].Width = new GridLength(msgW, GridUnitType.Pixel);
         }
 
         #endregion
