@@ -22,9 +22,9 @@ namespace App.Views
                 double delta = e.Delta.Y * 40;
                 double maxScroll = Math.Max(0, tabBar.Bounds.Width - sv.Bounds.Width);
                 double current = TabTranslate.X;
-                // Clamped to 0..maxScroll; when the tabs are no wider than the viewport, maxScroll
+                // Clamped to -maxScroll..0; when the tabs are no wider than the viewport, maxScroll
                 // is 0 and the offset stays 0.
-                TabTranslate.X = Math.Max(0, Math.Min(maxScroll, current + delta));
+                TabTranslate.X = Math.Min(0, Math.Max(-maxScroll, current + delta));
                 UpdateArrowVisibility(tabBar);
                 e.Handled = true;
             }
