@@ -58,9 +58,18 @@ namespace App.Views
                 // The header goes through the localization extension with the caller's service
                 // provider, so the text follows the active culture.
                 removeItem.Bind(MenuItem.HeaderProperty, new LocalizeExtension("Dashboard_RemoveFromDashboard_Tab").ProvideValue(serviceProvider));
-                // This uses the same ancestor lookup as OpenTabCommand, because the menu item
-                // inherits the tile's item DataContext.
-                removeItem.Bind(MenuItem.CommandProperty, ParentBinding("RemoveTabFromDashboardCommand"));
+                // The menu item inherits the tile's item DataContext, and its nearest ItemsControl
+                // ancestor is the context menu itself, so the lookup walks the logical tree to the
+                // second ItemsControl, the one hosting the tile.
+                removeItem.Bind(MenuItem.CommandProperty, new Binding("DataContext.RemoveTabFromDashboardCommand")
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
+                    {
+                        AncestorType = typeof(ItemsControl),
+                        AncestorLevel = 2,
+                        Tree = TreeType.Logical
+                    }
+                });
                 removeItem.Bind(MenuItem.CommandParameterProperty, new Binding());
 
                 // Both the module card and the placeholder card sit in one Panel and overlap. The
