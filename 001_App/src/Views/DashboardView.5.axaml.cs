@@ -44,7 +44,8 @@ public partial class DashboardView : UserControl
             var removeItem = new MenuItem();
             removeItem.Bind(MenuItem.HeaderProperty,
                 new LocalizeExtension("Dashboard_RemoveFromDashboard_Tab").ProvideValue(serviceProvider));
-            removeItem.Bind(MenuItem.CommandProperty, DashboardBinding("RemoveWidgetCommand"));
+            card.Bind(Control.TagProperty, DashboardBinding("RemoveWidgetCommand"));
+            removeItem.Bind(MenuItem.CommandProperty, new Binding("Tag") { Source = card });
             removeItem.Bind(MenuItem.CommandParameterProperty, new Binding());
             // The context menu item binds its command the same way as the card, so removal acts on
             // the widget whose card was right-clicked.
