@@ -18,7 +18,7 @@ namespace App.Views;
 
 public partial class MainView : UserControl
 {
-    private class MainViewBuilder
+    private partial class MainViewBuilder
     {
         /// <summary>
         /// The service provider is not used in building this tree.
