@@ -169,17 +169,20 @@ namespace App.Views
                 Margin = new Thickness(0, 4, 0, 16)
             };
 
+            var createText = new TextBlock { Text = "Create Shift", HorizontalAlignment = HorizontalAlignment.Center };
+            BindPath(createText, Visual.IsVisibleProperty, "!IsEditMode");
+            var saveText = new TextBlock { Text = "Save Changes", HorizontalAlignment = HorizontalAlignment.Center };
+            BindPath(saveText, Visual.IsVisibleProperty, "IsEditMode");
             var createButton = new Button
             {
                 CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(0, 12, 0, 12),
                 HorizontalContentAlignment = HorizontalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Stretch,
-                Content = new TextBlock { Text = "Create Shift", HorizontalAlignment = HorizontalAlignment.Center }
+                Content = new Panel { Children = { createText, saveText } }
             };
             Grid.SetColumn(createButton, 0);
             BindPath(createButton, Button.CommandProperty, "SaveCommand");
-            BindPath(createButton, Visual.IsVisibleProperty, "!IsEditMode");
             BindResource(createButton, TemplatedControl.BackgroundProperty, "PrimaryBrush");
             BindResource(createButton, TemplatedControl.ForegroundProperty, "TextOnPrimaryBrush");
             actionGrid.Children.Add(createButton);
