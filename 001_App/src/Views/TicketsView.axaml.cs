@@ -15,6 +15,7 @@ public partial class TicketsView : UserControl
 {
     private bool _mapInitialized;
     private ScrollViewer? _scrollViewer;
+    private TicketsViewModel? _subscribedVm;
 
     public TicketsView()
     {
@@ -108,9 +109,16 @@ public partial class TicketsView : UserControl
 
     private void OnDataContextChanged(object? sender, System.EventArgs e)
     {
+        if (_subscribedVm != null)
+        {
+            _subscribedVm.MapPinsUpdated -= OnMapPinsUpdated;
+            _subscribedVm = null;
+        }
         if (DataContext is TicketsViewModel vm)
         {
             vm.MapPinsUpdated += OnMapPinsUpdated;
+            _subscribedVm = vm;
+            MapControl.Map.Info -= OnMapInfo;
             MapControl.Map.Info += OnMapInfo;
         }
     }
