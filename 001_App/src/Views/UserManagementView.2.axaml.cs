@@ -402,9 +402,10 @@ namespace App.Views
 
             // MaxHeight caps the selected day's shift list so a busy day cannot push the month
             // grid out of its 3* row.
-            var dayShifts = new StackPanel { Margin = new Thickness(0, 4, 0, 0), MaxHeight = dayShiftsMaxHeight };
+            var dayShifts = new DockPanel { Margin = new Thickness(0, 4, 0, 0), MaxHeight = dayShiftsMaxHeight };
             Grid.SetRow(dayShifts, 3);
             var dateLabel = new TextBlock { FontSize = 12, FontWeight = FontWeight.SemiBold, Margin = new Thickness(4, 2, 0, 4) };
+            DockPanel.SetDock(dateLabel, Dock.Top);
             dateLabel.Bind(TextBlock.TextProperty, new Binding("CalendarDateLabel"));
             dateLabel.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextSecondaryBrush"));
             dayShifts.Children.Add(dateLabel);
