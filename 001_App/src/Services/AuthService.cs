@@ -410,9 +410,10 @@ public class AuthService
     {
         var handler = new JwtSecurityTokenHandler();
         var jwt = handler.ReadJwtToken(result.IdToken);
-        // Claim types must be unique ignoring case, because ToDictionary throws on a repeated
-        // type.
-        var claims = jwt.Claims.ToDictionary(c => c.Type, c => c.Value, StringComparer.OrdinalIgnoreCase);
+        // Claims sharing a type, compared case-insensitively, keep only the first value.
+        var claims = jwt.Claims
+            .GroupBy(c => c.Type, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.OrdinalIgnoreCase);
 
         return new B2CUserInfo
         {
@@ -438,7 +439,8 @@ public class AuthService
         {
             var handler = new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler();
             var claims = handler.ReadJwtToken(idToken).Claims
-                .ToDictionary(c => c.Type, c => c.Value, StringComparer.OrdinalIgnoreCase);
+                .GroupBy(c => c.Type, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.OrdinalIgnoreCase);
             return ParseScopes(claims);
         }
         catch { return Array.Empty<string>(); }
