@@ -111,7 +111,7 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
     ///
     /// Toggle: while writing, pressing again cancels the session.
     /// </summary>
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async System.Threading.Tasks.Task WriteDppToNfc()
     {
         if (string.IsNullOrEmpty(DppUrl)) return;

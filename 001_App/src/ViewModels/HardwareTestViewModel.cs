@@ -243,7 +243,7 @@ namespace App.ViewModels
         // NFC ID Card diagnostic
         // ═══════════════════════════════════════════════════════════════════
 
-        [RelayCommand]
+        [RelayCommand(AllowConcurrentExecutions = true)]
         private async Task IdCardQuickScanAsync()
         {
             if (IsIdCardScanning)
@@ -303,7 +303,7 @@ namespace App.ViewModels
             finally { IsIdCardScanning = false; }
         }
 
-        [RelayCommand]
+        [RelayCommand(AllowConcurrentExecutions = true)]
         private async Task IdCardFullReadAsync()
         {
             if (IsIdCardFullReading)
