@@ -115,6 +115,9 @@ public partial class TicketCreateViewModel : ObservableObject, IRoutable
         try
         {
             var zones = await ApiService.Instance.GetZonesAsync(storeId);
+            // A reply for a store that is no longer selected is dropped; the newer pick's reload fills the list.
+            if (SelectedStore?.Id != storeId)
+                return;
             Zones.Clear();
             foreach (var z in zones) Zones.Add(z);
         }

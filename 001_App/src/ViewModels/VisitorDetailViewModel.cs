@@ -824,6 +824,8 @@ namespace App.ViewModels
         private async Task LoadZonesAsync(string storeId) {
             try {
                 var zones = await ApiService.Instance.GetZonesAsync(storeId);
+                // A reply for a store no longer picked is dropped; the newer pick's reload fills the list.
+                if (!_isInitializing && SelectedStore?.Id != storeId) return;
                 Zones.Clear();
                 foreach (var z in zones.OrderBy(x => x.Name)) Zones.Add(z);
             } catch (Exception zoneEx) {
