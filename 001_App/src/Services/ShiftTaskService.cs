@@ -259,7 +259,7 @@ namespace App.Services
                 ZoneName = template.ZoneName,
                 AssignedUserIds = new List<string>(template.AssignedUserIds),
                 AssignedUserNames = new List<string>(template.AssignedUserNames),
-                Date = date.ToString("yyyy-MM-dd"),
+                Date = date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
                 StartTime = template.StartTime,
                 EndTime = template.EndTime,
                 Title = template.Title,

@@ -60,7 +60,7 @@ public partial class ShiftDetailViewModel : ObservableObject, IRoutable, IAutoSa
     {
         AutoSave = new AutoSaveCoordinator(this, "Shifts");
         _existing = null;
-        ShiftDate = DateTime.Today.ToString("yyyy-MM-dd");
+        ShiftDate = DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         ShiftStartTime = "09:00";
         ShiftEndTime = "17:00";
         ShiftRecurrenceType = "Does not repeat";

@@ -21,7 +21,7 @@ namespace App.ViewModels
         /// <summary>
         /// Defaults to seven days after today's local date, as yyyy-MM-dd text.
         /// </summary>
-        [ObservableProperty] private string _taskDueDate = DateTime.Now.AddDays(7).ToString("yyyy-MM-dd");
+        [ObservableProperty] private string _taskDueDate = DateTime.Now.AddDays(7).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
         public string SaveButtonText => IsSaving ? "Saving…" : "Create";
 

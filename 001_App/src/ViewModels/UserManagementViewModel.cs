@@ -415,7 +415,7 @@ namespace App.ViewModels
             for (int i = 0; i < 42; i++)
             {
                 var day     = startDay.AddDays(i);
-                var dateKey = day.ToString("yyyy-MM-dd");
+                var dateKey = day.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                 var list    = shiftsByDate.TryGetValue(dateKey, out var l) ? l : new List<ShiftRecord>();
 
                 CalendarDays.Add(new CalendarDayModel
@@ -544,7 +544,7 @@ namespace App.ViewModels
 
         private static ShiftRecord CreateShiftInstance(ShiftRecord template, DateTime date)
         {
-            var dateStr = date.ToString("yyyy-MM-dd");
+            var dateStr = date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
             return new ShiftRecord
             {
                 Id               = $"{template.Id}-{dateStr}",

@@ -325,7 +325,7 @@ namespace App.ViewModels
                     await ResolvePickersAsync();
                 } else {
                     // A new visitor defaults to today as year-month-day with hyphens.
-                    VisitDate = DateTime.Today.ToString("yyyy-MM-dd");
+                    VisitDate = DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                 }
 
             } catch (Exception ex) {
