@@ -217,6 +217,8 @@ public partial class PerimeterProtectionViewModel : ObservableObject, IRefreshab
                 devices = new();
             }
 
+            if (SelectedZone?.Id != zoneId) return;
+
             // ── DUMMY FALLBACK ──
             if (devices.Count == 0 && DummyDevices.TryGetValue(zoneId, out var zoneDevices))
             {

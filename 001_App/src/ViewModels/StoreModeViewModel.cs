@@ -85,7 +85,10 @@ public partial class StoreModeViewModel : ObservableObject
         try
         {
             // Load zones for dropdown
-            var zones = await ApiService.Instance.GetZonesAsync(SelectedStore.Id);
+            var storeId = SelectedStore.Id;
+            var zones = await ApiService.Instance.GetZonesAsync(storeId);
+            // A reply for a store that is no longer selected is dropped; the newer pick's load fills the list.
+            if (SelectedStore?.Id != storeId) return;
             
             Zones.Clear();
             HasZones = zones.Count > 0;
