@@ -423,7 +423,11 @@ public class AlarmsTasksTicketsTests
         var opening = list.NavigateToCreateCommand.ExecuteAsync(null);
         var form = Assert.IsType<AlarmCreateViewModel>(Nav.CurrentPage);
         await opening;
+        // A device picked without a zone goes when the store changes.
+        form.SelectedStore = form.Stores.Single(s => s.Id == "store-oslo");
+        form.SelectedDevice = form.Devices.Single(d => d.Id == "dev-temp-01");
         form.SelectedStore = form.Stores.Single(s => s.Id == "store-bergen");
+        Assert.Null(form.SelectedDevice);
         form.SelectedZone = form.Zones.Single(z => z.Id == "zone-bergen-entrance");
         form.SelectedDevice = form.Devices.Single(d => d.Id == "dev-lock-02");
         form.Name = name;

@@ -119,6 +119,13 @@ public class DevicesTests
         Assert.True(await manager.OpenRecordAsync(device.Id!.ToUpperInvariant()));
         Assert.Equal(device.Id, Assert.IsType<DeviceDetailViewModel>(NavigationService.Instance.CurrentPage).Device.Id);
         Assert.False(await manager.OpenRecordAsync("no-such-device"));
+
+        // Built before its store's zones are cached, the page picks the saved zone when they arrive.
+        var stores = await Api.GetStoresAsync();
+        Api.ClearCache();
+        var page = new DeviceDetailViewModel(device, stores, [], [device]);
+        await Until(() => page.ZoneOptions.Count > 0, "the store's zones");
+        Assert.Equal(("zone-oslo-back", false), (page.SelectedZoneOption?.Id, page.AutoSave.HasUnsavedEdits));
     }
 
     [AvaloniaFact]

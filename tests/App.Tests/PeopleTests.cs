@@ -303,6 +303,14 @@ public class PeopleTests
             await Task.WhenAny(Task.Delay(5000), NotificationService.Instance.ConnectAsync(user.OrganizationId, user.UserId,
                 () => AuthService.Instance.AcquireTokenSilentAsync()));
         await Until(() => NotificationService.Instance.IsConnectedTo(user.OrganizationId), "the push connection");
+        // An alarm stored without a priority still leaves the alarms widget in place.
+        var bare = await ApiService.Instance.CreateAlarmAsync(new Alarm($"alarm-{Tag()}", "No priority", "m", null!, "Active", DateTime.UtcNow.ToString("O"), "X"));
+        await PushOf("created", bare.Id);
+        await dashboard.LoadAsync();
+        Assert.Contains(dashboard.ListWidgets, w => w.Id == "recentAlarms");
+        Assert.Null(dashboard.ActivityErrorMessage);
+        await ApiService.Instance.DeleteAlarmAsync(bare.Id);
+        await PushOf("deleted", bare.Id);
         var last = "Live" + Tag();
         var visitor = await NewVisitor(last, "checked_in");
         await Until(() => dashboard.Tiles.Single(t => t.Id == "personManager").Value == checkedIn + 1, "the visitor tile follows the push");
@@ -464,6 +472,9 @@ public class PeopleTests
             await profile.SwitchOrganizationCommand.ExecuteAsync(profile.Organizations.Single(o => o.Id == "org-coastal"));
             Assert.Equal("org-coastal", ApiService.Instance.GetOrganizationId());
             Assert.True(profile.Organizations.Single(o => o.Id == "org-coastal").IsActive);
+            // The open stores list shows the incoming organization's stores without being reopened.
+            Assert.Contains(profile.Stores, s => s.Name == "Göteborg Hamn");
+            Assert.DoesNotContain(profile.Stores, s => s.Name == "Oslo Sentrum");
             profile.IsStoresSectionOpen = false;
             profile.IsStoresSectionOpen = true;
             await Until(() => profile.Stores.Any(s => s.Name == "Göteborg Hamn"), "the stores of Coastal Storage");
@@ -709,6 +720,24 @@ public class PeopleTests
         var detail = Assert.IsType<ShiftDetailViewModel>(Nav.CurrentPage);
         Assert.Equal($"shiftDetail:{series.Id}", detail.Route.RouteKey);
         await Until(() => detail.ShiftZones.Count > 0, "the series' zones");
+
+        // A weekly series over a year old with two days picked shows on both, today and tomorrow.
+        var days = await ApiService.Instance.CreateShiftAsync(new ShiftRecord
+        {
+            Title = "Days " + Tag(), Date = DateTime.Today.AddDays(-400).ToString("yyyy-MM-dd"), StartTime = "08:00", EndTime = "12:00",
+            StoreId = "store-oslo", StoreName = "Oslo Sentrum", IsRecurring = true, Recurrence = new RecurrencePattern
+                { Type = "weekly", Interval = 1, DaysOfWeek = [(int)DateTime.Today.DayOfWeek, (int)DateTime.Today.AddDays(1).DayOfWeek] },
+        });
+        try
+        {
+            await users.RefreshShiftsCommand.ExecuteAsync(null);
+            Assert.Contains(users.CalendarDays.Single(d => d.IsToday).Shifts, s => s.ParentShiftId == days.Id);
+            Assert.Contains(users.CalendarDays.Single(d => d.Date == DateTime.Today.AddDays(1)).Shifts, s => s.ParentShiftId == days.Id);
+        }
+        finally
+        {
+            await ApiService.Instance.DeleteShiftAsync(days.Id);
+        }
     }
 
     // ── Store mode, persons, employee, debug log ───────────────────────────
