@@ -168,7 +168,7 @@ namespace App.ViewModels
             catch (Exception ex) { HapticsStatus = "Error: " + ex.Message; }
         }
 
-        [RelayCommand]
+        [RelayCommand(AllowConcurrentExecutions = true)]
         private async Task NfcScanAsync()
         {
             if (IsNfcScanning)
@@ -243,7 +243,7 @@ namespace App.ViewModels
         // NFC ID Card diagnostic
         // ═══════════════════════════════════════════════════════════════════
 
-        [RelayCommand]
+        [RelayCommand(AllowConcurrentExecutions = true)]
         private async Task IdCardQuickScanAsync()
         {
             if (IsIdCardScanning)
@@ -303,7 +303,7 @@ namespace App.ViewModels
             finally { IsIdCardScanning = false; }
         }
 
-        [RelayCommand]
+        [RelayCommand(AllowConcurrentExecutions = true)]
         private async Task IdCardFullReadAsync()
         {
             if (IsIdCardFullReading)

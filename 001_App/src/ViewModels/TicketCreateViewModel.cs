@@ -70,6 +70,7 @@ public partial class TicketCreateViewModel : ObservableObject, IRoutable
         // Clearing the zone fires OnSelectedZoneChanged when a zone was set, which also clears the
         // selected device.
         SelectedZone = null;
+        SelectedDevice = null;
         FilterDevices();
         // Zones load without being awaited, so the list fills later and devices are filtered again
         // once it returns.
@@ -114,6 +115,9 @@ public partial class TicketCreateViewModel : ObservableObject, IRoutable
         try
         {
             var zones = await ApiService.Instance.GetZonesAsync(storeId);
+            // A reply for a store that is no longer selected is dropped; the newer pick's reload fills the list.
+            if (SelectedStore?.Id != storeId)
+                return;
             Zones.Clear();
             foreach (var z in zones) Zones.Add(z);
         }
