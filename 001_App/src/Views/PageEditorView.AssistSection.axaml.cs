@@ -14,7 +14,7 @@ using System.Runtime.CompilerServices;
 
 namespace App.Views;
 
-/// <summary>The assist page's services and FAQ rows (PageEditorView.2.axaml), hosted by the page editor.</summary>
+/// <summary>The assist page's services and FAQ rows (PageEditorView.AssistSection.axaml), hosted by the page editor.</summary>
 public partial class PageEditorAssistSection : UserControl
 {
     public PageEditorAssistSection() => InitializeComponent();

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace App.Views;
-
-public partial class HardwareTestView : UserControl
-{
-}
