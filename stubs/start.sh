@@ -13,11 +13,11 @@ command -v cc >/dev/null || need+=(gcc)
 if [ ${#need[@]} -gt 0 ]; then apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}"; fi
 [ -e /System/Library/Frameworks/IOKit.framework/IOKit ] || bash stubs/macos-frameworks/install.sh
 dotnet build stubs/Backend -nologo -v q
-dotnet build 002_UniversalAppmacOS -nologo -v q
+dotnet build UniversalApp.macOS -nologo -v q
 dotnet stubs/Backend/bin/Debug/net10.0/Backend.dll --urls="http://127.0.0.1:$port" &
 backend=$!
 trap 'kill $backend 2>/dev/null' EXIT
 export PATH="$PWD/stubs/bin:$PATH" UA_BACKEND="http://127.0.0.1:$port"
-app=(dotnet 002_UniversalAppmacOS/bin/Debug/net10.0/UniversalApp.macOS.dll --backend="$UA_BACKEND" "$@")
+app=(dotnet UniversalApp.macOS/bin/Debug/net10.0/UniversalApp.macOS.dll --backend="$UA_BACKEND" "$@")
 # An X display already set (a desktop, or an Xvfb of your own) is used as it is.
 if [ -n "${DISPLAY:-}" ]; then "${app[@]}"; else xvfb-run -a -s "-screen 0 1280x800x24" "${app[@]}"; fi
