@@ -538,8 +538,8 @@ public class AuthService
     /// </summary>
     private async Task<B2CUserInfo?> SignInBrowserAsync(CancellationToken ct)
     {
-        var (user0, idToken) = await MsalJsInterop.SignInPopupAsync(ct);
-        var user = ApplySavedOrganization(user0);
+        var (interopUser, idToken) = await MsalJsInterop.SignInPopupAsync(ct);
+        var user = ApplySavedOrganization(interopUser);
         // Scopes come from the id token and replace whatever the interop user carried.
         user.Scopes = ParseScopesFromIdToken(idToken);
         _browserIdToken = idToken;
@@ -551,8 +551,8 @@ public class AuthService
     {
         var result = await MsalJsInterop.AcquireTokenSilentAsync(ct);
         if (result is null) return null;
-        var (user0, idToken) = result.Value;
-        var user = ApplySavedOrganization(user0);
+        var (interopUser, idToken) = result.Value;
+        var user = ApplySavedOrganization(interopUser);
         user.Scopes = ParseScopesFromIdToken(idToken);
         _browserIdToken = idToken;
         CurrentUser = user;

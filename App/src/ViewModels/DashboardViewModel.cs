@@ -843,10 +843,10 @@ public partial class DashboardViewModel : ObservableObject, IRoutable, IDisposab
             }
             // GetInt32 throws for a number that is fractional or outside the int range. That
             // exception is caught below and only logged.
-            int? inStore = resp.TryGetProperty("todayCurrentInStore", out var siProp) && siProp.ValueKind == System.Text.Json.JsonValueKind.Number
-                ? siProp.GetInt32() : null;
-            int? delta = resp.TryGetProperty("peopleCountChange", out var dProp) && dProp.ValueKind == System.Text.Json.JsonValueKind.Number
-                ? dProp.GetInt32() : null;
+            int? inStore = resp.TryGetProperty("todayCurrentInStore", out var inStoreProp) && inStoreProp.ValueKind == System.Text.Json.JsonValueKind.Number
+                ? inStoreProp.GetInt32() : null;
+            int? delta = resp.TryGetProperty("peopleCountChange", out var deltaProp) && deltaProp.ValueKind == System.Text.Json.JsonValueKind.Number
+                ? deltaProp.GetInt32() : null;
 
             // A payload carrying neither field leaves the tile untouched.
             if (!inStore.HasValue && !delta.HasValue)

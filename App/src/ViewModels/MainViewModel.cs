@@ -657,7 +657,7 @@ namespace App.ViewModels
             };
 
             // An unknown id becomes its own title.
-            string driTitle = moduleId switch
+            string title = moduleId switch
             {
                 "myprofile" or "myProfile" => "My Profile",
                 "usermanagement" or "userManagement" => "User Management",
@@ -689,7 +689,7 @@ namespace App.ViewModels
                 _ => moduleId
             };
 
-            Nav.NavigateTo(vm, driTitle);
+            Nav.NavigateTo(vm, title);
 
             // Trigger async data load for the newly navigated page
             switch (vm)

@@ -151,7 +151,7 @@ public sealed class EndOfLifeEditor : SectionEditor
 public sealed class ProductTypeViewModel
 {
     public SectionEditorSlot ItemsEditor { get; } = new();
-    public SectionEditorSlot ctiItemsEditor { get; } = new();
+    public SectionEditorSlot CertItemsEditor { get; } = new();
     public SectionEditorSlot EIModelEditor { get; } = new();
     public SectionEditorSlot EiItemsEditor { get; } = new();
     public SectionEditorSlot EolOpModelEditor { get; } = new();

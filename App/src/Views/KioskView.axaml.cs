@@ -308,13 +308,13 @@ public partial class KioskView : UserControl
             Foreground = new SolidColorBrush(Color.Parse("#777777"), 1.0),
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        if (DataContext is KioskViewModel vm0)
+        if (DataContext is KioskViewModel vm)
         {
-            vm0.PropertyChanged += (_, args) =>
+            vm.PropertyChanged += (_, args) =>
             {
                 // Null feedback clears the label instead of leaving the previous text.
                 if (args.PropertyName == nameof(KioskViewModel.TapFeedback))
-                    feedback.Text = vm0.TapFeedback ?? "";
+                    feedback.Text = vm.TapFeedback ?? "";
             };
         }
 

@@ -23,7 +23,7 @@ public partial class ProductTypeEditorView : UserControl
         base.OnDataContextChanged(e);
         // These lookups go by the x:Name values in ProductTypeEditorView.axaml. Renaming either
         // side makes the lookup return null.
-        var vm = this.FindControl<MakersEditor>("Makers");
+        var makersEd = this.FindControl<MakersEditor>("Makers");
         var ct = this.FindControl<CertificationsEditor>("Certifications");
         var eiEd = this.FindControl<EnvironmentalImpactsEditor>("EnvImpacts");
         var ei = this.FindControl<KeyValuesEditor>("EnvImpactsList");
@@ -32,18 +32,18 @@ public partial class ProductTypeEditorView : UserControl
 
         switch (DataContext) {
             
-            case ProductTypeViewModel vtm:
-                vtm.SetItemsEditor(vm.VM);
-                vtm.ctiItemsEditor.VM = ct.VM;
-                vtm.EIModelEditor.VM = eiEd.VM;
-                vtm.EiItemsEditor.VM = ei.VM;
-                vtm.EolOpModelEditor.VM = eolOpEd.VM;
-                vtm.EolItemsEditor.VM = eolEd.VM;
+            case ProductTypeViewModel productType:
+                productType.SetItemsEditor(makersEd.VM);
+                productType.CertItemsEditor.VM = ct.VM;
+                productType.EIModelEditor.VM = eiEd.VM;
+                productType.EiItemsEditor.VM = ei.VM;
+                productType.EolOpModelEditor.VM = eolOpEd.VM;
+                productType.EolItemsEditor.VM = eolEd.VM;
             break;
             default: 
                 // Any other DataContext, including null, clears every editor so none keeps showing
                 // the previous product type's rows.
-                vm.VM=null;
+                makersEd.VM=null;
                 ct.VM=null;
                 eiEd.VM=null;
                 ei.VM=null;
