@@ -154,14 +154,12 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
             {
                 age = TimeSpan.Zero;
             }
-            // These two thresholds compare against SignageLatMax rather than a literal, so
-            // changing that constant also moves where seconds switch to minutes and minutes switch
-            // to hours.
-            if (age.TotalSeconds < SignageLatMax)
+            // Under 90 s the age is shown in seconds, under 90 min in minutes.
+            if (age.TotalSeconds < 90)
             {
                 return $"{(int)age.TotalSeconds} s ago";
             }
-            if (age.TotalMinutes < SignageLatMax)
+            if (age.TotalMinutes < 90)
             {
                 return $"{(int)age.TotalMinutes} min ago";
             }
