@@ -17,7 +17,7 @@ namespace App.Services
         /// <summary>The product a catalogue row belongs to.</summary>
         public static KioskKind? KindFor(SignageScreen screen) =>
             screen == null
-                ? (KioskKind?)null
+                ? null
                 : (screen.Interactive ? KioskKind.Concierge : KioskKind.Signage);
 
         /// <summary>

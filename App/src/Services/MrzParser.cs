@@ -153,7 +153,7 @@ public static class MrzParser
         var mrz = Parse(textLines);
         return mrz is not null
             ? (mrz.DocumentNumber, mrz.DateOfBirth, mrz.ExpiryDate)
-            : ((string?)null, (string?)null, (string?)null);
+            : (null, null, null);
     }
 
     // ── Format-specific parsers ─────────────────────────────────

@@ -527,15 +527,14 @@ public sealed partial class FloorplanViewModel : ObservableObject, IRoutable, ID
         }
 
         ErrorMessage = null;
-        // Null document plus null callbacks open the editor without an editable document; the
-        // casts fix the types of the null arguments.
+        // Null document plus null callbacks open the editor without an editable document.
         var editor = new FloorplanEditorViewModel(
             new FloorplanStoreRef(organizationId, store.Id, store.Name),
-            (StoreLayoutDocument?)null,
+            null,
             false,
             _requests.EditorServices,
-            (Func<StoreLayoutDocument, Task>?)null,
-            (Func<string, Task>?)null);
+            null,
+            null);
         _requests.OpenEditor(editor);
     }
 

@@ -149,7 +149,7 @@ public partial class SignageManagerViewModel : ObservableObject, IRoutable, IRef
     /// object's members. Slide order is part of the string, so moving a slide makes the flow dirty.
     /// </summary>
     private string FlowSignature() =>
-        JsonSerializer.Serialize(FlowSlides.Select(row => (object)row.ToPayload()).ToList());
+        JsonSerializer.Serialize(FlowSlides.Select(row => row.ToPayload()).ToList());
 
     /// <summary>
     /// The defaults are captured before the await and become the baseline afterwards. Anything
@@ -181,7 +181,7 @@ public partial class SignageManagerViewModel : ObservableObject, IRoutable, IRef
         // The signature is taken before the request, for the same reason as the page baseline:
         // edits made during the save stay dirty.
         var signature = FlowSignature();
-        var items = FlowSlides.Select(row => (object)row.ToPayload()).ToList();
+        var items = FlowSlides.Select(row => row.ToPayload()).ToList();
         var updated = await Api.UpdateSignagePlaylistAsync(id, new { items })
             ?? throw new InvalidOperationException("the server did not return the updated flow.");
         await OnUiThreadAsync(() =>
@@ -645,7 +645,7 @@ public partial class SignageManagerViewModel : ObservableObject, IRoutable, IRef
         if (id == null) return;
         for (var i = 0; i < list.Count; i++)
         {
-            var existingId = list[i] is SignagePage sp ? sp.Id : (list[i] is SignagePlaylist sf ? sf.Id : (string?)null);
+            var existingId = list[i] is SignagePage sp ? sp.Id : (list[i] is SignagePlaylist sf ? sf.Id : null);
             if (existingId == id) { list[i] = updated; return; }
         }
     }

@@ -71,7 +71,7 @@ public partial class TasksView : UserControl
         if (DataContext is not ViewModels.TasksViewModel vm) return;
         if (swipe.DataContext is not Models.TaskItem task) return;
 
-        switch (e.Action.Tag as string)
+        switch (e.Action.Tag)
         {
             case "toggle-status": vm.ToggleTaskStatusCommand.Execute(task); break;
             case "delete":        vm.DeleteTaskCommand.Execute(task);       break;

@@ -242,8 +242,6 @@ internal static class FloorplanGlb
 		byte[] glb,
 		out string? layoutJson)
 	{
-		const int maxLayoutJsonChunk = MaxLayoutJsonChunk;
-
 		ArgumentNullException.ThrowIfNull(glb);
 
 		layoutJson = null;
@@ -265,7 +263,7 @@ internal static class FloorplanGlb
 			return LayoutGlbProblem.BadChunk;
 		// The size cap is tested first, and short-circuits. So 20 + jsonLength is only computed
 		// for lengths up to 2 MiB, where the sum cannot wrap and the cast below is exact.
-		if (jsonLength is 0 or > maxLayoutJsonChunk || 20 + jsonLength > declared)
+		if (jsonLength is 0 or > MaxLayoutJsonChunk || 20 + jsonLength > declared)
 			return LayoutGlbProblem.BadChunk;
 
 		var jsonBytes = glb.AsMemory(20, (int)jsonLength);
