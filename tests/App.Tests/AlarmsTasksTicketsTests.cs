@@ -8,7 +8,7 @@ using static App.Tests.Backend;
 
 namespace App.Tests;
 
-/// <summary>Tasks, tickets and alarms (issue 10), through their view models against the backend stand-in.</summary>
+/// <summary>Tasks, tickets and alarms, through their view models against the backend stand-in.</summary>
 public class AlarmsTasksTicketsTests
 {
     static NavigationService Nav => NavigationService.Instance;

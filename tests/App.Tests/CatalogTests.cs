@@ -10,7 +10,7 @@ using Xunit;
 
 namespace App.Tests;
 
-/// <summary>The product catalogue, tags and data manager (issue 12), through their view models against the stand-in.</summary>
+/// <summary>The product catalogue, tags and data manager, through their view models against the stand-in.</summary>
 public class CatalogTests
 {
     static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..6];

@@ -9,7 +9,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace App.ViewModels;
 
 /// <summary>
-/// Contract detail: status-aware actions (#191) — renew via the new-end-date
+/// Contract detail: status-aware actions — renew via the new-end-date
 /// form, suspend, terminate via the reason form. Action states: renew from
 /// active/expiring/expired/draft/suspended; suspend from active/draft only;
 /// terminate from any state except terminated/expired.

@@ -4,7 +4,7 @@ using System.Net.Http;
 namespace App.ViewModels;
 
 /// <summary>
-/// Shared helpers for the #191 create / actions forms.
+/// Shared helpers for the create / actions forms.
 /// </summary>
 internal static class CreateFormHelpers
 {
