@@ -25,6 +25,17 @@ public partial class KioskView : UserControl
         InitializeComponent();
         AttachedToVisualTree += OnAttached;
         DetachedFromVisualTree += OnDetached;
+        // A product switch recycles this view for the replacement session (same DataTemplate), so
+        // the webview and the exit overlay are rebuilt for it instead of staying on the old one.
+        DataContextChanged += (_, _) =>
+        {
+            if (TopLevel.GetTopLevel(this) is null) return;
+            HideNativeExitOverlay();
+            this.FindControl<Panel>("WebViewHost")?.Children.Clear();
+            TryCreateWebView();
+            if (Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime)
+                ShowNativeExitOverlay();
+        };
     }
 
     /// <summary>
