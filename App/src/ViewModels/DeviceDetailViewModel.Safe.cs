@@ -822,25 +822,18 @@ public partial class DeviceDetailViewModel : ObservableObject, IConciergeContent
             if (!string.Equals(SelectedStoreOption?.Id, storeId, StringComparison.OrdinalIgnoreCase))
                 return;
 
-            void RefreshZoneOptions()
-            {
-                ZoneOptions.Clear();
-                foreach (var z in zones) ZoneOptions.Add(z);
-                if (SelectedZoneOption is null
-                    && string.Equals(storeId, _baselineStoreId, StringComparison.OrdinalIgnoreCase))
-                    using (AutoSave.Suspend())
-                        SelectedZoneOption = ZoneOptions.FirstOrDefault(o => o.Id == _baselineZoneId);
-            }
+            // The loader refills the options and re-picks the saved zone once they arrive.
+            var loader = new ZoneOptionsLoader { zones = zones, Owner = this };
 
             // ZoneOptions is a bound collection, and this continuation is not guaranteed to resume
             // on the UI thread.
             if (Dispatcher.UIThread.CheckAccess())
             {
-                RefreshZoneOptions();
+                loader.RefreshZoneOptions();
                 return;
             }
 
-            await Dispatcher.UIThread.InvokeAsync(RefreshZoneOptions);
+            await Dispatcher.UIThread.InvokeAsync(loader.RefreshZoneOptions);
         }
         catch (Exception ex)
         {
