@@ -410,10 +410,7 @@ public class AuthService
     {
         var handler = new JwtSecurityTokenHandler();
         var jwt = handler.ReadJwtToken(result.IdToken);
-        // Claims sharing a type, compared case-insensitively, keep only the first value.
-        var claims = jwt.Claims
-            .GroupBy(c => c.Type, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.OrdinalIgnoreCase);
+        var claims = FirstClaimByType(jwt.Claims);
 
         return new B2CUserInfo
         {
@@ -429,6 +426,14 @@ public class AuthService
         };
     }
 
+    /// <summary>
+    /// Claims keyed by type, compared case-insensitively. A type that repeats (an array claim such
+    /// as emails) keeps its first value.
+    /// </summary>
+    internal static Dictionary<string, string> FirstClaimByType(IEnumerable<System.Security.Claims.Claim> claims) =>
+        claims.GroupBy(c => c.Type, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.OrdinalIgnoreCase);
+
     private static IReadOnlyList<string> ParseScopes(Dictionary<string, string> claims)
         => (claims.GetValueOrDefault("extension_customClaims") ?? "")
             .Split(' ', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
@@ -438,9 +443,7 @@ public class AuthService
         try
         {
             var handler = new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler();
-            var claims = handler.ReadJwtToken(idToken).Claims
-                .GroupBy(c => c.Type, StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.OrdinalIgnoreCase);
+            var claims = FirstClaimByType(handler.ReadJwtToken(idToken).Claims);
             return ParseScopes(claims);
         }
         catch { return Array.Empty<string>(); }

@@ -131,10 +131,7 @@ public static partial class MsalJsInterop
         // Throws when the string is not a well-formed JWT, so sign-in fails instead of producing a
         // user.
         var token = handler.ReadJwtToken(idToken);
-        // Claims sharing a type, compared case-insensitively, keep only the first value.
-        var claims = token.Claims
-            .GroupBy(c => c.Type, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.OrdinalIgnoreCase);
+        var claims = AuthService.FirstClaimByType(token.Claims);
 
         // UserId prefers "oid" and falls back to "sub". A missing claim becomes an empty string,
         // never null.
