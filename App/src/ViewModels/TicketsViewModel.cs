@@ -111,14 +111,14 @@ public partial class TicketsViewModel : ObservableObject, IRoutable, IRefreshabl
         try
         {
             var stores = await _requests.GetStoresAsync();
+            if (generation == _mapLoadGeneration)
+            {
+                _stores = stores;
+                await LoadMapPinsAsync();
+            }
             // A load that a newer one has overtaken puts no pins in place, but still reports its end.
             if (generation != _mapLoadGeneration)
-            {
                 MapPinsUpdated?.Invoke();
-                return;
-            }
-            _stores = stores;
-            await LoadMapPinsAsync();
         }
         catch (Exception mapEx)
         {
@@ -170,10 +170,7 @@ public partial class TicketsViewModel : ObservableObject, IRoutable, IRefreshabl
             // store whose address cannot be geocoded gets no pin.
             var coords = await GeocodeStoreAsync(store);
             if (generation != _mapLoadGeneration)
-            {
-                MapPinsUpdated?.Invoke();
                 return;
-            }
             if (coords == null)
                 continue;
 
