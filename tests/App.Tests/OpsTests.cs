@@ -325,7 +325,10 @@ public class OpsTests
         var first = perimeter.SelectedZone!;
         await ApiService.Instance.SendPerimeterZoneCommandAsync(first.Id, "block");
         await perimeter.RefreshAsync();
-        await Until(() => perimeter.Devices.Count > 0 && perimeter.Devices.All(d => d.SideAState == "blocked"), "the refreshed devices");
+        // The store's zones come back in the order of their last write, so the blocked zone is picked again.
+        await Until(() => perimeter.Zones.Any(z => z.Id == first.Id), "the refreshed zones");
+        perimeter.SelectZoneCommand.Execute(perimeter.Zones.Single(z => z.Id == first.Id));
+        await Until(() => perimeter.Devices.Count > 0 && perimeter.Devices.All(d => d.ZoneId == first.Id && d.SideAState == "blocked"), "the refreshed devices");
         await ApiService.Instance.SendPerimeterZoneCommandAsync(first.Id, "allow");
         perimeter.ActivityStoreFilter = "Bergen Bryggen";
         Assert.All(perimeter.ActivityEvents, e => Assert.Equal("Bergen Bryggen", e.Store));

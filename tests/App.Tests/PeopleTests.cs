@@ -287,6 +287,8 @@ public class PeopleTests
         // The shell's own dashboard: the shell keeps the one it shows, so a test's copy must not be disposed under it.
         await global::App.App.MainVm!.GoToDashboardCommand.ExecuteAsync(null);
         var dashboard = Assert.IsType<DashboardViewModel>(Nav.CurrentPage);
+        // The reload the shell posts on arrival, for pushes missed on another page, runs first: the load below is the last.
+        Dispatcher.UIThread.RunJobs();
         await dashboard.LoadAsync();
         Assert.Null(dashboard.DashboardErrorMessage);
         Assert.Contains("Anna", dashboard.Greeting);
@@ -340,6 +342,8 @@ public class PeopleTests
         // made during that reload is refused.
         await global::App.App.MainVm!.GoToDashboardCommand.ExecuteAsync(null);
         var dashboard = Assert.IsType<DashboardViewModel>(Nav.CurrentPage);
+        // The reload the shell posts on arrival, for pushes missed on another page, runs first: the load below is the last.
+        Dispatcher.UIThread.RunJobs();
         await dashboard.LoadAsync();
         var modules = dashboard.SelectedModuleIds.ToList();
         try
