@@ -78,6 +78,21 @@ public class PeopleTests
         return global::App.App.MainVm!;
     }
 
+    /// <summary>
+    /// The shell's own dashboard, loaded. The shell keeps the one it shows, so a test's copy must not be
+    /// disposed under it; a second one would be reloaded by the shell after each save, and a save made during
+    /// that reload is refused.
+    /// </summary>
+    static async Task<DashboardViewModel> ShellDashboard()
+    {
+        await global::App.App.MainVm!.GoToDashboardCommand.ExecuteAsync(null);
+        var dashboard = Assert.IsType<DashboardViewModel>(Nav.CurrentPage);
+        // The reload the shell posts on arrival, for pushes missed on another page, runs first: the load below is the last.
+        Dispatcher.UIThread.RunJobs();
+        await dashboard.LoadAsync();
+        return dashboard;
+    }
+
     // ── Visitors ─────────────────────────────────────────────────────────
 
     [AvaloniaFact]
@@ -284,12 +299,7 @@ public class PeopleTests
     public async Task DashboardShowsLiveCountsWidgetsAndTheModulePickerAddsAndRemovesTiles()
     {
         var user = await Ready();
-        // The shell's own dashboard: the shell keeps the one it shows, so a test's copy must not be disposed under it.
-        await global::App.App.MainVm!.GoToDashboardCommand.ExecuteAsync(null);
-        var dashboard = Assert.IsType<DashboardViewModel>(Nav.CurrentPage);
-        // The reload the shell posts on arrival, for pushes missed on another page, runs first: the load below is the last.
-        Dispatcher.UIThread.RunJobs();
-        await dashboard.LoadAsync();
+        var dashboard = await ShellDashboard();
         Assert.Null(dashboard.DashboardErrorMessage);
         Assert.Contains("Anna", dashboard.Greeting);
         var checkedIn = (await ApiService.Instance.GetVisitorsAsync()).Count(v => v.IsCheckedIn);
@@ -338,13 +348,7 @@ public class PeopleTests
     public async Task EmptyDashboardOffersTheStarterSet()
     {
         await Ready();
-        // The shell's own dashboard: a second one would be reloaded by the shell after each save, and a save
-        // made during that reload is refused.
-        await global::App.App.MainVm!.GoToDashboardCommand.ExecuteAsync(null);
-        var dashboard = Assert.IsType<DashboardViewModel>(Nav.CurrentPage);
-        // The reload the shell posts on arrival, for pushes missed on another page, runs first: the load below is the last.
-        Dispatcher.UIThread.RunJobs();
-        await dashboard.LoadAsync();
+        var dashboard = await ShellDashboard();
         var modules = dashboard.SelectedModuleIds.ToList();
         try
         {
