@@ -130,6 +130,13 @@ public class CatalogTests
         Assert.Equal("https://docs.example/test.pdf", Assert.Single(passport.ProductDocumentation).Url);
         Assert.Equal(["CE"], saved.Certifications);
 
+        // An editor torn down while its save is on the way still ends that save.
+        editor.Description = "Saved on the way out";
+        var leaving = editor.AutoSave.FlushAsync();
+        editor.AutoSave.Dispose();
+        await leaving;
+        Assert.Equal("Saved on the way out", (await ApiService.Instance.GetProductTypeAsync(key, true))!.Description);
+
         await manager.DeleteProductTypeCommand.ExecuteAsync(key);
         Assert.Null(await ApiService.Instance.GetProductTypeAsync(key, true));
     }

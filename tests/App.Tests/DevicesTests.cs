@@ -88,11 +88,17 @@ public class DevicesTests
         await SignedIn();
         var parent = await NewDevice("SmartLock");
         var child = await NewDevice("TemperatureSensor", links: [new { linkType = "parent", linkedDeviceId = parent.Id }]);
+        // Two devices that are each other's parent, beside the ordinary roots.
+        var (ringA, ringB) = (Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
+        await NewDevice("Camera", id: ringA, links: [new { linkType = "parent", linkedDeviceId = ringB }]);
+        await NewDevice("Camera", id: ringB, links: [new { linkType = "parent", linkedDeviceId = ringA }]);
 
         var manager = await LoadedManager();
         var parentNode = Assert.Single(manager.FilteredDeviceNodes, n => n.Device.Id == parent.Id);
         Assert.Equal(child.Id, Assert.Single(parentNode.Children).Device.Id);
         Assert.DoesNotContain(manager.FilteredDeviceNodes, n => n.Device.Id == child.Id);
+        Assert.Contains(manager.FilteredDeviceNodes, n => n.Device.Id == ringA);
+        Assert.Contains(manager.FilteredDeviceNodes, n => n.Device.Id == ringB);
 
         manager.SelectedStore = manager.Stores.Single(s => s.Id == "store-bergen");
         Assert.True(manager.HasZones);
@@ -215,6 +221,20 @@ public class DevicesTests
         Assert.True(manager.ApplyNotification(new NotificationPayload { Action = "deleted", EntityId = device.Id }));
         Assert.DoesNotContain(Flatten(manager.FilteredDeviceNodes), n => n.Device.Id == device.Id);
         Assert.False(manager.ApplyNotification(new NotificationPayload { Action = "deleted", EntityId = device.Id }));
+
+        // Details that arrive after a patch and a delete keep both.
+        var details = new TaskCompletionSource();
+        DeviceRecord kept = device with { Id = "kept", DeviceName = "Kept" }, gone = device with { Id = "gone", DeviceName = "Gone" };
+        var early = new DevicesViewModel(new DeviceListDataRequests(() => Task.FromResult(new List<DeviceRecord> { kept, gone }),
+            () => Task.FromResult(new List<Store>()), () => Task.FromResult(new Dictionary<string, List<ZoneInfo>>()),
+            async id => { await details.Task; return (id == "kept" ? kept : gone) with { DeviceName = "Detail" }; }));
+        await early.LoadAsync();
+        Json(out var patched, kept with { DeviceName = "Patched" });
+        Assert.True(early.ApplyNotification(new NotificationPayload { Action = "updated", EntityId = "kept", Response = patched }));
+        Assert.True(early.ApplyNotification(new NotificationPayload { Action = "deleted", EntityId = "gone" }));
+        details.SetResult();
+        await early.AuxiliaryLoadTask;
+        Assert.Equal("Patched", Assert.Single(early.FilteredDeviceNodes).DeviceName);
     }
 
     // ---- Device Detail ----

@@ -50,6 +50,38 @@ public class MrtdTests
         Assert.Equal(("UC7381940", "880314", "340612", "ERIK JOHAN", "HALVORSEN", "UTO", "Male", true),
             (mrz.DocumentNumber, mrz.DateOfBirth, mrz.ExpiryDate, mrz.FirstName, mrz.LastName, mrz.Nationality, mrz.Gender, mrz.ChecksumsValid));
         Assert.False(MrzParser.Parse([Passport[0], Passport[1][..43] + "1"])!.ChecksumsValid);
+        // A misread birth-date digit still gives a date; its check fails rather than another digit being changed to fit.
+        var misread = MrzParser.Parse([Passport[0], Passport[1][..17] + "2" + Passport[1][18..]])!;
+        Assert.Equal(("880324", false), (misread.DateOfBirth, misread.ChecksumsValid));
+    }
+
+    [Fact]
+    public void SecureMessagingKeepsAWarningsDataAndItsCounter()
+    {
+        byte[] kEnc = [.. Enumerable.Range(1, 16).Select(i => (byte)i)], kMac = [.. Enumerable.Range(40, 16).Select(i => (byte)i)];
+        var sm = new SecureMessaging(kEnc, kMac, new byte[8]);
+        byte[] Answer(byte ssc, byte[] data, byte sw1, byte sw2)
+        {
+            var enc = MrtdCrypto.TripleDesEncrypt(kEnc, MrtdCrypto.Pad(data));
+            byte[] dos = [0x87, (byte)(enc.Length + 1), 0x01, .. enc, 0x99, 0x02, sw1, sw2];
+            return [.. dos, 0x8E, 0x08, .. MrtdCrypto.RetailMac(kMac, MrtdCrypto.Pad([0, 0, 0, 0, 0, 0, 0, ssc, .. dos])), sw1, sw2];
+        }
+        // Reading past the end of a file: the chip answers 6282 with the last bytes, protected.
+        sm.Wrap([0x00, 0xB0, 0x00, 0x10, 0x20]);
+        var (tail, sw1, sw2) = sm.Unwrap(Answer(2, [1, 2, 3], 0x62, 0x82));
+        Assert.Equal<byte>([1, 2, 3, 0x62, 0x82], [.. tail, sw1, sw2]);
+        sm.Wrap([0x00, 0xB0, 0x00, 0x00, 0x02]);
+        Assert.Equal([9, 9], sm.Unwrap(Answer(4, [9, 9], 0x90, 0x00)).Data);
+    }
+
+    [Fact]
+    public void SecurityObjectHashedWithSha512VerifiesItsDataGroup()
+    {
+        static byte[] T(byte tag, params byte[] value) => [tag, (byte)value.Length, .. value];
+        byte[] dg1 = [0x61, 0x03, 0x5F, 0x1F, 0x00];
+        var sod = T(0x30, [.. T(0x02, 0), .. T(0x30, T(0x06, [0x60, 0x86, 0x48, 0x01, 0x65, 0x03, 0x04, 0x02, 0x03])),
+            .. T(0x30, T(0x30, [.. T(0x02, 1), .. T(0x04, System.Security.Cryptography.SHA512.HashData(dg1))]))]);
+        Assert.True(DataGroupParser.VerifyPassiveAuth(dg1, null, DataGroupParser.ParseSod(sod)));
     }
 
     [Fact]

@@ -86,5 +86,13 @@ public class StartTests
             await shell.DrawerNavigateCommand.ExecuteAsync(id);
             Assert.IsType(page, NavigationService.Instance.CurrentPage);
         }
+
+        // A narrow window: icons only until the drawer is pushed open.
+        var nav = NavigationService.Instance;
+        nav.UpdateDisplayMode(600);
+        Assert.False(nav.ShowLabels);
+        nav.IsDrawerOpen = true;
+        Assert.True(nav.ShowLabels);
+        nav.UpdateDisplayMode(1200);
     }
 }

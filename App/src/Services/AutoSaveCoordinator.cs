@@ -468,7 +468,10 @@ public sealed partial class AutoSaveCoordinator : ObservableObject, IHasUnsavedE
         _owner.PropertyChanged -= OnOwnerPropertyChanged;
         _debounceTimer?.Dispose();
         _savedTimer?.Dispose();
-        _gate.Dispose();
+        // A pass still awaiting a commit holds the gate and releases it when the commit ends, so
+        // only a free gate is disposed.
+        if (_gate.Wait(0))
+            _gate.Dispose();
     }
 
     private sealed class SuspendScope(AutoSaveCoordinator owner) : IDisposable

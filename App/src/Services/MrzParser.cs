@@ -586,9 +586,10 @@ public static class MrzParser
     {
         date = FixDigits(date);
         var expected = checkChar is >= '0' and <= '9' ? checkChar - '0' : -1;
-        // A date is left alone only when its check digit matches and it also reads as a plausible
-        // date. A matching checksum on a month of 13 still triggers the search.
-        if (expected < 0 || (ComputeCheckDigit(date) == expected && IsPlausibleDate(date)))
+        // A plausible date is left as read: every position has one digit that meets the check, so
+        // a mismatch can't tell which digit is wrong, and the date's check then fails. Only an
+        // implausible date, such as a month of 13, is searched.
+        if (expected < 0 || IsPlausibleDate(date))
             return date;
 
         var corrected = CorrectByCheckDigit(date, expected, maxChanges: 2, requirePlausibleDate: true);

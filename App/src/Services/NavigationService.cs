@@ -43,7 +43,7 @@ public partial class NavigationService : ObservableObject
     public bool IsRailVisible => DisplayMode == NavDisplayMode.Compact;
 
     /// <summary>Labels show in the expanded pane, and in the rail only when it is pushed open.</summary>
-    public bool ShowLabels => DisplayMode != NavDisplayMode.Compact || IsDrawerOpen;
+    public bool ShowLabels => DisplayMode == NavDisplayMode.Expanded || IsDrawerOpen;
 
     /// <summary>
     /// Lazily created. The private constructor makes every caller share one back stack.

@@ -750,8 +750,10 @@ public partial class DashboardViewModel : ObservableObject, IRoutable, IDisposab
 
         StopPollingInfrastructure();
         // A later ReorderRowAsync fails on its disposed check before it could touch the disposed
-        // gate.
-        _reorderGate.Dispose();
+        // gate. A reorder still awaiting its save holds the gate and releases it when done, so
+        // only a free gate is disposed.
+        if (_reorderGate.Wait(0))
+            _reorderGate.Dispose();
         GC.SuppressFinalize(this);
     }
 

@@ -190,15 +190,16 @@ public partial class DevicesViewModel : ObservableObject, IRoutable, ISignalRPat
         }
 
         // Details are fetched only when no device carries any DeviceLinks; if even one has links,
-        // the list data is kept. WhenAll returns results in the order of _allDevices, so list
-        // order is unchanged.
+        // the list data is kept. WhenAll returns results in the order of the listed snapshot, and
+        // each lands in its record's place, so list order is unchanged.
         if (_allDevices.Count > 0 && _allDevices.All(d =>
                 d.DeviceLinks is null or { Count: 0 }))
         {
             // Fetch every device's details concurrently. Keep failures per device
             // (a null result or an exception) so one bad device leaves its
             // list-data copy in place.
-            var detailResults = await Task.WhenAll(_allDevices.Select(async existing =>
+            var listed = _allDevices.ToArray();
+            var detailResults = await Task.WhenAll(listed.Select(async existing =>
             {
                 // A record without an Id can't be fetched and is kept as listed; a null detail
                 // result below does the same.
@@ -214,7 +215,13 @@ public partial class DevicesViewModel : ObservableObject, IRoutable, ISignalRPat
                     return existing;
                 }
             }));
-            _allDevices = detailResults.ToList();
+            // Only a record still as listed takes its detail: a device deleted or patched by
+            // SignalR while the fetches ran keeps that change.
+            for (var i = 0; i < listed.Length; i++)
+            {
+                var at = _allDevices.FindIndex(d => ReferenceEquals(d, listed[i]));
+                if (at >= 0) _allDevices[at] = detailResults[i];
+            }
             ApplyFilter();
         }
     }
@@ -307,6 +314,13 @@ public partial class DevicesViewModel : ObservableObject, IRoutable, ISignalRPat
         // Fully-cyclic graphs have no natural root; flat fallback so every row still appears.
         if (roots.Count == 0)
             roots = devices.OrderBy(d => d.DeviceName).ToList();
+
+        // A closed cycle beside other roots is reached by none of them; its members become roots
+        // too, as in the fully-cyclic fallback.
+        var reached = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        void Reach(string id) { if (reached.Add(id) && childrenByParentId.TryGetValue(id, out var ids)) foreach (var c in ids) Reach(c); }
+        foreach (var root in roots) if (!string.IsNullOrWhiteSpace(root.Id)) Reach(root.Id);
+        roots = roots.Concat(devices.Where(d => !IsRootDevice(d) && !reached.Contains(d.Id))).OrderBy(d => d.DeviceName).ToList();
 
         DeviceNode BuildNode(DeviceRecord device, int depth, HashSet<string> path)
         {

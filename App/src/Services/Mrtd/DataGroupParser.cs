@@ -303,6 +303,10 @@ public static class DataGroupParser
             hashAlg = "SHA-256";
         else if (FindBytes(data, [0x2B, 0x0E, 0x03, 0x02, 0x1A]) >= 0)
             hashAlg = "SHA-1";
+        else if (FindBytes(data, [0x60, 0x86, 0x48, 0x01, 0x65, 0x03, 0x04, 0x02, 0x02]) >= 0)
+            hashAlg = "SHA-384";
+        else if (FindBytes(data, [0x60, 0x86, 0x48, 0x01, 0x65, 0x03, 0x04, 0x02, 0x03]) >= 0)
+            hashAlg = "SHA-512";
 
         // Find data group hash entries: SEQUENCE { INTEGER(dgNum), OCTET STRING(hash) }
         var dgHashes = new Dictionary<int, byte[]>();

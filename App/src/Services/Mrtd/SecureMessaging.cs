@@ -168,9 +168,10 @@ public sealed class SecureMessaging
         byte sw1 = response[^2];
         byte sw2 = response[^1];
 
-        // Only SW1 0x90 is parsed and MAC-checked; other responses return empty data and leave the
-        // SSC unchanged, which keeps the counter in step only if the chip also skips it.
-        if (sw1 != 0x90)
+        // A 9000 response, or a warning such as 6282 that carries data objects, is parsed and
+        // MAC-checked. A bare error status returns empty data and leaves the SSC unchanged, which
+        // keeps the counter in step only if the chip also skips it.
+        if (sw1 != 0x90 && response.Length == 2)
         {
             // Error responses are not protected
             return ([], sw1, sw2);
