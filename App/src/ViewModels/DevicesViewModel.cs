@@ -318,9 +318,14 @@ public partial class DevicesViewModel : ObservableObject, IRoutable, ISignalRPat
         // A closed cycle beside other roots is reached by none of them; its members become roots
         // too, as in the fully-cyclic fallback.
         var reached = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        void Reach(string id) { if (reached.Add(id) && childrenByParentId.TryGetValue(id, out var ids)) foreach (var c in ids) Reach(c); }
-        foreach (var root in roots) if (!string.IsNullOrWhiteSpace(root.Id)) Reach(root.Id);
-        roots = roots.Concat(devices.Where(d => !IsRootDevice(d) && !reached.Contains(d.Id))).OrderBy(d => d.DeviceName).ToList();
+        void Reach(string id)
+        {
+            if (!reached.Add(id) || !childrenByParentId.TryGetValue(id, out var childIds)) return;
+            foreach (var childId in childIds) Reach(childId);
+        }
+        foreach (var root in roots.Where(r => !string.IsNullOrWhiteSpace(r.Id))) Reach(root.Id);
+        roots = roots.Concat(devices.Where(d => !IsRootDevice(d) && !reached.Contains(d.Id)))
+            .OrderBy(d => d.DeviceName).ToList();
 
         DeviceNode BuildNode(DeviceRecord device, int depth, HashSet<string> path)
         {
